@@ -1,0 +1,110 @@
+using Dapper;
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.Data.SqlClient;
+using Microsoft.AspNetCore.Identity;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.Extensions.Configuration;
+using Microsoft.AspNetCore.Mvc.RazorPages;
+using System.Text.RegularExpressions;
+
+namespace TalriVan.Pages;
+
+[AllowAnonymous]
+public class ResetPasswordModel : PageModel
+{
+    private readonly IConfiguration _config;
+    private readonly PasswordHasher<object> _passwordHasher;
+
+    [BindProperty]
+    public string Email { get; set; } = "";
+
+    [BindProperty]
+    public string NewPassword { get; set; } = "";
+
+    [BindProperty]
+    public string ConfirmPassword { get; set; } = "";
+
+    public ResetPasswordModel(IConfiguration config)
+    {
+        _config = config;
+        _passwordHasher = new PasswordHasher<object>();
+    }
+
+    public void OnGet(string email)
+    {
+        Email = email;
+    }
+
+    public async Task<IActionResult> OnPostAsync()
+    {
+        Email = Email?.Trim().ToLower();
+        NewPassword = NewPassword?.Trim();
+        ConfirmPassword = ConfirmPassword?.Trim();
+
+        if (string.IsNullOrWhiteSpace(NewPassword))
+        {
+            TempData["Error"] = "Password is required";
+            return Page();
+        }
+
+        if (NewPassword.Length < 8)
+        {
+            TempData["Error"] = "Password must be at least 8 characters";
+            return Page();
+        }
+
+        if (NewPassword.Length > 100)
+        {
+            TempData["Error"] = "Password cannot exceed 100 characters";
+            return Page();
+        }
+
+        if (!Regex.IsMatch(NewPassword, @"^(?=.*[a-z])(?=.*[A-Z])(?=.*\d)(?=.*[\W_]).{8,}$"))
+        {
+            TempData["Error"] = "Password must contain uppercase, lowercase, number and special character";
+            return Page();
+        }
+
+        if (NewPassword != ConfirmPassword)
+        {
+            TempData["Error"] = "Passwords do not match";
+            return Page();
+        }
+
+        using var con = new SqlConnection(
+            _config.GetConnectionString("B2BDB")
+        );
+
+        var exists = await con.ExecuteScalarAsync<int>(
+            @"
+SELECT COUNT(*)
+FROM Users
+WHERE Email = @Email",
+            new { Email }
+        );
+
+        if (exists == 0)
+        {
+            TempData["Error"] = "Invalid email";
+            return Page();
+        }
+
+        var hash = _passwordHasher.HashPassword(null, NewPassword);
+
+        await con.ExecuteAsync(@"
+UPDATE Users
+SET PasswordHash = @PasswordHash,
+  UpdatedAt = GETUTCDATE()
+WHERE Email = @Email",
+        new
+        {
+            PasswordHash = hash,
+            Email
+
+        });
+
+        TempData["Message"] = "Password updated successfully.";
+
+        return RedirectToPage("/Login");
+    }
+}
