@@ -1,4 +1,6 @@
 using Microsoft.AspNetCore.Authentication.Cookies;
+using Microsoft.EntityFrameworkCore;
+using TalriVan.Data;
 using TalriVan.Services;
 
 var builder = WebApplication.CreateBuilder(args);
@@ -19,7 +21,14 @@ builder.Services
     });
 builder.Services.AddAuthorization();
 
+builder.Services.AddDbContext<ApplicationDbContext>(options =>
+    options.UseSqlServer(builder.Configuration.GetConnectionString("B2BDB")));
+
 builder.Services.AddScoped<PermissionService>();
+builder.Services.AddScoped<UserService>();
+builder.Services.AddScoped<LicenseService>();
+builder.Services.AddScoped<AuthorizationStateService>();
+builder.Services.AddScoped<SubscriptionReminderService>();
 builder.Services.AddScoped<LoggingService>();
 builder.Services.AddScoped<EmailService>();
 builder.Services.AddScoped<ISmsService, SmsService>();

@@ -1,5 +1,4 @@
 using Dapper;
-using TalriVan.Helpers;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.RazorPages;
 using Microsoft.Data.SqlClient;

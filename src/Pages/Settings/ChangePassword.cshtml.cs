@@ -4,7 +4,6 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.RazorPages;
 using Microsoft.Data.SqlClient;
 using System.Text.RegularExpressions;
-using TalriVan.Utilities;
 
 namespace TalriVan.Pages.Settings
 {

@@ -112,7 +112,7 @@ namespace TalriVan.Pages.SuperAdmin.Licenses
         }
 
         private static string GetCurrentStatus(
-            License license,
+            TalriVan.Models.License license,
             DateTime now)
         {
             // Stored REVOKED and SUSPENDED override the dates, so a revoked licence past its end

@@ -1,6 +1,4 @@
 using Dapper;
-using TalriVan.Extensions;
-using TalriVan.Helpers;
 using TalriVan.Models;
 using TalriVan.Services;
 using Microsoft.AspNetCore.Mvc;
