@@ -1,16 +1,21 @@
 using Microsoft.AspNetCore.Authentication.Cookies;
+using Microsoft.AspNetCore.DataProtection;
 using Microsoft.EntityFrameworkCore;
 using TalriVan.Data;
 using TalriVan.Services;
 
 var builder = WebApplication.CreateBuilder(args);
 
-builder.Services.AddRazorPages();
+// The page models bind non-nullable strings that may be left empty: only [Required] makes a field required.
+builder.Services.AddRazorPages().AddMvcOptions(options =>
+    options.SuppressImplicitRequiredAttributeForNonNullableReferenceTypes = true);
 builder.Services.AddControllers();
 builder.Services.AddHttpContextAccessor();
 builder.Services.AddDistributedMemoryCache();
-builder.Services.AddSession();
-builder.Services.AddDataProtection();
+builder.Services.AddSession(options => options.IdleTimeout = TimeSpan.FromDays(7));
+// Kept beside installation.id, so that authorization.dat stays readable after a restart.
+builder.Services.AddDataProtection().PersistKeysToFileSystem(new DirectoryInfo(Path.Combine(
+    Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "TalriVan", "keys")));
 builder.Services
     .AddAuthentication(CookieAuthenticationDefaults.AuthenticationScheme)
     .AddCookie(options =>
@@ -29,9 +34,11 @@ builder.Services.AddScoped<UserService>();
 builder.Services.AddScoped<LicenseService>();
 builder.Services.AddScoped<AuthorizationStateService>();
 builder.Services.AddScoped<SubscriptionReminderService>();
+builder.Services.AddHostedService<SubscriptionReminderBatch>();
 builder.Services.AddScoped<LoggingService>();
 builder.Services.AddScoped<EmailService>();
 builder.Services.AddScoped<ISmsService, SmsService>();
+builder.Services.AddScoped<BillingPdfService>();
 builder.Services.AddHttpClient<AuthorizationService>();
 builder.Services.AddHttpClient<OpenAIService>();
 

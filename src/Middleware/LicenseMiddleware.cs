@@ -137,7 +137,7 @@ namespace TalriVan.Middleware
             // on the public list above, so the redirect cannot loop.
             if (!long.TryParse(companyIdString, out long companyId))
             {
-                context.Response.Redirect("/Subscription/Index");
+                context.Response.Redirect("/Subscription");
                 return;
             }
 
@@ -196,7 +196,7 @@ namespace TalriVan.Middleware
             if (result.Reason == "SUBSCRIPTION_EXPIRED" ||
                 result.Reason == "SUBSCRIPTION_INVALID")
             {
-                context.Response.Redirect("/Subscription/Index");
+                context.Response.Redirect("/Subscription");
                 return;
             }
 

@@ -59,7 +59,7 @@ namespace TalriVan.Pages.Subscription
                 "CONSTRUCTION" => RedirectToPage("/Construction/Dashboard"),
                 "HEALTHCARE" => RedirectToPage("/Healthcare/Dashboard"),
                 "EDUCATION" => RedirectToPage("/Education/Dashboard"),
-                "SERVICE" => RedirectToPage("/Service/Dashboard"),
+                "SERVICES" => RedirectToPage("/Services/Dashboard"),
                 "TRADING" => RedirectToPage("/Trading/Dashboard"),
                 _ => RedirectToPage("/Dashboard")
             };
