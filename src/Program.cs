@@ -2,6 +2,7 @@ using Microsoft.AspNetCore.Authentication.Cookies;
 using Microsoft.AspNetCore.DataProtection;
 using Microsoft.EntityFrameworkCore;
 using TalriVan.Data;
+using TalriVan.Middleware;
 using TalriVan.Services;
 
 var builder = WebApplication.CreateBuilder(args);
@@ -55,6 +56,9 @@ app.UseRouting();
 app.UseSession();
 app.UseAuthentication();
 app.UseAuthorization();
+app.UseMiddleware<RequestLoggingMiddleware>();
+app.UseMiddleware<MaintenanceMiddleware>();
+app.UseMiddleware<LicenseMiddleware>();
 
 app.MapRazorPages();
 app.MapControllerRoute("default", "{controller=Home}/{action=Index}/{id?}");

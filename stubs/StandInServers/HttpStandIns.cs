@@ -3,6 +3,9 @@
 // ever valid here. The AI stand-in answers from the prompt it gets, in the "remarks|days|confidence"
 // reply format that the program parses.
 using System.Text.Json;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
 using System.Text.RegularExpressions;
 
 namespace StandInServers;
