@@ -2,3 +2,6 @@
 // RazorCompiledItemMetadata("Identifier", ...)): one [assembly: RazorCompiledItem(...)] line each,
 // with the page's route metadata where it has a route template. Each module adds its lines here.
 using Microsoft.AspNetCore.Razor.Hosting;
+
+// Issue 6: the item barcode label (route template "{id:long}" is read from the class's own RazorCompiledItemMetadata).
+[assembly: RazorCompiledItem(typeof(TalriVan.Pages.Items.Pages_Items_PrintBarcode), "mvc.1.0.razor-page", "/Pages/Items/PrintBarcode.cshtml")]

@@ -40,6 +40,8 @@ builder.Services.AddScoped<LoggingService>();
 builder.Services.AddScoped<EmailService>();
 builder.Services.AddScoped<ISmsService, SmsService>();
 builder.Services.AddScoped<BillingPdfService>();
+builder.Services.AddScoped<CustomerService>();
+builder.Services.AddScoped<ItemService>();
 builder.Services.AddHttpClient<AuthorizationService>();
 builder.Services.AddHttpClient<OpenAIService>();
 

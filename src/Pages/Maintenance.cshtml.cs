@@ -45,9 +45,10 @@ public class MaintenanceModel : PageModel
                  TimeZoneInfo.FindSystemTimeZoneById(
                      HttpContext.Session.GetString("TimeZoneId") ?? "UTC");
 
+            // MaintenanceEnd is Singapore wall-clock time (UTC+8), as MaintenanceAlerts writes it.
             var utcTime =
                 DateTime.SpecifyKind(
-                    DateTime.Parse(dict["MaintenanceEnd"]),
+                    DateTime.Parse(dict["MaintenanceEnd"]).AddHours(-8),
                     DateTimeKind.Utc);
 
             var localTime =

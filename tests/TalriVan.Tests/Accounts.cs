@@ -55,6 +55,15 @@ public static class Accounts
     public static async Task<HttpResponseMessage> LogInAsync(Browser browser, string email, string password = Password) =>
         await browser.PostFormAsync("/Login", new Dictionary<string, string> { ["Login.Email"] = email, ["Login.Password"] = password });
 
+    /// <summary>Subscribes the signed-in admin's company to its business type's free trial.</summary>
+    public static async Task<HttpResponseMessage> SubscribeTrialAsync(AppFactory app, Browser browser, string businessType = "B2B")
+    {
+        var planId = await app.ScalarAsync<long>(
+            "SELECT PlanId FROM SubscriptionPlans WHERE BusinessType = @businessType AND PlanLevel = 1", new { businessType });
+        return await browser.PostFormAsync("/Subscription", new Dictionary<string, string> { ["planId"] = planId.ToString() },
+            "/Subscription?handler=Subscribe");
+    }
+
     /// <summary>An operator (IsSystemAdmin = 1, role ADMIN) of a company of <paramref name="businessType"/>,
     /// signed in; the code lets the operator past the licence and subscription checks.</summary>
     public static async Task<(Browser Browser, Account Account)> OperatorAsync(AppFactory app, string businessType = "B2B")

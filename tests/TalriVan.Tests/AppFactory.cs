@@ -117,6 +117,16 @@ public sealed class Browser(HttpClient client)
         return await response.Content.ReadAsStringAsync();
     }
 
+    public static Dictionary<string, string> Form(params (string Key, string Value)[] fields) =>
+        fields.ToDictionary(f => f.Key, f => f.Value);
+
+    /// <summary>GETs the page that <paramref name="response"/> redirects to.</summary>
+    public async Task<string> FollowAsync(HttpResponseMessage response)
+    {
+        Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
+        return await GetPageAsync(response.Headers.Location!.OriginalString);
+    }
+
     /// <summary>GETs <paramref name="pageUrl"/>, then POSTs <paramref name="fields"/> with its token to
     /// <paramref name="postUrl"/> (the page itself by default).</summary>
     public async Task<HttpResponseMessage> PostFormAsync(string pageUrl, IDictionary<string, string> fields, string? postUrl = null)

@@ -5,9 +5,6 @@ namespace TalriVan.Tests;
 [Collection("app")]
 public class PlatformTests(AppFactory app)
 {
-    private static Dictionary<string, string> Form(params (string Key, string Value)[] fields) =>
-        fields.ToDictionary(f => f.Key, f => f.Value);
-
     [Fact]
     public async Task Privacy_shows_the_platform_of_the_default_business_type()
     {
@@ -45,5 +42,36 @@ public class PlatformTests(AppFactory app)
         var (browser, _) = await Accounts.OperatorAsync(app);
         var page = await browser.GetPageAsync("/SuperAdmin/Dashboard");
         Assert.Contains("Companies", page);
+    }
+
+    [Fact]
+    public async Task Home_access_denied_and_error_pages_show()
+    {
+        var browser = app.NewBrowser();
+        Assert.Contains("href=\"/Signup\"", await browser.GetPageAsync("/"));
+        Assert.Contains("You do not have permission to view this page.", await browser.GetPageAsync("/AccessDenied"));
+        Assert.Contains("Request ID:", await browser.GetPageAsync("/Error"));
+    }
+
+    [Fact]
+    public async Task Every_request_is_logged_with_its_path_and_user()
+    {
+        var (browser, account) = await Accounts.OperatorAsync(app);
+        var mark = Guid.NewGuid().ToString("N");
+        await browser.GetPageAsync($"/Privacy?mark={mark}");
+        await browser.Client.GetAsync($"/NoSuchPage{mark}");
+
+        Assert.Equal(account.UserId, await app.ScalarAsync<long>(
+            "SELECT UserId FROM SystemLogs WHERE LogLevel = 'INFO' AND RequestPath = @path", new { path = $"/Privacy?mark={mark}" }));
+        Assert.Equal("Client error 404", await app.ScalarAsync<string>(
+            "SELECT Message FROM SystemLogs WHERE LogLevel = 'WARN' AND RequestPath = @path", new { path = $"/NoSuchPage{mark}" }));
+    }
+
+    [Fact(Skip = "The dashboard reads the B2B tables OrderHeaders, InvoiceHeaders, Customers, Items, not yet in src/Database")]
+    public async Task The_B2B_dashboard_shows_the_company_figures()
+    {
+        var (browser, _) = await Accounts.OperatorAsync(app);
+        var page = await browser.GetPageAsync("/Dashboard?type=Monthly");
+        Assert.Contains("SGD", page);
     }
 }

@@ -26,8 +26,9 @@ namespace TalriVan.Pages.Customers
         public Customer Customer { get; set; } = new Customer();
 
         /// <summary>
-        /// Filled only in OnGet, by splitting the stored phone. It has no BindProperty attribute.
+        /// Filled in OnGet by splitting the stored phone, and posted back with the form.
         /// </summary>
+        [BindProperty]
         public string PhoneCountryCode { get; set; } = "";
 
         public EditModel(IConfiguration config, PermissionService permissionService)

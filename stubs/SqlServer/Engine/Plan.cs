@@ -10,7 +10,6 @@ sealed class Step
     public bool Dml;                               // rows affected are counted
     public string? IdentityTable;                  // INSERT into a table with an IDENTITY column
     public string[]? Assign;                       // SELECT @a = ..., @b = ...: variables set from the last row
-    public List<object?>? Positions;               // MERGE ... OUTPUT i._Position: values by row order
     public int PositionColumn = -1;
 }
 

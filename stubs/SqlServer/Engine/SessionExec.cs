@@ -100,9 +100,20 @@ sealed partial class Session
             }
         }
         else count = cmd.ExecuteNonQuery();
-        if (step.IdentityTable != null && count > 0) scopeIdentity = raw.sqlite3_last_insert_rowid(Connection.Handle);
+        if (step.IdentityTable != null && count > 0) scopeIdentity = IdentityValue(step.IdentityTable);
         rowCount = step.Dml || step.Columns != null ? Math.Max(count, 0) : 0;
         o.Items.Add(new StatementDone(step.Dml && !nocount ? count : null));
+    }
+
+    /// <summary>The IDENTITY value of the row just inserted (the rowid, or the column a trigger filled).</summary>
+    object? IdentityValue(string table)
+    {
+        long rowid = raw.sqlite3_last_insert_rowid(Connection.Handle);
+        var def = tempTables.GetValueOrDefault(table) ?? Db.Tables.GetValueOrDefault(table);
+        if (def?.IdentityColumn is not { } col) return rowid;
+        using var cmd = Connection.CreateCommand();
+        cmd.CommandText = $"SELECT {Translator.Q(col.Name)} FROM {(table.StartsWith('@') || table.StartsWith('#') ? "temp." : "")}{Translator.Q(table)} WHERE rowid = {rowid}";
+        return cmd.ExecuteScalar() is long v ? v : rowid;
     }
 
     // ---------- SQLite errors -> SQL Server errors ----------

@@ -33,18 +33,27 @@ public sealed class SqliteEngine : IEngine
         s.Run(Database.CatalogDdl);
         s.Run("CREATE TABLE IF NOT EXISTS __meta(key TEXT PRIMARY KEY, value TEXT)");
         db.Load(s.Connection);
-        if (s.Scalar("SELECT value FROM __meta WHERE key = 'schema'") == null)
+        // each schema script runs once per database (new scripts added later run on the next start)
+        bool ran = false;
+        foreach (var file in Directory.Exists(schemaDir) ? Directory.GetFiles(schemaDir, "*.sql").OrderBy(f => f, StringComparer.Ordinal) : Enumerable.Empty<string>())
         {
-            foreach (var file in Directory.Exists(schemaDir) ? Directory.GetFiles(schemaDir, "*.sql").OrderBy(f => f, StringComparer.Ordinal) : Enumerable.Empty<string>())
-                foreach (var batch in SplitGo(File.ReadAllText(file)))
-                {
-                    var o = s.ExecuteBatch(batch, Array.Empty<SqlParam>(), CancellationToken.None);
-                    foreach (var e in o.Items.OfType<SqlError>())
-                        Console.Error.WriteLine($"schema {Path.GetFileName(file)}: error {e.Number}: {e.Message}");
-                }
-            s.Run("INSERT OR REPLACE INTO __meta(key, value) VALUES ('schema', datetime('now'))");
-            db.Load(s.Connection);
+            string text = File.ReadAllText(file), key = "script:" + Path.GetFileName(file).Replace("'", "''");
+            string hash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(text)));
+            if (s.Scalar($"SELECT value FROM __meta WHERE key = '{key}'") is string old)
+            {
+                if (old != hash) Console.Error.WriteLine($"schema {Path.GetFileName(file)} changed since database '{name}' was made; delete {db.File} to rebuild it.");
+                continue;
+            }
+            foreach (var batch in SplitGo(text))
+            {
+                var o = s.ExecuteBatch(batch, Array.Empty<SqlParam>(), CancellationToken.None);
+                foreach (var e in o.Items.OfType<SqlError>())
+                    Console.Error.WriteLine($"schema {Path.GetFileName(file)}: error {e.Number}: {e.Message}");
+            }
+            s.Run($"INSERT OR REPLACE INTO __meta(key, value) VALUES ('{key}', '{hash}')");
+            ran = true;
         }
+        if (ran) db.Load(s.Connection);
         return db;
     }
 
@@ -272,6 +281,7 @@ sealed partial class Session : ISession
     T Fail<T>(TsqlException e, Node node, BatchOutcome o)
     {
         if (cancel.IsCancellationRequested) throw new OperationCanceledException(cancel);
+        if (tranCount > 0 && raw.sqlite3_get_autocommit(Connection.Handle) != 0) { tranCount = 0; savepoints.Clear(); }   // SQLite rolled back
         lastError = e;
         if (tryDepth > 0) throw e;
         o.Items.Add(new SqlError(e.Number, e.Message, e.Severity, e.State, node.Line));
@@ -298,9 +308,9 @@ sealed partial class Session : ISession
                 if (t.Number == null)
                 {
                     if (lastError == null) throw new TsqlException(10704, "To rethrow an error, a THROW statement must be used inside a CATCH block.");
-                    throw lastError;
+                    throw new TsqlException(lastError.Number, lastError.Message, lastError.Severity, lastError.State) { Terminates = true };
                 }
-                throw new TsqlException((int)Convert.ToInt64(Eval(t.Number, f)), Convert.ToString(Eval(t.Message!, f)) ?? "", 16, (byte)Convert.ToInt64(Eval(t.State!, f) ?? 1L));
+                throw new TsqlException((int)Convert.ToInt64(Eval(t.Number, f)), Convert.ToString(Eval(t.Message!, f)) ?? "", 16, (byte)Convert.ToInt64(Eval(t.State!, f) ?? 1L)) { Terminates = true };
             case RaiseNode r:
                 {
                     var msg = Eval(r.Message, f);
@@ -354,6 +364,7 @@ sealed partial class Session : ISession
     // ---------- procedures ----------
     int Call(string name, List<(string? Name, object? Value, string? OutVar)> args, Frame caller, BatchOutcome o)
     {
+        name = name.Split('.').Last().Trim().Trim('[', ']');
         switch (name.ToLowerInvariant())
         {
             case "sp_getapplock": case "sp_releaseapplock": case "sp_set_session_context": case "sp_reset_connection": return 0;

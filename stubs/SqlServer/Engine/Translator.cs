@@ -53,6 +53,7 @@ sealed partial class Translator
     string Var(string name)
     {
         string key = name.TrimStart('@').ToLowerInvariant();
+        if (!key.StartsWith("__") && !Vars.ContainsKey(key)) throw new TsqlException(137, $"Must declare the scalar variable \"@{name.TrimStart('@')}\".", 15);
         used.Add(key);
         return "@" + Sanitize(key);
     }
@@ -158,6 +159,7 @@ sealed partial class Translator
                     {
                         UnaryExpressionType.Negative when Types.IsDecimal(x.T) => new("tsql_dec_neg(" + x.Sql + ")", x.T),
                         UnaryExpressionType.Negative => new("-(" + x.Sql + ")", x.T),
+                        UnaryExpressionType.BitwiseNot when x.T?.Type == SqlType.Bit => new("(1 - (" + x.Sql + "))", x.T),
                         UnaryExpressionType.BitwiseNot => new("~(" + x.Sql + ")", x.T),
                         _ => x,
                     };
@@ -382,7 +384,7 @@ sealed partial class Translator
                 {
                     string order = f.WithinGroupClause != null ? " " + OrderBy(f.WithinGroupClause.OrderByClause) : "";
                     var a = A(0);
-                    return new($"group_concat({(Types.IsString(a.T) ? a.Sql : $"tsql_cast({a.Sql}, 'NVARCHAR', 0, 0, -1, -1, 0)")}, {A(1).Sql}{order}){over}", StrType(a.T).Length < 0 ? a.T : SqlTypeInfo.NVarCharMax);
+                    return new($"group_concat({(Types.IsString(a.T) ? a.Sql : $"tsql_cast({a.Sql}, 'NVARCHAR', 0, 0, -1, -1, 0)")}, {A(1).Sql}{order}){over}", SqlTypeInfo.NVarCharMax);
                 }
             case "GETDATE": case "SYSDATETIME": case "CURRENT_TIMESTAMP": return new("tsql_now()", name == "GETDATE" ? Types.DateTime : SqlTypeInfo.DateTime2);
             case "GETUTCDATE": case "SYSUTCDATETIME": return new("tsql_utcnow()", name == "GETUTCDATE" ? Types.DateTime : SqlTypeInfo.DateTime2);
@@ -549,6 +551,8 @@ sealed partial class Translator
         string? qual = ids.Count >= 2 ? ids[^2].Value : null;
         for (var s = scope; s != null; s = s.Parent)
         {
+            if (qual == null && !s.Sources.Any(x => x.Replace?.ContainsKey(col) == true || x.Cols?.Any(c => c.Name.Equals(col, StringComparison.OrdinalIgnoreCase)) == true)
+                && s.Sources.Any(x => x.Cols == null && x.Replace == null)) return new(Q(col), null);   // an inner source of unknown columns
             foreach (var src in s.Sources)
             {
                 if (qual != null && !src.Alias.Equals(qual, StringComparison.OrdinalIgnoreCase)) continue;
@@ -636,7 +640,8 @@ sealed partial class Translator
         string ls = l.Sql, rs = r.Sql;
         if (Types.IsDate(l.T) && !Types.IsDate(r.T)) rs = DateLiteral(re) ?? (Types.IsString(r.T) ? $"tsql_cast({rs}, '{Types.CastName(l.T!)}', 0, 7, -1, -1, 0)" : rs);
         else if (Types.IsDate(r.T) && !Types.IsDate(l.T)) ls = DateLiteral(le) ?? (Types.IsString(l.T) ? $"tsql_cast({ls}, '{Types.CastName(r.T!)}', 0, 7, -1, -1, 0)" : ls);
-        else if (l.T?.Type == SqlType.Date && r.T != null && r.T.Type != SqlType.Date && Types.IsDate(r.T)) { }
+        else if (l.T?.Type == SqlType.Time && Types.IsString(r.T)) rs = $"tsql_cast({rs}, 'TIME', 0, 7, -1, -1, 0)";
+        else if (r.T?.Type == SqlType.Time && Types.IsString(l.T)) ls = $"tsql_cast({ls}, 'TIME', 0, 7, -1, -1, 0)";
         string coll = Types.IsTextStored(l.T) || Types.IsTextStored(r.T) ? " COLLATE TSQL" : "";
         return (ls, rs, coll);
     }

@@ -294,7 +294,6 @@ sealed partial class Translator
     // ---------- statements producing steps ----------
     public Step Select(SelectStatement s)
     {
-        if (s.Into != null) throw NotSupported(s, "SELECT INTO");
         var saved = new Dictionary<string, List<(string, SqlTypeInfo?)>>(ctes, StringComparer.OrdinalIgnoreCase);
         try
         {
@@ -436,13 +435,13 @@ sealed partial class Translator
         return step;
     }
 
-    public Step Merge(MergeStatement s)
+    public Node Merge(MergeStatement s)
     {
         var spec = s.MergeSpecification;
         var (name, def) = Target(spec.Target);
         if (spec.SearchCondition is not BooleanComparisonExpression { FirstExpression: IntegerLiteral a, SecondExpression: IntegerLiteral b } || a.Value == b.Value
             || spec.ActionClauses.Count != 1 || spec.ActionClauses[0].Action is not InsertMergeAction ins || spec.TableReference is not InlineDerivedTable src)
-            throw NotSupported(s, "MERGE other than INSERT ... ON 1=0");
+            return MergeGeneral(s, name, def);
         var step = new Step();
         var built = NewStep(() =>
         {
@@ -460,7 +459,69 @@ sealed partial class Translator
         });
         step.Sql = built.Sql; step.Params = built.Params; step.Dml = true;
         if (def?.IdentityColumn != null) step.IdentityTable = name;
-        return step;
+        return new SqlNode(step);
+    }
+
+    /// <summary>MERGE as its parts: UPDATE/DELETE of matched rows, DELETE of rows not matched by source, INSERT of the rest.</summary>
+    Node MergeGeneral(MergeStatement s, string name, TableDef? def)
+    {
+        var spec = s.MergeSpecification;
+        if (spec.OutputClause != null || spec.OutputIntoClause != null) throw NotSupported(s, "MERGE ... OUTPUT");
+        string alias = spec.TableAlias?.Value ?? (spec.Target as NamedTableReference)?.Alias?.Value ?? name;
+        var tcols = def?.Columns.Select(c => (c.Name, (SqlTypeInfo?)c.Type)).ToList();
+        var nodes = new List<Node>();
+        Step Part(Func<string, string, string> build) => NewStep(() =>
+        {
+            var outer = scope; scope = new Scope(outer);
+            try
+            {
+                string w = With(s.WithCtesAndXmlNamespaces);
+                string src = TableRef(spec.TableReference);
+                scope.Sources.Add(new Source { Alias = alias, Cols = tcols });
+                return w + build(src, Bool(spec.SearchCondition));
+            }
+            finally { scope = outer; }
+        });
+        string T = TableSql(name) + " AS " + Q(alias);
+        foreach (var ac in spec.ActionClauses.OrderBy(c => c.Condition == MergeCondition.NotMatched || c.Condition == MergeCondition.NotMatchedByTarget ? 1 : 0))
+        {
+            Step step;
+            string extra() => ac.SearchCondition != null ? " AND (" + Bool(ac.SearchCondition) + ")" : "";
+            bool matched = ac.Condition == MergeCondition.Matched, bySource = ac.Condition == MergeCondition.NotMatchedBySource;
+            switch (ac.Action)
+            {
+                case UpdateMergeAction u when matched || bySource:
+                    step = Part((src, on) =>
+                    {
+                        var sets = u.SetClauses.OfType<AssignmentSetClause>().Select(sc =>
+                        {
+                            string col = sc.Column.MultiPartIdentifier.Identifiers[^1].Value;
+                            var x = Expr(sc.NewValue);
+                            var ct = def?.Find(col)?.Type;
+                            return Q(col) + " = " + (ct != null ? Coerce(x, ct) : x.Sql);
+                        }).ToList();
+                        return matched ? $"UPDATE {T} SET {string.Join(", ", sets)} FROM {src} WHERE {on}{extra()}"
+                            : $"UPDATE {T} SET {string.Join(", ", sets)} WHERE NOT EXISTS (SELECT 1 FROM {src} WHERE {on}){extra()}";
+                    });
+                    break;
+                case DeleteMergeAction:
+                    step = Part((src, on) => $"DELETE FROM {T} WHERE {(matched ? "" : "NOT ")}EXISTS (SELECT 1 FROM {src} WHERE {on}){extra()}");
+                    break;
+                case InsertMergeAction ins when !matched && !bySource:
+                    step = Part((src, on) =>
+                    {
+                        var cols = ins.Columns.Select(c => c.MultiPartIdentifier.Identifiers[^1].Value).ToList();
+                        var vals = ((ValuesInsertSource)ins.Source).RowValues[0].ColumnValues.Select((e, i) => { var x = Expr(e); var t = def?.Find(cols[i])?.Type; return t != null ? Coerce(x, t) : x.Sql; }).ToList();
+                        return $"INSERT INTO {TableSql(name)} ({string.Join(", ", cols.Select(Q))}) SELECT {string.Join(", ", vals)} FROM {src} WHERE NOT EXISTS (SELECT 1 FROM {T} WHERE {on}){extra()}";
+                    });
+                    if (def?.IdentityColumn != null) step.IdentityTable = name;
+                    break;
+                default: throw NotSupported(ac, "this MERGE action");
+            }
+            step.Dml = true;
+            nodes.Add(new SqlNode(step));
+        }
+        return new BlockNode(nodes);
     }
 
     /// <summary>Finds the FROM entry that names the UPDATE/DELETE target (by alias or table name).</summary>
@@ -523,7 +584,6 @@ sealed partial class Translator
                 }
                 var sb = new StringBuilder(w).Append("UPDATE ").Append(TableSql(table));
                 if (from != null && inFrom != null) sb.Append(" AS \"__upd\"");
-                else if (from == null && tgt.Alias == null && false) { }
                 sb.Append(" SET ").Append(string.Join(", ", sets));
                 string? filter;
                 if (from != null && inFrom != null)

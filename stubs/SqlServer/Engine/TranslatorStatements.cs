@@ -18,6 +18,8 @@ sealed partial class Translator
         {
             var e = errors[0];
             string near = e.Message;
+            if (near.Contains("closing quotation mark", StringComparison.Ordinal))
+                throw new TsqlException(105, "Unclosed quotation mark after the character string" + near[(near.IndexOf("string", StringComparison.Ordinal) + 6)..], 15);
             int i = near.IndexOf("near", StringComparison.Ordinal);
             throw new TsqlException(102, i >= 0 ? "Incorrect syntax " + near[i..].TrimEnd('.') + "." : $"Incorrect syntax near line {e.Line}: {e.Message}", 15) { };
         }
@@ -45,11 +47,12 @@ sealed partial class Translator
     {
         switch (st)
         {
+            case SelectStatement { Into: not null } s: return SelectInto(s);
             case SelectStatement s: return new SqlNode(Select(s));
             case InsertStatement s: return new SqlNode(Insert(s));
             case UpdateStatement s: return new SqlNode(Update(s));
             case DeleteStatement s: return new SqlNode(Delete(s));
-            case MergeStatement s: return new SqlNode(Merge(s));
+            case MergeStatement s: return Merge(s);
             case BeginEndBlockStatement b: return Block(b.StatementList.Statements);
             case IfStatement i: return new IfNode(Condition(i.Predicate), Statement(i.ThenStatement) ?? new BlockNode(new()), i.ElseStatement != null ? Statement(i.ElseStatement) : null);
             case WhileStatement w: return new WhileNode(Condition(w.Predicate), Statement(w.Statement) ?? new BlockNode(new()));
@@ -119,6 +122,22 @@ sealed partial class Translator
             case WaitForStatement: return null;
             default: throw NotSupported(st);
         }
+    }
+
+    Node SelectInto(SelectStatement s)
+    {
+        string name = TableName(s.Into);
+        bool temp = name.StartsWith('#');
+        var into = s.Into; s.Into = null;
+        Step step;
+        try { step = Select(s); } finally { s.Into = into; }
+        var def = new TableDef(name);
+        def.Columns.AddRange(step.Columns!.Select(c => new ColDef(c.Name, c.Type ?? SqlTypeInfo.NVarCharMax, true, false)));
+        step.Sql = $"CREATE {(temp ? "TEMP " : "")}TABLE {Q(name)} AS {step.Sql}";
+        step.Columns = null;
+        LocalTables[name] = def;
+        HasDdl = true;
+        return new BlockNode(new() { new SqlNode(step), new DdlNode(x => { if (temp) x.AddTempTable(def); else x.SaveTable(def); }) });
     }
 
     Node Exec(ExecuteStatement e)
@@ -250,7 +269,13 @@ sealed partial class Translator
                 }
             }
             if (identity != null && !identityIsPk && !variable)
-                after.Add($"CREATE TRIGGER {Q("__identity_" + name)} AFTER INSERT ON {Q(name)} WHEN NEW.{Q(identity.ColumnIdentifier.Value)} IS NULL BEGIN UPDATE {Q(name)} SET {Q(identity.ColumnIdentifier.Value)} = NEW.rowid WHERE rowid = NEW.rowid; END");
+            {
+                string ic = Q(identity.ColumnIdentifier.Value);
+                string seed = identity.IdentityOptions.IdentitySeed != null ? Expr(identity.IdentityOptions.IdentitySeed).Sql : "1";
+                string inc = identity.IdentityOptions.IdentityIncrement != null ? Expr(identity.IdentityOptions.IdentityIncrement).Sql : "1";
+                after.Add($"CREATE TRIGGER {Q("__identity_" + name)} AFTER INSERT ON {Q(name)} WHEN NEW.{ic} IS NULL BEGIN UPDATE {Q(name)} SET {ic} = " +
+                    $"(SELECT ifnull(max({ic}), ({seed}) - ({inc})) + ({inc}) FROM {Q(name)}) WHERE rowid = NEW.rowid; END");
+            }
             foreach (var ix in td.Indexes)
                 after.Add($"CREATE {(ix.Unique ? "UNIQUE " : "")}INDEX IF NOT EXISTS {Q(name + "." + ix.Name.Value)} ON {Q(name)} ({string.Join(", ", ix.Columns.Select(x => Q(x.Column.MultiPartIdentifier.Identifiers[^1].Value) + (x.SortOrder == SortOrder.Descending ? " DESC" : "")))})");
             return ($"CREATE TABLE {Q(name)} ({string.Join(", ", parts)})", def, after);
@@ -302,7 +327,11 @@ sealed partial class Translator
                     sqls.Add($"CREATE UNIQUE INDEX IF NOT EXISTS {Q(name + "." + (tc.ConstraintIdentifier?.Value ?? "uq" + sqls.Count))} ON {Q(name)} ({string.Join(", ", u.Columns.Select(x => Q(x.Column.MultiPartIdentifier.Identifiers[^1].Value)))})");
         }
         finally { scope = outer; }
-        if (Table(name) is { } local && LocalTables.ContainsKey(name)) local.Columns.AddRange(cols);
+        if (Table(name) is { } cur)
+        {
+            var copy = new TableDef(cur.Name); copy.Columns.AddRange(cur.Columns); copy.Columns.AddRange(cols);
+            LocalTables[name] = copy;
+        }
         return Ddl(sqls, s => s.AddColumns(name, cols));
     }
 
@@ -310,6 +339,11 @@ sealed partial class Translator
     {
         string name = TableName(a.SchemaObjectName);
         var drop = a.AlterTableDropTableElements.Where(e => e.TableElementType == TableElementType.Column).Select(e => e.Name.Value).ToList();
+        if (Table(name) is { } cur)
+        {
+            var copy = new TableDef(cur.Name); copy.Columns.AddRange(cur.Columns.Where(c => !drop.Contains(c.Name, StringComparer.OrdinalIgnoreCase)));
+            LocalTables[name] = copy;
+        }
         return Ddl(drop.Select(c => $"ALTER TABLE {Q(name)} DROP COLUMN {Q(c)}").ToList(), s => s.DropColumns(name, drop));
     }
 

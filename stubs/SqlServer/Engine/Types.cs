@@ -43,8 +43,9 @@ static class Types
             case "TIME": return new(SqlType.Time, 0, (byte)(a ?? 7));
             case "DATETIMEOFFSET": return new(SqlType.DateTimeOffset, 0, (byte)(a ?? 7));
             case "UNIQUEIDENTIFIER": return Guid;
-            case "NVARCHAR": case "SYSNAME": return new(SqlType.NVarChar, 0, 0, a is null or -1 ? (name.Equals("SYSNAME", StringComparison.OrdinalIgnoreCase) ? 256 : a == -1 ? -1 : 60) : a.Value * 2);
-            case "VARCHAR": return new(SqlType.VarChar, 0, 0, a ?? 30);
+            case "SYSNAME": return new(SqlType.NVarChar, 0, 0, 256);
+            case "NVARCHAR": return new(SqlType.NVarChar, 0, 0, a == -1 ? -1 : (a ?? 30) * 2);
+            case "VARCHAR": return new(SqlType.VarChar, 0, 0, a ?? 30);   // no length: 30 in CAST, as SQL Server
             case "NCHAR": return new(SqlType.NChar, 0, 0, (a ?? 1) * 2);
             case "CHAR": return new(SqlType.Char, 0, 0, a ?? 1);
             case "NTEXT": return new(SqlType.NText);
@@ -179,9 +180,6 @@ static class Types
         byte[] => new SqlTypeInfo(SqlType.VarBinary),
         _ => SqlTypeInfo.NVarCharMax,
     };
-
-    /// <summary>Type of a parameter sent by the client.</summary>
-    public static SqlTypeInfo OfParam(SqlParam p) => p.Type;
 }
 
 /// <summary>An error to report with a SQL Server error number.</summary>
@@ -191,5 +189,6 @@ sealed class TsqlException(int number, string message, byte severity = 16, byte 
     public byte Severity { get; } = severity;
     public byte State { get; } = state;
     /// <summary>Aborts the rest of the batch (SQL Server does so for conversion and compile errors).</summary>
-    public bool AbortsBatch => Number is 245 or 8114 or 8115 or 102 or 207 or 208 or 2812 or 137;
+    public bool AbortsBatch => Terminates || Number is 245 or 8114 or 8115 or 102 or 207 or 208 or 2812 or 137;
+    public bool Terminates { get; init; }   // THROW ends the batch
 }

@@ -8,8 +8,42 @@ namespace SqlServerStandIn.Tds;
 internal sealed class TdsBuffer
 {
     byte[] buf = new byte[4096];
+    readonly List<int> breaks = new();
+    int packetStart;
     public int Length { get; private set; }
     public ReadOnlySpan<byte> Data => buf.AsSpan(0, Length);
+    /// <summary>Message bytes per packet (negotiated packet size minus the 8-byte header).</summary>
+    public int PacketData { get; set; } = 4096 - 8;
+
+    /// <summary>Bytes left in the packet the next byte will go to.</summary>
+    public int SpaceInPacket()
+    {
+        while (Length - packetStart >= PacketData) packetStart += PacketData;
+        return PacketData - (Length - packetStart);
+    }
+
+    /// <summary>Ends the current packet early here (SQL Server keeps each PLP chunk within one packet,
+    /// and SqlClient misreads chunks that straddle packets).</summary>
+    public void BreakPacket()
+    {
+        if (Length == packetStart || SpaceInPacket() == PacketData) return;
+        breaks.Add(Length);
+        packetStart = Length;
+    }
+
+    /// <summary>The packets of the message: full packets, cut short where BreakPacket was called.</summary>
+    public IEnumerable<(int Start, int Count)> Packets()
+    {
+        int start = 0, b = 0;
+        do
+        {
+            int end = Math.Min(start + PacketData, Length);
+            while (b < breaks.Count && breaks[b] <= start) b++;
+            if (b < breaks.Count && breaks[b] < end) end = breaks[b];
+            yield return (start, end - start);
+            start = end;
+        } while (start < Length);
+    }
 
     Span<byte> Take(int n)
     {
@@ -19,8 +53,13 @@ internal sealed class TdsBuffer
         return s;
     }
 
-    public void Clear() => Length = 0;
-    public void Truncate(int length) => Length = length;
+    public void Clear() { Length = 0; packetStart = 0; breaks.Clear(); }
+    public void Truncate(int length)
+    {
+        Length = length;
+        breaks.RemoveAll(b => b > length);
+        packetStart = breaks.Count > 0 ? breaks[^1] : 0;
+    }
     public void Remove(int at, int count) { buf.AsSpan(at + count, Length - at - count).CopyTo(buf.AsSpan(at)); Length -= count; }
     public void U8(int v) => Take(1)[0] = (byte)v;
     public void U16(int v) => BinaryPrimitives.WriteUInt16LittleEndian(Take(2), (ushort)v);

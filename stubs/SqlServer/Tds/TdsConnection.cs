@@ -1,6 +1,7 @@
 // Stand-in for SQL Server on this machine (not SQL Server): one client connection of the TDS front end.
 // A reader task frames incoming packets into messages (and turns attention packets into cancellation);
 // the connection's thread answers PRELOGIN, LOGIN7, SQL batches, RPCs and transaction manager requests.
+// Set TDS_DEBUG=1 to trace messages on stderr.
 using System.Buffers.Binary;
 using System.Collections.Concurrent;
 using System.Net.Sockets;
@@ -16,6 +17,7 @@ internal sealed class TdsConnection(IEngine engine, Socket socket, ushort spid)
         TokLoginAck = 0xAD, TokFeatureExtAck = 0xAE, TokColMetadata = 0x81, TokRow = 0xD1, TokReturnStatus = 0x79, TokReturnValue = 0xAC;
     const int DoneMore = 0x1, DoneError = 0x2, DoneCount = 0x10, DoneAttn = 0x20;
     const int CmdSelect = 0xC1, CmdInsert = 0xC3;
+    static readonly bool Debug = Environment.GetEnvironmentVariable("TDS_DEBUG") == "1";
 
     sealed record Message(byte Type, byte Status, byte[] Data, CancellationTokenSource? Cancel);
 
@@ -39,7 +41,7 @@ internal sealed class TdsConnection(IEngine engine, Socket socket, ushort spid)
             foreach (var m in inbox.GetConsumingEnumerable())
                 if (!Handle(m)) break;
         }
-        catch (Exception e) when (e is IOException or SocketException or ObjectDisposedException or InvalidOperationException)
+        catch (Exception e)
         {
             if (Debug) Console.Error.WriteLine($"[tds {spid}] connection ends: {e}");
         }
@@ -113,20 +115,17 @@ internal sealed class TdsConnection(IEngine engine, Socket socket, ushort spid)
         var data = output.Data;
         if (Debug) Console.Error.WriteLine($"[tds {spid}] reply {data.Length} bytes");
         var packet = new byte[Math.Min(packetSize, data.Length + 8)];
-        int offset = 0;
         byte id = 1;
-        do
+        foreach (var (start, count) in output.Packets())
         {
-            int n = Math.Min(packetSize - 8, data.Length - offset);
-            bool last = offset + n >= data.Length;
+            bool last = start + count >= data.Length;
             packet[0] = PktReply; packet[1] = (byte)(last ? 1 : 0);
-            BinaryPrimitives.WriteUInt16BigEndian(packet.AsSpan(2), (ushort)(n + 8));
+            BinaryPrimitives.WriteUInt16BigEndian(packet.AsSpan(2), (ushort)(count + 8));
             BinaryPrimitives.WriteUInt16BigEndian(packet.AsSpan(4), spid);
             packet[6] = id++; packet[7] = 0;
-            data.Slice(offset, n).CopyTo(packet.AsSpan(8));
-            stream.Write(packet, 0, n + 8);
-            offset += n;
-        } while (offset < data.Length);
+            data.Slice(start, count).CopyTo(packet.AsSpan(8));
+            stream.Write(packet, 0, count + 8);
+        }
         output.Clear();
     }
 
@@ -164,8 +163,6 @@ internal sealed class TdsConnection(IEngine engine, Socket socket, ushort spid)
 
     // ---- dispatch ----
 
-    static readonly bool Debug = Environment.GetEnvironmentVariable("TDS_DEBUG") == "1";
-
     bool Handle(Message m)
     {
         if (Debug) Console.Error.WriteLine($"[tds {spid}] message type {m.Type} status {m.Status} length {m.Data.Length}");
@@ -176,12 +173,12 @@ internal sealed class TdsConnection(IEngine engine, Socket socket, ushort spid)
             case PktAttention: Done(TokDone, DoneAttn, 0, 0); Send(); return true;
         }
         if (session is null) return false;
-        if (m.Cancel?.IsCancellationRequested == true) return true; // cancelled before it started; the attention is answered next
         var token = m.Cancel?.Token ?? CancellationToken.None;
         output.Clear();
         try
         {
             if ((m.Status & 0x18) != 0 && !ResetConnection((m.Status & 0x10) != 0)) { Send(); return false; }
+            if (token.IsCancellationRequested) { output.Clear(); return true; } // cancelled before it started; the attention is answered next
             switch (m.Type)
             {
                 case PktBatch: Batch(m.Data, token); break;
@@ -191,7 +188,7 @@ internal sealed class TdsConnection(IEngine engine, Socket socket, ushort spid)
             }
         }
         catch (OperationCanceledException) when (token.IsCancellationRequested) { output.Clear(); return true; }
-        catch (Exception e) when (e is not IOException and not SocketException and not ObjectDisposedException)
+        catch (Exception e)
         {
             output.Clear();
             var err = ToSqlError(e);
@@ -253,8 +250,7 @@ internal sealed class TdsConnection(IEngine engine, Socket socket, ushort spid)
             return false;
         }
         loginDatabase = database;
-        // SqlClient 7 misreads PLP values across 32767-byte packets, so the largest size granted is 32766
-        int size = requestedSize < 512 ? 4096 : Math.Min(requestedSize, 32766);
+        int size = requestedSize < 512 ? 4096 : Math.Min(requestedSize, 32767);
         EnvChange(1, session.Database, "master");
         Error(5701, $"Changed database context to '{session.Database}'.", 0, 2);
         EnvChange(7, WireType.Collation, []);
@@ -269,6 +265,7 @@ internal sealed class TdsConnection(IEngine engine, Socket socket, ushort spid)
         Done(TokDone, 0, 0, 0);
         Send();
         packetSize = size;
+        output.PacketData = size - 8;
         return true;
     }
 
@@ -314,7 +311,7 @@ internal sealed class TdsConnection(IEngine engine, Socket socket, ushort spid)
     {
         try { return run() ?? new BatchOutcome(); }
         catch (OperationCanceledException) when (cancel.IsCancellationRequested) { throw; }
-        catch (Exception e) when (e is not IOException and not SocketException)
+        catch (Exception e)
         {
             var outcome = new BatchOutcome();
             outcome.Items.Add(ToSqlError(e));
@@ -333,7 +330,7 @@ internal sealed class TdsConnection(IEngine engine, Socket socket, ushort spid)
                 case ResultSet rs when rs.Columns.Count > 0:
                     int start = output.Length;
                     try { WriteResultSet(rs); }
-                    catch (Exception e) when (e is FormatException or InvalidCastException or OverflowException or InvalidOperationException or ArgumentException)
+                    catch (Exception e)
                     {
                         output.Truncate(start);
                         Error(245, $"Conversion failed when sending a result value: {e.Message}");
@@ -486,7 +483,7 @@ internal sealed class TdsConnection(IEngine engine, Socket socket, ushort spid)
             var p = ps[i].Param;
             if (!p.IsOutput) continue;
             object? value = i == handleIndex ? handle : outcome.OutputParameters.TryGetValue(p.Name, out var v) ? v : p.Value;
-            var type = ps[i].Type;
+            var type = ps[i].Type.ForOutput();
             if (type.Token == WireType.Null) type = WireType.For(p.Type, [value]);
             else if (type.Len > 0 && type.Token is WireType.NVarChar or WireType.NChar or WireType.BigVarChr or WireType.BigChar or WireType.BigVarBin or WireType.BigBinary)
             {
@@ -501,7 +498,7 @@ internal sealed class TdsConnection(IEngine engine, Socket socket, ushort spid)
                 type.Write(output);
                 type.WriteValue(output, value);
             }
-            catch (Exception e) when (e is FormatException or InvalidCastException or OverflowException or InvalidOperationException or ArgumentException or NotSupportedException)
+            catch (Exception e)
             {
                 output.Truncate(start);
                 Error(245, $"Conversion failed for output parameter {p.Name}: {e.Message}");
@@ -563,7 +560,7 @@ internal sealed class TdsConnection(IEngine engine, Socket socket, ushort spid)
                     return;
             }
         }
-        catch (Exception e) when (e is not IOException and not SocketException)
+        catch (Exception e)
         {
             var err = ToSqlError(e);
             Error(err.Number, err.Message, err.Class, err.State, err.Line);

@@ -37,6 +37,15 @@ internal sealed record WireType(byte Token, int Len, byte Precision = 0, byte Sc
         (DateTimN, 8) => new(DateTime, 8), _ => this,
     };
 
+    /// <summary>The nullable form of a parameter's type, for its RETURNVALUE.</summary>
+    public WireType ForOutput() => Token switch
+    {
+        Int1 or Int2 or Int4 or Int8 => new(IntN, Len), Bit => new(BitN, 1), Flt4 or Flt8 => new(FltN, Len),
+        Money or Money4 or MoneyN => new(MoneyN, 8), DateTime or DateTim4 or DateTimN => new(DateTimN, 8),
+        Decimal or Numeric or NumericN => new(DecimalN, 17, Precision, Scale),
+        Text => new(BigVarChr, -1), NText => new(NVarChar, -1), Image => new(BigVarBin, -1), _ => this,
+    };
+
     bool IsUShortLen => Token is BigVarBin or BigVarChr or BigBinary or BigChar or NVarChar or NChar;
     bool IsPlp => Token == Xml || (IsUShortLen && Len < 0);
     bool IsChar => Token is BigVarChr or BigChar or NVarChar or NChar or Text or NText;
@@ -325,8 +334,19 @@ internal sealed record WireType(byte Token, int Len, byte Precision = 0, byte Sc
         };
         if (IsPlp)
         {
+            // chunks never straddle packets: each length-prefixed chunk ends by the end of its packet
+            if (b.SpaceInPacket() < 14) b.BreakPacket();
             b.I64(bytes.Length);
-            if (bytes.Length > 0) { b.U32((uint)bytes.Length); b.Bytes(bytes); }
+            for (int pos = 0; pos < bytes.Length;)
+            {
+                int space = b.SpaceInPacket();
+                if (space < 6) { b.BreakPacket(); space = b.PacketData; }
+                int n = Math.Min(bytes.Length - pos, space - 4);
+                if (n < bytes.Length - pos) n &= ~1;
+                b.U32((uint)n); b.Bytes(bytes.AsSpan(pos, n));
+                pos += n;
+            }
+            if (b.SpaceInPacket() < 4) b.BreakPacket();
             b.U32(0);
         }
         else
