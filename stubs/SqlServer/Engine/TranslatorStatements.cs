@@ -195,8 +195,10 @@ sealed partial class Translator
         var after = new List<string>();
         // primary key columns (column- or table-level)
         var pk = new List<string>();
+        // (a column's PRIMARY KEY with a column list, "c T CONSTRAINT pk PRIMARY KEY (k)" after a missing comma, is a table constraint)
         foreach (var cd in td.ColumnDefinitions)
-            if (cd.Constraints.OfType<UniqueConstraintDefinition>().Any(u => u.IsPrimaryKey)) pk.Add(cd.ColumnIdentifier.Value);
+            foreach (var u in cd.Constraints.OfType<UniqueConstraintDefinition>().Where(u => u.IsPrimaryKey))
+                pk.AddRange(u.Columns.Count > 0 ? u.Columns.Select(x => x.Column.MultiPartIdentifier.Identifiers[^1].Value) : [cd.ColumnIdentifier.Value]);
         foreach (var tc in td.TableConstraints.OfType<UniqueConstraintDefinition>().Where(u => u.IsPrimaryKey))
             pk.AddRange(tc.Columns.Select(x => x.Column.MultiPartIdentifier.Identifiers[^1].Value));
         var identity = td.ColumnDefinitions.FirstOrDefault(cd => cd.IdentityOptions != null);
