@@ -136,4 +136,16 @@ public sealed class Browser(HttpClient client)
         var form = new Dictionary<string, string>(fields) { ["__RequestVerificationToken"] = token };
         return await Client.PostAsync(postUrl ?? pageUrl, new FormUrlEncodedContent(form));
     }
+
+    /// <summary>As <see cref="PostFormAsync"/>, as multipart/form-data with <paramref name="files"/> (field, file name, bytes).</summary>
+    public async Task<HttpResponseMessage> PostMultipartAsync(string pageUrl, IDictionary<string, string> fields,
+        params (string Field, string FileName, byte[] Bytes)[] files)
+    {
+        var page = await GetPageAsync(pageUrl);
+        var token = Regex.Match(page, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
+        var form = new MultipartFormDataContent { { new StringContent(token), "__RequestVerificationToken" } };
+        foreach (var (key, value) in fields) form.Add(new StringContent(value), key);
+        foreach (var (field, fileName, bytes) in files) form.Add(new ByteArrayContent(bytes), field, fileName);
+        return await Client.PostAsync(pageUrl, form);
+    }
 }
