@@ -124,10 +124,11 @@ public class MasterDataTests(AppFactory app)
         var (browser, account) = await OperatorAsync();
         var id = await CreateCustomerAsync(browser, account, "Gamma Foods");
         var edit = $"/Customers/Edit/{id}";
+        var code = await app.ScalarAsync<string>("SELECT CustomerCode FROM Customers WHERE CustomerId = @id", new { id });
         Assert.Contains("name=\"PhoneCountryCode\" value=\"&#x2B;65\"", await browser.GetPageAsync(edit));
         Assert.Equal("GBP", (await JsonAsync(browser, $"{edit}?handler=Currency&country=GB")).GetProperty("currency").GetString());
 
-        var saved = await browser.PostFormAsync(edit, Form(("Customer.CustomerId", id.ToString()), ("Customer.CustomerCode", "CUS-x"),
+        var saved = await browser.PostFormAsync(edit, Form(("Customer.CustomerId", id.ToString()), ("Customer.CustomerCode", code!),
             ("Customer.CustomerName", "Gamma Foods"), ("Customer.CustomerType", "Company"), ("Customer.UEN", "201912345K"),
             ("Customer.ContactPerson", "Olivia Brown"), ("Customer.Email", "olivia@gamma.example"), ("PhoneCountryCode", "+44"),
             ("Customer.Phone", "2071234567"), ("Customer.BillingAddress", "10 Downing Street"), ("Customer.ShippingAddress", ""),
@@ -205,7 +206,7 @@ public class MasterDataTests(AppFactory app)
             var edit = $"/Items/Edit/{id}";
             Assert.Contains(oldUrl!, await browser.GetPageAsync(edit));
 
-            var saved = await browser.PostMultipartAsync(edit, Form(("Item.ItemId", id.ToString()), ("Item.ItemType", "PRODUCT"), ("Item.SKU", "x"),
+            var saved = await browser.PostMultipartAsync(edit, Form(("Item.ItemId", id.ToString()), ("Item.ItemType", "PRODUCT"), ("Item.SKU", await app.ScalarAsync<string>("SELECT SKU FROM Items WHERE ItemId = @id", new { id }) ?? ""),
                 ("Item.CategoryId", category.ToString()), ("Item.ItemName", "Primer White"), ("Item.UnitOfMeasure", "LTR"), ("Item.IsActive", "true"),
                 ("Item.Description", "Undercoat"), ("Item.DefaultPrice", "0"), ("Item.TaxPercent", "0"), ("Item.DiscountPercent", "0")),
                 ("ImageFile", "new.webp", [9, 8, 7]));
@@ -266,7 +267,7 @@ public class MasterDataTests(AppFactory app)
         var edit = $"/Categories/Edit/{id}";
         Assert.Contains("Seasonal goods", await browser.GetPageAsync(edit));
 
-        var saved = await browser.PostFormAsync(edit, Form(("Category.CategoryId", id.ToString()), ("Category.CategoryCode", "CAT-x"),
+        var saved = await browser.PostFormAsync(edit, Form(("Category.CategoryId", id.ToString()), ("Category.CategoryCode", await app.ScalarAsync<string>("SELECT CategoryCode FROM Categories WHERE CategoryId = @id", new { id }) ?? ""),
             ("Category.CategoryName", "Seasonal"), ("Category.Description", "Festive goods"), ("Category.IsActive", "false")));
         Assert.Equal("/Categories", saved.Headers.Location!.OriginalString);
         Assert.Equal("Festive goods|0|0", await app.ScalarAsync<string>(
@@ -373,5 +374,139 @@ public class MasterDataTests(AppFactory app)
         var removed = await browser.PostFormAsync("/CustomerPrices/BulkPricing", Form(), $"/CustomerPrices/BulkPricing?handler=Delete&id={tier}");
         Assert.DoesNotContain("9.25", await browser.FollowAsync(removed));
         Assert.Equal("INACTIVE", await app.ScalarAsync<string>("SELECT Status FROM CustomerItemBulkPrices WHERE CustomerItemBulkPriceId = @tier", new { tier }));
+    }
+
+    // ---- rules and error paths ----
+
+    [Fact]
+    public async Task Creating_a_customer_refuses_duplicates_and_incomplete_forms()
+    {
+        var (browser, account) = await OperatorAsync();
+        await CreateCustomerAsync(browser, account, "Kilo Retail");
+
+        Assert.Contains("Customer already exists", await BodyAsync(await browser.PostFormAsync("/Customers/Create", CustomerForm(" KILO retail ", "other@kilo.example"))));
+        Assert.Contains("Email already exists", await BodyAsync(await browser.PostFormAsync("/Customers/Create", CustomerForm("Lima Retail", "KILO.retail@client.example"))));
+        var incomplete = CustomerForm("Mike Retail", "mike@retail.example");
+        incomplete["UEN"] = "";
+        incomplete["Phone"] = "12-34";
+        var page = await BodyAsync(await browser.PostFormAsync("/Customers/Create", incomplete));
+        Assert.Contains("UEN is required for company customers", page);
+        Assert.Contains("Phone Number must contain 6 to 15 digits", page);
+        Assert.Equal(1, await app.ScalarAsync<int>("SELECT COUNT(*) FROM Customers WHERE CompanyId = @CompanyId", new { account.CompanyId }));
+    }
+
+    [Fact]
+    public async Task An_inactive_customer_can_only_be_reactivated()
+    {
+        var (browser, account) = await OperatorAsync();
+        var id = await CreateCustomerAsync(browser, account, "November Hotel");
+        var edit = $"/Customers/Edit/{id}";
+        var code = await app.ScalarAsync<string>("SELECT CustomerCode FROM Customers WHERE CustomerId = @id", new { id });
+        Dictionary<string, string> EditForm(string contact, string status) => Form(("Customer.CustomerId", id.ToString()), ("Customer.CustomerCode", code!),
+            ("Customer.CustomerName", "November Hotel"), ("Customer.CustomerType", "Individual"), ("Customer.UEN", ""), ("Customer.ContactPerson", contact),
+            ("Customer.Email", "november.hotel@client.example"), ("PhoneCountryCode", "+65"), ("Customer.Phone", "91234567"),
+            ("Customer.BillingAddress", "1 Harbour Road"), ("Customer.ShippingAddress", ""), ("Customer.City", "Singapore"), ("Customer.Country", "SG"),
+            ("Customer.PostalCode", "098765"), ("Customer.Currency", "SGD"), ("Customer.PaymentTerms", "30 Days"), ("Customer.CreditLimit", ""),
+            ("Customer.Status", status));
+
+        Assert.Equal(HttpStatusCode.Redirect, (await browser.PostFormAsync(edit, EditForm("Mei Tan", "INACTIVE"))).StatusCode);
+        Assert.Contains("Inactive customers cannot be edited. Activate customer first.",
+            await BodyAsync(await browser.PostFormAsync(edit, EditForm("Someone Else", "INACTIVE"))));
+        Assert.Equal(HttpStatusCode.Redirect, (await browser.PostFormAsync(edit, EditForm("Mei Tan", "ACTIVE"))).StatusCode);
+        Assert.Equal("ACTIVE|Mei Tan", await app.ScalarAsync<string>("SELECT Status + '|' + ContactPerson FROM Customers WHERE CustomerId = @id", new { id }));
+    }
+
+    [Fact]
+    public async Task Item_rules_duplicate_names_inactive_items_and_inactive_categories()
+    {
+        var (browser, account) = await OperatorAsync();
+        var category = await CreateCategoryAsync(browser, account, "Oscar");
+        var id = await CreateItemAsync(browser, account, "Oscar Widget", category);
+        Assert.Contains("Item with same name already exists.", await BodyAsync(await browser.PostMultipartAsync("/Items/Create", ItemForm("oscar widget ", category))));
+
+        await browser.PostFormAsync($"/Categories/Edit/{category}", Form(("Category.CategoryId", category.ToString()), ("Category.CategoryCode", ""),
+            ("Category.CategoryName", "Oscar"), ("Category.Description", "Oscar goods"), ("Category.IsActive", "false")));
+        var edit = $"/Items/Edit/{id}";
+        Assert.Contains("This item is inactive", await browser.GetPageAsync(edit));
+        Dictionary<string, string> ItemEdit(string name, string active) => Form(("Item.ItemId", id.ToString()), ("Item.ItemType", "PRODUCT"), ("Item.SKU", ""),
+            ("Item.CategoryId", category.ToString()), ("Item.ItemName", name), ("Item.UnitOfMeasure", "BOX"), ("Item.IsActive", active),
+            ("Item.Description", "Oscar Widget description"), ("Item.DefaultPrice", "0"), ("Item.TaxPercent", "0"), ("Item.DiscountPercent", "0"));
+        Assert.Contains("Inactive item cannot be edited. Activate it first.", await BodyAsync(await browser.PostMultipartAsync(edit, ItemEdit("Renamed", "false"))));
+        Assert.Contains("Item cannot be assigned to an inactive category.", await BodyAsync(await browser.PostMultipartAsync(edit, ItemEdit("Oscar Widget", "true"))));
+        Assert.Equal("Oscar Widget|0", await app.ScalarAsync<string>("SELECT ItemName + '|' + CAST(IsActive AS NVARCHAR(1)) FROM Items WHERE ItemId = @id", new { id }));
+    }
+
+    [Fact]
+    public async Task An_item_with_an_image_of_another_type_is_not_saved()
+    {
+        var (browser, account) = await OperatorAsync();
+        var category = await CreateCategoryAsync(browser, account, "Papa");
+        var refused = await browser.PostMultipartAsync("/Items/Create", ItemForm("Papa Poster", category), ("ImageFile", "poster.gif", Png));
+        Assert.Contains("Only JPG, JPEG, PNG and WEBP images are allowed.", await BodyAsync(refused));
+        Assert.Equal(0, await app.ScalarAsync<int>("SELECT COUNT(*) FROM Items WHERE CompanyId = @CompanyId", new { account.CompanyId }));
+    }
+
+    [Fact]
+    public async Task A_barcode_is_used_once_within_a_retail_company()
+    {
+        var (browser, account) = await OperatorAsync("RETAIL");
+        var category = await CreateCategoryAsync(browser, account, "Quebec");
+        Dictionary<string, string> Retail(string name) => Form(("SKU", ""), ("Barcode", "8886001000028"), ("ItemType", "PRODUCT"),
+            ("CategoryId", category.ToString()), ("ItemName", name), ("Description", ""), ("UnitOfMeasure", "PCS"),
+            ("DefaultPrice", "1.00"), ("TaxPercent", "0"), ("DiscountPercent", "0"));
+        Assert.Equal(HttpStatusCode.Redirect, (await browser.PostMultipartAsync("/Items/Create", Retail("Quebec Soda"))).StatusCode);
+        Assert.Contains("Barcode already exists.", await BodyAsync(await browser.PostMultipartAsync("/Items/Create", Retail("Quebec Juice"))));
+    }
+
+    [Fact]
+    public async Task Category_rules_unique_names_and_no_changes_while_inactive()
+    {
+        var (browser, account) = await OperatorAsync();
+        var id = await CreateCategoryAsync(browser, account, "Romeo");
+        Assert.Contains("Category name already exists.", await BodyAsync(await browser.PostFormAsync("/Categories/Create",
+            Form(("CategoryCode", ""), ("CategoryName", " romeo "), ("Description", ""), ("IsActive", "true")))));
+
+        var edit = $"/Categories/Edit/{id}";
+        Dictionary<string, string> EditForm(string description) => Form(("Category.CategoryId", id.ToString()), ("Category.CategoryCode", ""),
+            ("Category.CategoryName", "Romeo"), ("Category.Description", description), ("Category.IsActive", "false"));
+        await browser.PostFormAsync(edit, EditForm("Romeo goods"));
+        Assert.Contains("Inactive category cannot be modified. Activate it first.", await BodyAsync(await browser.PostFormAsync(edit, EditForm("Changed"))));
+        Assert.Equal("Romeo goods|0", await app.ScalarAsync<string>("SELECT Description + '|' + CAST(IsActive AS NVARCHAR(1)) FROM Categories WHERE CategoryId = @id", new { id }));
+    }
+
+    [Fact]
+    public async Task Supplier_rules_unique_names_valid_fields_and_deleted_names_free_again()
+    {
+        var (browser, account) = await OperatorAsync();
+        var id = await CreateSupplierAsync(browser, account, "Sierra Steel");
+        const string save = "/Suppliers/Index?handler=Save";
+        Assert.Contains("Supplier already exists", await BodyAsync(await browser.PostFormAsync("/Suppliers/Index", SupplierForm(0, "SIERRA STEEL", "x@sierra.example"), save)));
+
+        var invalid = SupplierForm(0, "Ta", "not-an-email");
+        invalid["Supplier.Website"] = "ftp://files.example";
+        var page = await BodyAsync(await browser.PostFormAsync("/Suppliers/Index", invalid, save));
+        Assert.Contains("Supplier Name must be at least 3 characters", page);
+        Assert.Contains("Enter valid email address", page);
+        Assert.Contains("Enter a valid website URL, for example https://example.com.", page);
+
+        await browser.PostFormAsync("/Suppliers/Index", Form(), $"/Suppliers/Index?handler=Delete&id={id}");
+        Assert.Equal(HttpStatusCode.Redirect, (await browser.PostFormAsync("/Suppliers/Index", SupplierForm(0, "Sierra Steel", "sierra.steel@supplier.example"), save)).StatusCode);
+        Assert.Equal(2, await app.ScalarAsync<int>("SELECT COUNT(*) FROM Suppliers WHERE CompanyId = @CompanyId AND SupplierName = 'Sierra Steel'", new { account.CompanyId }));
+    }
+
+    [Fact]
+    public async Task Customer_price_rules_a_chosen_pair_and_a_price_in_cents()
+    {
+        var (browser, account) = await OperatorAsync();
+        var item = await CreateItemAsync(browser, account, "Coffee Beans", await CreateCategoryAsync(browser, account, "Tango"));
+        const string save = "/CustomerPrices/Index?handler=Save";
+
+        var page = await BodyAsync(await browser.PostFormAsync("/CustomerPrices/Index", Form(("CustomerId", "0"), ("ItemId", item.ToString()), ("UnitPrice", "4.125")), save));
+        Assert.Contains("Please select customer", page);
+        Assert.Contains("Unit Price can have a maximum of 2 decimal places.", page);
+        Assert.Equal(0, await app.ScalarAsync<int>("SELECT COUNT(*) FROM CustomerItemPrices WHERE CompanyId = @CompanyId", new { account.CompanyId }));
+        // Without the company's bulk-pricing setting there is no bulk pricing page.
+        Assert.Equal("/AccessDenied", (await browser.Client.GetAsync("/CustomerPrices/BulkPricing")).Headers.Location!.OriginalString);
+        Assert.DoesNotContain("/CustomerPrices/BulkPricing", await browser.GetPageAsync("/CustomerPrices/Index"));
     }
 }

@@ -500,6 +500,43 @@ AND IsDeleted=0",
             Barcode = null;
         }
 
+        // The image is checked before the item is saved, so a refused image saves nothing.
+        if (ImageFile != null && ImageFile.Length > 0)
+        {
+            var allowedExtensions = new[]
+            {
+    ".jpg",
+    ".jpeg",
+    ".png",
+    ".webp"
+};
+
+            // The extension is lowercased so ".JPG" passes the allow-list. The client file name is
+            // used for nothing else.
+            string extension =
+                Path.GetExtension(ImageFile.FileName).ToLowerInvariant();
+
+            if (!allowedExtensions.Contains(extension))
+            {
+                ModelState.AddModelError(
+                    "ImageFile",
+                    "Only JPG, JPEG, PNG and WEBP images are allowed.");
+
+                return Page();
+            }
+
+            // The limit is 5 * 1024 * 1024 = 5,242,880 bytes. A file of exactly that size is
+            // accepted.
+            if (ImageFile.Length > 5 * 1024 * 1024)
+            {
+                ModelState.AddModelError(
+                    "ImageFile",
+                    "Image size cannot exceed 5 MB.");
+
+                return Page();
+            }
+        }
+
         // GENERATE SKU
 
         long skuNumber =
@@ -572,38 +609,8 @@ Barcode,
 
         if (ImageFile != null && ImageFile.Length > 0)
         {
-            var allowedExtensions = new[]
-            {
-    ".jpg",
-    ".jpeg",
-    ".png",
-    ".webp"
-};
-
-            // The extension is lowercased so ".JPG" passes the allow-list. The client file name is
-            // used for nothing else.
             string extension =
                 Path.GetExtension(ImageFile.FileName).ToLowerInvariant();
-
-            if (!allowedExtensions.Contains(extension))
-            {
-                ModelState.AddModelError(
-                    "ImageFile",
-                    "Only JPG, JPEG, PNG and WEBP images are allowed.");
-
-                return Page();
-            }
-
-            // The limit is 5 * 1024 * 1024 = 5,242,880 bytes. A file of exactly that size is
-            // accepted.
-            if (ImageFile.Length > 5 * 1024 * 1024)
-            {
-                ModelState.AddModelError(
-                    "ImageFile",
-                    "Image size cannot exceed 5 MB.");
-
-                return Page();
-            }
 
             // Each company and item gets its own folder under the web root, so files of different
             // items never share a directory.
