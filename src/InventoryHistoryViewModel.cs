@@ -18,4 +18,11 @@ public class InventoryHistoryViewModel
     public string ReferenceNo { get; set; } = "";
     public string UserName { get; set; } = "";
     public string Remarks { get; set; } = "";
+
+    // The members Inventory/History sets: Qty is signed (in > 0, out < 0), Balance the running total.
+    public long Id { get; set; }
+    public string Type { get; set; } = "";
+    public decimal Qty { get; set; }
+    public string Reference { get; set; } = "";
+    public decimal Balance { get; set; }
 }

@@ -1,4 +1,10 @@
+// The warehouse entity (table Warehouses). The code names it TalriVan.Models.Warehouse and, through
+// the alias below, Warehouse: one class under both names.
+global using Warehouse = TalriVan.Models.Warehouse;
+
 using System;
+
+namespace TalriVan.Models;
 
 public class Warehouse
 {

@@ -16,6 +16,7 @@ public class Company
     public string? AddressLine2 { get; set; }
     public string? Pincode { get; set; }
     public string? Status { get; set; }
+    public string? BusinessType { get; set; }
     public DateTime CreatedAt { get; set; }
 
     [NotMapped] public int TotalUsers { get; set; }

@@ -19,6 +19,7 @@ public class Item
     public decimal DiscountPercent { get; set; }
     public string? ImageUrl { get; set; }
     public bool IsActive { get; set; }
+    public bool IsDeleted { get; set; }
     public DateTime CreatedAt { get; set; }
     public long? CreatedBy { get; set; }
     public DateTime? UpdatedAt { get; set; }

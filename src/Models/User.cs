@@ -19,6 +19,9 @@ public class User
     public int FailedLoginAttempts { get; set; }
     public DateTime? LockedUntil { get; set; }
 
+    /// <summary>The name the goods receipt pages show for a user: the same value as FullName.</summary>
+    [NotMapped] public string? UserName => FullName;
+
     // Read from the joined Companies row.
     [NotMapped] public string? CompanyStatus { get; set; }
     [NotMapped] public string? BusinessType { get; set; }

@@ -139,7 +139,7 @@ WITH CustomerTransactions AS
       AND
       (
           @ToDate IS NULL
-          OR ih.InvoiceDate <= @ToDate
+          OR ih.InvoiceDate < @ToDate
       )
 
 
@@ -187,7 +187,7 @@ WITH CustomerTransactions AS
       AND
       (
           @ToDate IS NULL
-          OR cp.PaymentDate <= @ToDate
+          OR cp.PaymentDate < @ToDate
       )
 )
 
@@ -212,8 +212,8 @@ FROM CustomerTransactions;
 ";
 
             // An aggregate with no GROUP BY returns exactly one row even when nothing matches, so
-            // QueryFirstAsync always has a row to read. Dates are passed without time of day, so
-            // ToDate is compared at midnight of that day.
+            // QueryFirstAsync always has a row to read. Dates are passed without time of day, and
+            // ToDate as the next midnight, so the whole end day counts.
             var summary =
                 await con.QueryFirstAsync<CustomerStatementSummary>(
                     summarySql,
@@ -223,7 +223,7 @@ FROM CustomerTransactions;
                         Customer = Customer ?? "",
                         CustomerSearch = $"%{Customer}%",
                         FromDate = FromDate?.Date,
-                        ToDate = ToDate?.Date
+                        ToDate = ToDate?.Date.AddDays(1)
                     });
 
             // TotalRecords counts invoice and payment rows together, and paging runs on it.
@@ -396,7 +396,7 @@ WITH CustomerTransactions AS
       AND
       (
           @ToDate IS NULL
-          OR ih.InvoiceDate <= @ToDate
+          OR ih.InvoiceDate < @ToDate
       )
 
 
@@ -460,7 +460,7 @@ WITH CustomerTransactions AS
       AND
       (
           @ToDate IS NULL
-          OR cp.PaymentDate <= @ToDate
+          OR cp.PaymentDate < @ToDate
       )
 ),
 
@@ -633,7 +633,7 @@ ORDER BY RowNumber;
                         Customer = Customer ?? "",
                         CustomerSearch = $"%{Customer}%",
                         FromDate = FromDate?.Date,
-                        ToDate = ToDate?.Date,
+                        ToDate = ToDate?.Date.AddDays(1),
                         Offset = (PageNumber - 1) * PageSize,
                         PageSize
                     });

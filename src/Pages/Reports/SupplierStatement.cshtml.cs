@@ -131,7 +131,7 @@ WHERE poh.CompanyId = @CompanyId
   AND
   (
       @ToDate IS NULL
-      OR poh.PODate <= @ToDate
+      OR poh.PODate < @ToDate
   );
 ";
 
@@ -147,7 +147,7 @@ WHERE poh.CompanyId = @CompanyId
                     Supplier = Supplier ?? "",
                     SupplierSearch = $"%{Supplier}%",
                     FromDate = FromDate?.Date,
-                    ToDate = ToDate?.Date
+                    ToDate = ToDate?.Date.AddDays(1)
                 });
 
             // =========================
@@ -257,7 +257,7 @@ WHERE poh.CompanyId = @CompanyId
   AND
   (
       @ToDate IS NULL
-      OR poh.PODate <= @ToDate
+      OR poh.PODate < @ToDate
   )
 
 ORDER BY RowNumber
@@ -278,7 +278,7 @@ FETCH NEXT @PageSize ROWS ONLY;
                     Supplier = Supplier ?? "",
                     SupplierSearch = $"%{Supplier}%",
                     FromDate = FromDate?.Date,
-                    ToDate = ToDate?.Date,
+                    ToDate = ToDate?.Date.AddDays(1),
                     Offset = (PageNumber - 1) * PageSize,
                     PageSize
                 });

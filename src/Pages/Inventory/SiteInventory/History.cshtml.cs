@@ -193,7 +193,7 @@ WHERE
 
     AND l.ItemId = @ItemId
 
-    AND h.IssuedToType = 'SITE'
+    AND h.IssuedToType = 'Project Site'
 
     AND h.IssuedToId = @ProjectSiteId
 

@@ -598,7 +598,7 @@ public class IndexModel : PageModel
                 if (siteInventory == null)
                 {
                     siteInventory =
-                        new SiteInventory
+                        new TalriVan.Models.SiteInventory
                         {
 
                             CompanyId =

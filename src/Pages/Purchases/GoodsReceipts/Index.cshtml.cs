@@ -141,6 +141,7 @@ namespace TalriVan.Pages.Purchases.GoodsReceipts
                     x.GRN,
                     Supplier = x.Supplier,
                     PurchaseOrderId = x.PurchaseOrderId,
+                    PONumber = x.GR.PurchaseOrder!.PONumber,
 
                     Project = x.Project,
                     Items = x.GR.Lines.Count(),
@@ -160,7 +161,7 @@ namespace TalriVan.Pages.Purchases.GoodsReceipts
                             PONumber =
                 BusinessType == "RETAIL" || x.PurchaseOrderId == null
                 ? null
-                : "PO-" + x.PurchaseOrderId.Value.ToString("D9"),
+                : x.PONumber,
                             Project = x.Project,
                             Items = x.Items,
                             Warehouse = x.Warehouse,
