@@ -20,5 +20,5 @@ public class GoodsReceiptHeader
     [ForeignKey(nameof(WarehouseId))] public Warehouse? Warehouse { get; set; }
     [ForeignKey(nameof(PurchaseOrderId))] public PurchaseOrderHeader? PurchaseOrder { get; set; }
     [ForeignKey(nameof(ReceivedBy))] public User? ReceivedByUser { get; set; }
-    public List<GoodsReceiptLine> Lines { get; set; } = new();
+    [ForeignKey(nameof(GoodsReceiptLine.GRNId))] public List<GoodsReceiptLine> Lines { get; set; } = new();
 }

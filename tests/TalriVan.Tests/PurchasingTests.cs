@@ -1,0 +1,231 @@
+using System.Net;
+
+namespace TalriVan.Tests;
+
+/// <summary>Issue 8: purchase orders, goods receipts, inventory, warehouses and business reports, each
+/// job tried as an operator of a company of the type the page is for.</summary>
+[Collection("app")]
+public sealed class PurchasingTests(AppFactory app)
+{
+    private static readonly string Today = DateTime.Today.ToString("yyyy-MM-dd");
+
+    // ---------- master data the jobs start from (issue 6's tables) ----------
+
+    private Task<long> ItemAsync(long companyId, string name, decimal cost = 2m) => app.ScalarAsync<long>(
+        "INSERT INTO Items (CompanyId, SKU, ItemName, CostPrice) OUTPUT INSERTED.ItemId VALUES (@companyId, @name, @name, @cost)",
+        new { companyId, name, cost });
+
+    private Task<long> SupplierAsync(long companyId, string name) => app.ScalarAsync<long>(
+        "INSERT INTO Suppliers (CompanyId, SupplierCode, SupplierName) OUTPUT INSERTED.SupplierId VALUES (@companyId, @name, @name)",
+        new { companyId, name });
+
+    private Task<long> WarehouseAsync(long companyId, string name) => app.ScalarAsync<long>(
+        "INSERT INTO Warehouses (CompanyId, WarehouseCode, WarehouseName) OUTPUT INSERTED.WarehouseId VALUES (@companyId, @name, @name)",
+        new { companyId, name });
+
+    private Task EnableWarehousesAsync(long companyId) => app.ExecuteAsync(
+        "INSERT INTO CompanyERPSettings (CompanyId, EnableWarehouse) VALUES (@companyId, 1)", new { companyId });
+
+    private Task StockAsync(long companyId, long warehouseId, long itemId, decimal qty) => app.ExecuteAsync(
+        "INSERT INTO InventoryStocks (CompanyId, WarehouseId, ItemId, AvailableQty) VALUES (@companyId, @warehouseId, @itemId, @qty)",
+        new { companyId, warehouseId, itemId, qty });
+
+    private Task<decimal> StockOfAsync(long warehouseId, long itemId) => app.ScalarAsync<decimal>(
+        "SELECT ISNULL(SUM(AvailableQty), 0) FROM InventoryStocks WHERE WarehouseId = @warehouseId AND ItemId = @itemId",
+        new { warehouseId, itemId });
+
+    /// <summary>A purchase order made on the Create page: 10 of the item at 5.00 from the supplier.</summary>
+    private async Task<long> CreatePurchaseOrderAsync(Browser browser, long supplierId, long itemId, string query = "")
+    {
+        var response = await browser.PostFormAsync("/Purchases/PurchaseOrders/Create" + query, Browser.Form(
+            ("PurchaseOrder.SupplierId", supplierId.ToString()), ("PurchaseOrder.PODate", Today),
+            ("PurchaseOrder.Lines[0].ItemId", itemId.ToString()), ("PurchaseOrder.Lines[0].ItemName", "line"),
+            ("PurchaseOrder.Lines[0].Quantity", "10"), ("PurchaseOrder.Lines[0].UnitPrice", "5.00")));
+        Assert.Equal("/Purchases/PurchaseOrders", response.Headers.Location!.OriginalString);
+        return await app.ScalarAsync<long>("SELECT MAX(PurchaseOrderId) FROM PurchaseOrderHeaders WHERE SupplierId = @supplierId", new { supplierId });
+    }
+
+    private async Task<(Browser Browser, long CompanyId, long Supplier, long Item, long Warehouse)> B2BAsync()
+    {
+        var (browser, account) = await Accounts.OperatorAsync(app, "B2B");
+        var c = account.CompanyId;
+        return (browser, c, await SupplierAsync(c, "Acme Supplies " + c), await ItemAsync(c, "Bolt " + c), await WarehouseAsync(c, "Main " + c));
+    }
+
+    private async Task<long> SubmittedPurchaseOrderAsync(Browser browser, long supplierId, long itemId)
+    {
+        var po = await CreatePurchaseOrderAsync(browser, supplierId, itemId);
+        await browser.PostFormAsync($"/Purchases/PurchaseOrders/Details?id={po}", new Dictionary<string, string>(),
+            $"/Purchases/PurchaseOrders/Details?handler=Submit&id={po}");
+        return po;
+    }
+
+    private async Task<long> ReceiveAsync(Browser browser, long po, long warehouseId, long itemId, string qty)
+    {
+        var response = await browser.PostFormAsync($"/Purchases/GoodsReceipts/Create?purchaseOrderId={po}", Browser.Form(
+            ("PurchaseOrderId", po.ToString()), ("Header.WarehouseId", warehouseId.ToString()), ("Header.ReceivedDate", Today),
+            ("Lines[0].ItemId", itemId.ToString()), ("Lines[0].ItemName", "Bolt"), ("Lines[0].ReceivedQty", qty)));
+        Assert.True(response.StatusCode == HttpStatusCode.Redirect, await response.Content.ReadAsStringAsync());
+        Assert.Equal("/Purchases/GoodsReceipts", response.Headers.Location!.OriginalString);
+        return await app.ScalarAsync<long>("SELECT MAX(GRNId) FROM GoodsReceiptHeaders WHERE PurchaseOrderId = @po", new { po });
+    }
+
+    // ---------- purchase orders ----------
+
+    [Fact]
+    public async Task Purchase_orders_list_shows_the_orders_and_the_open_material_requests()
+    {
+        var (browser, company, supplier, item, _) = await B2BAsync();
+        await CreatePurchaseOrderAsync(browser, supplier, item);
+        await app.ExecuteAsync("INSERT INTO MaterialRequests (CompanyId, ProjectId, RequestNo, RequestDate, Status) VALUES (@company, 1, 'MR-LIST-1', @today, 'SUBMITTED')",
+            new { company, today = DateTime.Today });
+
+        var page = await browser.GetPageAsync("/Purchases/PurchaseOrders");
+
+        Assert.Contains("PO-0", page);
+        Assert.Contains("Acme Supplies", page);
+        Assert.Contains("MR-LIST-1", page);
+    }
+
+    [Fact]
+    public async Task A_purchase_order_is_created_as_a_draft_with_its_lines_and_totals()
+    {
+        var (browser, _, supplier, item, _) = await B2BAsync();
+
+        var po = await CreatePurchaseOrderAsync(browser, supplier, item);
+
+        Assert.Equal("DRAFT", await app.ScalarAsync<string>("SELECT Status FROM PurchaseOrderHeaders WHERE PurchaseOrderId = @po", new { po }));
+        Assert.Equal(50m, await app.ScalarAsync<decimal>("SELECT GrandTotal FROM PurchaseOrderHeaders WHERE PurchaseOrderId = @po", new { po }));
+        Assert.Equal(10m, await app.ScalarAsync<decimal>("SELECT Quantity FROM PurchaseOrderLines WHERE PurchaseOrderId = @po", new { po }));
+    }
+
+    [Fact]
+    public async Task A_purchase_order_made_from_a_material_request_takes_its_items_and_closes_it()
+    {
+        var (browser, company, supplier, item, _) = await B2BAsync();
+        var mr = await app.ScalarAsync<long>(
+            "INSERT INTO MaterialRequests (CompanyId, ProjectId, RequestNo, RequestDate, Status) OUTPUT INSERTED.MaterialRequestId VALUES (@company, 1, 'MR-PO-1', @today, 'SUBMITTED')",
+            new { company, today = DateTime.Today });
+        await app.ExecuteAsync("INSERT INTO MaterialRequestItems (MaterialRequestId, ItemId, ItemName, RequestedQuantity) VALUES (@mr, @item, 'Bolt', 7)", new { mr, item });
+
+        var form = await browser.GetPageAsync($"/Purchases/PurchaseOrders/Create?MaterialRequestId={mr}");
+        Assert.Contains("value=\"7", form);
+        var response = await browser.PostFormAsync($"/Purchases/PurchaseOrders/Create?MaterialRequestId={mr}", Browser.Form(
+            ("MaterialRequestId", mr.ToString()), ("PurchaseOrder.SupplierId", supplier.ToString()), ("PurchaseOrder.PODate", Today),
+            ("PurchaseOrder.Lines[0].ItemId", item.ToString()), ("PurchaseOrder.Lines[0].ItemName", "Bolt"),
+            ("PurchaseOrder.Lines[0].Quantity", "7"), ("PurchaseOrder.Lines[0].UnitPrice", "3.00")));
+
+        Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
+        Assert.Equal("PO_CREATED", await app.ScalarAsync<string>("SELECT Status FROM MaterialRequests WHERE MaterialRequestId = @mr", new { mr }));
+        Assert.Equal(21m, await app.ScalarAsync<decimal>("SELECT GrandTotal FROM PurchaseOrderHeaders WHERE MaterialRequestId = @mr", new { mr }));
+    }
+
+    [Fact]
+    public async Task A_draft_purchase_order_is_edited_on_its_page()
+    {
+        var (browser, _, supplier, item, _) = await B2BAsync();
+        var po = await CreatePurchaseOrderAsync(browser, supplier, item);
+
+        var response = await browser.PostFormAsync($"/Purchases/PurchaseOrders/Details?id={po}", Browser.Form(
+            ("PurchaseOrder.PODate", Today), ("PurchaseOrder.Remarks", "rush order"),
+            ("Lines[0].ItemId", item.ToString()), ("Lines[0].ItemName", "Bolt"), ("Lines[0].ReceivedQty", "0"),
+            ("Lines[0].Quantity", "12"), ("Lines[0].UnitPrice", "5.00")), $"/Purchases/PurchaseOrders/Details?handler=Save&id={po}");
+
+        var page = await browser.FollowAsync(response);
+        Assert.Contains("rush order", page);
+        Assert.Contains("60.00", page);
+        Assert.Equal(60m, await app.ScalarAsync<decimal>("SELECT GrandTotal FROM PurchaseOrderHeaders WHERE PurchaseOrderId = @po", new { po }));
+    }
+
+    [Fact]
+    public async Task A_draft_purchase_order_is_submitted()
+    {
+        var (browser, _, supplier, item, _) = await B2BAsync();
+
+        var po = await SubmittedPurchaseOrderAsync(browser, supplier, item);
+
+        Assert.Equal("SUBMITTED", await app.ScalarAsync<string>("SELECT Status FROM PurchaseOrderHeaders WHERE PurchaseOrderId = @po", new { po }));
+        Assert.Contains("Receive Goods", await browser.GetPageAsync($"/Purchases/PurchaseOrders/Details?id={po}"));
+    }
+
+    // ---------- goods receipts ----------
+
+    [Fact]
+    public async Task Goods_received_against_a_purchase_order_raise_the_stock_and_the_order_status()
+    {
+        var (browser, _, supplier, item, warehouse) = await B2BAsync();
+        var po = await SubmittedPurchaseOrderAsync(browser, supplier, item);
+
+        Assert.Contains("Bolt", await browser.GetPageAsync($"/Purchases/GoodsReceipts/Create?purchaseOrderId={po}"));
+        await ReceiveAsync(browser, po, warehouse, item, "4");
+
+        Assert.Equal(4m, await StockOfAsync(warehouse, item));
+        Assert.Equal("PARTIAL_RECEIVED", await app.ScalarAsync<string>("SELECT Status FROM PurchaseOrderHeaders WHERE PurchaseOrderId = @po", new { po }));
+        await ReceiveAsync(browser, po, warehouse, item, "6");
+        Assert.Equal("RECEIVED", await app.ScalarAsync<string>("SELECT Status FROM PurchaseOrderHeaders WHERE PurchaseOrderId = @po", new { po }));
+    }
+
+    [Fact]
+    public async Task No_more_than_the_pending_quantity_is_received()
+    {
+        var (browser, _, supplier, item, warehouse) = await B2BAsync();
+        var po = await SubmittedPurchaseOrderAsync(browser, supplier, item);
+
+        var response = await browser.PostFormAsync($"/Purchases/GoodsReceipts/Create?purchaseOrderId={po}", Browser.Form(
+            ("PurchaseOrderId", po.ToString()), ("Header.WarehouseId", warehouse.ToString()), ("Header.ReceivedDate", Today),
+            ("Lines[0].ItemId", item.ToString()), ("Lines[0].ItemName", "Bolt"), ("Lines[0].ReceivedQty", "11")));
+
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        Assert.Contains("Cannot receive more than pending quantity", await response.Content.ReadAsStringAsync());
+        Assert.Equal(0m, await StockOfAsync(warehouse, item));
+    }
+
+    [Fact]
+    public async Task Goods_receipts_list_shows_the_receipt_with_its_purchase_order_number()
+    {
+        var (browser, _, supplier, item, warehouse) = await B2BAsync();
+        var po = await SubmittedPurchaseOrderAsync(browser, supplier, item);
+        await ReceiveAsync(browser, po, warehouse, item, "3");
+        var poNumber = await app.ScalarAsync<string>("SELECT PONumber FROM PurchaseOrderHeaders WHERE PurchaseOrderId = @po", new { po });
+
+        var page = await browser.GetPageAsync("/Purchases/GoodsReceipts");
+
+        Assert.Contains("GRN-0", page);
+        Assert.Contains($"<td>{poNumber}</td>", page);
+        Assert.Contains("Acme Supplies", page);
+    }
+
+    [Fact]
+    public async Task A_goods_receipt_is_viewed_with_its_lines()
+    {
+        var (browser, _, supplier, item, warehouse) = await B2BAsync();
+        var po = await SubmittedPurchaseOrderAsync(browser, supplier, item);
+        var grn = await ReceiveAsync(browser, po, warehouse, item, "3");
+
+        var page = await browser.GetPageAsync($"/Purchases/GoodsReceipts/Details?id={grn}");
+
+        Assert.Contains("GRN-0", page);
+        Assert.Contains("Bolt", page);
+        Assert.Contains("3.00", page);
+        Assert.Contains("Admin ", page); // received by
+    }
+
+    [Fact]
+    public async Task A_retail_shop_stocks_in_without_a_purchase_order()
+    {
+        var (browser, account) = await Accounts.OperatorAsync(app, "RETAIL");
+        var item = await ItemAsync(account.CompanyId, "Soap");
+        var warehouse = await WarehouseAsync(account.CompanyId, "Shop");
+
+        var form = await browser.GetPageAsync("/Purchases/GoodsReceipts/Create");
+        Assert.Contains("New Stock In", form);
+        Assert.Contains("Soap", form);
+        var response = await browser.PostFormAsync("/Purchases/GoodsReceipts/Create", Browser.Form(
+            ("Header.WarehouseId", warehouse.ToString()), ("Header.ReceivedDate", Today),
+            ("Lines[0].ItemId", item.ToString()), ("Lines[0].ItemName", "Soap"), ("Lines[0].ReceivedQty", "25")));
+
+        var list = await browser.FollowAsync(response);
+        Assert.Contains("Stock In No", list);
+        Assert.Equal(25m, await StockOfAsync(warehouse, item));
+    }
+}
