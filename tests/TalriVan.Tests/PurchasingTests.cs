@@ -228,4 +228,232 @@ public sealed class PurchasingTests(AppFactory app)
         Assert.Contains("Stock In No", list);
         Assert.Equal(25m, await StockOfAsync(warehouse, item));
     }
+
+    // ---------- inventory ----------
+
+    private async Task<(Browser Browser, long CompanyId, long Item, long Warehouse)> StockedAsync(string businessType = "B2B", decimal qty = 10m)
+    {
+        var (browser, account) = await Accounts.OperatorAsync(app, businessType);
+        var c = account.CompanyId;
+        var item = await ItemAsync(c, "Cement " + c);
+        var warehouse = await WarehouseAsync(c, "Yard " + c);
+        await EnableWarehousesAsync(c);
+        await StockAsync(c, warehouse, item, qty);
+        return (browser, c, item, warehouse);
+    }
+
+    private async Task<HttpResponseMessage> AdjustAsync(Browser browser, string type, long warehouse, long item, string qty) =>
+        await browser.PostFormAsync("/Inventory/StockAdjustments", Browser.Form(
+            ("AdjustmentType", type), ("WarehouseId", warehouse.ToString()), ("ItemId", item.ToString()),
+            ("Quantity", qty), ("Remarks", "counted")));
+
+    private async Task<HttpResponseMessage> IssueAsync(Browser browser, long warehouse, long item, string qty, params (string, string)[] to)
+    {
+        var form = Browser.Form(("IssueDate", Today), ("WarehouseId", warehouse.ToString()), ("ItemId", item.ToString()),
+            ("Quantity", qty), ("Reason", "site work"));
+        foreach (var (k, v) in to) form[k] = v;
+        return await browser.PostFormAsync("/Inventory/StockIssues/Create", form);
+    }
+
+    private async Task<(long Project, long Site)> ProjectSiteAsync(long companyId)
+    {
+        var project = await app.ScalarAsync<long>(
+            "INSERT INTO Projects (CompanyId, ProjectCode, ProjectName, Status) OUTPUT INSERTED.ProjectId VALUES (@companyId, 'P1', 'Tower A', 'ACTIVE')", new { companyId });
+        var site = await app.ScalarAsync<long>(
+            "INSERT INTO ProjectSites (CompanyId, ProjectId, SiteCode, SiteName) OUTPUT INSERTED.ProjectSiteId VALUES (@companyId, @project, 'S1', 'Block 2')",
+            new { companyId, project });
+        return (project, site);
+    }
+
+    [Fact]
+    public async Task A_stock_adjustment_is_posted_and_listed()
+    {
+        var (browser, _, item, warehouse) = await StockedAsync();
+
+        var page = await browser.FollowAsync(await AdjustAsync(browser, "INCREASE", warehouse, item, "5"));
+
+        Assert.Equal(15m, await StockOfAsync(warehouse, item));
+        Assert.Contains("INCREASE", page);
+        Assert.Contains("counted", page);
+    }
+
+    [Fact]
+    public async Task A_decrease_beyond_the_stock_is_refused()
+    {
+        var (browser, _, item, warehouse) = await StockedAsync();
+
+        var response = await AdjustAsync(browser, "DECREASE", warehouse, item, "11");
+
+        Assert.Contains("Insufficient stock.", await response.Content.ReadAsStringAsync());
+        Assert.Equal(10m, await StockOfAsync(warehouse, item));
+    }
+
+    [Fact]
+    public async Task Stock_is_issued_to_a_member_of_staff()
+    {
+        var (browser, _, item, warehouse) = await StockedAsync();
+
+        var response = await IssueAsync(browser, warehouse, item, "3", ("IssuedToType", "staff"), ("IssuedToName", "Jane Tan"));
+
+        var page = await browser.FollowAsync(response);
+        Assert.Contains("Stock Out completed successfully", page);
+        Assert.Equal(7m, await StockOfAsync(warehouse, item));
+        Assert.Equal("Staff", await app.ScalarAsync<string>("SELECT IssuedToType FROM StockIssueHeaders WHERE WarehouseId = @warehouse", new { warehouse }));
+    }
+
+    [Fact]
+    public async Task Stock_issues_list_shows_the_issue_with_its_items()
+    {
+        var (browser, _, item, warehouse) = await StockedAsync();
+        await IssueAsync(browser, warehouse, item, "2", ("IssuedToType", "Department"), ("IssuedToName", "Maintenance"));
+
+        var page = await browser.GetPageAsync("/Inventory/StockIssues?Search=Maintenance");
+
+        Assert.Contains("SO-", page);
+        Assert.Contains("Maintenance", page);
+        Assert.Contains("Cement", page);
+    }
+
+    [Fact]
+    public async Task A_construction_company_issues_stock_to_a_project_site_and_sees_it_in_the_site_history()
+    {
+        var (browser, company, item, warehouse) = await StockedAsync("CONSTRUCTION");
+        var (project, site) = await ProjectSiteAsync(company);
+
+        var form = await browser.GetPageAsync("/Inventory/StockIssues/Create");
+        Assert.Contains("Tower A", form);
+        var response = await IssueAsync(browser, warehouse, item, "4", ("ProjectId", project.ToString()), ("ProjectSiteId", site.ToString()));
+        Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
+
+        var history = await browser.GetPageAsync($"/Inventory/SiteInventory/History?ProjectSiteId={site}&ItemId={item}");
+        Assert.Contains("SO-", history);
+        Assert.Contains("Block 2", history);
+        Assert.Equal(6m, await StockOfAsync(warehouse, item));
+    }
+
+    [Fact]
+    public async Task Stock_is_transferred_from_warehouse_to_warehouse()
+    {
+        var (browser, company, item, from) = await StockedAsync();
+        var to = await WarehouseAsync(company, "Annex " + company);
+
+        var response = await browser.PostFormAsync("/Inventory/StockTransfers", Browser.Form(
+            ("TransferType", "WAREHOUSE"), ("FromWarehouseId", from.ToString()), ("ToWarehouseId", to.ToString()),
+            ("ItemId", item.ToString()), ("Quantity", "4"), ("Remarks", "rebalance")));
+
+        var page = await browser.FollowAsync(response);
+        Assert.Contains("Annex", page);
+        Assert.Equal(6m, await StockOfAsync(from, item));
+        Assert.Equal(4m, await StockOfAsync(to, item));
+    }
+
+    [Fact]
+    public async Task Stock_transferred_to_a_site_shows_in_the_site_inventory()
+    {
+        var (browser, company, item, warehouse) = await StockedAsync("CONSTRUCTION");
+        var (_, site) = await ProjectSiteAsync(company);
+
+        var response = await browser.PostFormAsync("/Inventory/StockTransfers", Browser.Form(
+            ("TransferType", "SITE"), ("FromWarehouseId", warehouse.ToString()), ("ToSiteId", site.ToString()),
+            ("ItemId", item.ToString()), ("Quantity", "4")));
+        Assert.Contains("Block 2", await browser.FollowAsync(response));
+
+        var page = await browser.GetPageAsync("/Inventory/SiteInventory");
+        Assert.Contains("Block 2", page);
+        Assert.Contains("4.00", page);
+        Assert.Equal(6m, await StockOfAsync(warehouse, item));
+    }
+
+    [Fact]
+    public async Task Inventory_history_shows_each_movement_with_a_running_balance()
+    {
+        var (browser, company, supplier, item, warehouse) = await B2BAsync();
+        var po = await SubmittedPurchaseOrderAsync(browser, supplier, item);
+        await ReceiveAsync(browser, po, warehouse, item, "8");
+        await EnableWarehousesAsync(company);
+        await AdjustAsync(browser, "DECREASE", warehouse, item, "3");
+
+        var page = await browser.GetPageAsync($"/Inventory/History?WarehouseId={warehouse}&ItemId={item}");
+
+        Assert.Contains("GOODS RECEIPT", page);
+        Assert.Contains("ADJUSTMENT DECREASE", page);
+        Assert.Contains("<td class=\"text-end\">-3.00</td>", page);
+        Assert.Contains("<td class=\"text-end\">5.00</td>", page); // 8 in, 3 out
+    }
+
+    [Fact]
+    public async Task Stock_ledger_lists_the_movements_with_totals()
+    {
+        var (browser, _, item, warehouse) = await StockedAsync();
+        await AdjustAsync(browser, "INCREASE", warehouse, item, "5");
+        await IssueAsync(browser, warehouse, item, "2", ("IssuedToType", "Other"), ("IssuedToName", "Visitor"));
+
+        var page = await browser.GetPageAsync($"/Inventory/StockLedger?WarehouseId={warehouse}&ItemId={item}");
+
+        Assert.Contains("Cement", page);
+        Assert.Contains("5.00", page);
+        Assert.Contains("2.00", page);
+    }
+
+    [Fact]
+    public async Task Movement_history_of_one_warehouse_and_item()
+    {
+        var (browser, _, item, warehouse) = await StockedAsync();
+        await AdjustAsync(browser, "INCREASE", warehouse, item, "5");
+        await IssueAsync(browser, warehouse, item, "2", ("IssuedToType", "Other"), ("IssuedToName", "Visitor"));
+
+        var page = await browser.GetPageAsync($"/Inventory/WarehouseStock/History?WarehouseId={warehouse}&ItemId={item}");
+
+        Assert.Contains("Yard", page);
+        Assert.Contains("INCREASE", page);
+        Assert.Contains("STOCK OUT", page);
+        Assert.Contains("-2.00", page);
+    }
+
+    // ---------- warehouses ----------
+
+    [Fact]
+    public async Task Warehouses_are_listed_and_searched()
+    {
+        var (browser, account) = await Accounts.OperatorAsync(app, "B2B");
+        await WarehouseAsync(account.CompanyId, "North Depot");
+        await WarehouseAsync(account.CompanyId, "South Depot");
+
+        var page = await browser.GetPageAsync("/Warehouses?SearchTerm=North");
+
+        Assert.Contains("North Depot", page);
+        Assert.DoesNotContain("South Depot", page);
+    }
+
+    [Fact]
+    public async Task A_warehouse_is_created_and_edited()
+    {
+        var (browser, account) = await Accounts.OperatorAsync(app, "WHOLESALER");
+
+        var created = await browser.PostFormAsync("/Warehouses", Browser.Form(
+            ("Warehouse.WarehouseId", "0"), ("Warehouse.WarehouseName", "Central"), ("Warehouse.Location", "Jurong"),
+            ("Warehouse.IsActive", "true"), ("Warehouse.IsDefault", "false")), "/Warehouses?handler=Save");
+        Assert.Contains("WH-0", await browser.FollowAsync(created));
+        var id = await app.ScalarAsync<long>("SELECT WarehouseId FROM Warehouses WHERE CompanyId = @CompanyId", new { account.CompanyId });
+
+        Assert.Contains("Central", await browser.GetPageAsync($"/Warehouses?handler=Edit&id={id}"));
+        var edited = await browser.PostFormAsync($"/Warehouses?handler=Edit&id={id}", Browser.Form(
+            ("Warehouse.WarehouseId", id.ToString()), ("Warehouse.WarehouseName", "Central Hub"), ("Warehouse.Location", "Jurong"),
+            ("Warehouse.IsActive", "true"), ("Warehouse.IsDefault", "true")), "/Warehouses?handler=Save");
+
+        Assert.Contains("Central Hub", await browser.FollowAsync(edited));
+        Assert.True(await app.ScalarAsync<bool>("SELECT IsDefault FROM Warehouses WHERE WarehouseId = @id", new { id }));
+    }
+
+    [Fact]
+    public async Task A_warehouse_is_deactivated()
+    {
+        var (browser, account) = await Accounts.OperatorAsync(app, "B2B");
+        var id = await WarehouseAsync(account.CompanyId, "Old Store");
+
+        var response = await browser.PostFormAsync("/Warehouses", new Dictionary<string, string>(), $"/Warehouses?handler=Delete&id={id}");
+
+        Assert.Contains("Inactive", await browser.FollowAsync(response));
+        Assert.False(await app.ScalarAsync<bool>("SELECT IsActive FROM Warehouses WHERE WarehouseId = @id", new { id }));
+    }
 }
