@@ -138,7 +138,7 @@ SELECT
     q.PaymentTerms,
     q.DeliveryTerms,
     q.Status,
-    q.Notes,
+    q.Remarks AS Notes,
     u.FullName AS SalesPerson,
     c.ShippingAddress
 FROM QuoteHeaders q

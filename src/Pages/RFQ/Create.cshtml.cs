@@ -1,6 +1,5 @@
 using TalriVan.Models;
 using TalriVan.Services;
-using TalriVan.Helpers;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
@@ -196,8 +195,8 @@ namespace TalriVan.Pages.RFQ
                     rfqId,
                     line.ItemId,
                     line.Quantity,
-                    null,
-                    null,
+                    line.Unit,
+                    line.Description,
                     null);
             }
 
