@@ -42,6 +42,14 @@ builder.Services.AddScoped<ISmsService, SmsService>();
 builder.Services.AddScoped<BillingPdfService>();
 builder.Services.AddScoped<CustomerService>();
 builder.Services.AddScoped<ItemService>();
+builder.Services.AddScoped<InvoiceService>();
+builder.Services.AddScoped<InvoicePdfService>();
+builder.Services.AddScoped<QuoteService>();
+builder.Services.AddScoped<QuotePdfService>();
+builder.Services.AddScoped<RFQService>();
+builder.Services.AddScoped<RFQPdfService>();
+builder.Services.AddScoped<CustomerPaymentService>();
+builder.Services.AddScoped<PaymentPdfService>();
 builder.Services.AddHttpClient<AuthorizationService>();
 builder.Services.AddHttpClient<OpenAIService>();
 
