@@ -1,0 +1,582 @@
+using System.Net;
+using System.Text.RegularExpressions;
+using static TalriVan.Tests.Browser;
+
+namespace TalriVan.Tests;
+
+/// <summary>Sales documents (issue 7): RFQs, quotes and the public quote, orders, invoices,
+/// customer payments and sales returns, tried as an operator of a B2B company.</summary>
+[Collection("app")]
+public class SalesTests(AppFactory app)
+{
+    private sealed record Shop(Browser Browser, Accounts.Account Account, long CustomerId, string CustomerEmail, long ItemId);
+
+    /// <summary>An operator of a B2B company with one customer and one item.</summary>
+    private async Task<Shop> ShopAsync()
+    {
+        var (browser, account) = await Accounts.OperatorAsync(app);
+        var email = $"buyer{account.CompanyId}@test.example";
+        var customerId = await app.ScalarAsync<long>(@"INSERT INTO Customers (CompanyId, CustomerCode, CustomerName, Email, PaymentTerms, Country, Currency)
+VALUES (@CompanyId, 'CUS-T', 'Acme Buyer', @email, '30 Days', 'SG', 'SGD'); SELECT CAST(SCOPE_IDENTITY() AS BIGINT)", new { account.CompanyId, email });
+        var itemId = await app.ScalarAsync<long>(@"INSERT INTO Items (CompanyId, SKU, ItemName, Description, UnitOfMeasure, DefaultPrice)
+VALUES (@CompanyId, 'SKU-T', 'Steel Bolt', 'M8 bolt', 'BOX', 12.50); SELECT CAST(SCOPE_IDENTITY() AS BIGINT)", new { account.CompanyId });
+        return new Shop(browser, account, customerId, email, itemId);
+    }
+
+    /// <summary>Posts a multipart form (with files) carrying the page's antiforgery token.</summary>
+    private static async Task<HttpResponseMessage> PostMultipartAsync(Browser browser, string pageUrl, IDictionary<string, string> fields,
+        (string Name, string FileName, string Text)[] files, string? postUrl = null)
+    {
+        var page = await browser.GetPageAsync(pageUrl);
+        var token = Regex.Match(page, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
+        var content = new MultipartFormDataContent { { new StringContent(token), "__RequestVerificationToken" } };
+        foreach (var (key, value) in fields) content.Add(new StringContent(value), key);
+        foreach (var (name, fileName, text) in files) content.Add(new ByteArrayContent(System.Text.Encoding.UTF8.GetBytes(text)), name, fileName);
+        return await browser.Client.PostAsync(postUrl ?? pageUrl, content);
+    }
+
+    private async Task<long> RfqAsync(Shop shop)
+    {
+        var response = await PostMultipartAsync(shop.Browser, "/RFQ/Create", Form(("CustomerId", shop.CustomerId.ToString()),
+            ("RFQDate", DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm")), ("ExpectedDeliveryDate", DateTime.UtcNow.AddDays(10).ToString("yyyy-MM-dd")),
+            ("Remarks", "Urgent"), ("Lines[0].ItemId", shop.ItemId.ToString()), ("Lines[0].Quantity", "4"),
+            ("Lines[0].Description", "Zinc plated"), ("Lines[0].Unit", "BOX")), [("Files", "spec.txt", "drawing")]);
+        Assert.Equal("/RFQ", response.Headers.Location!.OriginalString);
+        return await app.ScalarAsync<long>("SELECT MAX(RFQId) FROM RFQ WHERE CompanyId = @CompanyId", shop.Account);
+    }
+
+    private async Task<long> QuoteAsync(Shop shop)
+    {
+        var rfqId = await RfqAsync(shop);
+        var response = await shop.Browser.PostFormAsync($"/Quotes/Create?rfqId={rfqId}", Form(("RFQId", rfqId.ToString()),
+            ("QuoteDate", DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm")), ("ExpiryDate", DateTime.UtcNow.AddDays(30).ToString("yyyy-MM-dd")),
+            ("DeliveryTerms", "FOB"), ("Notes", "Best price")));
+        Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
+        return await app.ScalarAsync<long>("SELECT QuoteId FROM QuoteHeaders WHERE RFQId = @rfqId", new { rfqId });
+    }
+
+    /// <summary>An order of the shop's customer with one line (4 × 12.50), in the given status.</summary>
+    private async Task<long> OrderAsync(Shop shop, string status = "CONFIRMED", long? quoteId = null)
+    {
+        var orderId = await app.ScalarAsync<long>(@"INSERT INTO OrderHeaders (OrderNumber, CompanyId, CustomerId, Status, QuoteId, Subtotal, TaxPercent, TaxAmount, DeliveryAmount, GrandTotal, Currency, PaymentStatus)
+VALUES (@number, @CompanyId, @CustomerId, @status, @quoteId, 50, 0, 0, 0, 50, 'SGD', 'UNPAID'); SELECT CAST(SCOPE_IDENTITY() AS BIGINT)",
+            new { number = $"ORD-T{Guid.NewGuid():N}"[..16], shop.Account.CompanyId, shop.CustomerId, status, quoteId });
+        await app.ExecuteAsync("INSERT INTO OrderLines (OrderId, ItemId, Quantity, UnitPrice, DiscountPercent, LineTotal) VALUES (@orderId, @ItemId, 4, 12.50, 0, 50)",
+            new { orderId, shop.ItemId });
+        return orderId;
+    }
+
+    private async Task<long> InvoiceAsync(Shop shop)
+    {
+        var orderId = await OrderAsync(shop);
+        var response = await shop.Browser.Client.GetAsync($"/Invoices/Create/{orderId}");
+        Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
+        return await app.ScalarAsync<long>("SELECT InvoiceId FROM InvoiceHeaders WHERE OrderId = @orderId", new { orderId });
+    }
+
+    private async Task<long> PaymentAsync(Shop shop)
+    {
+        var invoiceId = await InvoiceAsync(shop);
+        Assert.Equal(HttpStatusCode.Redirect, (await shop.Browser.Client.GetAsync($"/Invoices/Details?handler=MarkPaid&id={invoiceId}")).StatusCode);
+        return await app.ScalarAsync<long>("SELECT CustomerPaymentId FROM CustomerPaymentAllocations WHERE InvoiceId = @invoiceId", new { invoiceId });
+    }
+
+    private static async Task AssertPdfAsync(HttpResponseMessage response)
+    {
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        Assert.Equal("application/pdf", response.Content.Headers.ContentType!.MediaType);
+        var bytes = await response.Content.ReadAsByteArrayAsync();
+        Assert.StartsWith("%PDF", System.Text.Encoding.ASCII.GetString(bytes, 0, 4));
+    }
+
+    // ---------- RFQs ----------
+
+    [Fact]
+    public async Task An_RFQ_is_created_with_its_lines_and_an_attachment()
+    {
+        var shop = await ShopAsync();
+        var rfqId = await RfqAsync(shop);
+
+        Assert.Equal("OPEN|Zinc plated|BOX|4.00", await app.ScalarAsync<string>(
+            "SELECT r.Status + '|' + l.Description + '|' + l.Unit + '|' + CAST(l.Quantity AS NVARCHAR(20)) FROM RFQ r JOIN RFQItems l ON l.RFQId = r.RFQId WHERE r.RFQId = @rfqId", new { rfqId }));
+        Assert.Equal("spec.txt", await app.ScalarAsync<string>("SELECT FileName FROM Attachments WHERE EntityType = 'RFQ' AND EntityId = @rfqId", new { rfqId }));
+        var list = await shop.Browser.GetPageAsync("/RFQ/Index");
+        Assert.Contains($"/RFQ/Details?id={rfqId}", list);
+    }
+
+    [Fact]
+    public async Task The_RFQ_form_gets_remarks_suggested_for_its_lines()
+    {
+        var shop = await ShopAsync();
+        var page = await shop.Browser.GetPageAsync("/RFQ/Create");
+        var token = Regex.Match(page, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
+        var request = new HttpRequestMessage(HttpMethod.Post, "/AI/GenerateRFQRemarks")
+        {
+            Content = new StringContent($"[{{\"itemId\":{shop.ItemId},\"quantity\":4}}]", System.Text.Encoding.UTF8, "application/json"),
+        };
+        request.Headers.Add("RequestVerificationToken", token);
+
+        var json = await (await shop.Browser.Client.SendAsync(request)).Content.ReadAsStringAsync();
+        Assert.Contains("\"success\":true", json);
+        Assert.Contains("quantity", json);
+    }
+
+    [Fact]
+    public async Task An_RFQ_is_viewed_and_its_delivery_date_remarks_and_attachments_edited()
+    {
+        var shop = await ShopAsync();
+        var rfqId = await RfqAsync(shop);
+        var details = $"/RFQ/Details?id={rfqId}";
+        Assert.Contains("Steel Bolt", await shop.Browser.GetPageAsync(details));
+
+        var date = DateTime.UtcNow.AddDays(20).ToString("yyyy-MM-dd");
+        var response = await PostMultipartAsync(shop.Browser, details, Form(("ExpectedDeliveryDate", date), ("Remarks", "Deliver to dock 3")),
+            [("UploadFiles", "terms.pdf", "terms")], $"/RFQ/Details?handler=Update&id={rfqId}");
+        Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
+        Assert.Equal("Deliver to dock 3", await app.ScalarAsync<string>("SELECT Remarks FROM RFQ WHERE RFQId = @rfqId", new { rfqId }));
+        Assert.Equal(2, await app.ScalarAsync<int>("SELECT COUNT(*) FROM Attachments WHERE EntityType = 'RFQ' AND EntityId = @rfqId", new { rfqId }));
+        Assert.Contains("terms.pdf", await shop.Browser.GetPageAsync(details));
+    }
+
+    [Fact]
+    public async Task Lines_are_added_to_and_removed_from_an_RFQ()
+    {
+        var shop = await ShopAsync();
+        var rfqId = await RfqAsync(shop);
+        var details = $"/RFQ/Details?id={rfqId}";
+        var nut = await app.ScalarAsync<long>(@"INSERT INTO Items (CompanyId, SKU, ItemName, DefaultPrice) VALUES (@CompanyId, 'SKU-N', 'Hex Nut', 1);
+SELECT CAST(SCOPE_IDENTITY() AS BIGINT)", shop.Account);
+
+        await shop.Browser.PostFormAsync(details, Form(("ItemId", nut.ToString()), ("Quantity", "10")), $"/RFQ/Details?handler=AddItem&id={rfqId}");
+        Assert.Contains("Hex Nut", await shop.Browser.GetPageAsync(details));
+
+        var removed = await shop.Browser.Client.GetAsync($"/RFQ/Details?handler=DeleteItem&id={rfqId}&itemId={nut}");
+        Assert.Equal(HttpStatusCode.Redirect, removed.StatusCode);
+        Assert.Equal(1, await app.ScalarAsync<int>("SELECT COUNT(*) FROM RFQItems WHERE RFQId = @rfqId", new { rfqId }));
+    }
+
+    [Fact]
+    public async Task An_RFQ_attachment_is_deleted()
+    {
+        var shop = await ShopAsync();
+        var rfqId = await RfqAsync(shop);
+        var attachmentId = await app.ScalarAsync<long>("SELECT AttachmentId FROM Attachments WHERE EntityId = @rfqId", new { rfqId });
+
+        var response = await shop.Browser.Client.GetAsync($"/RFQ/Details?handler=DeleteAttachment&id={rfqId}&attachmentId={attachmentId}");
+        Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
+        Assert.Equal(0, await app.ScalarAsync<int>("SELECT COUNT(*) FROM Attachments WHERE EntityId = @rfqId", new { rfqId }));
+    }
+
+    [Fact]
+    public async Task The_RFQ_PDF_is_downloaded()
+    {
+        var shop = await ShopAsync();
+        var rfqId = await RfqAsync(shop);
+        await AssertPdfAsync(await shop.Browser.Client.GetAsync($"/RFQ/Details?handler=Pdf&id={rfqId}"));
+    }
+
+    [Fact]
+    public async Task The_RFQ_is_emailed_to_the_customer()
+    {
+        var shop = await ShopAsync();
+        var rfqId = await RfqAsync(shop);
+        var number = await app.ScalarAsync<string>("SELECT RFQNumber FROM RFQ WHERE RFQId = @rfqId", new { rfqId });
+
+        Assert.Equal(HttpStatusCode.Redirect, (await shop.Browser.Client.GetAsync($"/RFQ/Details?handler=Email&id={rfqId}")).StatusCode);
+        var mail = await app.MailToAsync(shop.CustomerEmail, number!);
+        Assert.Contains(mail.Attachments, a => a.ContentType.MimeType == "application/pdf");
+    }
+
+    // ---------- Quotes and the public quote ----------
+
+    [Fact]
+    public async Task A_draft_quote_is_created_from_an_RFQ()
+    {
+        var shop = await ShopAsync();
+        var quoteId = await QuoteAsync(shop);
+
+        Assert.Equal("DRAFT", await app.ScalarAsync<string>("SELECT Status FROM QuoteHeaders WHERE QuoteId = @quoteId", new { quoteId }));
+        Assert.Equal(1, await app.ScalarAsync<int>("SELECT COUNT(*) FROM QuoteLines WHERE QuoteId = @quoteId", new { quoteId }));
+        Assert.Contains($"/Quotes/Details?id={quoteId}", await shop.Browser.GetPageAsync("/Quotes/Index"));
+    }
+
+    private async Task PriceAsync(Shop shop, long quoteId, string price = "20", string discount = "10")
+    {
+        var lineId = await app.ScalarAsync<long>("SELECT QuoteLineId FROM QuoteLines WHERE QuoteId = @quoteId", new { quoteId });
+        var response = await shop.Browser.PostFormAsync($"/Quotes/Details?id={quoteId}", Form(("Lines[0].QuoteLineId", lineId.ToString()),
+            ("Lines[0].ItemName", "Steel Bolt"), ("Lines[0].Quantity", "4"), ("Lines[0].UnitPrice", price), ("Lines[0].DiscountPercent", discount)),
+            $"/Quotes/Details?handler=Save&id={quoteId}");
+        Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
+    }
+
+    [Fact]
+    public async Task Quote_line_prices_and_discounts_are_edited()
+    {
+        var shop = await ShopAsync();
+        var quoteId = await QuoteAsync(shop);
+        await PriceAsync(shop, quoteId);
+
+        Assert.Equal(72m, await app.ScalarAsync<decimal>("SELECT Subtotal FROM QuoteHeaders WHERE QuoteId = @quoteId", new { quoteId }));
+        Assert.Contains("72.00", await shop.Browser.GetPageAsync($"/Quotes/Details?id={quoteId}"));
+    }
+
+    [Fact]
+    public async Task The_quote_PDF_is_downloaded()
+    {
+        var shop = await ShopAsync();
+        var quoteId = await QuoteAsync(shop);
+        await PriceAsync(shop, quoteId);
+        await AssertPdfAsync(await shop.Browser.Client.GetAsync($"/Quotes/Details?handler=Download&id={quoteId}"));
+    }
+
+    /// <summary>Prices and sends the quote; returns the public link read from the mail.</summary>
+    private async Task<string> SentQuoteLinkAsync(Shop shop, long quoteId)
+    {
+        await PriceAsync(shop, quoteId);
+        var sent = await shop.Browser.PostFormAsync($"/Quotes/Details?id={quoteId}", Form(), $"/Quotes/Details?handler=SendQuote&id={quoteId}");
+        Assert.Equal(HttpStatusCode.Redirect, sent.StatusCode);
+        var number = await app.ScalarAsync<string>("SELECT QuoteNumber FROM QuoteHeaders WHERE QuoteId = @quoteId", new { quoteId });
+        var mail = await app.MailToAsync(shop.CustomerEmail, number!);
+        return new Uri(Regex.Match(mail.HtmlBody, @"https?://[^""'\s<]+/q/[0-9a-f]{32}").Value).PathAndQuery;
+    }
+
+    [Fact]
+    public async Task The_quote_is_emailed_with_its_public_link()
+    {
+        var shop = await ShopAsync();
+        var quoteId = await QuoteAsync(shop);
+        var link = await SentQuoteLinkAsync(shop, quoteId);
+
+        Assert.Equal("SENT", await app.ScalarAsync<string>("SELECT Status FROM QuoteHeaders WHERE QuoteId = @quoteId", new { quoteId }));
+        Assert.EndsWith(await app.ScalarAsync<string>("SELECT PublicToken FROM QuoteHeaders WHERE QuoteId = @quoteId", new { quoteId }) ?? "-", link);
+    }
+
+    [Fact]
+    public async Task The_customer_opens_the_public_quote_and_accepts_it()
+    {
+        var shop = await ShopAsync();
+        var quoteId = await QuoteAsync(shop);
+        var link = await SentQuoteLinkAsync(shop, quoteId);
+        var visitor = app.NewBrowser();
+        Assert.Contains("Acme Buyer", await visitor.GetPageAsync(link));
+
+        var accepted = await visitor.PostFormAsync(link, Form(("CustomerComment", "Go ahead")), $"{link}?handler=Accept");
+        Assert.Equal(link, accepted.Headers.Location!.OriginalString);
+        Assert.Equal("ACCEPTED|Go ahead", await app.ScalarAsync<string>("SELECT Status + '|' + CustomerRemarks FROM QuoteHeaders WHERE QuoteId = @quoteId", new { quoteId }));
+    }
+
+    [Fact]
+    public async Task The_customer_asks_for_a_revision_of_the_public_quote()
+    {
+        var shop = await ShopAsync();
+        var quoteId = await QuoteAsync(shop);
+        var link = await SentQuoteLinkAsync(shop, quoteId);
+        var visitor = app.NewBrowser();
+
+        await visitor.PostFormAsync(link, Form(("CustomerComment", "Lower the price")), $"{link}?handler=Revise");
+        Assert.Equal("REVISION_REQUESTED", await app.ScalarAsync<string>("SELECT Status FROM QuoteHeaders WHERE QuoteId = @quoteId", new { quoteId }));
+        var rejected = await visitor.PostFormAsync(link, Form(("CustomerComment", "No")), $"{link}?handler=Reject");
+        Assert.Equal(HttpStatusCode.Redirect, rejected.StatusCode);
+    }
+
+    // ---------- Orders ----------
+
+    [Fact]
+    public async Task Orders_are_listed_and_searched()
+    {
+        var shop = await ShopAsync();
+        var orderId = await OrderAsync(shop);
+        var number = await app.ScalarAsync<string>("SELECT OrderNumber FROM OrderHeaders WHERE OrderId = @orderId", new { orderId });
+
+        var page = await shop.Browser.GetPageAsync($"/Orders/Index?SearchTerm={number}");
+        Assert.Contains(number!, page);
+        Assert.DoesNotContain(number!, await shop.Browser.GetPageAsync("/Orders/Index?SearchTerm=nothing-like-it"));
+    }
+
+    [Fact]
+    public async Task An_order_is_cancelled()
+    {
+        var shop = await ShopAsync();
+        var orderId = await OrderAsync(shop);
+        await shop.Browser.PostFormAsync("/Orders/Index", Form(), $"/Orders/Index?handler=Cancel&id={orderId}");
+        Assert.Equal("CANCELLED", await app.ScalarAsync<string>("SELECT Status FROM OrderHeaders WHERE OrderId = @orderId", new { orderId }));
+    }
+
+    [Fact]
+    public async Task A_manual_new_order_is_deleted()
+    {
+        var shop = await ShopAsync();
+        var orderId = await OrderAsync(shop, "NEW");
+        await shop.Browser.PostFormAsync("/Orders/Index", Form(), $"/Orders/Index?handler=Delete&id={orderId}");
+        Assert.Equal(0, await app.ScalarAsync<int>("SELECT COUNT(*) FROM OrderHeaders WHERE OrderId = @orderId", new { orderId }));
+    }
+
+    [Fact]
+    public async Task An_order_is_created_by_hand()
+    {
+        var shop = await ShopAsync();
+        var response = await shop.Browser.PostFormAsync("/Orders/Create", Form(("CustomerId", shop.CustomerId.ToString()), ("Currency", "SGD"),
+            ("DeliveryDate", DateTime.UtcNow.AddDays(5).ToString("yyyy-MM-dd")), ("DeliveryAmount", "15"), ("CustomerPO", "PO-77"),
+            ("DeliveryTerms", "EXW"), ("PaymentTerms", "30 Days"), ("ShippingAddress", "1 Dock Road"), ("SalesPerson", "Sam"), ("Notes", "")));
+        Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
+        var page = await shop.Browser.FollowAsync(response);
+        Assert.Contains("PO-77", page);
+        Assert.Equal("NEW", await app.ScalarAsync<string>("SELECT Status FROM OrderHeaders WHERE CompanyId = @CompanyId AND CustomerPO = 'PO-77'", shop.Account));
+    }
+
+    [Fact]
+    public async Task An_accepted_quote_becomes_an_order()
+    {
+        var shop = await ShopAsync();
+        var quoteId = await QuoteAsync(shop);
+        var link = await SentQuoteLinkAsync(shop, quoteId);
+        await app.NewBrowser().PostFormAsync(link, Form(("CustomerComment", "")), $"{link}?handler=Accept");
+
+        var review = $"/Orders/ReviewFromQuote?quoteId={quoteId}";
+        Assert.Contains("Best price", await shop.Browser.GetPageAsync(review));
+        var response = await shop.Browser.PostFormAsync(review, Form(("OrderDate", DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm")),
+            ("DeliveryDate", DateTime.UtcNow.AddDays(7).ToString("yyyy-MM-dd")), ("PaymentTerms", "30 Days"), ("DeliveryCharge", "0"), ("CustomerPO", ""), ("Notes", "")),
+            $"/Orders/ReviewFromQuote?handler=CreateOrder&quoteId={quoteId}");
+        Assert.StartsWith("/Orders/Details", response.Headers.Location!.OriginalString);
+        Assert.Equal(72m, await app.ScalarAsync<decimal>("SELECT Subtotal FROM OrderHeaders WHERE QuoteId = @quoteId", new { quoteId }));
+    }
+
+    [Fact]
+    public async Task Lines_are_added_to_and_removed_from_an_order()
+    {
+        var shop = await ShopAsync();
+        var orderId = await OrderAsync(shop, "NEW");
+        var details = $"/Orders/Details?id={orderId}";
+
+        await shop.Browser.PostFormAsync(details, Form(("ItemId", shop.ItemId.ToString()), ("Quantity", "2"), ("UnitPrice", "10"), ("DiscountPercent", "0")),
+            $"/Orders/Details?handler=AddItem&id={orderId}");
+        Assert.Equal(2, await app.ScalarAsync<int>("SELECT COUNT(*) FROM OrderLines WHERE OrderId = @orderId", new { orderId }));
+        Assert.Contains("Steel Bolt", await shop.Browser.GetPageAsync(details));
+
+        var lineId = await app.ScalarAsync<long>("SELECT MAX(OrderLineId) FROM OrderLines WHERE OrderId = @orderId", new { orderId });
+        await shop.Browser.Client.GetAsync($"/Orders/Details?handler=DeleteItem&id={lineId}&orderId={orderId}");
+        Assert.Equal(1, await app.ScalarAsync<int>("SELECT COUNT(*) FROM OrderLines WHERE OrderId = @orderId", new { orderId }));
+    }
+
+    [Fact]
+    public async Task An_order_moves_through_its_statuses()
+    {
+        var shop = await ShopAsync();
+        var orderId = await OrderAsync(shop, "NEW");
+        const string status = "SELECT Status FROM OrderHeaders WHERE OrderId = @orderId";
+
+        await shop.Browser.Client.GetAsync($"/Orders/Details?handler=ConfirmOrder&id={orderId}");
+        Assert.Equal("CONFIRMED", await app.ScalarAsync<string>(status, new { orderId }));
+        await shop.Browser.Client.GetAsync($"/Orders/Details?handler=MarkShipped&id={orderId}");
+        Assert.Equal("SHIPPED", await app.ScalarAsync<string>(status, new { orderId }));
+        await app.ExecuteAsync("UPDATE OrderHeaders SET PaymentStatus = 'PAID' WHERE OrderId = @orderId", new { orderId });
+        await shop.Browser.Client.GetAsync($"/Orders/Details?handler=MarkCompleted&id={orderId}");
+        Assert.Equal("COMPLETED", await app.ScalarAsync<string>(status, new { orderId }));
+    }
+
+    [Fact]
+    public async Task An_order_line_is_edited()
+    {
+        var shop = await ShopAsync();
+        var orderId = await OrderAsync(shop, "NEW");
+        var lineId = await app.ScalarAsync<long>("SELECT OrderLineId FROM OrderLines WHERE OrderId = @orderId", new { orderId });
+
+        var response = await shop.Browser.PostFormAsync($"/Orders/EditItem?id={lineId}", Form(("Item.Id", lineId.ToString()), ("Item.OrderId", orderId.ToString()),
+            ("Item.Quantity", "6"), ("Item.UnitPrice", "12.50"), ("Item.DiscountPercent", "0")));
+        Assert.Equal($"/Orders/Details?id={orderId}", response.Headers.Location!.OriginalString);
+        Assert.Equal(75m, await app.ScalarAsync<decimal>("SELECT Subtotal FROM OrderHeaders WHERE OrderId = @orderId", new { orderId }));
+    }
+
+    [Fact]
+    public async Task The_order_confirmation_PDF_is_downloaded()
+    {
+        var shop = await ShopAsync();
+        var orderId = await OrderAsync(shop);
+        await AssertPdfAsync(await shop.Browser.Client.GetAsync($"/Orders/Download?id={orderId}"));
+    }
+
+    [Fact]
+    public async Task The_invoice_is_viewed_and_its_simple_PDF_downloaded_from_the_order_side()
+    {
+        var shop = await ShopAsync();
+        var invoiceId = await InvoiceAsync(shop);
+        var number = await app.ScalarAsync<string>("SELECT InvoiceNumber FROM InvoiceHeaders WHERE InvoiceId = @invoiceId", new { invoiceId });
+
+        Assert.Contains(number!, await shop.Browser.GetPageAsync($"/Orders/Invoice?id={invoiceId}"));
+        await AssertPdfAsync(await shop.Browser.Client.GetAsync($"/Orders/Invoice?handler=Download&id={invoiceId}"));
+    }
+
+    // ---------- Invoices ----------
+
+    [Fact]
+    public async Task An_invoice_is_generated_from_an_order()
+    {
+        var shop = await ShopAsync();
+        var orderId = await OrderAsync(shop);
+        var response = await shop.Browser.Client.GetAsync($"/Invoices/Create/{orderId}");
+        var invoiceId = await app.ScalarAsync<long>("SELECT InvoiceId FROM InvoiceHeaders WHERE OrderId = @orderId", new { orderId });
+
+        Assert.Equal($"/Invoices/Details?id={invoiceId}", response.Headers.Location!.OriginalString);
+        Assert.Equal("INVOICED", await app.ScalarAsync<string>("SELECT Status FROM OrderHeaders WHERE OrderId = @orderId", new { orderId }));
+        Assert.Equal(50m, await app.ScalarAsync<decimal>("SELECT GrandTotal FROM InvoiceHeaders WHERE InvoiceId = @invoiceId", new { invoiceId }));
+    }
+
+    [Fact]
+    public async Task Invoices_are_listed_and_filtered()
+    {
+        var shop = await ShopAsync();
+        var invoiceId = await InvoiceAsync(shop);
+        var number = await app.ScalarAsync<string>("SELECT InvoiceNumber FROM InvoiceHeaders WHERE InvoiceId = @invoiceId", new { invoiceId });
+
+        Assert.Contains(number!, await shop.Browser.GetPageAsync($"/Invoices/Index?PaymentFilter=UNPAID&CustomerId={shop.CustomerId}"));
+        Assert.DoesNotContain(number!, await shop.Browser.GetPageAsync("/Invoices/Index?PaymentFilter=PAID"));
+    }
+
+    [Fact]
+    public async Task Invoices_are_exported_to_Excel()
+    {
+        var shop = await ShopAsync();
+        await InvoiceAsync(shop);
+        var response = await shop.Browser.Client.GetAsync("/Invoices/Index?handler=ExportExcel");
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        Assert.Equal("application/vnd.openxmlformats-officedocument.spreadsheetml.sheet", response.Content.Headers.ContentType!.MediaType);
+        Assert.StartsWith("PK", System.Text.Encoding.ASCII.GetString(await response.Content.ReadAsByteArrayAsync(), 0, 2));
+    }
+
+    [Fact]
+    public async Task Invoice_details_are_shown()
+    {
+        var shop = await ShopAsync();
+        var invoiceId = await InvoiceAsync(shop);
+        var page = await shop.Browser.GetPageAsync($"/Invoices/Details?id={invoiceId}");
+        Assert.Contains("Steel Bolt", page);
+        Assert.Contains("Acme Buyer", page);
+    }
+
+    [Fact]
+    public async Task The_invoice_PDF_is_downloaded()
+    {
+        var shop = await ShopAsync();
+        var invoiceId = await InvoiceAsync(shop);
+        await AssertPdfAsync(await shop.Browser.Client.GetAsync($"/Invoices/Details?handler=Download&id={invoiceId}"));
+    }
+
+    [Fact]
+    public async Task The_invoice_is_emailed()
+    {
+        var shop = await ShopAsync();
+        var invoiceId = await InvoiceAsync(shop);
+        var number = await app.ScalarAsync<string>("SELECT InvoiceNumber FROM InvoiceHeaders WHERE InvoiceId = @invoiceId", new { invoiceId });
+
+        await shop.Browser.Client.GetAsync($"/Invoices/Details?handler=Send&id={invoiceId}");
+        var mail = await app.MailToAsync(shop.CustomerEmail, number!);
+        Assert.Contains(mail.Attachments, a => a.ContentType.MimeType == "application/pdf");
+        Assert.Equal("SENT", await app.ScalarAsync<string>("SELECT Status FROM InvoiceHeaders WHERE InvoiceId = @invoiceId", new { invoiceId }));
+    }
+
+    [Fact]
+    public async Task An_invoice_is_marked_fully_paid()
+    {
+        var shop = await ShopAsync();
+        var invoiceId = await InvoiceAsync(shop);
+        await PaymentAsync(shop);
+        invoiceId = await app.ScalarAsync<long>("SELECT MAX(InvoiceId) FROM InvoiceHeaders WHERE CompanyId = @CompanyId", shop.Account);
+
+        Assert.Equal("PAID|0.00", await app.ScalarAsync<string>(
+            "SELECT PaymentStatus + '|' + CAST(BalanceAmount AS NVARCHAR(20)) FROM InvoiceHeaders WHERE InvoiceId = @invoiceId", new { invoiceId }));
+        Assert.Equal(50m, await app.ScalarAsync<decimal>("SELECT AllocatedAmount FROM CustomerPaymentAllocations WHERE InvoiceId = @invoiceId", new { invoiceId }));
+    }
+
+    // ---------- Customer payments ----------
+
+    [Fact]
+    public async Task Payments_are_listed_and_filtered()
+    {
+        var shop = await ShopAsync();
+        var paymentId = await PaymentAsync(shop);
+        var number = await app.ScalarAsync<string>("SELECT PaymentNumber FROM CustomerPayments WHERE CustomerPaymentId = @paymentId", new { paymentId });
+
+        Assert.Contains(number!, await shop.Browser.GetPageAsync($"/Payments/Index?CustomerId={shop.CustomerId}"));
+        Assert.DoesNotContain(number!, await shop.Browser.GetPageAsync("/Payments/Index?SearchTerm=nothing-like-it"));
+    }
+
+    [Fact]
+    public async Task A_payment_receipt_is_shown()
+    {
+        var shop = await ShopAsync();
+        var paymentId = await PaymentAsync(shop);
+        var page = await shop.Browser.GetPageAsync($"/Payments/Details?id={paymentId}");
+        Assert.Contains("Acme Buyer", page);
+        Assert.Contains("50.00", page);
+    }
+
+    [Fact]
+    public async Task The_receipt_PDF_is_downloaded()
+    {
+        var shop = await ShopAsync();
+        var paymentId = await PaymentAsync(shop);
+        await AssertPdfAsync(await shop.Browser.Client.GetAsync($"/Payments/Details?handler=Download&id={paymentId}"));
+    }
+
+    [Fact]
+    public async Task The_receipt_is_emailed()
+    {
+        var shop = await ShopAsync();
+        var paymentId = await PaymentAsync(shop);
+        var number = await app.ScalarAsync<string>("SELECT PaymentNumber FROM CustomerPayments WHERE CustomerPaymentId = @paymentId", new { paymentId });
+
+        await shop.Browser.Client.GetAsync($"/Payments/Details?handler=Send&id={paymentId}");
+        var mail = await app.MailToAsync(shop.CustomerEmail, number!);
+        Assert.Contains(mail.Attachments, a => a.ContentType.MimeType == "application/pdf");
+    }
+
+    [Fact]
+    public async Task A_payment_is_received_and_allocated_to_open_invoices()
+    {
+        var shop = await ShopAsync();
+        var invoiceId = await InvoiceAsync(shop);
+        await shop.Browser.Client.GetAsync($"/Invoices/Details?handler=Send&id={invoiceId}");
+        var receive = $"/Payments/Receive?customerId={shop.CustomerId}";
+        Assert.Contains(await app.ScalarAsync<string>("SELECT InvoiceNumber FROM InvoiceHeaders WHERE InvoiceId = @invoiceId", new { invoiceId }) ?? "-",
+            await shop.Browser.GetPageAsync(receive));
+
+        var response = await shop.Browser.PostFormAsync(receive, Form(("CustomerId", shop.CustomerId.ToString()),
+            ("PaymentDate", DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm")), ("PaymentMethod", "Cash"), ("ReferenceNumber", ""), ("Amount", "20"),
+            ("Invoices[0].InvoiceId", invoiceId.ToString()), ("Invoices[0].IsSelected", "true"), ("Invoices[0].PayAmount", "20"), ("Invoices[0].Balance", "50")));
+        Assert.Equal("/Payments", response.Headers.Location!.OriginalString);
+        Assert.Equal("PARTIAL|30.00", await app.ScalarAsync<string>(
+            "SELECT PaymentStatus + '|' + CAST(BalanceAmount AS NVARCHAR(20)) FROM InvoiceHeaders WHERE InvoiceId = @invoiceId", new { invoiceId }));
+    }
+
+    // ---------- Sales returns ----------
+
+    private async Task<long> ReturnAsync(Shop shop)
+    {
+        var invoiceId = await InvoiceAsync(shop);
+        var returnId = await app.ScalarAsync<long>(@"INSERT INTO POSReturnHeaders (ReturnNumber, InvoiceId, CompanyId, GrandTotal)
+VALUES ('RET-T1', @invoiceId, @CompanyId, 12.50); SELECT CAST(SCOPE_IDENTITY() AS BIGINT)", new { invoiceId, shop.Account.CompanyId });
+        await app.ExecuteAsync("INSERT INTO POSReturnLines (ReturnId, ItemId, Qty, UnitPrice, LineTotal) VALUES (@returnId, @ItemId, 1, 12.50, 12.50)",
+            new { returnId, shop.ItemId });
+        return returnId;
+    }
+
+    [Fact]
+    public async Task Sales_returns_are_listed()
+    {
+        var shop = await ShopAsync();
+        var returnId = await ReturnAsync(shop);
+        var page = await shop.Browser.GetPageAsync("/SalesReturns/Index");
+        Assert.Contains("RET-T1", page);
+        Assert.Contains($"/SalesReturns/Details/{returnId}", page);
+    }
+
+    [Fact]
+    public async Task A_sales_return_is_viewed()
+    {
+        var shop = await ShopAsync();
+        var returnId = await ReturnAsync(shop);
+        var page = await shop.Browser.GetPageAsync($"/SalesReturns/Details/{returnId}");
+        Assert.Contains("RET-T1", page);
+        Assert.Contains("Steel Bolt", page);
+    }
+}
