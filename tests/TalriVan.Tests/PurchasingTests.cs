@@ -456,4 +456,120 @@ public sealed class PurchasingTests(AppFactory app)
         Assert.Contains("Inactive", await browser.FollowAsync(response));
         Assert.False(await app.ScalarAsync<bool>("SELECT IsActive FROM Warehouses WHERE WarehouseId = @id", new { id }));
     }
+
+    // ---------- reports (sales documents are issue 7's tables) ----------
+
+    private async Task<(Browser Browser, long CompanyId, string Customer)> InvoicedAsync()
+    {
+        var (browser, account) = await Accounts.OperatorAsync(app, "B2B");
+        var c = account.CompanyId;
+        var name = "Orchid Traders " + c;
+        var customer = await app.ScalarAsync<long>(
+            "INSERT INTO Customers (CompanyId, CustomerCode, CustomerName) OUTPUT INSERTED.CustomerId VALUES (@c, @code, @name)",
+            new { c, code = "CUS-" + c, name });
+        // Late on the current day: a report to "today" must count the whole day.
+        var invoice = await app.ScalarAsync<long>(
+            "INSERT INTO InvoiceHeaders (InvoiceNumber, InvoiceDate, Status, Currency, GrandTotal, PaidAmount, BalanceAmount, PaymentStatus, CompanyId, CustomerId) " +
+            "OUTPUT INSERTED.InvoiceId VALUES (@number, @date, 'SENT', 'SGD', 100, 40, 60, 'PARTIAL', @c, @customer)",
+            new { number = "INV-R" + c, date = DateTime.Today.AddHours(15), c, customer });
+        var payment = await app.ScalarAsync<long>(
+            "INSERT INTO CustomerPayments (CompanyId, CustomerId, PaymentNumber, PaymentDate, Amount, Currency) OUTPUT INSERTED.CustomerPaymentId " +
+            "VALUES (@c, @customer, @number, @date, 40, 'SGD')", new { c, customer, number = "PAY-R" + c, date = DateTime.Today.AddHours(16) });
+        await app.ExecuteAsync("INSERT INTO CustomerPaymentAllocations (CustomerPaymentId, InvoiceId, AllocatedAmount) VALUES (@payment, @invoice, 40)",
+            new { payment, invoice });
+        return (browser, c, name);
+    }
+
+    private async Task<long> PurchasedAsync(Browser browser, long company, string supplierName, decimal qty = 6)
+    {
+        var supplier = await SupplierAsync(company, supplierName);
+        var po = await SubmittedPurchaseOrderAsync(browser, supplier, await ItemAsync(company, "Paint " + company));
+        // 10 x 5.00 = 50.00, dated late on the current day.
+        await app.ExecuteAsync("UPDATE PurchaseOrderHeaders SET PODate = @date WHERE PurchaseOrderId = @po", new { date = DateTime.Today.AddHours(15), po });
+        return po;
+    }
+
+    [Fact]
+    public async Task Customer_statement_lists_invoices_and_payments_to_the_end_of_the_last_day()
+    {
+        var (browser, _, customer) = await InvoicedAsync();
+
+        var page = await browser.GetPageAsync($"/Reports/CustomerStatement?Customer={Uri.EscapeDataString(customer)}&FromDate={Today}&ToDate={Today}");
+
+        Assert.Contains("INV-R", page);
+        Assert.Contains("PAY-R", page);
+        Assert.Contains("60.00", page); // outstanding
+    }
+
+    [Fact]
+    public async Task Supplier_statement_lists_the_purchase_orders_to_the_end_of_the_last_day()
+    {
+        var (browser, account) = await Accounts.OperatorAsync(app, "B2B");
+        var po = await PurchasedAsync(browser, account.CompanyId, "Lotus Paints " + account.CompanyId);
+        var number = await app.ScalarAsync<string>("SELECT PONumber FROM PurchaseOrderHeaders WHERE PurchaseOrderId = @po", new { po });
+
+        var page = await browser.GetPageAsync($"/Reports/SupplierStatement?Supplier=Lotus&FromDate={Today}&ToDate={Today}");
+
+        Assert.Contains(number!, page);
+        Assert.Contains("50.00", page);
+    }
+
+    [Fact]
+    public async Task Inventory_stock_report_values_the_stock()
+    {
+        var (browser, _, _, _) = await StockedAsync();
+
+        var page = await browser.GetPageAsync("/Reports/Inventory?Item=Cement");
+
+        Assert.Contains("Cement", page);
+        Assert.Contains("Yard", page);
+        Assert.Contains("20.00", page); // 10 x cost 2.00
+    }
+
+    [Fact]
+    public async Task Profit_report_takes_purchases_from_sales()
+    {
+        var (browser, company, _) = await InvoicedAsync();
+        await PurchasedAsync(browser, company, "Lotus Paints " + company);
+
+        var page = await browser.GetPageAsync($"/Reports/Profit?FromDate={Today}&ToDate={Today}");
+
+        Assert.Contains("100.00", page);
+        Assert.Contains("50.00", page);
+    }
+
+    [Fact]
+    public async Task Purchase_report_lists_the_bills()
+    {
+        var (browser, account) = await Accounts.OperatorAsync(app, "B2B");
+        var po = await PurchasedAsync(browser, account.CompanyId, "Lotus Paints " + account.CompanyId);
+        var number = await app.ScalarAsync<string>("SELECT PONumber FROM PurchaseOrderHeaders WHERE PurchaseOrderId = @po", new { po });
+
+        var page = await browser.GetPageAsync($"/Reports/Purchase?FromDate={Today}&ToDate={Today}");
+
+        Assert.Contains(number!, page);
+        Assert.Contains("Lotus Paints", page);
+    }
+
+    [Fact]
+    public async Task Sales_report_lists_the_invoices_with_what_was_paid()
+    {
+        var (browser, _, customer) = await InvoicedAsync();
+
+        var page = await browser.GetPageAsync($"/Reports/Sales?Customer={Uri.EscapeDataString(customer)}&FromDate={Today}&ToDate={Today}");
+
+        Assert.Contains("INV-R", page);
+        Assert.Contains("40.00", page);
+        Assert.Contains("60.00", page);
+    }
+
+    [Fact]
+    public async Task Tax_report_shows_its_figures()
+    {
+        var (browser, _) = await Accounts.OperatorAsync(app, "B2B");
+
+        var page = await browser.GetPageAsync("/Reports/TaxReport");
+
+        Assert.Contains("Net Tax", page);
+    }
 }
