@@ -307,6 +307,13 @@ CREATE TABLE StockIssueLines
 );
 GO
 
+-- Stock issues to a student read the student's roll number and status (the Students table of issue 7
+-- lacks them).
+ALTER TABLE Students ADD RollNo NVARCHAR(50) NULL;
+GO
+ALTER TABLE Students ADD Status NVARCHAR(20) NOT NULL DEFAULT 'Active';
+GO
+
 -- The movements of a warehouse and item (both optional) between @FromDate and before @ToDate
 -- (Inventory/History passes the day after the chosen end date): receipts, adjustments, transfers
 -- and stock transactions. Qty is signed (in > 0, out < 0) for the page's running balance.

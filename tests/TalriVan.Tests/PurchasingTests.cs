@@ -302,6 +302,22 @@ public sealed class PurchasingTests(AppFactory app)
     }
 
     [Fact]
+    public async Task A_school_issues_stock_to_a_student()
+    {
+        var (browser, company, item, warehouse) = await StockedAsync("EDUCATION");
+        var admission = await app.ScalarAsync<long>(
+            "INSERT INTO Admissions (CompanyId, FirstName, LastName) OUTPUT INSERTED.AdmissionId VALUES (@company, 'Mei', 'Lim')", new { company });
+        var student = await app.ScalarAsync<long>(
+            "INSERT INTO Students (CompanyId, AdmissionId, RollNo) OUTPUT INSERTED.StudentId VALUES (@company, @admission, 'R-7')", new { company, admission });
+
+        Assert.Contains("Mei Lim", await browser.GetPageAsync("/Inventory/StockIssues/Create?handler=Students"));
+        var response = await IssueAsync(browser, warehouse, item, "1", ("IssuedToType", "Student"), ("StudentId", student.ToString()));
+
+        Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
+        Assert.Equal("Mei Lim", await app.ScalarAsync<string>("SELECT IssuedToName FROM StockIssueHeaders WHERE WarehouseId = @warehouse", new { warehouse }));
+    }
+
+    [Fact]
     public async Task Stock_issues_list_shows_the_issue_with_its_items()
     {
         var (browser, _, item, warehouse) = await StockedAsync();
