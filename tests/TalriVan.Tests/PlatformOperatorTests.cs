@@ -25,9 +25,7 @@ public class PlatformOperatorTests(AppFactory app)
         Assert.Contains($"/SuperAdmin/Companies/Details?id={client.CompanyId}", page);
     }
 
-    private const string NeedsB2BTables = "Companies/Details reads the B2B tables Customers, Items and InvoiceHeaders, not yet in src/Database";
-
-    [Fact(Skip = NeedsB2BTables)]
+    [Fact]
     public async Task The_operator_views_and_edits_a_company()
     {
         var client = await Accounts.ActiveAsync(app);
@@ -42,7 +40,7 @@ public class PlatformOperatorTests(AppFactory app)
         Assert.Equal("2 Bay Street", await app.ScalarAsync<string>("SELECT AddressLine1 FROM Companies WHERE CompanyId = @CompanyId", client));
     }
 
-    [Fact(Skip = NeedsB2BTables)]
+    [Fact]
     public async Task The_operator_suspends_and_reactivates_a_company()
     {
         var client = await Accounts.ActiveAsync(app);

@@ -67,7 +67,7 @@ public class PlatformTests(AppFactory app)
             "SELECT Message FROM SystemLogs WHERE LogLevel = 'WARN' AND RequestPath = @path", new { path = $"/NoSuchPage{mark}" }));
     }
 
-    [Fact(Skip = "The dashboard reads the B2B tables OrderHeaders, InvoiceHeaders, Customers, Items, not yet in src/Database")]
+    [Fact]
     public async Task The_B2B_dashboard_shows_the_company_figures()
     {
         var (browser, _) = await Accounts.OperatorAsync(app);
