@@ -51,7 +51,10 @@ public sealed class MailStandIn
             ReadOnlySequence<byte> buffer, CancellationToken cancellationToken)
         {
             var name = $"{DateTime.UtcNow:yyyyMMddHHmmssfff}-{Interlocked.Increment(ref _count):D5}.eml";
-            await File.WriteAllBytesAsync(Path.Combine(folder, name), buffer.ToArray(), cancellationToken);
+            // Written beside, then renamed, so that a reader never sees a half-written message.
+            var path = Path.Combine(folder, name);
+            await File.WriteAllBytesAsync(path + ".part", buffer.ToArray(), cancellationToken);
+            File.Move(path + ".part", path);
             return SmtpResponse.Ok;
         }
     }
