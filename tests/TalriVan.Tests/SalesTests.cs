@@ -1,5 +1,7 @@
 using System.Net;
 using System.Text.RegularExpressions;
+using Microsoft.Extensions.DependencyInjection;
+using TalriVan.Services;
 using static TalriVan.Tests.Browser;
 
 namespace TalriVan.Tests;
@@ -578,5 +580,108 @@ VALUES ('RET-T1', @invoiceId, @CompanyId, 12.50); SELECT CAST(SCOPE_IDENTITY() A
         var page = await shop.Browser.GetPageAsync($"/SalesReturns/Details/{returnId}");
         Assert.Contains("RET-T1", page);
         Assert.Contains("Steel Bolt", page);
+    }
+
+    // ---------- InvoiceService for the other modules ----------
+
+    private async Task<T> WithInvoiceServiceAsync<T>(Func<InvoiceService, Task<T>> call)
+    {
+        using var scope = app.Services.CreateScope();
+        return await call(scope.ServiceProvider.GetRequiredService<InvoiceService>());
+    }
+
+    private async Task<(Accounts.Account Account, long CustomerId, long ItemId)> CompanyAsync(string businessType)
+    {
+        var account = await Accounts.ActiveAsync(app, businessType);
+        var customerId = await app.ScalarAsync<long>(@"INSERT INTO Customers (CompanyId, CustomerCode, CustomerName, PaymentTerms)
+VALUES (@CompanyId, 'CUS-S', 'Service Customer', '7 Days'); SELECT CAST(SCOPE_IDENTITY() AS BIGINT)", account);
+        var itemId = await app.ScalarAsync<long>(@"INSERT INTO Items (CompanyId, SKU, ItemName, DefaultPrice) VALUES (@CompanyId, 'SKU-S', 'Service Fee', 40);
+SELECT CAST(SCOPE_IDENTITY() AS BIGINT)", account);
+        return (account, customerId, itemId);
+    }
+
+    private Task<string?> InvoiceSummaryAsync(long invoiceId) => app.ScalarAsync<string>(
+        "SELECT InvoiceNumber + '|' + CAST(GrandTotal AS NVARCHAR(20)) + '|' + CAST((SELECT COUNT(*) FROM InvoiceLines WHERE InvoiceId = @invoiceId) AS NVARCHAR(5)) FROM InvoiceHeaders WHERE InvoiceId = @invoiceId",
+        new { invoiceId });
+
+    [Fact]
+    public async Task A_healthcare_charge_opens_a_patient_invoice_and_an_adjustment_changes_its_total()
+    {
+        var (account, customerId, itemId) = await CompanyAsync("HEALTHCARE");
+        var patientId = await app.ScalarAsync<long>(@"INSERT INTO Patients (CompanyId, CustomerId, PatientCode, FirstName, LastName)
+VALUES (@CompanyId, @customerId, 'PAT-1', 'Ann', 'Lee'); SELECT CAST(SCOPE_IDENTITY() AS BIGINT)", new { account.CompanyId, customerId });
+
+        var invoiceId = await WithInvoiceServiceAsync(s => s.GenerateHealthcareInvoiceAsync(account.CompanyId, patientId, null, itemId, 2, 40m, account.UserId));
+        Assert.Equal(invoiceId, await WithInvoiceServiceAsync(s => s.GenerateHealthcareInvoiceAsync(account.CompanyId, patientId, null, itemId, 1, 40m, account.UserId)));
+        Assert.EndsWith("|120.00|2", await InvoiceSummaryAsync(invoiceId));
+
+        Assert.True(await WithInvoiceServiceAsync(s => s.AdjustHealthcareInvoiceAsync(account.CompanyId, patientId, 40m, 10m, account.UserId)));
+        Assert.Equal(90m, await app.ScalarAsync<decimal>("SELECT GrandTotal FROM InvoiceHeaders WHERE InvoiceId = @invoiceId", new { invoiceId }));
+    }
+
+    [Fact]
+    public async Task Student_fees_of_a_period_become_one_invoice()
+    {
+        var (account, customerId, itemId) = await CompanyAsync("EDUCATION");
+        var categoryId = await app.ScalarAsync<long>(@"INSERT INTO Categories (CompanyId, CategoryCode, CategoryName) VALUES (@CompanyId, 'CAT-F', 'Tuition');
+SELECT CAST(SCOPE_IDENTITY() AS BIGINT)", account);
+        await app.ExecuteAsync("UPDATE Items SET CategoryId = @categoryId WHERE ItemId = @itemId; UPDATE Customers SET CustomerCategory = 'PAYER' WHERE CustomerId = @customerId",
+            new { categoryId, itemId, customerId });
+        var admissionId = await app.ScalarAsync<long>(@"INSERT INTO Admissions (CompanyId, AdmissionNo, FirstName, LastName) VALUES (@CompanyId, 'ADM-1', 'Kim', 'Tan');
+SELECT CAST(SCOPE_IDENTITY() AS BIGINT)", account);
+        var studentId = await app.ScalarAsync<long>(@"INSERT INTO Students (CompanyId, CustomerId, StudentNo, AdmissionId) VALUES (@CompanyId, @customerId, 'STU-1', @admissionId);
+SELECT CAST(SCOPE_IDENTITY() AS BIGINT)", new { account.CompanyId, customerId, admissionId });
+        await app.ExecuteAsync(@"INSERT INTO StudentFeeInvoices (CompanyId, StudentId, BusinessPeriodId, FeeCategoryId, Amount, DueDate, BalanceAmount)
+VALUES (@CompanyId, @studentId, 1, @categoryId, 300, SYSUTCDATETIME(), 300)", new { account.CompanyId, studentId, categoryId });
+
+        var invoiceId = await WithInvoiceServiceAsync(s => s.GenerateInvoiceFromStudentFees(account.CompanyId, studentId, 1));
+        Assert.EndsWith("|300.00|1", await InvoiceSummaryAsync(invoiceId));
+        Assert.Equal(invoiceId, await app.ScalarAsync<long>("SELECT InvoiceId FROM StudentFeeInvoices WHERE StudentId = @studentId", new { studentId }));
+    }
+
+    [Fact]
+    public async Task An_approved_progress_billing_becomes_an_invoice()
+    {
+        var (account, customerId, itemId) = await CompanyAsync("CONSTRUCTION");
+        var billingId = await app.ScalarAsync<long>(@"INSERT INTO ProgressBillingHeaders (CompanyId, CustomerId, BillingNo, BillingDate, CurrencyCode, CurrentBillingAmount, TaxPercent, TaxAmount, Subtotal, GrandTotal, Status)
+VALUES (@CompanyId, @customerId, 'PB-1', SYSUTCDATETIME(), 'SGD', 500, 0, 0, 500, 500, 'APPROVED'); SELECT CAST(SCOPE_IDENTITY() AS BIGINT)", new { account.CompanyId, customerId });
+        await app.ExecuteAsync(@"INSERT INTO ProgressBillingLines (ProgressBillingId, LineNumber, ItemId, Description, UnitOfMeasure, CurrentQuantity, ContractRate, CurrentAmount)
+VALUES (@billingId, 1, @itemId, 'Foundation', 'LOT', 1, 500, 500)", new { billingId, itemId });
+
+        var invoiceId = await WithInvoiceServiceAsync(s => s.GenerateInvoiceFromProgressBillingAsync(account.CompanyId, billingId));
+        Assert.EndsWith("|500.00|1", await InvoiceSummaryAsync(invoiceId));
+        Assert.Equal(invoiceId, await app.ScalarAsync<long>("SELECT InvoiceId FROM ProgressBillingHeaders WHERE ProgressBillingId = @billingId", new { billingId }));
+    }
+
+    [Fact]
+    public async Task A_completed_job_schedule_becomes_an_invoice()
+    {
+        var (account, customerId, itemId) = await CompanyAsync("SERVICES");
+        var workOrderId = await app.ScalarAsync<long>(@"INSERT INTO WorkOrders (CompanyId, WorkOrderCode) VALUES (@CompanyId, 'WO-1');
+SELECT CAST(SCOPE_IDENTITY() AS BIGINT)", account);
+        var jobId = await app.ScalarAsync<long>(@"INSERT INTO JobSchedules (CompanyId, JobScheduleCode, WorkOrderId, CustomerId, ItemId, Status)
+VALUES (@CompanyId, 'JS-1', @workOrderId, @customerId, @itemId, 'COMPLETED'); SELECT CAST(SCOPE_IDENTITY() AS BIGINT)", new { account.CompanyId, workOrderId, customerId, itemId });
+
+        var invoiceId = await WithInvoiceServiceAsync(s => s.GenerateInvoiceFromJobScheduleAsync(account.CompanyId, jobId));
+        Assert.EndsWith("|40.00|1", await InvoiceSummaryAsync(invoiceId));
+        Assert.Equal(invoiceId, await app.ScalarAsync<long>("SELECT InvoiceId FROM JobSchedules WHERE JobScheduleId = @jobId", new { jobId }));
+    }
+
+    [Fact]
+    public async Task A_payment_for_one_invoice_is_recorded_in_the_callers_transaction()
+    {
+        var shop = await ShopAsync();
+        var invoiceId = await InvoiceAsync(shop);
+        using var scope = app.Services.CreateScope();
+        var payments = scope.ServiceProvider.GetRequiredService<CustomerPaymentService>();
+        await using var con = new Microsoft.Data.SqlClient.SqlConnection(app.ConnectionString);
+        await con.OpenAsync();
+        await using var tran = con.BeginTransaction();
+
+        var paymentId = await payments.CreatePaymentForInvoice(con, tran, shop.Account.CompanyId, shop.CustomerId, invoiceId, 50m, "CASH", "R-1", shop.Account.UserId);
+        tran.Commit();
+
+        Assert.Equal(invoiceId, await app.ScalarAsync<long>("SELECT InvoiceId FROM CustomerPaymentAllocations WHERE CustomerPaymentId = @paymentId", new { paymentId }));
+        Assert.Equal("PAID", await app.ScalarAsync<string>("SELECT PaymentStatus FROM InvoiceHeaders WHERE InvoiceId = @invoiceId", new { invoiceId }));
     }
 }
