@@ -684,4 +684,61 @@ VALUES (@CompanyId, 'JS-1', @workOrderId, @customerId, @itemId, 'COMPLETED'); SE
         Assert.Equal(invoiceId, await app.ScalarAsync<long>("SELECT InvoiceId FROM CustomerPaymentAllocations WHERE CustomerPaymentId = @paymentId", new { paymentId }));
         Assert.Equal("PAID", await app.ScalarAsync<string>("SELECT PaymentStatus FROM InvoiceHeaders WHERE InvoiceId = @invoiceId", new { invoiceId }));
     }
+
+    // ---------- Rules the jobs rest on ----------
+
+    [Fact]
+    public async Task The_quote_PDF_is_refused_while_a_line_has_no_price()
+    {
+        var shop = await ShopAsync();
+        var quoteId = await QuoteAsync(shop);
+        var response = await shop.Browser.Client.GetAsync($"/Quotes/Details?handler=Download&id={quoteId}");
+        Assert.Contains("Please enter unit price", await shop.Browser.FollowAsync(response));
+    }
+
+    [Fact]
+    public async Task An_unknown_public_quote_link_is_not_found()
+    {
+        var response = await app.NewBrowser().Client.GetAsync($"/q/{Guid.NewGuid():N}");
+        Assert.Equal(HttpStatusCode.NotFound, response.StatusCode);
+    }
+
+    [Fact]
+    public async Task An_order_with_a_paid_invoice_is_not_cancelled()
+    {
+        var shop = await ShopAsync();
+        await PaymentAsync(shop);
+        var orderId = await app.ScalarAsync<long>("SELECT MAX(OrderId) FROM OrderHeaders WHERE CompanyId = @CompanyId", shop.Account);
+        await app.ExecuteAsync("UPDATE OrderHeaders SET Status = 'CONFIRMED' WHERE OrderId = @orderId", new { orderId });
+
+        await shop.Browser.PostFormAsync("/Orders/Index", Form(), $"/Orders/Index?handler=Cancel&id={orderId}");
+        Assert.Equal("CONFIRMED", await app.ScalarAsync<string>("SELECT Status FROM OrderHeaders WHERE OrderId = @orderId", new { orderId }));
+    }
+
+    [Fact]
+    public async Task An_order_with_a_zero_price_line_is_not_confirmed()
+    {
+        var shop = await ShopAsync();
+        var orderId = await OrderAsync(shop, "NEW");
+        await app.ExecuteAsync("UPDATE OrderLines SET UnitPrice = 0 WHERE OrderId = @orderId", new { orderId });
+
+        var response = await shop.Browser.Client.GetAsync($"/Orders/Details?handler=ConfirmOrder&id={orderId}");
+        Assert.Contains("alert-danger", await shop.Browser.FollowAsync(response));
+        Assert.Equal("NEW", await app.ScalarAsync<string>("SELECT Status FROM OrderHeaders WHERE OrderId = @orderId", new { orderId }));
+    }
+
+    [Fact]
+    public async Task A_bank_transfer_without_a_reference_is_not_received()
+    {
+        var shop = await ShopAsync();
+        var invoiceId = await InvoiceAsync(shop);
+        await shop.Browser.Client.GetAsync($"/Invoices/Details?handler=Send&id={invoiceId}");
+        var receive = $"/Payments/Receive?customerId={shop.CustomerId}";
+
+        var response = await shop.Browser.PostFormAsync(receive, Form(("CustomerId", shop.CustomerId.ToString()),
+            ("PaymentDate", DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm")), ("PaymentMethod", "Bank Transfer"), ("ReferenceNumber", ""),
+            ("Invoices[0].InvoiceId", invoiceId.ToString()), ("Invoices[0].IsSelected", "true"), ("Invoices[0].PayAmount", "20"), ("Invoices[0].Balance", "50")));
+        Assert.Contains("Reference number is required", await response.Content.ReadAsStringAsync());
+        Assert.Equal(0, await app.ScalarAsync<int>("SELECT COUNT(*) FROM CustomerPaymentAllocations WHERE InvoiceId = @invoiceId", new { invoiceId }));
+    }
 }
