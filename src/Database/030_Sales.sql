@@ -356,17 +356,3 @@ CREATE TABLE ProgressBillingHeaders
     IsDeleted             BIT NOT NULL DEFAULT 0
 );
 GO
-
-CREATE TABLE ProgressBillingLines
-(
-    ProgressBillingLineId  BIGINT IDENTITY(1,1) NOT NULL PRIMARY KEY,
-    ProgressBillingId      BIGINT NOT NULL,
-    LineNumber             INT NOT NULL,
-    ItemId                 BIGINT NULL,
-    Description            NVARCHAR(500) NULL,
-    UnitOfMeasure          NVARCHAR(20) NULL,
-    CurrentQuantity        DECIMAL(18,2) NOT NULL DEFAULT 0,
-    ContractRate           DECIMAL(18,2) NOT NULL DEFAULT 0,
-    CurrentAmount          DECIMAL(18,2) NOT NULL DEFAULT 0
-);
-GO

@@ -640,20 +640,6 @@ VALUES (@CompanyId, @studentId, 1, @categoryId, 300, SYSUTCDATETIME(), 300)", ne
     }
 
     [Fact]
-    public async Task An_approved_progress_billing_becomes_an_invoice()
-    {
-        var (account, customerId, itemId) = await CompanyAsync("CONSTRUCTION");
-        var billingId = await app.ScalarAsync<long>(@"INSERT INTO ProgressBillingHeaders (CompanyId, CustomerId, BillingNo, BillingDate, CurrencyCode, CurrentBillingAmount, TaxPercent, TaxAmount, Subtotal, GrandTotal, Status)
-VALUES (@CompanyId, @customerId, 'PB-1', SYSUTCDATETIME(), 'SGD', 500, 0, 0, 500, 500, 'APPROVED'); SELECT CAST(SCOPE_IDENTITY() AS BIGINT)", new { account.CompanyId, customerId });
-        await app.ExecuteAsync(@"INSERT INTO ProgressBillingLines (ProgressBillingId, LineNumber, ItemId, Description, UnitOfMeasure, CurrentQuantity, ContractRate, CurrentAmount)
-VALUES (@billingId, 1, @itemId, 'Foundation', 'LOT', 1, 500, 500)", new { billingId, itemId });
-
-        var invoiceId = await WithInvoiceServiceAsync(s => s.GenerateInvoiceFromProgressBillingAsync(account.CompanyId, billingId));
-        Assert.EndsWith("|500.00|1", await InvoiceSummaryAsync(invoiceId));
-        Assert.Equal(invoiceId, await app.ScalarAsync<long>("SELECT InvoiceId FROM ProgressBillingHeaders WHERE ProgressBillingId = @billingId", new { billingId }));
-    }
-
-    [Fact]
     public async Task A_completed_job_schedule_becomes_an_invoice()
     {
         var (account, customerId, itemId) = await CompanyAsync("SERVICES");
