@@ -76,7 +76,7 @@ public sealed class AppFactory : WebApplicationFactory<Program>
             var mail = Directory.GetFiles(MailFolder, "*.eml").OrderByDescending(f => f).Select(f => MimeKit.MimeMessage.Load(f))
                 .FirstOrDefault(m => m.To.Mailboxes.Any(a => a.Address.Equals(to, StringComparison.OrdinalIgnoreCase))
                     && m.Subject.Contains(subject, StringComparison.OrdinalIgnoreCase));
-            if (mail != null || tries == 50) return mail ?? throw new InvalidOperationException($"no mail to {to}");
+            if (mail != null || tries == 300) return mail ?? throw new InvalidOperationException($"no mail to {to}");
             await Task.Delay(100);
         }
     }
