@@ -5,3 +5,5 @@ using Microsoft.AspNetCore.Razor.Hosting;
 
 // Issue 6: the item barcode label (route template "{id:long}" is read from the class's own RazorCompiledItemMetadata).
 [assembly: RazorCompiledItem(typeof(TalriVan.Pages.Items.Pages_Items_PrintBarcode), "mvc.1.0.razor-page", "/Pages/Items/PrintBarcode.cshtml")]
+// Issue 9: the POS sale and return screen (its page model is Pages/POS/IndexModel.cs).
+[assembly: RazorCompiledItem(typeof(TalriVan.Pages.POS.Pages_POS_Index), "mvc.1.0.razor-page", "/Pages/POS/Index.cshtml")]

@@ -14,7 +14,7 @@ namespace TalriVan.Pages.Retail
     {
         private readonly IConfiguration _config;
 
-        private readonly Services.PermissionService _permissionService;
+        private readonly TalriVan.Services.PermissionService _permissionService;
 
         public List<TopItemVM> TopItems { get; set; }
         = new();
@@ -24,7 +24,7 @@ namespace TalriVan.Pages.Retail
 
         public DashboardModel(
             IConfiguration config,
-            Services.PermissionService permissionService)
+            TalriVan.Services.PermissionService permissionService)
         {
             _config = config;
 
