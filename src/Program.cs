@@ -50,6 +50,9 @@ builder.Services.AddScoped<RFQService>();
 builder.Services.AddScoped<RFQPdfService>();
 builder.Services.AddScoped<CustomerPaymentService>();
 builder.Services.AddScoped<PaymentPdfService>();
+builder.Services.AddScoped<IPOSService, POSService>();
+builder.Services.AddScoped<POSReceiptPdfService>();
+builder.Services.AddScoped<WholesaleInvoiceService>();
 builder.Services.AddHttpClient<AuthorizationService>();
 builder.Services.AddHttpClient<OpenAIService>();
 
