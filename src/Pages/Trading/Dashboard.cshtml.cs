@@ -471,7 +471,8 @@ WHERE CompanyId = @CompanyId
         // A recursive CTE builds one row for every date from @StartDate to @EndDate. The invoice
         // filters sit in the LEFT JOIN's ON clause rather than in a WHERE, so a day with no sales
         // still appears, with 0 for both Sales and GrossProfit. MAXRECURSION 366 raises SQL
-        // Server's default limit of 100 levels, and the 30-day window stays well under it.
+        // Server's default limit of 100 levels, and the 30-day window stays well under it. Sales sums
+        // each invoice once in a subquery, since the line join repeats the header once per line.
         DailySales =
     (
         await con.QueryAsync<DailySalesPoint>(
@@ -495,7 +496,9 @@ SELECT
     D.SalesDate,
 
     ISNULL(
-        SUM(IH.GrandTotal),
+        (SELECT SUM(H.GrandTotal) FROM InvoiceHeaders H
+         WHERE H.InvoiceDate >= D.SalesDate AND H.InvoiceDate < DATEADD(DAY, 1, D.SalesDate)
+           AND H.CompanyId = @CompanyId AND H.Status <> 'DRAFT' AND H.Status <> 'CANCELLED'),
         0
     ) AS Sales,
 

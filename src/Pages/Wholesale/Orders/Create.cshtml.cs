@@ -189,6 +189,20 @@ AND CompanyId = @CompanyId",
                 return RedirectToPage("/AccessDenied");
 
 
+            await LoadListsAsync(true);
+
+            Lines = new()
+            {
+                new WholesaleOrderLineVM()
+            };
+
+            return Page();
+        }
+
+        // The drop-downs and items of the form: loaded for the form and again when a post re-renders it
+        // (defaultCustomer preselects the walk-in customer on a new form only).
+        private async Task LoadListsAsync(bool defaultCustomer)
+        {
             using var con = new SqlConnection(Connection);
 
             var customers =
@@ -214,7 +228,7 @@ ORDER BY
         "Walk-In Customer",
         StringComparison.OrdinalIgnoreCase));
 
-            if (walkIn != null)
+            if (defaultCustomer && walkIn != null)
                 CustomerId = long.Parse(walkIn.Value);
 
             var whs = await con.QueryAsync<SelectListItem>(@"
@@ -265,13 +279,6 @@ WHERE CO.CompanyId = @CompanyId",
         new { CompanyId });
 
             Items = items.ToList();
-
-            Lines = new()
-            {
-                new WholesaleOrderLineVM()
-            };
-
-            return Page();
         }
 
         public async Task<IActionResult> OnPostAsync()
@@ -286,6 +293,8 @@ WHERE CO.CompanyId = @CompanyId",
             Console.WriteLine("Lines Count = " + Lines.Count);
 
             using var con = new SqlConnection(Connection);
+
+            await LoadListsAsync(false);
 
             if (CustomerId == 0)
             {
