@@ -40,3 +40,7 @@ ALTER TABLE POSReturnHeaders ADD CreatedBy BIGINT NULL;
 GO
 ALTER TABLE POSReturnLines ADD InvoiceLineId BIGINT NULL;
 GO
+
+-- Customer payments: the note the POS writes on the automatic payment of a walk-in sale.
+ALTER TABLE CustomerPayments ADD Notes NVARCHAR(1000) NULL;
+GO

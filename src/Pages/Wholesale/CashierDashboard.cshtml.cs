@@ -110,9 +110,9 @@ FROM CustomerPaymentAllocations CPA
 INNER JOIN InvoiceHeaders IH
     ON CPA.InvoiceId = IH.InvoiceId
 WHERE IH.CompanyId = @CompanyId
-ORDER BY CPA.AllocationId DESC";
+ORDER BY CPA.CustomerPaymentAllocationId DESC";
 
-        // Returns the ten newest allocations by AllocationId, from any date. Each row is one
+        // Returns the ten newest allocations by CustomerPaymentAllocationId, from any date. Each row is one
         // allocation, so an invoice paid in parts can appear more than once.
         var recent =
             await conn.QueryAsync<RecentPaymentVM>(
