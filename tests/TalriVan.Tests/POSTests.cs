@@ -372,4 +372,89 @@ VALUES (@CompanyId, @category, 'SKU-1', '12345678', 'Green Tea', 10, 6, 10, 1); 
         Assert.Contains("id=\"todaySales\">SGD 20.00<", page);
         Assert.Contains(">20.00</div>", page.Split("daily-row").Last());
     }
+    // ---- Rules and error paths ----
+
+    [Fact]
+    public async Task Api_needs_a_signed_in_company_and_keeps_to_it()
+    {
+        var shop = await ShopAsync("RETAIL");
+        var anonymous = await app.NewBrowser().Client.GetAsync("/api/pos/items/all");
+        Assert.NotEqual(HttpStatusCode.OK, anonymous.StatusCode);
+        var other = await ShopAsync("RETAIL");
+        Assert.Equal(HttpStatusCode.NotFound, (await other.Browser.Client.GetAsync($"/api/pos/item/{shop.ItemId}")).StatusCode);
+        Assert.Empty((await GetJsonAsync(other, "/api/pos/items/search?term=12345678")).EnumerateArray().Where(i => i.GetProperty("ItemId").GetInt64() == shop.ItemId));
+    }
+
+    [Fact]
+    public async Task Sale_is_refused_for_an_empty_cart_short_stock_or_no_walk_in_customer()
+    {
+        var shop = await ShopAsync("RETAIL");
+        var empty = await shop.Browser.Client.PostAsJsonAsync("/api/pos/create", new { PaymentMethodId = 1, Items = Array.Empty<object>() });
+        Assert.Equal(HttpStatusCode.BadRequest, empty.StatusCode);
+        var tooMany = await shop.Browser.Client.PostAsJsonAsync("/api/pos/create", Cart(shop, 21));
+        Assert.Equal(HttpStatusCode.BadRequest, tooMany.StatusCode);
+        Assert.Contains("Insufficient stock", await tooMany.Content.ReadAsStringAsync());
+        Assert.Equal(20m, await app.ScalarAsync<decimal>("SELECT AvailableQty FROM InventoryStocks WHERE ItemId = @ItemId", shop));
+        Assert.Equal(0, await app.ScalarAsync<int>("SELECT COUNT(*) FROM InvoiceHeaders WHERE CompanyId = @CompanyId", shop.Account));
+
+        await app.ExecuteAsync("UPDATE Customers SET Status = 'INACTIVE' WHERE CustomerId = @WalkInId", shop);
+        var noWalkIn = await shop.Browser.Client.PostAsJsonAsync("/api/pos/create", Cart(shop, 1));
+        Assert.Equal("Walk-In Customer not configured.", await noWalkIn.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
+    public async Task Return_cannot_exceed_the_quantity_sold()
+    {
+        var shop = await ShopAsync("RETAIL");
+        var (invoiceId, _) = await SaleAsync(shop, 2);
+        var lineId = await app.ScalarAsync<long>("SELECT InvoiceLineId FROM InvoiceLines WHERE InvoiceId = @invoiceId", new { invoiceId });
+        var response = await shop.Browser.Client.PostAsJsonAsync("/api/pos/return", new
+        {
+            InvoiceId = invoiceId,
+            Items = new[] { new { InvoiceLineId = lineId, ItemId = shop.ItemId, Qty = 3m, UnitPrice = 10m, TaxPercent = 10m, DiscountPercent = 0m } },
+        });
+        Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
+        Assert.Equal("Return quantity exceeds sold quantity.", await response.Content.ReadAsStringAsync());
+        Assert.Equal(0, await app.ScalarAsync<int>("SELECT COUNT(*) FROM POSReturnHeaders WHERE InvoiceId = @invoiceId", new { invoiceId }));
+        Assert.Equal(0m, await app.ScalarAsync<decimal>("SELECT ReturnedQty FROM InvoiceLines WHERE InvoiceLineId = @lineId", new { lineId }));
+    }
+
+    [Fact]
+    public async Task Wholesale_order_refused_for_short_stock_keeps_its_form_filled()
+    {
+        var shop = await ShopAsync("WHOLESALER");
+        var response = await shop.Browser.PostFormAsync("/Wholesale/Orders/Create", Form(("CustomerId", shop.CustomerId.ToString()),
+            ("SalesPerson", "Sam"), ("DeliveryDate", DateTime.Today.AddDays(2).ToString("yyyy-MM-dd")),
+            ("Lines[0].ItemId", shop.ItemId.ToString()), ("Lines[0].ItemName", "Green Tea"), ("Lines[0].WarehouseId", shop.WarehouseId.ToString()),
+            ("Lines[0].Quantity", "25"), ("Lines[0].UnitPrice", "9.50")));
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        var page = await response.Content.ReadAsStringAsync();
+        Assert.Contains("Green Tea: insufficient stock in selected warehouse.", page);
+        Assert.Contains($"<option selected=\"selected\" value=\"{shop.CustomerId}\">Acme Trading</option>", page);
+        Assert.Contains("Main Store", page);
+        Assert.Equal(0, await app.ScalarAsync<int>("SELECT COUNT(*) FROM OrderHeaders WHERE CompanyId = @CompanyId", shop.Account));
+    }
+
+    [Fact]
+    public async Task Wholesale_delivery_cannot_exceed_the_pending_quantity()
+    {
+        var shop = await ShopAsync("WHOLESALER");
+        var orderId = await WholesaleOrderAsync(shop);
+        var lineId = await app.ScalarAsync<long>("SELECT OrderLineId FROM OrderLines WHERE OrderId = @orderId", new { orderId });
+        var response = await shop.Browser.PostFormAsync($"/Wholesale/Orders/Deliver?id={orderId}",
+            Form(("Order.OrderId", orderId.ToString()), ("Lines[0].OrderLineId", lineId.ToString()), ("Lines[0].DeliverQty", "6")));
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        Assert.Contains("Delivery quantity cannot exceed pending quantity (5.00).", await response.Content.ReadAsStringAsync());
+        Assert.Equal(0m, await app.ScalarAsync<decimal>("SELECT DeliveredQty FROM OrderLines WHERE OrderLineId = @lineId", new { lineId }));
+    }
+
+    [Fact]
+    public async Task Wholesale_order_of_another_company_is_not_found()
+    {
+        var shop = await ShopAsync("WHOLESALER");
+        var orderId = await WholesaleOrderAsync(shop);
+        var other = await ShopAsync("WHOLESALER");
+        Assert.Equal(HttpStatusCode.NotFound, (await other.Browser.Client.GetAsync($"/Wholesale/Orders/Details?id={orderId}")).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await other.Browser.Client.GetAsync($"/Wholesale/Orders/Deliver?id={orderId}")).StatusCode);
+    }
 }
