@@ -1,0 +1,8 @@
+namespace TalriVan.Models.Restaurant
+{
+    public class RestaurantWaiterVM
+    {
+        public long UserId { get; set; }
+        public string FullName { get; set; } = "";
+    }
+}
