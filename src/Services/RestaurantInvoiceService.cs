@@ -21,12 +21,17 @@ public class RestaurantInvoiceService
     /// </summary>
     public async Task<long> GenerateInvoiceFromPOS(
         long companyId,
-        long posId)
+        long posId,
+        SqlConnection? callerCon = null,
+        SqlTransaction? tran = null)
     {
-        // Disposal closes the connection on every return path, including the early ones.
-        using var con = new SqlConnection(_cs);
+        // Writes through the caller's connection and transaction when given (the payment holds the
+        // ticket row in its own transaction); otherwise opens its own connection, which disposal
+        // closes on every return path, including the early ones.
+        using var own = callerCon == null ? new SqlConnection(_cs) : null;
+        var con = callerCon ?? own!;
 
-        await con.OpenAsync();
+        if (own != null) await own.OpenAsync();
 
         // ---------------------------------------------------------
         // GET POS HEADER
@@ -59,7 +64,8 @@ AND CompanyId = @CompanyId
             {
                 POSId = posId,
                 CompanyId = companyId
-            }
+            },
+            tran
         );
 
 
@@ -93,7 +99,8 @@ AND CompanyId = @CompanyId
             {
                 POSId = posId,
                 CompanyId = companyId
-            }
+            },
+            tran
         );
 
 
@@ -112,7 +119,7 @@ AND CompanyId = @CompanyId
 
             await con.ExecuteScalarAsync<int>(
 
-                "SELECT NEXT VALUE FOR Seq_INVOICE"
+                "SELECT NEXT VALUE FOR Seq_INVOICE", transaction: tran
             );
 
 
@@ -150,7 +157,8 @@ WHERE
             new
             {
                 CompanyId = companyId
-            }
+            },
+            tran
         );
 
 
@@ -188,7 +196,8 @@ AND CustomerName = 'Walk-in Customer'
                 new
                 {
                     CompanyId = companyId
-                }
+                },
+                tran
             );
 
 
@@ -274,7 +283,8 @@ VALUES
                     (decimal)pos.GrandTotal,
 
                 PaymentStatus = "UNPAID"
-            }
+            },
+            tran
         );
 
         // ---------------------------------------------------------
@@ -325,7 +335,8 @@ WHERE
             {
                 InvoiceId = invoiceId,
                 POSId = posId
-            }
+            },
+            tran
         );
 
         // ---------------------------------------------------------

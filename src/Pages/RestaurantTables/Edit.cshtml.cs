@@ -190,6 +190,7 @@ AND IsActive = 1",
                 @"
 UPDATE RestaurantTables
 SET
+     TableNumber = @TableNumber,
      Capacity = @Capacity,
     Status = @Status,
     IsActive = @IsActive

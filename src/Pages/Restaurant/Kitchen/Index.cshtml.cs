@@ -265,6 +265,12 @@ WHERE
             return RedirectToPage();
         }
 
+        // Moves the ticket with its dining order, as every other transition does.
+        await con.ExecuteAsync(
+            "UPDATE POSHeaders SET Status = 'COOKING' WHERE POSId = @POSId AND CompanyId = @CompanyId",
+            new { POSId = posId, CompanyId = companyId.Value },
+            transaction: transaction);
+
         await transaction.CommitAsync();
 
         // The transaction is already committed here, so the chef name is read on a separate

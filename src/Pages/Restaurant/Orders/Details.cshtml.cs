@@ -77,7 +77,7 @@ RT.TableNumber,
 
 DO.GuestCount,
 
-DO.WaiterName,
+U.FullName AS WaiterName,
 
 DO.OrderType,
 
@@ -98,6 +98,8 @@ ON PH.DiningOrderId=DO.DiningOrderId
 
 LEFT JOIN RestaurantTables RT
 ON DO.TableId=RT.TableId
+LEFT JOIN Users U
+ON DO.WaiterUserId=U.UserId
 
 WHERE
 

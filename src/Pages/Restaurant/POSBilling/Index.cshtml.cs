@@ -179,7 +179,7 @@ WHERE
                 });
 
             if (table == null)
-                return RedirectToPage("/Restaurant/Tables");
+                return RedirectToPage("/Restaurant/Tables/Index");
 
             TableId = (long)table.TableId;
             TableNumber = (string)table.TableNumber;

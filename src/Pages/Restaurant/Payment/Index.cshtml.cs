@@ -38,6 +38,8 @@ namespace TalriVan.Pages.Restaurant.Payment
         [BindProperty(SupportsGet = true)]
         public long POSId { get; set; }
 
+        // Posted back by the form: the payment's reference.
+        [BindProperty]
         public string POSNumber { get; set; } = "";
         public long TableId { get; set; }
         public string TableNumber { get; set; } = "";
@@ -294,7 +296,7 @@ AND CompanyId=@CompanyId
                     await _restaurantInvoiceService
                         .GenerateInvoiceFromPOS(
                             companyId!.Value,
-                            POSId);
+                            POSId, con, tran);
 
                 // Fetch CustomerId from generated invoice
                 long customerId = await con.ExecuteScalarAsync<long>(
