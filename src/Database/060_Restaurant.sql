@@ -79,8 +79,3 @@ GO
 -- The ticket an invoice was made from (RestaurantInvoiceService).
 ALTER TABLE InvoiceHeaders ADD POSId BIGINT NULL;
 GO
-
--- RestaurantInvoiceService saves a ticket's invoice without a customer when the company has no
--- 'Walk-in Customer' (the sales lists show such invoices as Walk-In Customer).
-ALTER TABLE InvoiceHeaders ALTER COLUMN CustomerId BIGINT NULL;
-GO
