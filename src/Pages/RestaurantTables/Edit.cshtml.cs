@@ -11,7 +11,7 @@ using System.Data;
 namespace TalriVan.Pages.RestaurantTables
 {
     /// <summary>
-    /// Edits capacity, status and the active flag of one table in the session company. GET and POST
+    /// Edits number, capacity, status and the active flag of one table in the session company. GET and POST
     /// both require MASTERS_EDIT.
     /// </summary>
     public class EditModel : PageModel
@@ -184,7 +184,7 @@ AND IsActive = 1",
                 return Page();
             }
 
-            // The UPDATE writes only Capacity, Status and IsActive. It is also limited by
+            // The UPDATE writes TableNumber, Capacity, Status and IsActive. It is also limited by
             // CompanyId, so it cannot touch another company's row.
             await con.ExecuteAsync(
                 @"

@@ -32,7 +32,7 @@ namespace TalriVan.Pages.Restaurant.Payment
         }
 
         /// <summary>
-        /// The order key is bound on both GET and POST. On POST, only this and the two payment
+        /// The order key is bound on both GET and POST. On POST, only this, the ticket number and the two payment
         /// fields come from the form.
         /// </summary>
         [BindProperty(SupportsGet = true)]
