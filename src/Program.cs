@@ -53,6 +53,7 @@ builder.Services.AddScoped<PaymentPdfService>();
 builder.Services.AddScoped<IPOSService, POSService>();
 builder.Services.AddScoped<POSReceiptPdfService>();
 builder.Services.AddScoped<WholesaleInvoiceService>();
+builder.Services.AddScoped<RestaurantInvoiceService>();
 builder.Services.AddHttpClient<AuthorizationService>();
 builder.Services.AddHttpClient<OpenAIService>();
 
