@@ -5,3 +5,7 @@ using Microsoft.AspNetCore.Razor.Hosting;
 
 // Issue 6: the item barcode label (route template "{id:long}" is read from the class's own RazorCompiledItemMetadata).
 [assembly: RazorCompiledItem(typeof(TalriVan.Pages.Items.Pages_Items_PrintBarcode), "mvc.1.0.razor-page", "/Pages/Items/PrintBarcode.cshtml")]
+
+// Issue 13: the field-services dashboard and the service request details page (route template "{id:int}").
+[assembly: RazorCompiledItem(typeof(TalriVan.Pages.Services.Pages_Services_Dashboard), "mvc.1.0.razor-page", "/Pages/Services/Dashboard.cshtml")]
+[assembly: RazorCompiledItem(typeof(TalriVan.Pages.Services.ServiceRequests.Pages_Services_ServiceRequests_Details), "mvc.1.0.razor-page", "/Pages/Services/ServiceRequests/Details.cshtml")]

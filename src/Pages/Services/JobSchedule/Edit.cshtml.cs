@@ -177,7 +177,7 @@ namespace TalriVan.Pages.Services.JobSchedule
                 return RedirectToPage("/Login");
             }
 
-            // Both times are compared as entered, before conversion, so they share the company
+            // Both times are compared as entered, so they share the company
             // time zone. An end equal to the start is rejected, and a missing end is allowed.
             if (JobSchedule.ScheduledEnd.HasValue &&
                 JobSchedule.ScheduledEnd.Value <= JobSchedule.ScheduledStart)
@@ -255,12 +255,6 @@ namespace TalriVan.Pages.Services.JobSchedule
                     _config.GetConnectionString("B2BDB"));
 
             await con.OpenAsync();
-
-            // The time zone id comes from the session and falls back to "UTC".
-            // FindSystemTimeZoneById throws for an id the host does not know. That throw happens
-            // before the transaction begins and outside the try below.
-            string companyTimeZoneId = HttpContext.Session.GetString("TimeZoneId") ?? "UTC";
-            TimeZoneInfo companyTimeZone = TimeZoneInfo.FindSystemTimeZoneById(companyTimeZoneId);
 
             using SqlTransaction tran = con.BeginTransaction();
 
@@ -397,9 +391,8 @@ INNER JOIN dbo.WorkOrders wo
 
                 // Only the technician, times, notes, priority, description and status are written.
                 // Posted WorkOrderId, CustomerId, ItemId, InvoiceId and display names are never
-                // saved. Form times are taken as the company's wall-clock time. SpecifyKind
-                // Unspecified makes ConvertTimeToUtc use companyTimeZone rather than the value's
-                // Kind, so 09:00 in a zone at UTC+3 is stored as 06:00. A null Description is
+                // saved. Form times are the company's wall-clock time and are stored as entered,
+                // as Create stores them and the page and reports read them. A null Description is
                 // stored as an empty string, while CompletionNotes keeps null.
                 await con.ExecuteAsync(
                     @"
@@ -453,20 +446,10 @@ INNER JOIN dbo.WorkOrders wo
                             JobSchedule.TechnicianId,
 
                         ScheduledStart =
-                            TimeZoneInfo.ConvertTimeToUtc(
-                                DateTime.SpecifyKind(
-                                    JobSchedule.ScheduledStart,
-                                    DateTimeKind.Unspecified),
-                                companyTimeZone),
+                            JobSchedule.ScheduledStart,
 
                         ScheduledEnd =
-                            JobSchedule.ScheduledEnd.HasValue
-                                ? TimeZoneInfo.ConvertTimeToUtc(
-                                    DateTime.SpecifyKind(
-                                        JobSchedule.ScheduledEnd.Value,
-                                        DateTimeKind.Unspecified),
-                                    companyTimeZone)
-                                : (DateTime?)null,
+                            JobSchedule.ScheduledEnd,
 
                         ActualStart =
                             actualStart,

@@ -172,6 +172,8 @@ t.FullName AS TechnicianName,
 
     js.InvoiceId,
 
+    ih.GrandTotal AS InvoiceAmount,
+
     CASE
         WHEN js.ActualStart IS NOT NULL
          AND js.CompletedAt IS NOT NULL
@@ -225,6 +227,10 @@ LEFT JOIN dbo.Users t
     AND t.CompanyId = js.CompanyId
     AND t.Role = 'TECHNICIAN'
     AND t.Status = 'ACTIVE'
+
+LEFT JOIN dbo.InvoiceHeaders ih
+    ON ih.InvoiceId = js.InvoiceId
+   AND ih.CompanyId = js.CompanyId
 
 WHERE js.CompanyId = @CompanyId
 
