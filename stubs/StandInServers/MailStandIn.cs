@@ -51,7 +51,9 @@ public sealed class MailStandIn
             ReadOnlySequence<byte> buffer, CancellationToken cancellationToken)
         {
             var name = $"{DateTime.UtcNow:yyyyMMddHHmmssfff}-{Interlocked.Increment(ref _count):D5}.eml";
-            await File.WriteAllBytesAsync(Path.Combine(folder, name), buffer.ToArray(), cancellationToken);
+            // Written under another name first and then renamed, so a reader never sees half a message.
+            await File.WriteAllBytesAsync(Path.Combine(folder, name + ".part"), buffer.ToArray(), cancellationToken);
+            File.Move(Path.Combine(folder, name + ".part"), Path.Combine(folder, name));
             return SmtpResponse.Ok;
         }
     }

@@ -293,4 +293,102 @@ public class ServicesTests(AppFactory app)
         Assert.Contains("<h5 id=\"totalRevenue\">220.00</h5>", page);
         Assert.Contains($"\"Label\":\"Tech {s.Tag}\",\"Value\":220", page);
     }
+
+    // ---------------------------------------------------------------- rules and error paths
+
+    [Fact]
+    public async Task A_cancelled_service_request_cannot_be_reopened()
+    {
+        var s = await ShopAsync();
+        var id = await RequestAsync(s);
+        await app.ExecuteAsync("UPDATE ServiceRequests SET Status = 'CANCELLED' WHERE ServiceRequestId = @id", new { id });
+        var details = $"/Services/ServiceRequests/Details/{id}";
+
+        var response = await s.Browser.PostFormAsync(details, Form(
+            ("Input.ServiceRequestId", id.ToString()), ("Input.CustomerId", s.CustomerId.ToString()), ("Input.RequestDate", "2026-12-01T09:30"),
+            ("Input.Priority", "LOW"), ("Input.Status", "NEW"), ("Input.ProblemDescription", "Reopen please")));
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        Assert.Contains("A cancelled Service Request cannot be reopened.", await response.Content.ReadAsStringAsync());
+        Assert.Equal("CANCELLED", await app.ScalarAsync<string>("SELECT Status FROM ServiceRequests WHERE ServiceRequestId = @id", new { id }));
+    }
+
+    [Fact]
+    public async Task A_work_order_is_completed_only_through_its_job_schedule()
+    {
+        var s = await ShopAsync();
+        var requestId = await RequestAsync(s);
+        var workOrderId = await WorkOrderAsync(s, requestId);
+        var edit = $"/Services/WorkOrders/Edit/{workOrderId}";
+
+        var response = await s.Browser.PostFormAsync(edit, Form(
+            ("WorkOrder.WorkOrderId", workOrderId.ToString()), ("WorkOrder.ServiceRequestId", requestId.ToString()),
+            ("WorkOrder.TechnicianId", s.TechnicianId.ToString()), ("WorkOrder.WorkOrderDate", "2026-12-03T10:00"),
+            ("WorkOrder.Priority", "LOW"), ("WorkOrder.Status", "COMPLETED"), ("WorkOrder.Description", "Done")));
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        Assert.Contains("Work Order can be completed only from Job Schedule.", await response.Content.ReadAsStringAsync());
+        Assert.Equal("OPEN", await app.ScalarAsync<string>("SELECT Status FROM WorkOrders WHERE WorkOrderId = @workOrderId", new { workOrderId }));
+    }
+
+    [Fact]
+    public async Task A_work_order_has_one_active_job_schedule_at_a_time()
+    {
+        var s = await ShopAsync();
+        var workOrderId = await WorkOrderAsync(s, await RequestAsync(s));
+        await JobAsync(s, workOrderId);
+
+        var response = await s.Browser.PostFormAsync("/Services/JobSchedule/Create", Form(
+            ("JobSchedule.WorkOrderId", workOrderId.ToString()), ("JobSchedule.ScheduledStart", "2026-12-10T09:00"), ("JobSchedule.Priority", "LOW")));
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        Assert.Contains("This Work Order already has an active Job Schedule.", await response.Content.ReadAsStringAsync());
+        Assert.Equal(1, await app.ScalarAsync<int>("SELECT COUNT(*) FROM JobSchedules WHERE WorkOrderId = @workOrderId", new { workOrderId }));
+    }
+
+    [Fact]
+    public async Task Saving_a_job_keeps_its_schedule_as_entered()
+    {
+        var s = await ShopAsync();
+        await app.ExecuteAsync("UPDATE Companies SET TimeZoneId = 'Asia/Singapore' WHERE CompanyId = @CompanyId", s.Account);
+        var browser = app.NewBrowser();
+        await Accounts.LogInAsync(browser, s.Account.Email);
+        s = s with { Browser = browser };
+        var jobId = await JobAsync(s, await WorkOrderAsync(s, await RequestAsync(s)));
+
+        await s.Browser.FollowAsync(await EditJobAsync(s, jobId, "SCHEDULED", "T14:00", "T16:00"));
+        await s.Browser.FollowAsync(await EditJobAsync(s, jobId, "SCHEDULED", "T14:00", "T16:00"));
+        Assert.Equal(DateTime.Today.AddHours(14), await app.ScalarAsync<DateTime>("SELECT ScheduledStart FROM JobSchedules WHERE JobScheduleId = @jobId", new { jobId }));
+        Assert.Contains(DateTime.Today.ToString("yyyy-MM-dd") + "T14:00", await s.Browser.GetPageAsync($"/Services/JobSchedule/Edit?id={jobId}"));
+    }
+
+    [Fact]
+    public async Task Cancelling_a_job_cancels_its_work_order_and_request_and_locks_it()
+    {
+        var s = await ShopAsync();
+        var requestId = await RequestAsync(s);
+        var workOrderId = await WorkOrderAsync(s, requestId);
+        var jobId = await JobAsync(s, workOrderId);
+
+        Assert.Contains("cancelled successfully", await s.Browser.FollowAsync(await EditJobAsync(s, jobId, "CANCELLED")));
+        Assert.Equal("CANCELLED", await app.ScalarAsync<string>("SELECT Status FROM WorkOrders WHERE WorkOrderId = @workOrderId", new { workOrderId }));
+        Assert.Equal("CANCELLED", await app.ScalarAsync<string>("SELECT Status FROM ServiceRequests WHERE ServiceRequestId = @requestId", new { requestId }));
+
+        var again = await s.Browser.FollowAsync(await EditJobAsync(s, jobId, "SCHEDULED"));
+        Assert.Contains("A cancelled Job Schedule cannot be edited.", again);
+        Assert.DoesNotContain("Save Job Schedule", again);
+        Assert.Equal("CANCELLED", await app.ScalarAsync<string>("SELECT Status FROM JobSchedules WHERE JobScheduleId = @jobId", new { jobId }));
+    }
+
+    [Fact]
+    public async Task An_invoice_is_made_once_and_only_for_a_completed_job()
+    {
+        var s = await ShopAsync();
+        var scheduled = await JobAsync(s, await WorkOrderAsync(s, await RequestAsync(s)));
+        var edit = $"/Services/JobSchedule/Edit?id={scheduled}";
+        var refused = await s.Browser.PostFormAsync(edit, Form(("id", scheduled.ToString())), $"{edit}&handler=GenerateInvoice");
+        Assert.Contains("Invoice can only be generated for a completed Job Schedule.", await s.Browser.FollowAsync(refused));
+
+        var (_, _, completed) = await CompletedJobAsync(s);
+        var first = await InvoiceAsync(s, completed);
+        Assert.Equal(first, await InvoiceAsync(s, completed));
+        Assert.Equal(1, await app.ScalarAsync<int>("SELECT COUNT(*) FROM InvoiceHeaders WHERE CompanyId = @CompanyId", s.Account));
+    }
 }
