@@ -51,9 +51,10 @@ public sealed class MailStandIn
             ReadOnlySequence<byte> buffer, CancellationToken cancellationToken)
         {
             var name = $"{DateTime.UtcNow:yyyyMMddHHmmssfff}-{Interlocked.Increment(ref _count):D5}.eml";
-            // Written under another name first and then renamed, so a reader never sees half a message.
-            await File.WriteAllBytesAsync(Path.Combine(folder, name + ".part"), buffer.ToArray(), cancellationToken);
-            File.Move(Path.Combine(folder, name + ".part"), Path.Combine(folder, name));
+            // Written beside, then renamed, so that a reader never sees a half-written message.
+            var path = Path.Combine(folder, name);
+            await File.WriteAllBytesAsync(path + ".part", buffer.ToArray(), cancellationToken);
+            File.Move(path + ".part", path);
             return SmtpResponse.Ok;
         }
     }
