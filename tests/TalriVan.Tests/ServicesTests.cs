@@ -248,6 +248,8 @@ public class ServicesTests(AppFactory app)
         Assert.Equal(220m, await app.ScalarAsync<decimal>("SELECT GrandTotal FROM InvoiceHeaders WHERE InvoiceId = @invoiceId", new { invoiceId }));
         Assert.Equal(s.CustomerId, await app.ScalarAsync<long>("SELECT CustomerId FROM InvoiceHeaders WHERE InvoiceId = @invoiceId", new { invoiceId }));
         Assert.Contains($"/Invoices/Details?id={invoiceId}", await s.Browser.GetPageAsync($"/Services/JobSchedule/Edit?id={jobId}"));
+        var number = await app.ScalarAsync<string>("SELECT InvoiceNumber FROM InvoiceHeaders WHERE InvoiceId = @invoiceId", new { invoiceId });
+        Assert.Contains(number!, await s.Browser.GetPageAsync($"/Invoices/Details?id={invoiceId}"));
     }
 
     [Fact]
