@@ -7,3 +7,7 @@ using Microsoft.AspNetCore.Razor.Hosting;
 [assembly: RazorCompiledItem(typeof(TalriVan.Pages.Items.Pages_Items_PrintBarcode), "mvc.1.0.razor-page", "/Pages/Items/PrintBarcode.cshtml")]
 // Issue 9: the POS sale and return screen (its page model is Pages/POS/IndexModel.cs).
 [assembly: RazorCompiledItem(typeof(TalriVan.Pages.POS.Pages_POS_Index), "mvc.1.0.razor-page", "/Pages/POS/Index.cshtml")]
+
+// Issue 13: the field-services dashboard and the service request details page (route template "{id:int}").
+[assembly: RazorCompiledItem(typeof(TalriVan.Pages.Services.Pages_Services_Dashboard), "mvc.1.0.razor-page", "/Pages/Services/Dashboard.cshtml")]
+[assembly: RazorCompiledItem(typeof(TalriVan.Pages.Services.ServiceRequests.Pages_Services_ServiceRequests_Details), "mvc.1.0.razor-page", "/Pages/Services/ServiceRequests/Details.cshtml")]
