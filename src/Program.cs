@@ -50,6 +50,7 @@ builder.Services.AddScoped<RFQService>();
 builder.Services.AddScoped<RFQPdfService>();
 builder.Services.AddScoped<CustomerPaymentService>();
 builder.Services.AddScoped<PaymentPdfService>();
+builder.Services.AddScoped<GenerateStudentFeeService>();
 builder.Services.AddHttpClient<AuthorizationService>();
 builder.Services.AddHttpClient<OpenAIService>();
 

@@ -87,6 +87,7 @@ INNER JOIN Subjects s
         // A page past the end is clamped, e.g. page 7 of 3 shows page 3, with Offset (3-1)*10 =
         // 20.
         if (PageNumber > TotalPages) PageNumber = TotalPages;
+        if (PageNumber < 1) PageNumber = 1;
 
         // SQL Server requires ORDER BY for OFFSET/FETCH. The order is newest period first, then
         // class, assignment and subject display order.

@@ -437,6 +437,12 @@ public class EditModel : PageModel
 
         await con.OpenAsync();
 
+        if (!ModelState.IsValid)
+        {
+            await LoadDropdownsAsync(con, companyId.Value);
+            return Page();
+        }
+
         // ========================================
         // CREATE
         // ========================================
