@@ -276,4 +276,100 @@ public class EducationTests(AppFactory app)
         Assert.Contains("Absent", report);
         Assert.Contains("fever", report);
     }
+
+    private static Dictionary<string, string> StaffForm(long staffId, long userId, string? staffNo, string experience) => Form(
+        ("Staff.StaffId", staffId.ToString()), ("Staff.UserId", userId.ToString()), ("Staff.StaffNo", staffNo ?? ""), ("Staff.JoiningDate", "2026-01-05"),
+        ("Staff.EmployeeCode", "T01"), ("Staff.Status", "Active"), ("Staff.Gender", "Male"), ("Staff.Country", "Singapore"),
+        ("Staff.Qualification", "B.Ed"), ("Staff.ExperienceYears", experience), ("Staff.Salary", "4200.50"), ("Staff.BankName", "DBS"));
+
+    [Fact]
+    public async Task A_staff_profile_is_created_and_edited_with_a_document()
+    {
+        var s = await SchoolAsync();
+        var created = await PostAdmissionAsync(s.Browser, $"/Education/Staffs/Edit?userId={s.Account.UserId}", StaffForm(0, s.Account.UserId, null, "5"), "PhotoFile", "me.jpg");
+        var staffId = await IdAsync("SELECT StaffId FROM Staff WHERE CompanyId = @CompanyId", s);
+        Assert.Equal($"/Education/Staffs/Edit?id={staffId}", created.Headers.Location!.OriginalString);
+        var staffNo = await app.ScalarAsync<string>("SELECT StaffNo FROM Staff WHERE StaffId = @staffId", new { staffId });
+        Assert.Matches("^STF_\\d{9}$", staffNo);
+        var photo = await app.ScalarAsync<string>("SELECT PhotoPath FROM Staff WHERE StaffId = @staffId", new { staffId });
+        Assert.StartsWith($"/uploads/staff/{s.Account.CompanyId}/{staffNo}/", photo);
+
+        var edit = $"/Education/Staffs/Edit?id={staffId}";
+        Assert.Contains(photo!, await s.Browser.GetPageAsync(edit));
+        var saved = await s.Browser.PostFormAsync(edit, StaffForm(staffId, s.Account.UserId, staffNo, "6"));
+        Assert.Contains("Staff profile saved successfully.", await s.Browser.FollowAsync(saved));
+        Assert.Equal(6, await app.ScalarAsync<int>("SELECT ExperienceYears FROM Staff WHERE StaffId = @staffId", new { staffId }));
+        Assert.Contains("<h4>1</h4>", await s.Browser.GetPageAsync("/Education/Dashboard"));
+    }
+
+    [Fact]
+    public async Task Invalid_staff_data_is_shown_back_and_not_saved()
+    {
+        var s = await SchoolAsync();
+        var response = await s.Browser.PostFormAsync($"/Education/Staffs/Edit?userId={s.Account.UserId}", StaffForm(0, s.Account.UserId, null, "120"));
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        Assert.Contains("Experience Years must be between 0 and 98.", await response.Content.ReadAsStringAsync());
+        Assert.Equal(0, await IdAsync("SELECT COUNT(*) FROM Staff WHERE CompanyId = @CompanyId", s));
+    }
+
+    /// <summary>A fee category whose active item the invoice bills.</summary>
+    private async Task<long> FeeCategoryAsync(School s, string name = "Tuition Fee")
+    {
+        await app.ExecuteAsync("INSERT INTO Categories (CompanyId, CategoryCode, CategoryName) VALUES (@CompanyId, @name, @name)", new { s.Account.CompanyId, name });
+        var categoryId = await app.ScalarAsync<long>("SELECT CategoryId FROM Categories WHERE CompanyId = @CompanyId AND CategoryName = @name", new { s.Account.CompanyId, name });
+        await app.ExecuteAsync("INSERT INTO Items (CompanyId, CategoryId, SKU, ItemName, ItemType, DefaultPrice) VALUES (@CompanyId, @categoryId, 'FEE-TUI', @name, 'SERVICE', 0)",
+            new { s.Account.CompanyId, categoryId, name });
+        return categoryId;
+    }
+
+    private static Dictionary<string, string> FeeForm(long periodId, long classId, long categoryId, string amount) => Form(
+        ("FeeStructure.BusinessPeriodId", periodId.ToString()), ("FeeStructure.ClassId", classId.ToString()), ("FeeStructure.CategoryId", categoryId.ToString()),
+        ("FeeStructure.Amount", amount), ("FeeStructure.DueDay", "10"), ("FeeStructure.LateFeeType", "PERCENT"), ("FeeStructure.LateFeeValue", "5"),
+        ("FeeStructure.IsActive", "true"), ("FeeStructure.Remarks", ""));
+
+    [Fact]
+    public async Task The_fees_menu_leads_to_fee_structures_which_are_created_listed_and_edited()
+    {
+        var s = await SchoolAsync();
+        Assert.Contains("href=\"/Education/FeeStructures\"", await s.Browser.GetPageAsync("/Education/Fees/Index"));
+        var classId = await ClassAsync(s);
+        var categoryId = await FeeCategoryAsync(s);
+
+        var created = await s.Browser.PostFormAsync($"/Education/FeeStructures/Create?BusinessPeriodId={s.PeriodId}", FeeForm(s.PeriodId, classId, categoryId, "1500"));
+        var list = await s.Browser.FollowAsync(created);
+        Assert.Contains("Tuition Fee", list);
+        Assert.Contains("1,500.00 SGD", list);
+        var id = await IdAsync("SELECT FeeStructureId FROM FeeStructures WHERE CompanyId = @CompanyId", s);
+
+        var fields = FeeForm(s.PeriodId, classId, categoryId, "1800");
+        fields["FeeStructure.FeeStructureId"] = id.ToString();
+        Assert.Contains("1,800.00", await s.Browser.FollowAsync(await s.Browser.PostFormAsync($"/Education/FeeStructures/Edit?id={id}", fields)));
+    }
+
+    [Fact]
+    public async Task Student_fees_are_generated_into_an_invoice_listed_and_downloaded_as_pdf()
+    {
+        var s = await SchoolAsync();
+        var (classId, sectionId, studentId, _) = await StudentAsync(s);
+        var categoryId = await FeeCategoryAsync(s);
+        await s.Browser.PostFormAsync($"/Education/FeeStructures/Create?BusinessPeriodId={s.PeriodId}", FeeForm(s.PeriodId, classId, categoryId, "1500"));
+
+        var classes = await s.Browser.Client.GetStringAsync($"/Education/GenerateFees/Index?handler=Classes&businessPeriodId={s.PeriodId}");
+        Assert.Contains("Grade 1", classes);
+        var generated = await s.Browser.PostFormAsync("/Education/GenerateFees/Index", Form(("BusinessPeriodId", s.PeriodId.ToString()),
+            ("ClassId", classId.ToString()), ("SectionId", sectionId.ToString()), ("FeeCategoryId", ""), ("GenerateMode", "MissingOnly")));
+        Assert.Contains("generated", await s.Browser.FollowAsync(generated));
+        var invoiceId = await app.ScalarAsync<long?>("SELECT InvoiceId FROM StudentFeeInvoices WHERE StudentId = @studentId", new { studentId });
+        Assert.NotNull(invoiceId);
+        var number = await app.ScalarAsync<string>("SELECT InvoiceNumber FROM InvoiceHeaders WHERE InvoiceId = @invoiceId", new { invoiceId });
+
+        var lines = await s.Browser.GetPageAsync($"/Education/StudentFeeInvoices/Index?BusinessPeriodId={s.PeriodId}");
+        Assert.Contains(number!, lines);
+        Assert.Contains("1,500.00", lines);
+        var lineId = await app.ScalarAsync<long>("SELECT StudentFeeInvoiceId FROM StudentFeeInvoices WHERE StudentId = @studentId", new { studentId });
+        var pdf = await s.Browser.Client.GetAsync($"/Education/StudentFeeInvoices/Index?handler=Download&id={lineId}");
+        Assert.Equal("application/pdf", pdf.Content.Headers.ContentType!.MediaType);
+        Assert.Equal($"Invoice-{number}.pdf", pdf.Content.Headers.ContentDisposition!.FileName?.Trim('"'));
+        Assert.StartsWith("%PDF", System.Text.Encoding.ASCII.GetString(await pdf.Content.ReadAsByteArrayAsync())[..4]);
+    }
 }
