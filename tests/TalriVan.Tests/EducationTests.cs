@@ -387,4 +387,97 @@ public class EducationTests(AppFactory app)
         File.Delete(file);
         return text;
     }
+
+    // Rules and error paths the jobs rest on.
+
+    [Fact]
+    public async Task A_class_name_is_unique_within_a_period()
+    {
+        var s = await SchoolAsync();
+        await ClassAsync(s);
+        var again = await s.Browser.PostFormAsync("/Education/Classes/Create", Form(("BusinessPeriodId", s.PeriodId.ToString()),
+            ("ClassName", "Grade 1"), ("DisplayOrder", "1"), ("Status", "Active")));
+        Assert.Contains("Class already exists.", await again.Content.ReadAsStringAsync());
+        Assert.Equal(1, await IdAsync("SELECT COUNT(*) FROM Classes WHERE CompanyId = @CompanyId", s));
+    }
+
+    [Fact]
+    public async Task A_section_name_is_unique_in_its_class_whatever_the_case()
+    {
+        var s = await SchoolAsync();
+        var classId = await ClassAsync(s);
+        await SectionAsync(s, classId, "A");
+        var again = await s.Browser.PostFormAsync($"/Education/Sections/Create?BusinessPeriodId={s.PeriodId}", Form(("BusinessPeriodId", s.PeriodId.ToString()),
+            ("ClassId", classId.ToString()), ("SectionName", " a "), ("DisplayOrder", "1"), ("Status", "Active")));
+        Assert.Contains("Section already exists.", await again.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
+    public async Task An_active_assignment_blocks_the_same_subject_twice()
+    {
+        var s = await SchoolAsync();
+        var classId = await ClassAsync(s);
+        await s.Browser.PostFormAsync("/Education/Subjects/Create", Form(("SubjectName", "Art"), ("DisplayOrder", "1"), ("Status", "Active")));
+        var form = Form(("BusinessPeriodId", s.PeriodId.ToString()), ("ClassId", classId.ToString()),
+            ("SubjectId", (await IdAsync("SELECT SubjectId FROM Subjects WHERE CompanyId = @CompanyId", s)).ToString()), ("IsMandatory", "true"), ("DisplayOrder", "1"), ("Status", "Active"));
+        await s.Browser.PostFormAsync("/Education/ClassSubjects/Create", form);
+        var again = await s.Browser.PostFormAsync("/Education/ClassSubjects/Create", form);
+        Assert.Contains("already assigned to this class", WebUtility.HtmlDecode(await again.Content.ReadAsStringAsync()));
+    }
+
+    [Fact]
+    public async Task An_admission_needs_a_valid_mobile_and_email()
+    {
+        var s = await SchoolAsync();
+        var classId = await ClassAsync(s);
+        var fields = AdmissionForm(s.PeriodId, classId, await SectionAsync(s, classId), "not-an-email");
+        fields["Admission.StudentMobile"] = "12ab";
+        var response = await s.Browser.PostFormAsync("/Education/Admissions/Create", fields);
+        var page = await response.Content.ReadAsStringAsync();
+        Assert.Contains("Mobile Number must contain 6 to 15 digits", page);
+        Assert.Contains("Enter valid email address", page);
+        Assert.Equal(0, await IdAsync("SELECT COUNT(*) FROM Admissions WHERE CompanyId = @CompanyId", s));
+    }
+
+    [Fact]
+    public async Task Only_a_submitted_admission_can_be_approved()
+    {
+        var s = await SchoolAsync();
+        var classId = await ClassAsync(s);
+        var (id, _) = await DraftAdmissionAsync(s, classId, await SectionAsync(s, classId));
+        Assert.Contains("Admission not found.", await s.Browser.FollowAsync(await AdmissionActionAsync(s, "Approve", id)));
+        Assert.Equal("Draft", await app.ScalarAsync<string>("SELECT Status FROM Admissions WHERE AdmissionId = @id", new { id }));
+        Assert.Equal(0, await app.ScalarAsync<int>("SELECT COUNT(*) FROM Students WHERE AdmissionId = @id", new { id }));
+    }
+
+    [Fact]
+    public async Task A_fee_structure_is_unique_per_class_and_category_and_a_late_fee_percentage_stays_below_100()
+    {
+        var s = await SchoolAsync();
+        var classId = await ClassAsync(s);
+        var categoryId = await FeeCategoryAsync(s);
+        var url = $"/Education/FeeStructures/Create?BusinessPeriodId={s.PeriodId}";
+        var fields = FeeForm(s.PeriodId, classId, categoryId, "100");
+        fields["FeeStructure.LateFeeValue"] = "100";
+        Assert.Contains("Percentage must be below 100.", await (await s.Browser.PostFormAsync(url, fields)).Content.ReadAsStringAsync());
+
+        await s.Browser.PostFormAsync(url, FeeForm(s.PeriodId, classId, categoryId, "100"));
+        Assert.Contains("Fee Structure already exists.", await (await s.Browser.PostFormAsync(url, FeeForm(s.PeriodId, classId, categoryId, "200"))).Content.ReadAsStringAsync());
+    }
+
+    [Fact]
+    public async Task Fee_generation_needs_active_students_and_skips_fees_already_generated()
+    {
+        var s = await SchoolAsync();
+        var emptyClass = await ClassAsync(s, "Empty Class");
+        var form = (long classId) => Form(("BusinessPeriodId", s.PeriodId.ToString()), ("ClassId", classId.ToString()), ("GenerateMode", "MissingOnly"));
+        var none = await s.Browser.PostFormAsync("/Education/GenerateFees/Index", form(emptyClass));
+        Assert.Contains("No active students found.", await none.Content.ReadAsStringAsync());
+
+        var (classId, _, studentId, _) = await StudentAsync(s);
+        await s.Browser.PostFormAsync($"/Education/FeeStructures/Create?BusinessPeriodId={s.PeriodId}", FeeForm(s.PeriodId, classId, await FeeCategoryAsync(s), "900"));
+        Assert.Contains("1 fee invoice(s) generated", await s.Browser.FollowAsync(await s.Browser.PostFormAsync("/Education/GenerateFees/Index", form(classId))));
+        Assert.Contains("0 fee invoice(s) generated", await s.Browser.FollowAsync(await s.Browser.PostFormAsync("/Education/GenerateFees/Index", form(classId))));
+        Assert.Equal(1, await app.ScalarAsync<int>("SELECT COUNT(*) FROM StudentFeeInvoices WHERE StudentId = @studentId", new { studentId }));
+    }
 }
