@@ -54,6 +54,7 @@ builder.Services.AddScoped<IPOSService, POSService>();
 builder.Services.AddScoped<POSReceiptPdfService>();
 builder.Services.AddScoped<WholesaleInvoiceService>();
 builder.Services.AddScoped<RestaurantInvoiceService>();
+builder.Services.AddScoped<GenerateStudentFeeService>();
 builder.Services.AddHttpClient<AuthorizationService>();
 builder.Services.AddHttpClient<OpenAIService>();
 
