@@ -179,7 +179,7 @@ CREATE TABLE InvoiceHeaders
     PaymentStatus   NVARCHAR(20) NULL DEFAULT 'UNPAID',
     PaymentDate     DATETIME2 NULL,
     CompanyId       BIGINT NOT NULL,
-    CustomerId      BIGINT NOT NULL,
+    CustomerId      BIGINT NULL,
     CreatedAt       DATETIME2 NOT NULL DEFAULT SYSUTCDATETIME(),
     UpdatedAt       DATETIME2 NULL
 );
