@@ -107,7 +107,7 @@ namespace TalriVan.Pages.Construction.MaterialRequests
 
             if (isApproved)
             {
-                TempData["Error"] = "This material request is already approved and cannot be modified.";
+                TempData["ErrorMessage"] = "This material request is already approved and cannot be modified.";
                 return RedirectToPage("/Construction/MaterialRequests/Index");
             }
             if (companyId <= 0)
@@ -181,7 +181,7 @@ namespace TalriVan.Pages.Construction.MaterialRequests
 
             if (companyId <= 0)
             {
-                TempData["Error"] = "Company could not be identified.";
+                TempData["ErrorMessage"] = "Company could not be identified.";
                 return RedirectToPage("/Construction/MaterialRequests/Index");
             }
             using var connection = new SqlConnection(ConnectionString);
@@ -209,11 +209,11 @@ WHERE MaterialRequestId = @MaterialRequestId
             TempData["Debug"] = $"Submit executed. Rows affected = {rows}";
             if (rows == 0)
             {
-                TempData["Error"] = "Only a draft material request can be submitted.";
+                TempData["ErrorMessage"] = "Only a draft material request can be submitted.";
             }
             else
             {
-                TempData["Success"] = "Material request submitted successfully.";
+                TempData["SuccessMessage"] = "Material request submitted successfully.";
             }
 
             return RedirectToPage("/Construction/MaterialRequests/Index");
@@ -224,7 +224,7 @@ WHERE MaterialRequestId = @MaterialRequestId
 
             if (companyId <= 0)
             {
-                TempData["Error"] = "Company could not be identified.";
+                TempData["ErrorMessage"] = "Company could not be identified.";
                 return RedirectToPage("/Construction/MaterialRequests/Index");
             }
 
@@ -253,11 +253,11 @@ WHERE MaterialRequestId = @MaterialRequestId
 
             if (rows == 0)
             {
-                TempData["Error"] = "Only a submitted material request can be approved.";
+                TempData["ErrorMessage"] = "Only a submitted material request can be approved.";
             }
             else
             {
-                TempData["Success"] = "Material request approved successfully.";
+                TempData["SuccessMessage"] = "Material request approved successfully.";
             }
 
             return RedirectToPage("/Construction/MaterialRequests/Index");
@@ -400,6 +400,7 @@ ORDER BY MaterialRequestItemId;";
                 const string updateRequestSql = @"
 UPDATE dbo.MaterialRequests
 SET
+       ProjectId = @ProjectId,
        ProjectSiteId = @ProjectSiteId,
     RequestDate = @RequestDate,
     RequiredDate = @RequiredDate,
@@ -415,6 +416,7 @@ WHERE MaterialRequestId = @MaterialRequestId
                 {
                     requestCommand.Parameters.Add("@MaterialRequestId", SqlDbType.BigInt).Value = MaterialRequestId;
                     requestCommand.Parameters.Add("@CompanyId", SqlDbType.BigInt).Value = companyId;
+                    requestCommand.Parameters.Add("@ProjectId", SqlDbType.BigInt).Value = ProjectId!.Value;
                     requestCommand.Parameters.Add("@ProjectSiteId", SqlDbType.BigInt).Value =
                         ProjectSiteId.HasValue ? ProjectSiteId.Value : DBNull.Value;
                     requestCommand.Parameters.Add("@RequestDate", SqlDbType.Date).Value = RequestDate.Date;

@@ -369,7 +369,7 @@ namespace TalriVan.Pages.Construction.ProjectSites
                 // stored row.
                 await transaction.CommitAsync();
 
-                TempData["Success"] =
+                TempData["SuccessMessage"] =
                     $"Project Site {ProjectSite.SiteCode} created successfully.";
 
                 return RedirectToPage("./Index");
@@ -438,7 +438,7 @@ namespace TalriVan.Pages.Construction.ProjectSites
         }
 
         /// <summary>
-        /// Returns the CountryName column, found by joining Companies.Country to
+        /// Returns the CountryCode column, found by joining Companies.Country to
         /// Countries.CountryCode. Returns "" when the company or country row is missing.
         /// </summary>
         private async Task<string> GetCompanyCountryAsync(
@@ -448,7 +448,7 @@ namespace TalriVan.Pages.Construction.ProjectSites
             var countryName = await con.ExecuteScalarAsync<string>(
                 @"
         SELECT TOP 1
-            ctry.CountryName
+            ctry.CountryCode
         FROM dbo.Companies c
         INNER JOIN dbo.Countries ctry
             ON c.Country = ctry.CountryCode

@@ -401,7 +401,7 @@ namespace TalriVan.Pages.Construction.ProjectSites
                     // stored change.
                     await transaction.CommitAsync();
 
-                    TempData["Success"] =
+                    TempData["SuccessMessage"] =
                         $"Project Site {ProjectSite.SiteCode} updated successfully.";
 
                     return RedirectToPage("./Index");
@@ -503,7 +503,7 @@ namespace TalriVan.Pages.Construction.ProjectSites
             var countryName = await con.ExecuteScalarAsync<string>(
                 @"
                 SELECT TOP 1
-                    ctry.CountryName
+                    ctry.CountryCode
                 FROM dbo.Companies c
                 INNER JOIN dbo.Countries ctry
                     ON c.Country = ctry.CountryCode
