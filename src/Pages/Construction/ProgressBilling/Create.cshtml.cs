@@ -312,7 +312,7 @@ namespace TalriVan.Pages.Construction.ProgressBilling
             }
 
             var tenidodo =
-                User.FindFirst("UserId")?.Value;
+                User.FindFirst(System.Security.Claims.ClaimTypes.NameIdentifier)?.Value;
 
             // The user id is optional. If it is missing or cannot be parsed, CreatedBy is stored
             // as NULL instead of failing the save.

@@ -625,15 +625,16 @@ WHERE
 
             p.Add("CompanyId", companyId);
 
-            // An issue matches only through IssuedToType plus IssuedToId. It counts for a project
-            // only when it was issued to that project itself, not to one of its sites.
+            // An issue matches only through IssuedToType plus IssuedToId. Stock issues of a
+            // construction company go to a project site ('Project Site', the site's id); one counts
+            // for a project when it went to one of the project's sites.
             if (ProjectId.HasValue)
             {
                 sql += @"
 AND
 (
-    si.IssuedToType = 'PROJECT'
-    AND si.IssuedToId = @ProjectId
+    si.IssuedToType = 'Project Site'
+    AND si.IssuedToId IN (SELECT ProjectSiteId FROM dbo.ProjectSites WHERE ProjectId = @ProjectId)
 )
 ";
                 p.Add("ProjectId", ProjectId.Value);
@@ -644,7 +645,7 @@ AND
                 sql += @"
 AND
 (
-    si.IssuedToType = 'SITE'
+    si.IssuedToType = 'Project Site'
     AND si.IssuedToId = @SiteId
 )
 ";
