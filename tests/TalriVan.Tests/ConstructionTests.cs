@@ -103,6 +103,19 @@ public sealed class ConstructionTests(AppFactory app)
     }
 
     [Fact]
+    public async Task A_project_without_a_customer_is_refused()
+    {
+        var co = await CompanyAsync();
+        Assert.Contains("name=\"Project.CustomerId\"", await co.Browser.GetPageAsync("/Construction/Projects/Create"));
+
+        var response = await co.Browser.PostFormAsync("/Construction/Projects/Create", Browser.Form(
+            ("Project.ProjectName", "Orphan"), ("Project.Status", "ACTIVE"), ("Project.StartDate", Today)));
+
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        Assert.Equal(0, await app.ScalarAsync<int>("SELECT COUNT(*) FROM Projects WHERE CompanyId = @Id", new { co.Id }));
+    }
+
+    [Fact]
     public async Task A_project_is_edited_and_the_list_says_so()
     {
         var co = await CompanyAsync();
@@ -201,6 +214,9 @@ public sealed class ConstructionTests(AppFactory app)
         var project = await ProjectAsync(co);
         var boq = await BOQAsync(co, project);
 
+        var form = await co.Browser.GetPageAsync($"/Construction/BOQ/Edit?BOQId={boq}");
+        Assert.Contains("name=\"Lines[0].Quantity\"", form);
+        Assert.Contains("name=\"BOQ.VersionNo\"", form);
         var response = await co.Browser.PostFormAsync($"/Construction/BOQ/Edit?BOQId={boq}", BOQEditForm(boq, project, co.Item, "20"));
 
         Assert.True(response.StatusCode == HttpStatusCode.Redirect, await response.Content.ReadAsStringAsync());
@@ -261,6 +277,9 @@ public sealed class ConstructionTests(AppFactory app)
         var project = await ProjectAsync(co);
         var other = await ProjectAsync(co, "Second Tower");
         var mr = await MaterialRequestAsync(co, project, await SiteAsync(co, project));
+        var form = await co.Browser.GetPageAsync($"/Construction/MaterialRequests/Edit?materialRequestId={mr}");
+        Assert.Contains("name=\"Items[0].RequestedQuantity\" value=\"12.50\"", form);
+        Assert.Contains("Second Tower", form);
 
         var response = await co.Browser.PostFormAsync($"/Construction/MaterialRequests/Edit?materialRequestId={mr}", Browser.Form(
             ("MaterialRequestId", mr.ToString()), ("ProjectId", other.ToString()), ("RequestDate", Today), ("Priority", "LOW"),
@@ -342,11 +361,28 @@ public sealed class ConstructionTests(AppFactory app)
     }
 
     [Fact]
+    public async Task A_second_progress_entry_for_the_same_site_and_day_is_refused()
+    {
+        var (co, project, site, _, line) = await ProgressSetupAsync();
+        await ProgressAsync(co, project, site, line, "4");
+
+        var response = await co.Browser.PostFormAsync("/Construction/ProjectProgress/Create", Browser.Form(
+            ("ProjectId", project.ToString()), ("ProjectSiteId", site.ToString()), ("ProgressDate", Today),
+            ("Items[0].BOQLineId", line.ToString()), ("Items[0].CompletedQuantity", "1")));
+
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        Assert.Equal(1, await app.ScalarAsync<int>("SELECT COUNT(*) FROM ProjectProgress WHERE ProjectId = @project", new { project }));
+    }
+
+    [Fact]
     public async Task Progress_is_edited_on_its_page()
     {
         var (co, project, site, _, line) = await ProgressSetupAsync();
         var progress = await ProgressAsync(co, project, site, line, "4");
         var item = await app.ScalarAsync<long>("SELECT ProjectProgressItemId FROM ProjectProgressItems WHERE ProjectProgressId = @progress", new { progress });
+        var form = await co.Browser.GetPageAsync($"/Construction/ProjectProgress/Edit/{progress}");
+        Assert.Contains("name=\"Items[0].CompletedQuantity\"", form);
+        Assert.Contains("name=\"Items[${index}].BOQLineId\"", form);
 
         Assert.Contains($"\"value\":\"{site}\"", await co.Browser.GetPageAsync($"/Construction/ProjectProgress/Edit/{progress}?handler=ProjectSites&projectId={project}"));
         var response = await co.Browser.PostFormAsync($"/Construction/ProjectProgress/Edit/{progress}", Browser.Form(
@@ -477,6 +513,7 @@ public sealed class ConstructionTests(AppFactory app)
         var (co, _, _, _, claim) = await ClaimAsync();
         Assert.Contains("Concrete", await co.Browser.GetPageAsync($"/Construction/ProgressBilling/Details?id={claim}"));
         var lineId = await app.ScalarAsync<long>("SELECT ProgressBillingLineId FROM ProgressBillingLines WHERE ProgressBillingId = @claim", new { claim });
+        Assert.Contains("name=\"EditBilling.Lines[0].CurrentQuantity\"", await co.Browser.GetPageAsync($"/Construction/ProgressBilling/Details?id={claim}&edit=true"));
 
         var response = await co.Browser.PostFormAsync($"/Construction/ProgressBilling/Details?id={claim}&edit=true", Browser.Form(
             ("EditBilling.BillingDate", Today), ("EditBilling.RetentionPercent", "10"), ("EditBilling.TaxPercent", "9"),
