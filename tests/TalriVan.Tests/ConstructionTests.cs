@@ -494,9 +494,9 @@ public sealed class ConstructionTests(AppFactory app)
         var setup = await ProgressSetupAsync();
         var (co, project, site, boq, line) = setup;
         Assert.Contains("\"success\":true", await co.Browser.GetPageAsync($"/Construction/ProgressBilling/Create?handler=ProjectDetails&projectId={project}"));
-        Assert.Contains("Block A", await co.Browser.GetPageAsync($"/Construction/ProgressBilling/Create?handler=Sites&projectId={project}"));
-        Assert.Contains("BOQ-", await co.Browser.GetPageAsync($"/Construction/ProgressBilling/Create?handler=BOQs&projectId={project}"));
-        Assert.Contains($"{line}", await co.Browser.GetPageAsync($"/Construction/ProgressBilling/Create?handler=BOQLines&boqId={boq}&projectId={project}"));
+        Assert.Contains("\"SiteName\":\"Block A\"", await co.Browser.GetPageAsync($"/Construction/ProgressBilling/Create?handler=Sites&projectId={project}"));
+        Assert.Contains("\"BOQNumber\":\"BOQ-", await co.Browser.GetPageAsync($"/Construction/ProgressBilling/Create?handler=BOQs&projectId={project}"));
+        Assert.Contains($"\"BOQLineId\":{line}", await co.Browser.GetPageAsync($"/Construction/ProgressBilling/Create?handler=BOQLines&boqId={boq}&projectId={project}"));
 
         var (_, _, _, _, claim) = await ClaimAsync(setup);
 
