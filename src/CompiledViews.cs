@@ -5,3 +5,6 @@ using Microsoft.AspNetCore.Razor.Hosting;
 
 // Issue 6: the item barcode label (route template "{id:long}" is read from the class's own RazorCompiledItemMetadata).
 [assembly: RazorCompiledItem(typeof(TalriVan.Pages.Items.Pages_Items_PrintBarcode), "mvc.1.0.razor-page", "/Pages/Items/PrintBarcode.cshtml")]
+
+// Issue 14: the surgery list (Dashboard.2.cshtml.cs carries its own line).
+[assembly: RazorCompiledItem(typeof(TalriVan.Pages.Healthcare.SurgeryOperations.Pages_Healthcare_SurgeryOperations_Index), "mvc.1.0.razor-page", "/Pages/Healthcare/SurgeryOperations/Index.cshtml")]

@@ -1167,7 +1167,7 @@ VALUES
                             patientAdmissionId: patientAdmissionId,
                             itemId: (long)admissionItem.ItemId,
                             quantity: 1,
-                            price: admissionFee,
+                            unitPrice: admissionFee,
                             userId: userId.GetValueOrDefault()
                         );
 

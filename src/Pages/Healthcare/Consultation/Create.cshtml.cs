@@ -1343,6 +1343,8 @@ namespace TalriVan.Pages.Healthcare.Consultation
         /// </summary>
         public class ConsultationInputModel
         {
+            public long? CompanyId { get; set; }
+
             [Required]
             public long PatientId { get; set; }
 

@@ -700,7 +700,7 @@ VALUES
     patientId: Prescription.PatientId,
     oldAmount: oldPrescriptionAmount,
     newAmount: newPrescriptionAmount,
-    createdBy: userId);
+    userId: userId);
 
                 TempData["Success"] =
                     $"Prescription {Prescription.PrescriptionNo} updated successfully.";
