@@ -371,6 +371,7 @@ UPDATE Doctors
 SET
 
 Title               = @Title,
+DoctorName          = @DoctorName,
 DepartmentId        = @DepartmentId,
 Specialization      = @Specialization,
 Qualification       = @Qualification,
@@ -411,6 +412,7 @@ AND CompanyId = @CompanyId",
                     CompanyId = companyId,
                     Doctor.DoctorId,
                     Doctor.Title,
+                    Doctor.DoctorName,
                     Doctor.DepartmentId,
                     Doctor.Specialization,
                     Doctor.Qualification,

@@ -175,7 +175,7 @@ ORDER BY PrescriptionDetailId;
                     "Invalid prescription.");
             }
 
-            if (Prescription.PatientAdmissionId <= 0)
+            if (Prescription.PatientId <= 0)
             {
                 ModelState.AddModelError(
                     "Prescription.PatientId",
@@ -408,7 +408,7 @@ WHERE
                 if (patientExists == 0)
                 {
                     ModelState.AddModelError(
-                        "Prescription.PatientAdmissionId",
+                        "Prescription.PatientId",
                         "Selected patient is invalid or inactive.");
 
                     throw new ValidationException("Invalid patient.");
