@@ -213,7 +213,7 @@ SELECT
 
     D.DoctorName,
 
-    BD.ItemName AS DepartmentName,
+    DP.ItemName AS DepartmentName,
 
     RM.CategoryName AS RoomNo,
 
@@ -232,6 +232,9 @@ INNER JOIN Categories RM
 
 INNER JOIN Items BD
     ON A.BedId = BD.ItemId
+
+LEFT JOIN Items DP
+    ON A.DepartmentId = DP.ItemId
 
 " + filterSql + @"
 
