@@ -568,4 +568,68 @@ WHERE I.CompanyId = @CompanyId AND I.SKU = 'CONSULTATION'", clinic.Account));
         Assert.Contains("Shield Insurance", page);
         Assert.Contains("25.00", page);
     }
+
+    // ---------- rules and error paths ----------
+
+    private static string Text(string html) => WebUtility.HtmlDecode(html);
+
+    [Fact]
+    public async Task A_self_pay_patient_gets_a_customer_of_its_own()
+    {
+        var clinic = await ClinicAsync();
+        var response = await clinic.Browser.PostFormAsync("/Healthcare/Patients/Create", PatientForm("Self", "Payer", null));
+        await Redirected(response, "/Healthcare/Patients");
+        Assert.Equal("Individual|PAYER", await app.ScalarAsync<string>(@"SELECT C.CustomerType + '|' + C.CustomerCategory FROM Patients P
+JOIN Customers C ON C.CustomerId = P.CustomerId WHERE P.CompanyId = @CompanyId AND P.LastName = 'Payer'", clinic.Account));
+    }
+
+    [Fact]
+    public async Task A_doctor_cannot_be_booked_twice_at_the_same_time()
+    {
+        var clinic = await ClinicAsync();
+        await AppointmentAsync(clinic, await PatientAsync(clinic));
+        var response = await clinic.Browser.PostFormAsync("/Healthcare/Patients/Appointments/Create", Form(("Appointment.PatientId", (await PatientAsync(clinic)).ToString()),
+            ("Appointment.AppointmentDate", Tomorrow), ("Appointment.AppointmentTime", "10:00"), ("Appointment.DepartmentId", clinic.DepartmentId.ToString()),
+            ("Appointment.DoctorId", clinic.DoctorId.ToString()), ("Appointment.VisitType", "New"), ("Appointment.AppointmentType", "Walk-In"),
+            ("Appointment.Priority", "Normal")));
+        Assert.Contains("Doctor already has an appointment at the selected date and time.", Text(await response.Content.ReadAsStringAsync()));
+    }
+
+    [Fact]
+    public async Task An_occupied_bed_is_refused_and_a_missing_admission_fee_only_warns()
+    {
+        var clinic = await ClinicAsync();
+        var (admission, _) = await AdmissionAsync(clinic);
+        Assert.Contains("billing item was not found", Text(await clinic.Browser.GetPageAsync("/Healthcare/Admissions")));
+        var bed = await app.ScalarAsync<long>("SELECT BedId FROM PatientAdmissions WHERE PatientAdmissionId = @admission", new { admission });
+        var patient = await PatientAsync(clinic);
+        var response = await clinic.Browser.PostFormAsync("/Healthcare/Admissions/Create", Form(("Admission.PatientId", patient.ToString()),
+            ("Admission.AdmissionDate", Tomorrow), ("Admission.AdmissionTime", "09:00"), ("Admission.AdmissionType", "Elective"), ("Admission.Priority", "Normal"),
+            ("Admission.DepartmentId", clinic.DepartmentId.ToString()), ("Admission.DoctorId", clinic.DoctorId.ToString()),
+            ("Admission.RoomId", clinic.RoomId.ToString()), ("Admission.BedId", bed.ToString()), ("Admission.AdmissionReason", "Fever")));
+        Assert.Contains("Selected bed is already occupied.", Text(await response.Content.ReadAsStringAsync()));
+        Assert.Equal(0, await app.ScalarAsync<int>("SELECT COUNT(*) FROM PatientAdmissions WHERE PatientId = @patient", new { patient }));
+    }
+
+    [Fact]
+    public async Task A_discharged_admission_cannot_be_discharged_again()
+    {
+        var clinic = await ClinicAsync();
+        var (admission, _) = await AdmissionAsync(clinic);
+        await app.ExecuteAsync("UPDATE PatientAdmissions SET Status = 'Discharged' WHERE PatientAdmissionId = @admission", new { admission });
+        var response = await clinic.Browser.Client.GetAsync($"/Healthcare/Discharge/Create?id={admission}");
+        Assert.Contains("This admission has already been discharged.", Text(await clinic.Browser.FollowAsync(response)));
+    }
+
+    [Fact]
+    public async Task A_prescription_edit_without_a_patient_asks_for_one()
+    {
+        var clinic = await ClinicAsync();
+        var id = await PrescriptionAsync(clinic, await PatientAsync(clinic));
+        var response = await clinic.Browser.PostFormAsync($"/Healthcare/Prescription/Edit?id={id}", Form(("Prescription.PrescriptionId", id.ToString()),
+            ("Prescription.PatientId", "0"), ("Prescription.DoctorId", clinic.DoctorId.ToString()), ("Prescription.PrescriptionDate", Tomorrow),
+            ("Prescription.PrescriptionTime", "09:30"), ("Prescription.Status", "Active"), ("Prescription.Details[0].ItemId", clinic.MedicineId.ToString()),
+            ("Prescription.Details[0].Quantity", "1")));
+        Assert.Contains("Please select a patient.", Text(await response.Content.ReadAsStringAsync()));
+    }
 }
