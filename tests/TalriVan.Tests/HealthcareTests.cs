@@ -323,7 +323,7 @@ WHERE I.CompanyId = @CompanyId AND I.SKU = 'CONSULTATION'", clinic.Account));
         var clinic = await ClinicAsync();
         var (admission, patient) = await AdmissionAsync(clinic);
         var page = await clinic.Browser.GetPageAsync($"/Healthcare/Admissions/Edit?id={admission}");
-        Assert.Contains("Admission!.Status", page.Replace("Admission.Status", "Admission!.Status"));
+        Assert.Contains("name=\"Admission.Status\"", page);
         Assert.Contains("\"gender\":\"Male\"", await clinic.Browser.GetPageAsync($"/Healthcare/Admissions/Edit?handler=Patient&patientId={patient}"));
         var bed = await ItemAsync(clinic, "Bed Y", 100, clinic.RoomId);
         Assert.Contains("Bed Y", await clinic.Browser.GetPageAsync($"/Healthcare/Admissions/Edit?handler=Beds&roomId={clinic.RoomId}"));
