@@ -11,3 +11,6 @@ using Microsoft.AspNetCore.Razor.Hosting;
 // Issue 13: the field-services dashboard and the service request details page (route template "{id:int}").
 [assembly: RazorCompiledItem(typeof(TalriVan.Pages.Services.Pages_Services_Dashboard), "mvc.1.0.razor-page", "/Pages/Services/Dashboard.cshtml")]
 [assembly: RazorCompiledItem(typeof(TalriVan.Pages.Services.ServiceRequests.Pages_Services_ServiceRequests_Details), "mvc.1.0.razor-page", "/Pages/Services/ServiceRequests/Details.cshtml")]
+
+// Issue 14: the surgery list (Dashboard.2.cshtml.cs carries its own line).
+[assembly: RazorCompiledItem(typeof(TalriVan.Pages.Healthcare.SurgeryOperations.Pages_Healthcare_SurgeryOperations_Index), "mvc.1.0.razor-page", "/Pages/Healthcare/SurgeryOperations/Index.cshtml")]
