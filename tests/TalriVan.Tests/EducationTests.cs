@@ -300,6 +300,7 @@ public class EducationTests(AppFactory app)
         Assert.Contains("Staff profile saved successfully.", await s.Browser.FollowAsync(saved));
         Assert.Equal(6, await app.ScalarAsync<int>("SELECT ExperienceYears FROM Staff WHERE StaffId = @staffId", new { staffId }));
         Assert.Contains("<h4>1</h4>", await s.Browser.GetPageAsync("/Education/Dashboard"));
+        Directory.Delete(Path.Combine(AppFactory.Root, "src", "wwwroot", "uploads", "staff", s.Account.CompanyId.ToString()), true);
     }
 
     [Fact]
@@ -370,6 +371,20 @@ public class EducationTests(AppFactory app)
         var pdf = await s.Browser.Client.GetAsync($"/Education/StudentFeeInvoices/Index?handler=Download&id={lineId}");
         Assert.Equal("application/pdf", pdf.Content.Headers.ContentType!.MediaType);
         Assert.Equal($"Invoice-{number}.pdf", pdf.Content.Headers.ContentDisposition!.FileName?.Trim('"'));
-        Assert.StartsWith("%PDF", System.Text.Encoding.ASCII.GetString(await pdf.Content.ReadAsByteArrayAsync())[..4]);
+        var text = PdfText(await pdf.Content.ReadAsByteArrayAsync());
+        Assert.Contains(number!, text);
+        Assert.Contains("1500.00", text.Replace(",", ""));
+    }
+
+    /// <summary>The PDF's text by pdftotext (poppler-utils).</summary>
+    private static string PdfText(byte[] pdf)
+    {
+        var file = Path.GetTempFileName();
+        File.WriteAllBytes(file, pdf);
+        using var process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("pdftotext", [file, "-"]) { RedirectStandardOutput = true })!;
+        var text = process.StandardOutput.ReadToEnd();
+        process.WaitForExit();
+        File.Delete(file);
+        return text;
     }
 }
