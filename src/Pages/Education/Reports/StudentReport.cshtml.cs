@@ -4,7 +4,6 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Rendering;
 using Microsoft.AspNetCore.Mvc.RazorPages;
 using Microsoft.Data.SqlClient;
-using static TalriVan.Pages.Education.Classes.ListModel;
 
 namespace TalriVan.Pages.Education.Reports
 {
