@@ -51,6 +51,10 @@ builder.Services.AddScoped<RFQPdfService>();
 builder.Services.AddScoped<CustomerPaymentService>();
 builder.Services.AddScoped<PaymentPdfService>();
 builder.Services.AddScoped<GenerateStudentFeeService>();
+builder.Services.AddScoped<ExaminationService>();
+builder.Services.AddScoped<ExamScheduleService>();
+builder.Services.AddScoped<MarksEntryService>();
+builder.Services.AddScoped<ResultService>();
 builder.Services.AddHttpClient<AuthorizationService>();
 builder.Services.AddHttpClient<OpenAIService>();
 

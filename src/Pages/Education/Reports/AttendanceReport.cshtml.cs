@@ -235,8 +235,11 @@ SELECT
 
 FROM Attendance A
 
+INNER JOIN Students ST
+    ON A.ReferenceId = ST.StudentId
+
 INNER JOIN Admissions AD
-    ON A.ReferenceId = AD.AdmissionId
+    ON ST.AdmissionId = AD.AdmissionId
 
 LEFT JOIN Classes C
     ON A.ClassId = C.ClassId

@@ -145,16 +145,15 @@ ORDER BY
                 @"
 
 SELECT
-    CAST(CustomerId AS varchar(20)) AS Value,
-    CustomerName AS Text
+    CAST(CategoryId AS varchar(20)) AS Value,
+    CategoryName AS Text
 
-FROM Customers
+FROM Categories
 
 WHERE CompanyId = @CompanyId
-AND CustomerType = 'HOSTEL BUILDING'
-AND IsDeleted = 0
+AND UPPER(LTRIM(RTRIM(CategoryName))) LIKE 'BUILDING%'
 
-ORDER BY CustomerName
+ORDER BY CategoryName
 
 ",
                 new
@@ -171,16 +170,15 @@ ORDER BY CustomerName
                 @"
 
 SELECT
-    CAST(CustomerId AS varchar(20)) AS Value,
-    CustomerName AS Text
+    CAST(ItemId AS varchar(20)) AS Value,
+    ItemName AS Text
 
-FROM Customers
+FROM Items
 
 WHERE CompanyId = @CompanyId
-AND CustomerType = 'HOSTEL FLOOR'
-AND IsDeleted = 0
+AND CategoryId IN (SELECT CategoryId FROM Categories WHERE UPPER(LTRIM(RTRIM(CategoryName))) LIKE 'BUILDING%')
 
-ORDER BY CustomerName
+ORDER BY ItemName
 
 ",
                 new
@@ -250,11 +248,11 @@ SELECT
     a.FirstName +
         ISNULL(' ' + a.LastName, '') AS StudentName,
 
-    b.CustomerName AS BuildingName,
+    b.CategoryName AS BuildingName,
 
-    f.CustomerName AS FloorName,
+    f.ItemName AS FloorName,
 
-    i.ItemName AS RoomName,
+    h.RoomNo AS RoomName,
 
     h.BedNo,
 
@@ -276,14 +274,14 @@ INNER JOIN Students s
 INNER JOIN Admissions a
     ON s.AdmissionId = a.AdmissionId
 
-LEFT JOIN Customers b
-    ON h.BuildingCustomerId = b.CustomerId
+LEFT JOIN Categories b
+    ON h.BuildingCategoryId = b.CategoryId
 
-LEFT JOIN Customers f
-    ON h.FloorCustomerId = f.CustomerId
+LEFT JOIN Items f
+    ON h.FloorItemId = f.ItemId
 
 LEFT JOIN Items i
-    ON h.RoomItemId = i.ItemId
+    ON h.RoomNo = i.ItemName AND i.CompanyId = h.CompanyId
 
 WHERE h.CompanyId = @CompanyId
 
@@ -291,13 +289,13 @@ AND (@StudentId IS NULL
      OR h.StudentId = @StudentId)
 
 AND (@BuildingCustomerId IS NULL
-     OR h.BuildingCustomerId = @BuildingCustomerId)
+     OR h.BuildingCategoryId = @BuildingCustomerId)
 
 AND (@FloorCustomerId IS NULL
-     OR h.FloorCustomerId = @FloorCustomerId)
+     OR h.FloorItemId = @FloorCustomerId)
 
 AND (@RoomItemId IS NULL
-     OR h.RoomItemId = @RoomItemId)
+     OR i.ItemId = @RoomItemId)
 
 AND (@Status IS NULL
      OR @Status = ''
@@ -323,9 +321,9 @@ AND
     OR (a.FirstName + ' ' +
         ISNULL(a.LastName, '')) LIKE '%' + @Search + '%'
 
-    OR b.CustomerName LIKE '%' + @Search + '%'
+    OR b.CategoryName LIKE '%' + @Search + '%'
 
-    OR f.CustomerName LIKE '%' + @Search + '%'
+    OR f.ItemName LIKE '%' + @Search + '%'
 
     OR i.ItemName LIKE '%' + @Search + '%'
 

@@ -478,6 +478,8 @@ ORDER BY
                         x.AdmissionDate.Year,
                         x.AdmissionDate.Month
                     })
+                    .OrderBy(g => g.Key.Year)
+                    .ThenBy(g => g.Key.Month)
                     .Select(g => new ChartVM
                     {
                         Label =
@@ -489,7 +491,6 @@ ORDER BY
 
                         Value = g.Count()
                     })
-                    .OrderBy(x => x.Label)
                     .ToList();
         }
 

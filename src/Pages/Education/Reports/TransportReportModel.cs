@@ -137,21 +137,21 @@ ORDER BY
             new { CompanyId = companyId }))
                 .ToList();
 
-            // Drivers, Routes and Stops run the same query, so each list holds every non-deleted
-            // customer of the company, with no narrowing by role.
+            // Drivers, Routes and Stops all list the company's TransportDrivers rows (driver, route
+            // and stop live on one row), each by its own name.
             Drivers = (await con.QueryAsync<SelectListItem>(@"
 
 SELECT
-    CAST(c.CustomerId AS varchar(20)) AS Value,
-    c.CustomerName AS Text
+    CAST(c.TransportDriverId AS varchar(20)) AS Value,
+    c.DriverName AS Text
 
-FROM Customers c
+FROM TransportDrivers c
 
 WHERE c.CompanyId = @CompanyId
-AND c.IsDeleted = 0
+AND c.DriverName IS NOT NULL
 
 ORDER BY
-    c.CustomerName
+    c.DriverName
 
 ",
             new { CompanyId = companyId }))
@@ -160,16 +160,16 @@ ORDER BY
             Routes = (await con.QueryAsync<SelectListItem>(@"
 
 SELECT
-    CAST(c.CustomerId AS varchar(20)) AS Value,
-    c.CustomerName AS Text
+    CAST(c.TransportDriverId AS varchar(20)) AS Value,
+    c.RouteName AS Text
 
-FROM Customers c
+FROM TransportDrivers c
 
 WHERE c.CompanyId = @CompanyId
-AND c.IsDeleted = 0
+AND c.RouteName IS NOT NULL
 
 ORDER BY
-    c.CustomerName
+    c.RouteName
 
 ",
             new { CompanyId = companyId }))
@@ -178,16 +178,16 @@ ORDER BY
             Stops = (await con.QueryAsync<SelectListItem>(@"
 
 SELECT
-    CAST(c.CustomerId AS varchar(20)) AS Value,
-    c.CustomerName AS Text
+    CAST(c.TransportDriverId AS varchar(20)) AS Value,
+    c.StopName AS Text
 
-FROM Customers c
+FROM TransportDrivers c
 
 WHERE c.CompanyId = @CompanyId
-AND c.IsDeleted = 0
+AND c.StopName IS NOT NULL
 
 ORDER BY
-    c.CustomerName
+    c.StopName
 
 ",
             new { CompanyId = companyId }))
@@ -213,11 +213,11 @@ SELECT
 
     t.TransportItemId,
 
-    t.DriverCustomerId,
+    t.TransportDriverId AS DriverCustomerId,
 
-    t.RouteCustomerId,
+    t.TransportDriverId AS RouteCustomerId,
 
-    t.StopCustomerId,
+    t.TransportDriverId AS StopCustomerId,
 
     a.AdmissionNo,
 
@@ -226,11 +226,11 @@ SELECT
 
     i.ItemName AS TransportItemName,
 
-    d.CustomerName AS DriverName,
+    d.DriverName AS DriverName,
 
-    r.CustomerName AS RouteName,
+    d.RouteName AS RouteName,
 
-    st.CustomerName AS StopName,
+    d.StopName AS StopName,
 
     t.MonthlyFee,
 
@@ -253,14 +253,8 @@ INNER JOIN Admissions a
 LEFT JOIN Items i
     ON t.TransportItemId = i.ItemId
 
-LEFT JOIN Customers d
-    ON t.DriverCustomerId = d.CustomerId
-
-LEFT JOIN Customers r
-    ON t.RouteCustomerId = r.CustomerId
-
-LEFT JOIN Customers st
-    ON t.StopCustomerId = st.CustomerId
+LEFT JOIN TransportDrivers d
+    ON t.TransportDriverId = d.TransportDriverId
 
 WHERE t.CompanyId = @CompanyId
 
@@ -279,19 +273,19 @@ AND
 AND
 (
     @DriverCustomerId IS NULL
-    OR t.DriverCustomerId = @DriverCustomerId
+    OR t.TransportDriverId = @DriverCustomerId
 )
 
 AND
 (
     @RouteCustomerId IS NULL
-    OR t.RouteCustomerId = @RouteCustomerId
+    OR d.RouteName = (SELECT RouteName FROM TransportDrivers WHERE TransportDriverId = @RouteCustomerId)
 )
 
 AND
 (
     @StopCustomerId IS NULL
-    OR t.StopCustomerId = @StopCustomerId
+    OR d.StopName = (SELECT StopName FROM TransportDrivers WHERE TransportDriverId = @StopCustomerId)
 )
 
 AND
@@ -332,11 +326,11 @@ AND
 
     OR i.ItemName LIKE '%' + @Search + '%'
 
-    OR d.CustomerName LIKE '%' + @Search + '%'
+    OR d.DriverName LIKE '%' + @Search + '%'
 
-    OR r.CustomerName LIKE '%' + @Search + '%'
+    OR d.RouteName LIKE '%' + @Search + '%'
 
-    OR st.CustomerName LIKE '%' + @Search + '%'
+    OR d.StopName LIKE '%' + @Search + '%'
 
     OR t.Remarks LIKE '%' + @Search + '%'
 )

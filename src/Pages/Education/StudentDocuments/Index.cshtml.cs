@@ -245,7 +245,7 @@ FETCH NEXT @PageSize ROWS ONLY;
             // Passes the id as studentId to the target page.
             return RedirectToPage(
                 "/Education/StudentDocuments/TC/Index",
-                new { studentId = id }
+                new { id }
             );
         }
 
@@ -253,7 +253,7 @@ FETCH NEXT @PageSize ROWS ONLY;
         {
             return RedirectToPage(
                 "/Education/StudentDocuments/StudyCertificate/Index",
-                new { studentId = id }
+                new { id }
             );
         }
 
@@ -261,7 +261,7 @@ FETCH NEXT @PageSize ROWS ONLY;
         {
             return RedirectToPage(
                 "/Education/StudentDocuments/MarksSheet/Index",
-                new { studentId = id }
+                new { id }
             );
         }
 
@@ -269,7 +269,7 @@ FETCH NEXT @PageSize ROWS ONLY;
         {
             return RedirectToPage(
                 "/Education/StudentDocuments/Bonafide/Index",
-                new { studentId = id }
+                new { id }
             );
         }
 
@@ -277,7 +277,7 @@ FETCH NEXT @PageSize ROWS ONLY;
         {
             return RedirectToPage(
                 "/Education/StudentDocuments/Character/Index",
-                new { studentId = id }
+                new { id }
             );
         }
 
@@ -285,7 +285,7 @@ FETCH NEXT @PageSize ROWS ONLY;
         {
             return RedirectToPage(
                 "/Education/StudentDocuments/FeeClearance/Index",
-                new { studentId = id }
+                new { id }
             );
         }
 
