@@ -1,0 +1,112 @@
+using System.Net;
+using static TalriVan.Tests.Browser;
+
+namespace TalriVan.Tests;
+
+/// <summary>Education part 2: exams, marks, report cards, student documents, transport and reports,
+/// as an operator of an education company. Rows no page of this part makes (period, class, admitted
+/// student) are inserted as part 1's pages would leave them.</summary>
+[Collection("app")]
+public class Education2Tests(AppFactory app)
+{
+    private sealed record School(Browser Browser, Accounts.Account Account, long PeriodId, long ClassId, long SectionId, long SubjectId, long StudentId);
+
+    private async Task<School> SchoolAsync()
+    {
+        var (browser, account) = await Accounts.OperatorAsync(app, "EDUCATION");
+        var c = new { account.CompanyId };
+        await app.ExecuteAsync(@"INSERT INTO BusinessPeriods (CompanyId, PeriodCode, PeriodName, PeriodType, StartDate, EndDate, IsCurrent, Status)
+            VALUES (@CompanyId, 'AY2026', 'Academic Year 2026', 'Academic', '2026-01-01', '2026-12-31', 1, 'Active')", c);
+        var period = await app.ScalarAsync<long>("SELECT MAX(BusinessPeriodId) FROM BusinessPeriods WHERE CompanyId = @CompanyId", c);
+        await app.ExecuteAsync("INSERT INTO Classes (CompanyId, ClassCode, BusinessPeriodId, ClassName, Status) VALUES (@CompanyId, 'CLS-1', @period, 'Grade 1', 'Active')", new { account.CompanyId, period });
+        var classId = await app.ScalarAsync<long>("SELECT MAX(ClassId) FROM Classes WHERE CompanyId = @CompanyId", c);
+        await app.ExecuteAsync("INSERT INTO Sections (CompanyId, BusinessPeriodId, ClassId, SectionCode, SectionName, Status) VALUES (@CompanyId, @period, @classId, 'SEC-1', 'A', 'Active')", new { account.CompanyId, period, classId });
+        var sectionId = await app.ScalarAsync<long>("SELECT MAX(SectionId) FROM Sections WHERE CompanyId = @CompanyId", c);
+        await app.ExecuteAsync("INSERT INTO Subjects (CompanyId, SubjectCode, SubjectName, Status) VALUES (@CompanyId, 'SUB-1', 'Mathematics', 'Active')", c);
+        var subjectId = await app.ScalarAsync<long>("SELECT MAX(SubjectId) FROM Subjects WHERE CompanyId = @CompanyId", c);
+        await app.ExecuteAsync(@"INSERT INTO Admissions (CompanyId, AdmissionNo, AdmissionDate, BusinessPeriodId, ClassId, SectionId, FirstName, LastName, Gender, FatherName, Status)
+            VALUES (@CompanyId, 'ADM_000000001', '2026-01-10', @period, @classId, @sectionId, 'Asha', 'Rao', 'Female', 'Ravi Rao', 'Approved')", new { account.CompanyId, period, classId, sectionId });
+        var admissionId = await app.ScalarAsync<long>("SELECT MAX(AdmissionId) FROM Admissions WHERE CompanyId = @CompanyId", c);
+        await app.ExecuteAsync(@"INSERT INTO Students (CompanyId, AdmissionId, StudentNo, RollNo, BusinessPeriodId, ClassId, SectionId, AdmissionDate, JoiningDate, Status)
+            VALUES (@CompanyId, @admissionId, 'STD_000000001', '1', @period, @classId, @sectionId, '2026-01-10', '2026-01-10', 'Active')", new { account.CompanyId, admissionId, period, classId, sectionId });
+        var studentId = await app.ScalarAsync<long>("SELECT MAX(StudentId) FROM Students WHERE CompanyId = @CompanyId", c);
+        return new School(browser, account, period, classId, sectionId, subjectId, studentId);
+    }
+
+    /// <summary>An exam with one sitting (Mathematics, 100 marks, pass 35) where the student scored 78.</summary>
+    private async Task<(long ExamId, long ScheduleId)> MarkedExamAsync(School s)
+    {
+        await app.ExecuteAsync(@"INSERT INTO Exams (CompanyId, BusinessPeriodId, ExamTypeItemId, ExamName, StartDate, EndDate, Status)
+            VALUES (@CompanyId, @PeriodId, 1, 'Term 1', '2026-03-01', '2026-03-10', 'In Progress')", new { s.Account.CompanyId, s.PeriodId });
+        var examId = await app.ScalarAsync<long>("SELECT MAX(ExamId) FROM Exams WHERE CompanyId = @CompanyId", new { s.Account.CompanyId });
+        await app.ExecuteAsync(@"INSERT INTO ExamSchedule (CompanyId, ExamId, ClassId, SectionId, SubjectId, ExamDate, StartTime, EndTime, MaximumMarks, PassingMarks)
+            VALUES (@CompanyId, @examId, @ClassId, @SectionId, @SubjectId, '2026-03-02', '09:00', '11:00', 100, 35)", new { s.Account.CompanyId, examId, s.ClassId, s.SectionId, s.SubjectId });
+        var scheduleId = await app.ScalarAsync<long>("SELECT MAX(ExamScheduleId) FROM ExamSchedule WHERE CompanyId = @CompanyId", new { s.Account.CompanyId });
+        await app.ExecuteAsync(@"INSERT INTO MarksEntry (CompanyId, ExamId, ExamScheduleId, StudentId, MarksObtained, IsAbsent)
+            VALUES (@CompanyId, @examId, @scheduleId, @StudentId, 78, 0)", new { s.Account.CompanyId, examId, scheduleId, s.StudentId });
+        return (examId, scheduleId);
+    }
+
+    [Fact]
+    public async Task Report_cards_show_each_students_marks()
+    {
+        var s = await SchoolAsync();
+        var (examId, _) = await MarkedExamAsync(s);
+        var page = await s.Browser.GetPageAsync($"/Education/Results/ReportCards/Index?BusinessPeriodId={s.PeriodId}&ExamId={examId}&ClassId={s.ClassId}&SectionId={s.SectionId}");
+        Assert.Contains("Asha", page);
+        Assert.Contains("Mathematics", page);
+        Assert.Contains("78", page);
+    }
+
+    [Fact]
+    public async Task A_transfer_certificate_is_printed_for_a_student()
+    {
+        var s = await SchoolAsync();
+        var page = await s.Browser.GetPageAsync($"/Education/StudentDocuments/TC/{s.StudentId}");
+        Assert.Contains("TC-STD_000000001", page);
+        Assert.Contains("Asha", page);
+    }
+
+    [Fact]
+    public async Task A_marks_sheet_totals_the_students_marks()
+    {
+        var s = await SchoolAsync();
+        await MarkedExamAsync(s);
+        var page = await s.Browser.GetPageAsync($"/Education/StudentDocuments/MarksSheet/{s.StudentId}");
+        Assert.Contains("Mathematics", page);
+        Assert.Contains("78", page);
+        Assert.Contains("PASS", page);
+    }
+
+    [Fact]
+    public async Task The_examination_report_lists_results_of_an_exam()
+    {
+        var s = await SchoolAsync();
+        var (examId, _) = await MarkedExamAsync(s);
+        var page = await s.Browser.GetPageAsync($"/Education/Reports/ExaminationReport?ExamId={examId}");
+        Assert.Contains("Asha", page);
+        Assert.Contains("Term 1", page);
+    }
+
+    [Fact]
+    public async Task The_transport_report_shows_the_driver_route_and_stop_the_assignment_names()
+    {
+        var s = await SchoolAsync();
+        var c = new { s.Account.CompanyId };
+        await app.ExecuteAsync("INSERT INTO Categories (CompanyId, CategoryCode, CategoryName) VALUES (@CompanyId, 'VEH', 'VEHICLE')", c);
+        var categoryId = await app.ScalarAsync<long>("SELECT MAX(CategoryId) FROM Categories WHERE CompanyId = @CompanyId", c);
+        await app.ExecuteAsync("INSERT INTO Items (CompanyId, CategoryId, SKU, ItemName) VALUES (@CompanyId, @categoryId, 'BUS-1', 'Bus 1')", new { s.Account.CompanyId, categoryId });
+        var itemId = await app.ScalarAsync<long>("SELECT MAX(ItemId) FROM Items WHERE CompanyId = @CompanyId", c);
+        await app.ExecuteAsync(@"INSERT INTO TransportDrivers (CompanyId, TransportItemId, DriverCode, DriverName, RouteName, StopName, Status)
+            VALUES (@CompanyId, @itemId, 'DRV-1', 'Kumar', 'North Loop', 'Elm Street', 'ACTIVE')", new { s.Account.CompanyId, itemId });
+        var driverId = await app.ScalarAsync<long>("SELECT MAX(TransportDriverId) FROM TransportDrivers WHERE CompanyId = @CompanyId", c);
+        await app.ExecuteAsync(@"INSERT INTO TransportAssignments (CompanyId, StudentId, TransportItemId, TransportDriverId, MonthlyFee, EffectiveFrom, Status)
+            VALUES (@CompanyId, @StudentId, @itemId, @driverId, 40, '2026-01-15', 'ACTIVE')", new { s.Account.CompanyId, s.StudentId, itemId, driverId });
+
+        var page = await s.Browser.GetPageAsync($"/Education/Reports/TransportReport?RouteCustomerId={driverId}");
+        Assert.Contains("Asha", page);
+        Assert.Contains("Kumar", page);
+        Assert.Contains("North Loop", page);
+        Assert.Contains("Elm Street", page);
+    }
+}
