@@ -109,4 +109,38 @@ public class Education2Tests(AppFactory app)
         Assert.Contains("North Loop", page);
         Assert.Contains("Elm Street", page);
     }
+
+    [Fact]
+    public async Task A_hostel_bed_is_assigned_listed_edited_and_reported_by_building_and_floor()
+    {
+        var s = await SchoolAsync();
+        var c = new { s.Account.CompanyId };
+        await app.ExecuteAsync("INSERT INTO Categories (CompanyId, CategoryCode, CategoryName) VALUES (@CompanyId, 'BLD-A', 'BUILDING A')", c);
+        var buildingId = await app.ScalarAsync<long>("SELECT MAX(CategoryId) FROM Categories WHERE CompanyId = @CompanyId", c);
+        await app.ExecuteAsync("INSERT INTO Items (CompanyId, CategoryId, SKU, ItemName) VALUES (@CompanyId, @buildingId, 'FL-1', 'First Floor')", new { s.Account.CompanyId, buildingId });
+        var floorId = await app.ScalarAsync<long>("SELECT MAX(ItemId) FROM Items WHERE CompanyId = @CompanyId", c);
+        Assert.Contains("First Floor", await s.Browser.GetPageAsync($"/Education/Hostel/Create?handler=Floors&buildingCategoryId={buildingId}"));
+
+        var response = await s.Browser.PostFormAsync("/Education/Hostel/Create", Form(("StudentId", s.StudentId.ToString()),
+            ("BuildingCategoryId", buildingId.ToString()), ("FloorItemId", floorId.ToString()), ("RoomNo", "101"), ("BedNo", "B1"),
+            ("MonthlyFee", "120"), ("Status", "ACTIVE"), ("EffectiveFrom", "2026-02-01"), ("EffectiveTo", ""), ("Remarks", "")));
+        Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
+        var list = await s.Browser.FollowAsync(response);
+        Assert.Contains("BUILDING A", list);
+        Assert.Contains("First Floor", list);
+        var id = await app.ScalarAsync<long>("SELECT StudentHostelId FROM HostelAssignments WHERE CompanyId = @CompanyId", c);
+
+        var edit = await s.Browser.PostFormAsync($"/Education/Hostel/Details?id={id}", Form(("Assignment.StudentHostelId", id.ToString()),
+            ("Assignment.StudentId", s.StudentId.ToString()), ("Assignment.BuildingCategoryId", buildingId.ToString()), ("Assignment.FloorItemId", floorId.ToString()),
+            ("Assignment.RoomNo", "102"), ("Assignment.BedNo", "B2"), ("Assignment.MonthlyFee", "130"), ("Assignment.Status", "ACTIVE"),
+            ("Assignment.EffectiveFrom", "2026-02-01"), ("Assignment.EffectiveTo", ""), ("Assignment.Remarks", "")));
+        Assert.Equal(HttpStatusCode.Redirect, edit.StatusCode);
+        Assert.Equal("102", await app.ScalarAsync<string>("SELECT RoomNo FROM HostelAssignments WHERE StudentHostelId = @id", new { id }));
+
+        var report = await s.Browser.GetPageAsync($"/Education/Reports/HostelReport?BuildingCustomerId={buildingId}&FloorCustomerId={floorId}");
+        Assert.Contains("Asha", report);
+        Assert.Contains("BUILDING A", report);
+        Assert.Contains("First Floor", report);
+        Assert.Contains("102", report);
+    }
 }
