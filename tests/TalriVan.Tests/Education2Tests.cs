@@ -143,4 +143,64 @@ public class Education2Tests(AppFactory app)
         Assert.Contains("First Floor", report);
         Assert.Contains("102", report);
     }
+
+    private async Task<long> VehicleAsync(School s)
+    {
+        var c = new { s.Account.CompanyId };
+        await app.ExecuteAsync("INSERT INTO Categories (CompanyId, CategoryCode, CategoryName) VALUES (@CompanyId, 'VEH', 'VEHICLE')", c);
+        var categoryId = await app.ScalarAsync<long>("SELECT MAX(CategoryId) FROM Categories WHERE CompanyId = @CompanyId", c);
+        await app.ExecuteAsync("INSERT INTO Items (CompanyId, CategoryId, SKU, ItemName) VALUES (@CompanyId, @categoryId, 'BUS-2', 'Bus 2')", new { s.Account.CompanyId, categoryId });
+        return await app.ScalarAsync<long>("SELECT MAX(ItemId) FROM Items WHERE CompanyId = @CompanyId", c);
+    }
+
+    private static Dictionary<string, string> DriverForm(long itemId, string name) => Form(("Driver.DriverCode", "DRV-9"), ("Driver.DriverName", name),
+        ("Driver.TransportItemId", itemId.ToString()), ("Driver.Phone", "98765432"), ("Driver.LicenseNo", "L-1"), ("Driver.LicenseExpiryDate", "2028-01-01"),
+        ("Driver.Status", "ACTIVE"), ("Driver.RouteName", "East Loop"), ("Driver.StopName", "Oak Road"), ("Driver.Remarks", ""));
+
+    [Fact]
+    public async Task Drivers_are_created_listed_and_edited()
+    {
+        var s = await SchoolAsync();
+        var itemId = await VehicleAsync(s);
+        Assert.Contains("Bus 2", await s.Browser.GetPageAsync("/Education/Transport/Drivers/Create"));
+        var response = await s.Browser.PostFormAsync("/Education/Transport/Drivers/Create", DriverForm(itemId, "Kumar"));
+        Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
+        Assert.Contains("East Loop", await s.Browser.GetPageAsync("/Education/Transport/Drivers/Index?Search=Kumar"));
+
+        var id = await app.ScalarAsync<long>("SELECT TransportDriverId FROM TransportDrivers WHERE CompanyId = @CompanyId", new { s.Account.CompanyId });
+        var form = DriverForm(itemId, "Kumar S");
+        form["Driver.TransportDriverId"] = id.ToString();
+        var edit = await s.Browser.PostFormAsync($"/Education/Transport/Drivers/Edit?id={id}", form);
+        Assert.Equal(HttpStatusCode.Redirect, edit.StatusCode);
+        Assert.Equal("Kumar S", await app.ScalarAsync<string>("SELECT DriverName FROM TransportDrivers WHERE TransportDriverId = @id", new { id }));
+    }
+
+    [Fact]
+    public async Task Transport_is_assigned_with_the_vehicles_driver_listed_and_edited()
+    {
+        var s = await SchoolAsync();
+        var itemId = await VehicleAsync(s);
+        Assert.Equal(HttpStatusCode.Redirect, (await s.Browser.PostFormAsync("/Education/Transport/Drivers/Create", DriverForm(itemId, "Kumar"))).StatusCode);
+        var details = await s.Browser.GetPageAsync($"/Education/Transport/Create?handler=VehicleDetails&itemId={itemId}");
+        Assert.Contains("East Loop", details);
+        var driverId = await app.ScalarAsync<long>("SELECT TransportDriverId FROM TransportDrivers WHERE CompanyId = @CompanyId", new { s.Account.CompanyId });
+
+        var response = await s.Browser.PostFormAsync("/Education/Transport/Create", Form(("Assignment.TransportDriverId", driverId.ToString()),
+            ("Assignment.StudentId", s.StudentId.ToString()), ("Assignment.TransportItemId", itemId.ToString()), ("Assignment.DriverName", "Kumar"),
+            ("Assignment.RouteName", "East Loop"), ("Assignment.StopName", "Oak Road"), ("Assignment.MonthlyFee", "45"), ("Assignment.EffectiveFrom", "2026-02-01"),
+            ("Assignment.EffectiveTo", ""), ("Assignment.Status", "ACTIVE"), ("Assignment.Remarks", "")));
+        Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
+        var list = await s.Browser.FollowAsync(response);
+        Assert.Contains("Kumar", list);
+        Assert.Contains("Oak Road", list);
+
+        var id = await app.ScalarAsync<long>("SELECT StudentTransportId FROM TransportAssignments WHERE CompanyId = @CompanyId", new { s.Account.CompanyId });
+        Assert.Contains("Bus 2", await s.Browser.GetPageAsync($"/Education/Transport/Details?id={id}"));
+        var edit = await s.Browser.PostFormAsync($"/Education/Transport/Details?id={id}", Form(("Assignment.StudentTransportId", id.ToString()),
+            ("Assignment.TransportDriverId", driverId.ToString()), ("Assignment.StudentId", s.StudentId.ToString()), ("Assignment.TransportItemId", itemId.ToString()),
+            ("Assignment.DriverName", "Kumar"), ("Assignment.RouteName", "East Loop"), ("Assignment.StopName", "Oak Road"), ("Assignment.MonthlyFee", "50"),
+            ("Assignment.EffectiveFrom", "2026-02-01"), ("Assignment.EffectiveTo", ""), ("Assignment.Status", "ACTIVE"), ("Assignment.Remarks", "")));
+        Assert.Equal(HttpStatusCode.Redirect, edit.StatusCode);
+        Assert.Equal(50m, await app.ScalarAsync<decimal>("SELECT MonthlyFee FROM TransportAssignments WHERE StudentTransportId = @id", new { id }));
+    }
 }
