@@ -203,4 +203,32 @@ public class Education2Tests(AppFactory app)
         Assert.Equal(HttpStatusCode.Redirect, edit.StatusCode);
         Assert.Equal(50m, await app.ScalarAsync<decimal>("SELECT MonthlyFee FROM TransportAssignments WHERE StudentTransportId = @id", new { id }));
     }
+
+    [Fact]
+    public async Task A_library_book_copy_is_added_with_a_drawn_copy_number_listed_and_edited()
+    {
+        var s = await SchoolAsync();
+        var c = new { s.Account.CompanyId };
+        await app.ExecuteAsync("INSERT INTO Categories (CompanyId, CategoryCode, CategoryName) VALUES (@CompanyId, 'LIB', 'LIBRARY FICTION')", c);
+        var categoryId = await app.ScalarAsync<long>("SELECT MAX(CategoryId) FROM Categories WHERE CompanyId = @CompanyId", c);
+        await app.ExecuteAsync("INSERT INTO Items (CompanyId, CategoryId, SKU, ItemName) VALUES (@CompanyId, @categoryId, 'BK-1', 'Treasure Island')", new { s.Account.CompanyId, categoryId });
+        var itemId = await app.ScalarAsync<long>("SELECT MAX(ItemId) FROM Items WHERE CompanyId = @CompanyId", c);
+        Assert.Contains("Treasure Island", await s.Browser.GetPageAsync($"/Education/Library/BookCopies/Create?handler=ItemsByCategory&categoryId={categoryId}"));
+
+        var response = await s.Browser.PostFormAsync("/Education/Library/BookCopies/Create", Form(("Book.CategoryId", categoryId.ToString()),
+            ("Book.ItemId", itemId.ToString()), ("Book.CopyNumber", ""), ("Book.Barcode", "BC-1"), ("Book.ShelfNo", "S1"), ("Book.RackNo", "R1"),
+            ("Book.PurchaseDate", "2026-01-05"), ("Book.Price", "12.50"), ("Book.Status", "Available"), ("Book.Remarks", "")));
+        Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
+        var list = await s.Browser.FollowAsync(response);
+        Assert.Contains("Treasure Island", list);
+        Assert.Contains("COPY-", list);
+
+        var id = await app.ScalarAsync<long>("SELECT BookCopyId FROM LibraryBookCopies WHERE CompanyId = @CompanyId", c);
+        Assert.Contains("BC-1", await s.Browser.GetPageAsync($"/Education/Library/BookCopies/Edit?id={id}"));
+        var edit = await s.Browser.PostFormAsync($"/Education/Library/BookCopies/Edit?id={id}", Form(("Book.BookCopyId", id.ToString()),
+            ("Book.CategoryId", categoryId.ToString()), ("Book.ItemId", itemId.ToString()), ("Book.CopyNumber", "COPY-X"), ("Book.Barcode", "BC-1"),
+            ("Book.Shelf", "S2"), ("Book.Rack", "R1"), ("Book.PurchaseDate", "2026-01-05"), ("Book.PurchasePrice", "12.50"), ("Book.Status", "Available"), ("Book.Remarks", "")));
+        Assert.Equal(HttpStatusCode.Redirect, edit.StatusCode);
+        Assert.Equal("S2", await app.ScalarAsync<string>("SELECT Shelf FROM LibraryBookCopies WHERE BookCopyId = @id", new { id }));
+    }
 }
