@@ -1,4 +1,5 @@
 using System.Net;
+using System.Text.RegularExpressions;
 using static TalriVan.Tests.Browser;
 
 namespace TalriVan.Tests;
@@ -230,5 +231,92 @@ public class Education2Tests(AppFactory app)
             ("Book.Shelf", "S2"), ("Book.Rack", "R1"), ("Book.PurchaseDate", "2026-01-05"), ("Book.PurchasePrice", "12.50"), ("Book.Status", "Available"), ("Book.Remarks", "")));
         Assert.Equal(HttpStatusCode.Redirect, edit.StatusCode);
         Assert.Equal("S2", await app.ScalarAsync<string>("SELECT Shelf FROM LibraryBookCopies WHERE BookCopyId = @id", new { id }));
+    }
+
+    /// <summary>Posts a multipart form with one file, as the browser sends it.</summary>
+    private static async Task<HttpResponseMessage> PostWithFileAsync(Browser browser, string url, Dictionary<string, string> fields, string fileField, string fileName)
+    {
+        var page = await browser.GetPageAsync(url);
+        var token = Regex.Match(page, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
+        var content = new MultipartFormDataContent { { new StringContent(token), "__RequestVerificationToken" } };
+        foreach (var (k, v) in fields) content.Add(new StringContent(v), k);
+        content.Add(new ByteArrayContent("%PDF-1.4 paper"u8.ToArray()), fileField, fileName);
+        return await browser.Client.PostAsync(url, content);
+    }
+
+    private static Dictionary<string, string> ExamForm(long periodId, string name) => Form(("ExamName", name), ("BusinessPeriodId", periodId.ToString()),
+        ("ExamTypeItemId", "6"), ("Description", "Final"), ("StartDate", "2026-11-01"), ("EndDate", "2026-11-10"), ("ResultDate", "2026-11-20"),
+        ("PublishResult", "false"), ("Remarks", ""));
+
+    [Fact]
+    public async Task An_exam_is_created_with_a_question_paper_listed_and_edited()
+    {
+        var s = await SchoolAsync();
+        var form = ExamForm(s.PeriodId, "Annual 2026");
+        form["action"] = "schedule";
+        var response = await PostWithFileAsync(s.Browser, "/Education/Examinations/Create", form, "QuestionPaper", "paper.pdf");
+        Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
+        Assert.StartsWith("/Education/ExamSchedule", response.Headers.Location!.OriginalString);
+        var examId = await app.ScalarAsync<long>("SELECT ExamId FROM Exams WHERE CompanyId = @CompanyId AND ExamName = 'Annual 2026'", new { s.Account.CompanyId });
+        var path = await app.ScalarAsync<string>("SELECT QuestionPaperPath FROM Exams WHERE ExamId = @examId", new { examId });
+        Assert.True(File.Exists(Path.Combine(AppFactory.Root, "src", "wwwroot") + path!.Replace('/', Path.DirectorySeparatorChar)), path);
+
+        var list = await s.Browser.GetPageAsync("/Education/Examinations/Index");
+        Assert.Contains("Annual 2026", list);
+        Assert.Contains("Annual", list);
+
+        var edit = ExamForm(s.PeriodId, "Annual Exam 2026");
+        edit["ExamId"] = examId.ToString();
+        edit["Status"] = "Draft";
+        Assert.Contains("paper.pdf", await s.Browser.GetPageAsync($"/Education/Examinations/Edit?id={examId}"));
+        var saved = await s.Browser.PostFormAsync($"/Education/Examinations/Edit?id={examId}", edit);
+        Assert.Equal(HttpStatusCode.Redirect, saved.StatusCode);
+        Assert.Equal("Annual Exam 2026", await app.ScalarAsync<string>("SELECT ExamName FROM Exams WHERE ExamId = @examId", new { examId }));
+    }
+
+    private static Dictionary<string, string> SittingForm(School s, long examId, long scheduleId, string room) => Form(("ExamId", examId.ToString()),
+        ("BusinessPeriodId", s.PeriodId.ToString()), ("ExamScheduleId", scheduleId.ToString()), ("ClassId", s.ClassId.ToString()), ("SectionId", s.SectionId.ToString()),
+        ("SubjectId", s.SubjectId.ToString()), ("ExamDate", "2026-11-02"), ("StartTime", "09:00"), ("EndTime", "11:00"), ("MaximumMarks", "100"),
+        ("PassingMarks", "35"), ("RoomNo", room), ("InvigilatorStaffId", ""));
+
+    [Fact]
+    public async Task Exam_sittings_are_added_listed_edited_and_deleted_and_the_first_schedules_the_exam()
+    {
+        var s = await SchoolAsync();
+        Assert.Equal(HttpStatusCode.Redirect, (await PostWithFileAsync(s.Browser, "/Education/Examinations/Create", ExamForm(s.PeriodId, "Term 2"), "QuestionPaper", "p.pdf")).StatusCode);
+        var examId = await app.ScalarAsync<long>("SELECT ExamId FROM Exams WHERE CompanyId = @CompanyId", new { s.Account.CompanyId });
+        var url = $"/Education/ExamSchedule/Index?examId={examId}";
+        Assert.Contains("Grade 1", await s.Browser.GetPageAsync(url));
+
+        var added = await s.Browser.PostFormAsync(url, SittingForm(s, examId, 0, "R1"));
+        Assert.Equal(HttpStatusCode.Redirect, added.StatusCode);
+        var page = await s.Browser.FollowAsync(added);
+        Assert.Contains("Mathematics", page);
+        Assert.Equal("Scheduled", await app.ScalarAsync<string>("SELECT Status FROM Exams WHERE ExamId = @examId", new { examId }));
+        var scheduleId = await app.ScalarAsync<long>("SELECT ExamScheduleId FROM ExamSchedule WHERE ExamId = @examId", new { examId });
+
+        Assert.Contains("value=\"R1\"", await s.Browser.GetPageAsync($"/Education/ExamSchedule/Index?handler=Edit&examId={examId}&id={scheduleId}"));
+        Assert.Equal(HttpStatusCode.Redirect, (await s.Browser.PostFormAsync(url, SittingForm(s, examId, scheduleId, "R2"))).StatusCode);
+        Assert.Equal("R2", await app.ScalarAsync<string>("SELECT RoomNo FROM ExamSchedule WHERE ExamScheduleId = @scheduleId", new { scheduleId }));
+
+        var deleted = await s.Browser.PostFormAsync(url, Form(), $"/Education/ExamSchedule/Index?handler=Delete&examId={examId}&examScheduleId={scheduleId}");
+        Assert.Equal(HttpStatusCode.Redirect, deleted.StatusCode);
+        Assert.Equal(0, await app.ScalarAsync<int>("SELECT COUNT(*) FROM ExamSchedule WHERE ExamId = @examId", new { examId }));
+    }
+
+    [Fact]
+    public async Task Marks_are_entered_for_a_sitting_and_the_exam_moves_in_progress()
+    {
+        var s = await SchoolAsync();
+        var (examId, scheduleId) = await MarkedExamAsync(s);
+        await app.ExecuteAsync("UPDATE Exams SET Status = 'Scheduled' WHERE ExamId = @examId; DELETE FROM MarksEntry WHERE ExamId = @examId", new { examId });
+        var url = $"/Education/MarksEntry/Index?examScheduleId={scheduleId}";
+        Assert.Contains("Asha", await s.Browser.GetPageAsync(url));
+
+        var response = await s.Browser.PostFormAsync(url, Form(("ExamScheduleId", scheduleId.ToString()), ("Students[0].StudentId", s.StudentId.ToString()),
+            ("Students[0].StudentName", "Asha Rao"), ("Students[0].MarksObtained", "64"), ("Students[0].IsAbsent", "false"), ("Students[0].Remarks", "")));
+        Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
+        Assert.Equal(64m, await app.ScalarAsync<decimal>("SELECT MarksObtained FROM MarksEntry WHERE ExamScheduleId = @scheduleId", new { scheduleId }));
+        Assert.Equal("In Progress", await app.ScalarAsync<string>("SELECT Status FROM Exams WHERE ExamId = @examId", new { examId }));
     }
 }
