@@ -319,4 +319,45 @@ public class Education2Tests(AppFactory app)
         Assert.Equal(64m, await app.ScalarAsync<decimal>("SELECT MarksObtained FROM MarksEntry WHERE ExamScheduleId = @scheduleId", new { scheduleId }));
         Assert.Equal("In Progress", await app.ScalarAsync<string>("SELECT Status FROM Exams WHERE ExamId = @examId", new { examId }));
     }
+
+    private static Dictionary<string, string> ResultFilter(School s, long examId) => Form(("BusinessPeriodId", s.PeriodId.ToString()), ("ExamTypeId", "1"),
+        ("ExamId", examId.ToString()), ("ClassId", s.ClassId.ToString()), ("SectionId", s.SectionId.ToString()));
+
+    [Fact]
+    public async Task Results_are_processed_and_shown_ranked()
+    {
+        var s = await SchoolAsync();
+        var (examId, _) = await MarkedExamAsync(s);
+        var query = $"?BusinessPeriodId={s.PeriodId}&ExamTypeId=1&ExamId={examId}&ClassId={s.ClassId}&SectionId={s.SectionId}";
+        var response = await s.Browser.PostFormAsync("/Education/Results/Index" + query, ResultFilter(s, examId), "/Education/Results/Index?handler=ProcessResults");
+        Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
+        var page = await s.Browser.FollowAsync(response);
+        Assert.Contains("alert-success", page);
+        Assert.Contains("Asha", page);
+        Assert.Contains("Pass", page);
+    }
+
+    [Fact]
+    public async Task Published_results_complete_the_exam()
+    {
+        var s = await SchoolAsync();
+        var (examId, _) = await MarkedExamAsync(s);
+        var response = await s.Browser.PostFormAsync("/Education/Results/Index", ResultFilter(s, examId), "/Education/Results/Index?handler=PublishResults");
+        Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
+        Assert.Equal("Completed", await app.ScalarAsync<string>("SELECT Status FROM Exams WHERE ExamId = @examId", new { examId }));
+    }
+
+    [Fact]
+    public async Task Results_are_emailed_to_the_parents()
+    {
+        var s = await SchoolAsync();
+        var (examId, _) = await MarkedExamAsync(s);
+        var email = $"parent{s.StudentId}.{s.Account.CompanyId}@example.com";
+        await app.ExecuteAsync("UPDATE Admissions SET FatherEmail = @email WHERE CompanyId = @CompanyId", new { email, s.Account.CompanyId });
+        var response = await s.Browser.PostFormAsync("/Education/Results/Index", ResultFilter(s, examId), "/Education/Results/Index?handler=EmailParents");
+        Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
+        var mail = await app.MailToAsync(email);
+        Assert.Contains("Asha", mail.HtmlBody ?? mail.TextBody);
+        Assert.Contains("Term 1", mail.HtmlBody ?? mail.TextBody);
+    }
 }
