@@ -360,4 +360,15 @@ public class Education2Tests(AppFactory app)
         Assert.Contains("Asha", mail.HtmlBody ?? mail.TextBody);
         Assert.Contains("Term 1", mail.HtmlBody ?? mail.TextBody);
     }
+
+    [Fact]
+    public async Task The_documents_hub_finds_a_student_and_leads_to_the_transfer_certificate_and_marks_sheet()
+    {
+        var s = await SchoolAsync();
+        Assert.Contains("STD_000000001", await s.Browser.GetPageAsync("/Education/StudentDocuments/Index?Search=Asha"));
+        var tc = await s.Browser.Client.GetAsync($"/Education/StudentDocuments/Index?handler=TC&id={s.StudentId}");
+        Assert.Equal($"/Education/StudentDocuments/TC/{s.StudentId}", tc.Headers.Location!.OriginalString);
+        var sheet = await s.Browser.Client.GetAsync($"/Education/StudentDocuments/Index?handler=MarksSheet&id={s.StudentId}");
+        Assert.Equal($"/Education/StudentDocuments/MarksSheet/{s.StudentId}", sheet.Headers.Location!.OriginalString);
+    }
 }
