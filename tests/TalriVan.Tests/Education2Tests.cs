@@ -371,4 +371,24 @@ public class Education2Tests(AppFactory app)
         var sheet = await s.Browser.Client.GetAsync($"/Education/StudentDocuments/Index?handler=MarksSheet&id={s.StudentId}");
         Assert.Equal($"/Education/StudentDocuments/MarksSheet/{s.StudentId}", sheet.Headers.Location!.OriginalString);
     }
+
+    [Fact]
+    public async Task The_admission_report_counts_and_lists_admissions()
+    {
+        var s = await SchoolAsync();
+        var page = await s.Browser.GetPageAsync("/Education/Reports/AdmissionReport?FromDate=2026-01-01&ToDate=2026-12-31&ReportType=DETAIL");
+        Assert.Contains("ADM_000000001", page);
+        Assert.Contains("Grade 1", page);
+    }
+
+    [Fact]
+    public async Task The_attendance_report_finds_the_student_an_attendance_row_names()
+    {
+        var s = await SchoolAsync();
+        await app.ExecuteAsync(@"INSERT INTO Attendance (CompanyId, AttendanceType, ReferenceId, BusinessPeriodId, AttendanceDate, ClassId, SectionId, Status)
+            VALUES (@CompanyId, 'Student', @StudentId, @PeriodId, '2026-03-05', @ClassId, @SectionId, 'Absent')", new { s.Account.CompanyId, s.StudentId, s.PeriodId, s.ClassId, s.SectionId });
+        var page = await s.Browser.GetPageAsync("/Education/Reports/AttendanceReport?FromDate=2026-03-01&ToDate=2026-03-31&ReportType=DETAIL");
+        Assert.Contains("ADM_000000001", page);
+        Assert.Contains("Absent", page);
+    }
 }
