@@ -391,4 +391,36 @@ public class Education2Tests(AppFactory app)
         Assert.Contains("ADM_000000001", page);
         Assert.Contains("Absent", page);
     }
+
+    [Fact]
+    public async Task The_library_report_lists_issues_with_the_borrower()
+    {
+        var s = await SchoolAsync();
+        var c = new { s.Account.CompanyId };
+        await app.ExecuteAsync("INSERT INTO Categories (CompanyId, CategoryCode, CategoryName) VALUES (@CompanyId, 'LIB', 'LIBRARY')", c);
+        var categoryId = await app.ScalarAsync<long>("SELECT MAX(CategoryId) FROM Categories WHERE CompanyId = @CompanyId", c);
+        await app.ExecuteAsync("INSERT INTO Items (CompanyId, CategoryId, SKU, ItemName) VALUES (@CompanyId, @categoryId, 'BK-2', 'Kidnapped')", new { s.Account.CompanyId, categoryId });
+        var itemId = await app.ScalarAsync<long>("SELECT MAX(ItemId) FROM Items WHERE CompanyId = @CompanyId", c);
+        await app.ExecuteAsync("INSERT INTO LibraryBookCopies (CompanyId, ItemId, CopyNumber, Status) VALUES (@CompanyId, @itemId, 'COPY-7', 'Issued')", new { s.Account.CompanyId, itemId });
+        var copyId = await app.ScalarAsync<long>("SELECT MAX(BookCopyId) FROM LibraryBookCopies WHERE CompanyId = @CompanyId", c);
+        await app.ExecuteAsync(@"INSERT INTO LibraryIssues (CompanyId, BookCopyId, StudentId, IssueDate, DueDate, FineAmount, Status)
+            VALUES (@CompanyId, @copyId, @StudentId, '2026-04-02', '2026-04-16', 0, 'ISSUED')", new { s.Account.CompanyId, copyId, s.StudentId });
+
+        var page = await s.Browser.GetPageAsync("/Education/Reports/LibraryReport?FromDate=2026-04-01&ToDate=2026-04-30");
+        Assert.Contains("Kidnapped", page);
+        Assert.Contains("COPY-7", page);
+        Assert.Contains("Asha", page);
+    }
+
+    [Fact]
+    public async Task The_student_report_charts_admissions_by_month_in_date_order()
+    {
+        var s = await SchoolAsync();
+        await app.ExecuteAsync(@"INSERT INTO Admissions (CompanyId, AdmissionNo, AdmissionDate, BusinessPeriodId, ClassId, SectionId, FirstName, LastName, Gender, Status)
+            VALUES (@CompanyId, 'ADM_000000002', '2026-04-10', @PeriodId, @ClassId, @SectionId, 'Bala', 'Nair', 'Male', 'Submitted')", new { s.Account.CompanyId, s.PeriodId, s.ClassId, s.SectionId });
+        var page = await s.Browser.GetPageAsync($"/Education/Reports/StudentReport?BusinessPeriodId={s.PeriodId}&ReportType=DETAIL");
+        Assert.Contains("Bala", page);
+        Assert.True(page.IndexOf("Jan-2026") >= 0 && page.IndexOf("Jan-2026") < page.IndexOf("Apr-2026"), "months out of date order");
+        Assert.Contains("\"text\":\"A\"", await s.Browser.GetPageAsync($"/Education/Reports/StudentReport?handler=Sections&businessPeriodId={s.PeriodId}&classId={s.ClassId}"));
+    }
 }
