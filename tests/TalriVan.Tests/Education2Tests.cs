@@ -423,4 +423,27 @@ public class Education2Tests(AppFactory app)
         Assert.True(page.IndexOf("Jan-2026") >= 0 && page.IndexOf("Jan-2026") < page.IndexOf("Apr-2026"), "months out of date order");
         Assert.Contains("\"text\":\"A\"", await s.Browser.GetPageAsync($"/Education/Reports/StudentReport?handler=Sections&businessPeriodId={s.PeriodId}&classId={s.ClassId}"));
     }
+
+    [Fact]
+    public async Task Marks_above_the_sittings_maximum_are_refused()
+    {
+        var s = await SchoolAsync();
+        var (_, scheduleId) = await MarkedExamAsync(s);
+        var url = $"/Education/MarksEntry/Index?examScheduleId={scheduleId}";
+        var response = await s.Browser.PostFormAsync(url, Form(("ExamScheduleId", scheduleId.ToString()), ("Students[0].StudentId", s.StudentId.ToString()),
+            ("Students[0].StudentName", "Asha Rao"), ("Students[0].MarksObtained", "120"), ("Students[0].IsAbsent", "false"), ("Students[0].Remarks", "")));
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        Assert.Contains("Marks cannot exceed", await response.Content.ReadAsStringAsync());
+        Assert.Equal(78m, await app.ScalarAsync<decimal>("SELECT MarksObtained FROM MarksEntry WHERE ExamScheduleId = @scheduleId", new { scheduleId }));
+    }
+
+    [Fact]
+    public async Task Results_are_not_processed_while_marks_are_missing()
+    {
+        var s = await SchoolAsync();
+        var (examId, scheduleId) = await MarkedExamAsync(s);
+        await app.ExecuteAsync("DELETE FROM MarksEntry WHERE ExamScheduleId = @scheduleId", new { scheduleId });
+        var response = await s.Browser.PostFormAsync("/Education/Results/Index", ResultFilter(s, examId), "/Education/Results/Index?handler=ProcessResults");
+        Assert.Contains("Results cannot be processed yet", await s.Browser.FollowAsync(response));
+    }
 }
