@@ -171,14 +171,13 @@ ALTER TABLE Admissions ADD
     UpdatedAt                     DATETIME2 NULL;
 GO
 
+-- RollNo and Status come from 040_Purchasing.sql.
 ALTER TABLE Students ADD
-    RollNo            NVARCHAR(20) NULL,
     BusinessPeriodId  BIGINT NULL,
     ClassId           BIGINT NULL,
     SectionId         BIGINT NULL,
     AdmissionDate     DATE NULL,
     JoiningDate       DATE NULL,
-    Status            NVARCHAR(20) NOT NULL DEFAULT 'Active',
     CreatedBy         BIGINT NULL,
     CreatedAt         DATETIME2 NOT NULL DEFAULT SYSUTCDATETIME(),
     UpdatedBy         BIGINT NULL,

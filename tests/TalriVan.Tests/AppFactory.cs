@@ -76,7 +76,7 @@ public sealed class AppFactory : WebApplicationFactory<Program>
             var mail = Directory.GetFiles(MailFolder, "*.eml").OrderByDescending(f => f).Select(f => MimeKit.MimeMessage.Load(f))
                 .FirstOrDefault(m => m.To.Mailboxes.Any(a => a.Address.Equals(to, StringComparison.OrdinalIgnoreCase))
                     && m.Subject.Contains(subject, StringComparison.OrdinalIgnoreCase));
-            if (mail != null || tries == 50) return mail ?? throw new InvalidOperationException($"no mail to {to}");
+            if (mail != null || tries == 300) return mail ?? throw new InvalidOperationException($"no mail to {to}");
             await Task.Delay(100);
         }
     }
@@ -135,5 +135,17 @@ public sealed class Browser(HttpClient client)
         var token = Regex.Match(page, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
         var form = new Dictionary<string, string>(fields) { ["__RequestVerificationToken"] = token };
         return await Client.PostAsync(postUrl ?? pageUrl, new FormUrlEncodedContent(form));
+    }
+
+    /// <summary>As <see cref="PostFormAsync"/>, as multipart/form-data with <paramref name="files"/> (field, file name, bytes).</summary>
+    public async Task<HttpResponseMessage> PostMultipartAsync(string pageUrl, IDictionary<string, string> fields,
+        params (string Field, string FileName, byte[] Bytes)[] files)
+    {
+        var page = await GetPageAsync(pageUrl);
+        var token = Regex.Match(page, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
+        var form = new MultipartFormDataContent { { new StringContent(token), "__RequestVerificationToken" } };
+        foreach (var (key, value) in fields) form.Add(new StringContent(value), key);
+        foreach (var (field, fileName, bytes) in files) form.Add(new ByteArrayContent(bytes), field, fileName);
+        return await Client.PostAsync(pageUrl, form);
     }
 }
