@@ -242,7 +242,7 @@ FETCH NEXT @PageSize ROWS ONLY;
 
         public IActionResult OnGetTC(long id)
         {
-            // Passes the id as studentId to the target page.
+            // Passes the id as the target page's {id} route value.
             return RedirectToPage(
                 "/Education/StudentDocuments/TC/Index",
                 new { id }
