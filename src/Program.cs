@@ -55,6 +55,10 @@ builder.Services.AddScoped<POSReceiptPdfService>();
 builder.Services.AddScoped<WholesaleInvoiceService>();
 builder.Services.AddScoped<RestaurantInvoiceService>();
 builder.Services.AddScoped<GenerateStudentFeeService>();
+builder.Services.AddScoped<ExaminationService>();
+builder.Services.AddScoped<ExamScheduleService>();
+builder.Services.AddScoped<MarksEntryService>();
+builder.Services.AddScoped<ResultService>();
 builder.Services.AddHttpClient<AuthorizationService>();
 builder.Services.AddHttpClient<OpenAIService>();
 

@@ -4,7 +4,6 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Rendering;
 using Microsoft.AspNetCore.Mvc.RazorPages;
 using Microsoft.Data.SqlClient;
-using static TalriVan.Pages.Education.Classes.ListModel;
 
 namespace TalriVan.Pages.Education.Reports
 {
@@ -479,6 +478,8 @@ ORDER BY
                         x.AdmissionDate.Year,
                         x.AdmissionDate.Month
                     })
+                    .OrderBy(g => g.Key.Year)
+                    .ThenBy(g => g.Key.Month)
                     .Select(g => new ChartVM
                     {
                         Label =
@@ -490,7 +491,6 @@ ORDER BY
 
                         Value = g.Count()
                     })
-                    .OrderBy(x => x.Label)
                     .ToList();
         }
 

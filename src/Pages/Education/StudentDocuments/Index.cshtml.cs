@@ -242,10 +242,10 @@ FETCH NEXT @PageSize ROWS ONLY;
 
         public IActionResult OnGetTC(long id)
         {
-            // Passes the id as studentId to the target page.
+            // Passes the id as the target page's {id} route value.
             return RedirectToPage(
                 "/Education/StudentDocuments/TC/Index",
-                new { studentId = id }
+                new { id }
             );
         }
 
@@ -253,7 +253,7 @@ FETCH NEXT @PageSize ROWS ONLY;
         {
             return RedirectToPage(
                 "/Education/StudentDocuments/StudyCertificate/Index",
-                new { studentId = id }
+                new { id }
             );
         }
 
@@ -261,7 +261,7 @@ FETCH NEXT @PageSize ROWS ONLY;
         {
             return RedirectToPage(
                 "/Education/StudentDocuments/MarksSheet/Index",
-                new { studentId = id }
+                new { id }
             );
         }
 
@@ -269,7 +269,7 @@ FETCH NEXT @PageSize ROWS ONLY;
         {
             return RedirectToPage(
                 "/Education/StudentDocuments/Bonafide/Index",
-                new { studentId = id }
+                new { id }
             );
         }
 
@@ -277,7 +277,7 @@ FETCH NEXT @PageSize ROWS ONLY;
         {
             return RedirectToPage(
                 "/Education/StudentDocuments/Character/Index",
-                new { studentId = id }
+                new { id }
             );
         }
 
@@ -285,7 +285,7 @@ FETCH NEXT @PageSize ROWS ONLY;
         {
             return RedirectToPage(
                 "/Education/StudentDocuments/FeeClearance/Index",
-                new { studentId = id }
+                new { id }
             );
         }
 
