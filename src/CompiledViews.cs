@@ -11,3 +11,8 @@ using Microsoft.AspNetCore.Razor.Hosting;
 // Issue 13: the field-services dashboard and the service request details page (route template "{id:int}").
 [assembly: RazorCompiledItem(typeof(TalriVan.Pages.Services.Pages_Services_Dashboard), "mvc.1.0.razor-page", "/Pages/Services/Dashboard.cshtml")]
 [assembly: RazorCompiledItem(typeof(TalriVan.Pages.Services.ServiceRequests.Pages_Services_ServiceRequests_Details), "mvc.1.0.razor-page", "/Pages/Services/ServiceRequests/Details.cshtml")]
+
+// Issue 11: the manufacturing dashboard and the costing and sales reports.
+[assembly: RazorCompiledItem(typeof(TalriVan.Pages.Manufacturing.Pages_Manufacturing_Dashboard), "mvc.1.0.razor-page", "/Pages/Manufacturing/Dashboard.cshtml")]
+[assembly: RazorCompiledItem(typeof(TalriVan.Pages.Manufacturing.Reports.Costing.Pages_Manufacturing_Reports_Costing_Index), "mvc.1.0.razor-page", "/Pages/Manufacturing/Reports/Costing/Index.cshtml")]
+[assembly: RazorCompiledItem(typeof(TalriVan.Pages.Manufacturing.Reports.Sales.Pages_Manufacturing_Reports_Sales_Index), "mvc.1.0.razor-page", "/Pages/Manufacturing/Reports/Sales/Index.cshtml")]

@@ -73,12 +73,14 @@ namespace TalriVan.Pages.Manufacturing.BillOfMaterials
         /// BOM version.
         /// Example: 1.0
         /// </summary>
+        [BindProperty]
         [MaxLength(5, ErrorMessage = "BOM version cannot exceed 5 characters.")]
         public string? BOMVersion { get; set; } = "1.0";
 
         [BindProperty]
         public DateTime? EffectiveFrom { get; set; } = DateTime.Today;
 
+        [BindProperty]
         [MaxLength(100, ErrorMessage = "Description cannot exceed 100 characters.")]
         public string? Description { get; set; }
 

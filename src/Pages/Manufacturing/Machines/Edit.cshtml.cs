@@ -20,6 +20,7 @@ namespace TalriVan.Pages.Manufacturing.Machines
         [BindProperty]
         public string MachineCode { get; set; } = "";
 
+        [BindProperty]
         [MaxLength(20, ErrorMessage = "Machine name cannot exceed 20 characters.")]
         public string MachineName { get; set; } = "";
 
