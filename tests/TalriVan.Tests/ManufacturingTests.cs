@@ -116,4 +116,102 @@ public sealed class ManufacturingTests(AppFactory app)
         Assert.Equal("1.1", await app.ScalarAsync<string>("SELECT BOMVersion FROM BOMs WHERE BOMId = @bom", new { bom }));
         Assert.Equal(6m, await app.ScalarAsync<decimal>("SELECT Quantity FROM BOMItems WHERE BOMId = @bom", new { bom }));
     }
+
+    private async Task<long> PlanAsync(Company co, long bom, string status = "Released", string qty = "10")
+    {
+        await AssertRedirectAsync(await co.Browser.PostFormAsync("/Manufacturing/ProductionPlanning/Create", Browser.Form(
+            ("ProductItemId", co.Product.ToString()), ("BOMId", bom.ToString()), ("PlanDate", Today), ("PlannedQuantity", qty),
+            ("UOM", "EA"), ("Status", status), ("Description", "Chairs"), ("IsActive", "true"))));
+        return await app.ScalarAsync<long>("SELECT MAX(ProductionPlanId) FROM ProductionPlans WHERE CompanyId = @Id", new { co.Id });
+    }
+
+    private async Task<long> ProductionOrderAsync(Company co, long plan, string status = "RELEASED")
+    {
+        await AssertRedirectAsync(await co.Browser.PostFormAsync("/Manufacturing/ProductionOrders/Create", Browser.Form(
+            ("ProductionPlanId", plan.ToString()), ("ProductItemId", co.Product.ToString()), ("PlannedQuantity", "1"), ("UOM", "EA"),
+            ("WarehouseId", co.Warehouse.ToString()), ("OrderDate", Today),
+            ("DueDate", Today), ("Priority", "1"), ("Status", status), ("Description", "Batch"))));
+        return await app.ScalarAsync<long>("SELECT MAX(ProductionOrderId) FROM ProductionOrders WHERE CompanyId = @Id", new { co.Id });
+    }
+
+    private async Task<long> WorkOrderAsync(Company co, long order, string sequence = "1")
+    {
+        await AssertRedirectAsync(await co.Browser.PostFormAsync($"/Manufacturing/WorkOrders/Create?productionOrderId={order}", Browser.Form(
+            ("WorkOrder.ProductionOrderId", order.ToString()), ("WorkOrder.ProductItemId", co.Product.ToString()), ("WorkOrder.OperationSequence", sequence), ("WorkOrder.OperationName", "Assembly"),
+            ("WorkOrder.PlannedQuantity", "10"), ("WorkOrder.UOM", "EA"), ("WorkOrder.PlannedStartDate", Today),
+            ("WorkOrder.PlannedEndDate", Today), ("WorkOrder.Status", "DRAFT"), ("WorkOrder.Priority", "2"))));
+        return await app.ScalarAsync<long>("SELECT MAX(WorkOrderId) FROM WorkOrders WHERE CompanyId = @Id", new { co.Id });
+    }
+
+    /// <summary>A released plan of 10 chairs, its production order and one work order.</summary>
+    private async Task<(long Bom, long Plan, long Order, long WorkOrder)> ChainAsync(Company co)
+    {
+        var bom = await BOMAsync(co);
+        var plan = await PlanAsync(co, bom);
+        var order = await ProductionOrderAsync(co, plan);
+        return (bom, plan, order, await WorkOrderAsync(co, order));
+    }
+
+    // ---------- production plans, production orders, work orders ----------
+
+    [Fact]
+    public async Task A_production_plan_is_created_with_its_BOM_lookup_and_listed()
+    {
+        var co = await CompanyAsync();
+        var bom = await BOMAsync(co);
+        var boms = JsonDocument.Parse(await co.Browser.GetPageAsync(
+            $"/Manufacturing/ProductionPlanning/Create?handler=BOMs&productItemId={co.Product}")).RootElement;
+        Assert.Equal(bom, boms.GetProperty("boms")[0].GetProperty("id").GetInt64());
+        var info = JsonDocument.Parse(await co.Browser.GetPageAsync(
+            $"/Manufacturing/ProductionPlanning/Create?handler=ProductInfo&productItemId={co.Product}")).RootElement;
+        Assert.Equal("Chair", info.GetProperty("item").GetProperty("itemName").GetString());
+
+        var plan = await PlanAsync(co, bom);
+
+        Assert.StartsWith("PP-", await app.ScalarAsync<string>("SELECT ProductionPlanCode FROM ProductionPlans WHERE ProductionPlanId = @plan", new { plan }));
+        Assert.Contains("Chair", await co.Browser.GetPageAsync("/Manufacturing/ProductionPlanning/Index?Search=Chair"));
+    }
+
+    [Fact]
+    public async Task A_production_plan_is_edited()
+    {
+        var co = await CompanyAsync();
+        var bom = await BOMAsync(co);
+        var plan = await PlanAsync(co, bom, "Draft");
+
+        await AssertRedirectAsync(await co.Browser.PostFormAsync($"/Manufacturing/ProductionPlanning/Edit?Id={plan}", Browser.Form(
+            ("Id", plan.ToString()), ("ProductItemId", co.Product.ToString()), ("BOMId", bom.ToString()), ("PlanDate", Today),
+            ("PlannedQuantity", "25"), ("UOM", "EA"), ("Status", "Released"), ("Description", "More"), ("IsActive", "true"))));
+
+        Assert.Equal(25m, await app.ScalarAsync<decimal>("SELECT PlannedQuantity FROM ProductionPlans WHERE ProductionPlanId = @plan", new { plan }));
+        Assert.Equal("Released", await app.ScalarAsync<string>("SELECT Status FROM ProductionPlans WHERE ProductionPlanId = @plan", new { plan }));
+    }
+
+    [Fact]
+    public async Task A_production_order_is_created_from_a_released_plan_and_listed()
+    {
+        var co = await CompanyAsync();
+        var bom = await BOMAsync(co);
+        var plan = await PlanAsync(co, bom, qty: "12");
+        var order = await ProductionOrderAsync(co, plan);
+
+        Assert.Equal(12m, await app.ScalarAsync<decimal>("SELECT PlannedQuantity FROM ProductionOrders WHERE ProductionOrderId = @order", new { order }));
+        Assert.Equal(co.Product, await app.ScalarAsync<long>("SELECT ProductItemId FROM ProductionOrders WHERE ProductionOrderId = @order", new { order }));
+        var list = await co.Browser.GetPageAsync("/Manufacturing/ProductionOrders/Index");
+        Assert.Contains("PO-", list);
+        Assert.Contains("Chair", list);
+    }
+
+    [Fact]
+    public async Task A_work_order_is_created_for_a_production_order_and_listed()
+    {
+        var co = await CompanyAsync();
+        var (_, _, order, wo) = await ChainAsync(co);
+
+        Assert.Equal(order, await app.ScalarAsync<long>("SELECT ProductionOrderId FROM WorkOrders WHERE WorkOrderId = @wo", new { wo }));
+        Assert.Equal("MEDIUM", await app.ScalarAsync<string>("SELECT Priority FROM WorkOrders WHERE WorkOrderId = @wo", new { wo }));
+        var list = await co.Browser.GetPageAsync("/Manufacturing/WorkOrders/Index?search=Assembly");
+        Assert.Contains("WO-", list);
+        Assert.Contains("Assembly", list);
+    }
 }
