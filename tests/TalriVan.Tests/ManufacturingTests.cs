@@ -214,4 +214,135 @@ public sealed class ManufacturingTests(AppFactory app)
         Assert.Contains("WO-", list);
         Assert.Contains("Assembly", list);
     }
+
+    /// <summary>The fields a page's form posts as shown (inputs, selected options, textareas), with <paramref name="changes"/> applied.</summary>
+    private static Dictionary<string, string> Shown(string page, params (string Key, string Value)[] changes)
+    {
+        var form = new Dictionary<string, string>();
+        foreach (System.Text.RegularExpressions.Match m in System.Text.RegularExpressions.Regex.Matches(page, "<input [^>]*>"))
+        {
+            var name = System.Text.RegularExpressions.Regex.Match(m.Value, "name=\"([^\"]+)\"").Groups[1].Value;
+            var value = System.Text.RegularExpressions.Regex.Match(m.Value, "value=\"([^\"]*)\"").Groups[1].Value;
+            if (name.Length == 0 || name.StartsWith("__") || form.ContainsKey(name)) continue;
+            if (m.Value.Contains("type=\"checkbox\"") && !m.Value.Contains("checked")) continue;
+            form[name] = System.Net.WebUtility.HtmlDecode(value);
+        }
+        foreach (System.Text.RegularExpressions.Match m in System.Text.RegularExpressions.Regex.Matches(page, "<select [^>]*name=\"([^\"]+)\"[^>]*>(.*?)</select>", System.Text.RegularExpressions.RegexOptions.Singleline))
+        {
+            var selected = System.Text.RegularExpressions.Regex.Match(m.Groups[2].Value, "<option[^>]*value=\"([^\"]*)\"[^>]*selected|<option[^>]*selected[^>]*value=\"([^\"]*)\"");
+            form[m.Groups[1].Value] = selected.Success ? selected.Groups[1].Value + selected.Groups[2].Value : "";
+        }
+        foreach (System.Text.RegularExpressions.Match m in System.Text.RegularExpressions.Regex.Matches(page, "<textarea [^>]*name=\"([^\"]+)\"[^>]*>(.*?)</textarea>", System.Text.RegularExpressions.RegexOptions.Singleline))
+            form[m.Groups[1].Value] = System.Net.WebUtility.HtmlDecode(m.Groups[2].Value.Trim());
+        foreach (var (k, v) in changes) form[k] = v;
+        return form;
+    }
+
+    private async Task EditWorkOrderAsync(Company co, long wo, string status)
+    {
+        var url = $"/Manufacturing/WorkOrders/Edit/{wo}";
+        await AssertRedirectAsync(await co.Browser.PostFormAsync(url, Shown(await co.Browser.GetPageAsync(url), ("WorkOrder.Status", status))));
+    }
+
+    private async Task<long> FinishedGoodAsync(Company co, long wo, string produced = "9", string rejected = "1")
+    {
+        await AssertRedirectAsync(await co.Browser.PostFormAsync($"/Manufacturing/FinishedGoods/Create?workOrderId={wo}", Shown(
+            await co.Browser.GetPageAsync($"/Manufacturing/FinishedGoods/Create?workOrderId={wo}"),
+            ("FinishedGood.ProducedQuantity", produced), ("FinishedGood.RejectedQuantity", rejected), ("FinishedGood.ReceiptDate", Today))));
+        return await app.ScalarAsync<long>("SELECT MAX(FinishedGoodId) FROM FinishedGoods WHERE CompanyId = @Id", new { co.Id });
+    }
+
+    [Fact]
+    public async Task A_work_order_is_edited_and_cancelling_it_cancels_its_production_order()
+    {
+        var co = await CompanyAsync();
+        var (_, _, order, wo) = await ChainAsync(co);
+
+        await EditWorkOrderAsync(co, wo, "IN_PROGRESS");
+        Assert.Equal("IN_PROGRESS", await app.ScalarAsync<string>("SELECT Status FROM WorkOrders WHERE WorkOrderId = @wo", new { wo }));
+        Assert.Equal("RELEASED", await app.ScalarAsync<string>("SELECT Status FROM ProductionOrders WHERE ProductionOrderId = @order", new { order }));
+
+        await EditWorkOrderAsync(co, wo, "CANCELLED");
+        Assert.Equal("CANCELLED", await app.ScalarAsync<string>("SELECT Status FROM ProductionOrders WHERE ProductionOrderId = @order", new { order }));
+    }
+
+    // ---------- material consumption ----------
+
+    [Fact]
+    public async Task Material_is_consumed_against_an_in_progress_work_order_and_reported()
+    {
+        var co = await CompanyAsync();
+        var (_, _, _, wo) = await ChainAsync(co);
+        await EditWorkOrderAsync(co, wo, "IN_PROGRESS");
+
+        var lookup = JsonDocument.Parse(await co.Browser.GetPageAsync(
+            $"/Manufacturing/MaterialConsumption/Create?handler=Components&workOrderId={wo}")).RootElement;
+        Assert.True(lookup.GetProperty("success").GetBoolean(), lookup.ToString());
+        var line = lookup.GetProperty("components")[0];
+        Assert.Equal(40m, line.GetProperty("requiredQuantity").GetDecimal());
+
+        var url = $"/Manufacturing/MaterialConsumption/Create?workOrderId={wo}";
+        await AssertRedirectAsync(await co.Browser.PostFormAsync(url, Shown(await co.Browser.GetPageAsync(url),
+            ("Components[0].ConsumeQuantity", "15"), ("Remarks", "First batch"))));
+
+        Assert.Equal(85m, await app.ScalarAsync<decimal>(
+            "SELECT AvailableQty FROM InventoryStocks WHERE ItemId = @Component AND WarehouseId = @Warehouse", new { co.Component, co.Warehouse }));
+        var report = await co.Browser.GetPageAsync("/Manufacturing/MaterialConsumption/Index");
+        Assert.Contains("Oak Plank", report);
+        var csv = await co.Browser.Client.GetAsync("/Manufacturing/MaterialConsumption/Index?handler=ExportExcel");
+        Assert.Equal("text/csv", csv.Content.Headers.ContentType!.MediaType);
+        Assert.Contains("Oak Plank", await csv.Content.ReadAsStringAsync());
+    }
+
+    // ---------- finished goods ----------
+
+    [Fact]
+    public async Task A_finished_goods_receipt_is_created_for_a_work_order_and_listed()
+    {
+        var co = await CompanyAsync();
+        var (_, _, _, wo) = await ChainAsync(co);
+        var fg = await FinishedGoodAsync(co, wo);
+
+        Assert.Equal(9m, await app.ScalarAsync<decimal>("SELECT ProducedQuantity FROM FinishedGoods WHERE FinishedGoodId = @fg", new { fg }));
+        var list = await co.Browser.GetPageAsync("/Manufacturing/FinishedGoods/Index");
+        Assert.Contains("FG-", list);
+        Assert.Contains("Chair", list);
+    }
+
+    [Fact]
+    public async Task Completing_a_finished_goods_receipt_posts_stock_and_closes_the_orders()
+    {
+        var co = await CompanyAsync();
+        var (_, _, order, wo) = await ChainAsync(co);
+        await EditWorkOrderAsync(co, wo, "IN_PROGRESS");
+        var fg = await FinishedGoodAsync(co, wo);
+
+        var url = $"/Manufacturing/FinishedGoods/Edit/{fg}";
+        await AssertRedirectAsync(await co.Browser.PostFormAsync(url, Shown(await co.Browser.GetPageAsync(url), ("FinishedGood.Status", "Completed"))));
+
+        Assert.Equal(9m, await app.ScalarAsync<decimal>(
+            "SELECT AvailableQty FROM InventoryStocks WHERE ItemId = @Product AND WarehouseId = @Warehouse", new { co.Product, co.Warehouse }));
+        Assert.Equal(9m, await app.ScalarAsync<decimal>("SELECT AvailableQty FROM FinishedGoodsStock WHERE ItemId = @Product", new { co.Product }));
+        Assert.Equal("COMPLETED", await app.ScalarAsync<string>("SELECT Status FROM WorkOrders WHERE WorkOrderId = @wo", new { wo }));
+        Assert.Equal("Completed", await app.ScalarAsync<string>("SELECT Status FROM ProductionOrders WHERE ProductionOrderId = @order", new { order }));
+        Assert.Contains("Chair", await co.Browser.GetPageAsync("/Manufacturing/FinishedGoodsStock/Index"));
+    }
+
+    // ---------- raw materials ----------
+
+    [Fact]
+    public async Task An_item_is_registered_as_raw_material_edited_and_listed()
+    {
+        var co = await CompanyAsync();
+        await AssertRedirectAsync(await co.Browser.PostFormAsync("/Manufacturing/RawMaterials/Create", Browser.Form(
+            ("Input.ItemId", co.Component.ToString()), ("Input.ReorderLevel", "20"), ("Input.Description", "Oak"))));
+        var rm = await app.ScalarAsync<long>("SELECT RawMaterialId FROM RawMaterials WHERE CompanyId = @Id", new { co.Id });
+        Assert.StartsWith("RM-", await app.ScalarAsync<string>("SELECT RawMaterialCode FROM RawMaterials WHERE RawMaterialId = @rm", new { rm }));
+
+        var url = $"/Manufacturing/RawMaterials/Edit/{rm}";
+        await AssertRedirectAsync(await co.Browser.PostFormAsync(url, Shown(await co.Browser.GetPageAsync(url), ("RawMaterial.ReorderLevel", "35"))));
+
+        Assert.Equal(35m, await app.ScalarAsync<decimal>("SELECT ReorderLevel FROM RawMaterials WHERE RawMaterialId = @rm", new { rm }));
+        Assert.Contains("Oak Plank", await co.Browser.GetPageAsync("/Manufacturing/RawMaterials/Index?SearchTerm=Oak"));
+    }
 }
