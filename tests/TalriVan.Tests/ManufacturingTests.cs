@@ -345,4 +345,101 @@ public sealed class ManufacturingTests(AppFactory app)
         Assert.Equal(35m, await app.ScalarAsync<decimal>("SELECT ReorderLevel FROM RawMaterials WHERE RawMaterialId = @rm", new { rm }));
         Assert.Contains("Oak Plank", await co.Browser.GetPageAsync("/Manufacturing/RawMaterials/Index?SearchTerm=Oak"));
     }
+
+    // ---------- dashboard, reports, template ----------
+
+    [Fact]
+    public async Task The_dashboard_counts_the_companys_production()
+    {
+        var co = await CompanyAsync();
+        await ChainAsync(co);
+
+        var page = await co.Browser.GetPageAsync("/Manufacturing/Dashboard");
+
+        Assert.Contains("PO-", page);
+        Assert.Contains("Chair", page);
+    }
+
+    [Fact]
+    public async Task The_production_report_shows_planned_and_produced_per_order()
+    {
+        var co = await CompanyAsync();
+        var (_, _, _, wo) = await ChainAsync(co);
+        await FinishedGoodAsync(co, wo, "7", "2");
+
+        var page = await co.Browser.GetPageAsync("/Manufacturing/Reports/Production/Index");
+
+        Assert.Contains("PO-", page);
+        Assert.Contains("Produced: 7", page);
+    }
+
+    [Fact]
+    public async Task The_inventory_report_lists_stock_and_exports_it()
+    {
+        var co = await CompanyAsync();
+
+        Assert.Contains("Oak Plank", await co.Browser.GetPageAsync("/Manufacturing/Reports/Inventory/Index"));
+        var csv = await co.Browser.Client.GetAsync("/Manufacturing/Reports/Inventory/Index?handler=ExportExcel");
+        Assert.Equal("text/csv", csv.Content.Headers.ContentType!.MediaType);
+        Assert.Contains("Oak Plank", await csv.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
+    public async Task The_costing_report_shows_a_projects_BOQ_budget_and_exports_it()
+    {
+        var co = await CompanyAsync();
+        var project = await app.ScalarAsync<long>(
+            "INSERT INTO Projects (CompanyId, ProjectCode, ProjectName) OUTPUT INSERTED.ProjectId VALUES (@Id, @code, 'Factory Hall')",
+            new { co.Id, code = "PRJ" + co.Id });
+        var boq = await app.ScalarAsync<long>(
+            "INSERT INTO BOQHeaders (CompanyId, ProjectId, BOQNumber, BOQDate) OUTPUT INSERTED.BOQId VALUES (@Id, @project, @number, SYSUTCDATETIME())",
+            new { co.Id, project, number = "BOQ" + co.Id });
+        await app.ExecuteAsync(
+            "INSERT INTO BOQLines (BOQId, ItemId, Description, UnitOfMeasure, Quantity, UnitRate, LineNumber) VALUES (@boq, @Component, 'Oak beams', 'EA', 10, 50, 1)",
+            new { boq, co.Component });
+
+        var page = await co.Browser.GetPageAsync($"/Manufacturing/Reports/Costing/Index?ProjectId={project}");
+        Assert.Contains("BOQ" + co.Id, page);
+        Assert.Contains("500.00", page);
+        var csv = await co.Browser.Client.GetAsync($"/Manufacturing/Reports/Costing/Index?handler=ExportExcel&ProjectId={project}");
+        Assert.Equal("text/csv", csv.Content.Headers.ContentType!.MediaType);
+        Assert.Contains("BOQ" + co.Id, await csv.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
+    public async Task The_sales_report_lists_invoices_exports_them_and_its_PDF_button_returns_to_the_report()
+    {
+        var co = await CompanyAsync();
+        var customer = await app.ScalarAsync<long>(
+            "INSERT INTO Customers (CompanyId, CustomerCode, CustomerName) OUTPUT INSERTED.CustomerId VALUES (@Id, @code, 'Furniture Mart')",
+            new { co.Id, code = "FM" + co.Id });
+        var number = "INV-MFG-" + co.Id;
+        await app.ExecuteAsync(
+            "INSERT INTO InvoiceHeaders (CompanyId, CustomerId, InvoiceNumber, InvoiceDate, GrandTotal, PaidAmount, BalanceAmount, Status) VALUES (@Id, @customer, @number, SYSUTCDATETIME(), 300, 100, 200, 'UNPAID')",
+            new { co.Id, customer, number });
+
+        var page = await co.Browser.GetPageAsync($"/Manufacturing/Reports/Sales/Index?CustomerId={customer}");
+        Assert.Contains(number, page);
+        var csv = await co.Browser.Client.GetAsync($"/Manufacturing/Reports/Sales/Index?handler=ExportExcel&CustomerId={customer}");
+        Assert.Equal("text/csv", csv.Content.Headers.ContentType!.MediaType);
+        Assert.Contains(number, await csv.Content.ReadAsStringAsync());
+        var pdf = await co.Browser.Client.GetAsync($"/Manufacturing/Reports/Sales/Index?handler=ExportPdf&CustomerId={customer}");
+        Assert.Equal(HttpStatusCode.Redirect, pdf.StatusCode);
+        Assert.Contains($"CustomerId={customer}", pdf.Headers.Location!.OriginalString);
+    }
+
+    [Fact]
+    public async Task The_machine_import_template_downloads_with_the_machine_columns()
+    {
+        var co = await CompanyAsync();
+
+        var response = await co.Browser.Client.GetAsync("/Template/DownloadMachineTemplate");
+
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        Assert.Equal("ImportMachines_V1.xlsx", response.Content.Headers.ContentDisposition!.FileName?.Trim('"'));
+        using var book = new ClosedXML.Excel.XLWorkbook(await response.Content.ReadAsStreamAsync());
+        var header = book.Worksheet(1).Row(1);
+        Assert.Equal("machineCode", header.Cell(1).GetString());
+        Assert.Equal("isActive", header.Cell(8).GetString());
+    }
 }
