@@ -442,4 +442,55 @@ public sealed class ManufacturingTests(AppFactory app)
         Assert.Equal("machineCode", header.Cell(1).GetString());
         Assert.Equal("isActive", header.Cell(8).GetString());
     }
+
+    // ---------- rules ----------
+
+    [Fact]
+    public async Task A_second_BOM_with_the_same_product_and_version_is_refused()
+    {
+        var co = await CompanyAsync();
+        await BOMAsync(co, "3.0");
+
+        var response = await co.Browser.PostFormAsync("/Manufacturing/BillOfMaterials/Create", Browser.Form(
+            ("ProductItemId", co.Product.ToString()), ("BOMVersion", "3.0"), ("EffectiveFrom", Today), ("IsActive", "true"),
+            ("Components[0].ComponentItemId", co.Component.ToString()), ("Components[0].Quantity", "1"), ("Components[0].UOM", "EA")));
+
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        Assert.Contains("A BOM with the same product and version already exists.", await response.Content.ReadAsStringAsync());
+        Assert.Equal(1, await app.ScalarAsync<int>("SELECT COUNT(*) FROM BOMs WHERE CompanyId = @Id", new { co.Id }));
+    }
+
+    [Fact]
+    public async Task Consuming_more_than_the_work_order_still_needs_is_refused_and_stock_is_kept()
+    {
+        var co = await CompanyAsync();
+        var (_, _, _, wo) = await ChainAsync(co);
+        await EditWorkOrderAsync(co, wo, "IN_PROGRESS");
+
+        var url = $"/Manufacturing/MaterialConsumption/Create?workOrderId={wo}";
+        var response = await co.Browser.PostFormAsync(url, Shown(await co.Browser.GetPageAsync(url), ("Components[0].ConsumeQuantity", "41")));
+
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        Assert.Contains("Remaining quantity is only", await response.Content.ReadAsStringAsync());
+        Assert.Equal(100m, await app.ScalarAsync<decimal>(
+            "SELECT AvailableQty FROM InventoryStocks WHERE ItemId = @Component AND WarehouseId = @Warehouse", new { co.Component, co.Warehouse }));
+    }
+
+    [Fact]
+    public async Task A_receipt_producing_more_than_planned_or_a_second_one_for_the_work_order_is_refused()
+    {
+        var co = await CompanyAsync();
+        var (_, _, _, wo) = await ChainAsync(co);
+        var url = $"/Manufacturing/FinishedGoods/Create?workOrderId={wo}";
+
+        var over = await co.Browser.PostFormAsync(url, Shown(await co.Browser.GetPageAsync(url), ("FinishedGood.ProducedQuantity", "11")));
+        Assert.Contains("Produced Quantity cannot exceed Planned Quantity.", await over.Content.ReadAsStringAsync());
+
+        await FinishedGoodAsync(co, wo);
+        // The work order is no longer offered; a form posted from an older page still names it.
+        var second = await co.Browser.PostFormAsync(url, Shown(await co.Browser.GetPageAsync(url), ("FinishedGood.WorkOrderId", wo.ToString()),
+            ("FinishedGood.ProductItemId", co.Product.ToString()), ("FinishedGood.PlannedQuantity", "10"), ("FinishedGood.ProducedQuantity", "1")));
+        Assert.Contains("A Finished Good already exists for the selected Work Order.", await second.Content.ReadAsStringAsync());
+        Assert.Equal(1, await app.ScalarAsync<int>("SELECT COUNT(*) FROM FinishedGoods WHERE WorkOrderId = @wo", new { wo }));
+    }
 }
