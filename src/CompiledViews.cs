@@ -14,3 +14,7 @@ using Microsoft.AspNetCore.Razor.Hosting;
 
 // Issue 14: the surgery list (Dashboard.2.cshtml.cs carries its own line).
 [assembly: RazorCompiledItem(typeof(TalriVan.Pages.Healthcare.SurgeryOperations.Pages_Healthcare_SurgeryOperations_Index), "mvc.1.0.razor-page", "/Pages/Healthcare/SurgeryOperations/Index.cshtml")]
+// Issue 11: the manufacturing dashboard and the costing and sales reports.
+[assembly: RazorCompiledItem(typeof(TalriVan.Pages.Manufacturing.Pages_Manufacturing_Dashboard), "mvc.1.0.razor-page", "/Pages/Manufacturing/Dashboard.cshtml")]
+[assembly: RazorCompiledItem(typeof(TalriVan.Pages.Manufacturing.Reports.Costing.Pages_Manufacturing_Reports_Costing_Index), "mvc.1.0.razor-page", "/Pages/Manufacturing/Reports/Costing/Index.cshtml")]
+[assembly: RazorCompiledItem(typeof(TalriVan.Pages.Manufacturing.Reports.Sales.Pages_Manufacturing_Reports_Sales_Index), "mvc.1.0.razor-page", "/Pages/Manufacturing/Reports/Sales/Index.cshtml")]
