@@ -384,7 +384,7 @@ public sealed class ConstructionTests(AppFactory app)
         Assert.Contains("name=\"Items[0].CompletedQuantity\"", form);
         Assert.Contains("name=\"Items[${index}].BOQLineId\"", form);
 
-        Assert.Contains($"\"value\":\"{site}\"", await co.Browser.GetPageAsync($"/Construction/ProjectProgress/Edit/{progress}?handler=ProjectSites&projectId={project}"));
+        Assert.Contains("/Construction/ProjectProgress/Create?handler=ProjectSites", form);
         var response = await co.Browser.PostFormAsync($"/Construction/ProjectProgress/Edit/{progress}", Browser.Form(
             ("ProjectProgressId", progress.ToString()), ("ProjectId", project.ToString()), ("ProjectSiteId", site.ToString()),
             ("ProgressDate", Today), ("Remarks", "Slab poured"), ("Items[0].ProjectProgressItemId", item.ToString()),

@@ -998,60 +998,6 @@ VALUES
         }
 
         /// <summary>
-        /// Sites of a project for the form's site list (the handler ProjectProgress/Create has).
-        /// </summary>
-        public async Task<IActionResult> OnGetProjectSitesAsync(long projectId)
-        {
-            var companyId = GetCompanyId();
-
-            if (companyId <= 0 || projectId <= 0)
-            {
-                return new JsonResult(Array.Empty<object>());
-            }
-
-            var sites = new List<object>();
-
-            await using var connection = new SqlConnection(ConnectionString);
-            await connection.OpenAsync();
-
-            const string sql = @"SELECT
-    ProjectSiteId,
-    SiteCode,
-    SiteName
-FROM dbo.ProjectSites
-WHERE CompanyId = @CompanyId
-  AND ProjectId = @ProjectId
-  AND ISNULL(IsDeleted, 0) = 0
-  AND UPPER(ISNULL(Status, '')) IN ('PLANNING', 'ACTIVE')
-ORDER BY ProjectSiteId DESC;";
-
-            await using var command = new SqlCommand(sql, connection);
-
-            command.Parameters.Add("@CompanyId", System.Data.SqlDbType.BigInt).Value = companyId;
-            command.Parameters.Add("@ProjectId", System.Data.SqlDbType.BigInt).Value = projectId;
-
-            await using var reader = await command.ExecuteReaderAsync();
-
-            while (await reader.ReadAsync())
-            {
-                var projectSiteId = reader.GetInt64(reader.GetOrdinal("ProjectSiteId"));
-                // A NULL column gives an empty string here.
-                var siteCode = reader["SiteCode"]?.ToString() ?? "";
-                var siteName = reader["SiteName"]?.ToString() ?? "";
-
-                sites.Add(new
-                {
-                    value = projectSiteId.ToString(),
-                    text = string.IsNullOrWhiteSpace(siteCode)
-                        ? siteName
-                        : $"{siteCode} - {siteName}"
-                });
-            }
-
-            return new JsonResult(sites);
-        }
-
-        /// <summary>
         /// Moves a report from DRAFT to SUBMITTED and records a history row, both in one
         /// transaction. Every outcome redirects to the index with a message instead of redisplaying
         /// the form.
