@@ -178,7 +178,9 @@ namespace QuestPDF.Fluent
 
         // A null text prints as nothing.
         public static TextBlockDescriptor Text(this IContainer c, string? text) => new(Put(c, new TextElement(text ?? "")));
-        public static ImageDescriptor Image(this IContainer c, string filePath) => new(Put(c, new ImageElement(() => File.ReadAllBytes(filePath))));
+        public static ImageDescriptor Image(this IContainer c, string filePath) => File.Exists(filePath)
+            ? new(Put(c, new ImageElement(() => File.ReadAllBytes(filePath))))
+            : throw new FileNotFoundException($"Cannot load the image: the file '{filePath}' is not found.", filePath);
         public static ImageDescriptor Image(this IContainer c, byte[] imageData) => new(Put(c, new ImageElement(() => imageData)));
         public static LineDescriptor LineHorizontal(this IContainer c, float thickness) => new(Put(c, new LineElement(thickness)));
     }

@@ -324,8 +324,8 @@ namespace QuestPDF.Elements
         public override void Reset() => nextLine = 0;
     }
 
-    // Takes the full width (or, with FitArea, whatever fits the box). Bytes PDFsharp cannot read,
-    // and missing files, draw nothing.
+    // Takes the full width (or, with FitArea, whatever fits the box). Bytes PDFsharp cannot read draw
+    // nothing; a missing file fails where Image(path) is called.
     internal sealed class ImageElement(Func<byte[]> source) : Element
     {
         public bool FitArea;

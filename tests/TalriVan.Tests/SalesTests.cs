@@ -366,12 +366,21 @@ SELECT CAST(SCOPE_IDENTITY() AS BIGINT)", shop.Account);
         var shop = await ShopAsync();
         var orderId = await OrderAsync(shop, "NEW");
         const string status = "SELECT Status FROM OrderHeaders WHERE OrderId = @orderId";
+        // 4 x 12.50 and 12 x 4.00 less 5%, 12% tax, delivery 10: 117.07 in all, stored at the column's two places
+        await app.ExecuteAsync("UPDATE OrderHeaders SET TaxPercent = 12, DeliveryAmount = 10 WHERE OrderId = @orderId", new { orderId });
+        await shop.Browser.PostFormAsync($"/Orders/Details?id={orderId}", Form(("ItemId", shop.ItemId.ToString()), ("Quantity", "12"), ("UnitPrice", "4"),
+            ("DiscountPercent", "5")), $"/Orders/Details?handler=AddItem&id={orderId}");
 
         await shop.Browser.Client.GetAsync($"/Orders/Details?handler=ConfirmOrder&id={orderId}");
         Assert.Equal("CONFIRMED", await app.ScalarAsync<string>(status, new { orderId }));
         await shop.Browser.Client.GetAsync($"/Orders/Details?handler=MarkShipped&id={orderId}");
         Assert.Equal("SHIPPED", await app.ScalarAsync<string>(status, new { orderId }));
-        await app.ExecuteAsync("UPDATE OrderHeaders SET PaymentStatus = 'PAID' WHERE OrderId = @orderId", new { orderId });
+        await shop.Browser.Client.GetAsync($"/Invoices/Create/{orderId}");
+        var invoiceId = await app.ScalarAsync<long>("SELECT InvoiceId FROM InvoiceHeaders WHERE OrderId = @orderId", new { orderId });
+        await shop.Browser.Client.GetAsync($"/Invoices/Details?handler=Send&id={invoiceId}");
+        await shop.Browser.PostFormAsync($"/Payments/Receive?customerId={shop.CustomerId}", Form(("CustomerId", shop.CustomerId.ToString()),
+            ("PaymentDate", DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm")), ("PaymentMethod", "Cash"), ("ReferenceNumber", ""), ("Amount", "117.07"),
+            ("Invoices[0].InvoiceId", invoiceId.ToString()), ("Invoices[0].IsSelected", "true"), ("Invoices[0].PayAmount", "117.07"), ("Invoices[0].Balance", "117.07")));
         await shop.Browser.Client.GetAsync($"/Orders/Details?handler=MarkCompleted&id={orderId}");
         Assert.Equal("COMPLETED", await app.ScalarAsync<string>(status, new { orderId }));
     }

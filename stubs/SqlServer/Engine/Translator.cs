@@ -314,10 +314,10 @@ sealed partial class Translator
     /// <summary>A decimal as SQL Server writes it as text: with all the digits of its scale.</summary>
     static string DecText(X x) => $"tsql_format({x.Sql}, 'F{(x.T!.Type == SqlType.Money ? 2 : x.T.Scale)}', 'en-US')";
 
-    /// <summary>A value made to fit a target column type where the storage formats differ.</summary>
+    /// <summary>A value made to fit a target column type where the storage formats differ, and a decimal rounded to its scale.</summary>
     public static string Coerce(X x, SqlTypeInfo target)
     {
-        if (x.Sql == "NULL" || x.T == null && !Types.IsDate(target)) return x.Sql;
+        if (x.Sql == "NULL" || x.T == null && !Types.IsDate(target) && !Types.IsDecimal(target)) return x.Sql;
         var s = x.T;
         bool need = target.Type switch
         {
@@ -328,7 +328,8 @@ sealed partial class Translator
             SqlType.UniqueIdentifier => s?.Type != SqlType.UniqueIdentifier,
             _ when Types.IsString(target) => !Types.IsString(s) && s?.Type != SqlType.UniqueIdentifier,
             _ when Types.IsInt(target) => !Types.IsInt(s) && !(x.Sql.Length > 0 && char.IsDigit(x.Sql[0]) && !x.Sql.Contains('.')),
-            _ when Types.IsDecimal(target) || Types.IsFloat(target) => Types.IsString(s) || Types.IsDate(s),
+            _ when Types.IsDecimal(target) => !Types.IsInt(s) && !(Types.IsDecimal(s) && s!.Scale <= target.Scale),   // stored at the column's scale
+            _ when Types.IsFloat(target) => Types.IsString(s) || Types.IsDate(s),
             _ => false,
         };
         if (!need) return x.Sql;
