@@ -376,9 +376,12 @@ public class Education2Tests(AppFactory app)
     public async Task The_admission_report_counts_and_lists_admissions()
     {
         var s = await SchoolAsync();
+        await app.ExecuteAsync(@"INSERT INTO Admissions (CompanyId, AdmissionNo, AdmissionDate, BusinessPeriodId, ClassId, SectionId, FirstName, LastName, Gender, Status)
+            VALUES (@CompanyId, 'ADM_000000002', '2026-04-10', @PeriodId, @ClassId, @SectionId, 'Bala', 'Nair', 'Male', 'Submitted')", new { s.Account.CompanyId, s.PeriodId, s.ClassId, s.SectionId });
         var page = await s.Browser.GetPageAsync("/Education/Reports/AdmissionReport?FromDate=2026-01-01&ToDate=2026-12-31&ReportType=DETAIL");
         Assert.Contains("ADM_000000001", page);
         Assert.Contains("Grade 1", page);
+        Assert.Contains("Pending<br /><strong>1</strong>", page);
     }
 
     [Fact]
@@ -420,6 +423,7 @@ public class Education2Tests(AppFactory app)
             VALUES (@CompanyId, 'ADM_000000002', '2026-04-10', @PeriodId, @ClassId, @SectionId, 'Bala', 'Nair', 'Male', 'Submitted')", new { s.Account.CompanyId, s.PeriodId, s.ClassId, s.SectionId });
         var page = await s.Browser.GetPageAsync($"/Education/Reports/StudentReport?BusinessPeriodId={s.PeriodId}&ReportType=DETAIL");
         Assert.Contains("Bala", page);
+        Assert.Contains("Active<br /><strong>1</strong>", page);
         Assert.True(page.IndexOf("Jan-2026") >= 0 && page.IndexOf("Jan-2026") < page.IndexOf("Apr-2026"), "months out of date order");
         Assert.Contains("\"text\":\"A\"", await s.Browser.GetPageAsync($"/Education/Reports/StudentReport?handler=Sections&businessPeriodId={s.PeriodId}&classId={s.ClassId}"));
     }

@@ -574,13 +574,24 @@ WHERE I.CompanyId = @CompanyId AND I.SKU = 'CONSULTATION'", clinic.Account));
     private static string Text(string html) => WebUtility.HtmlDecode(html);
 
     [Fact]
-    public async Task A_self_pay_patient_gets_a_customer_of_its_own()
+    public async Task A_self_pay_patient_gets_a_customer_of_its_own_and_keeps_it_when_edited()
     {
         var clinic = await ClinicAsync();
         var response = await clinic.Browser.PostFormAsync("/Healthcare/Patients/Create", PatientForm("Self", "Payer", null));
         await Redirected(response, "/Healthcare/Patients");
         Assert.Equal("Individual|PAYER", await app.ScalarAsync<string>(@"SELECT C.CustomerType + '|' + C.CustomerCategory FROM Patients P
 JOIN Customers C ON C.CustomerId = P.CustomerId WHERE P.CompanyId = @CompanyId AND P.LastName = 'Payer'", clinic.Account));
+
+        // The edit form posts the payer its page shows selected.
+        var patient = await app.ScalarAsync<long>("SELECT PatientId FROM Patients WHERE CompanyId = @CompanyId AND LastName = 'Payer'", clinic.Account);
+        var payer = await app.ScalarAsync<long>("SELECT CustomerId FROM Patients WHERE PatientId = @patient", new { patient });
+        var edit = $"/Healthcare/Patients/Edit?id={patient}";
+        var shown = System.Text.RegularExpressions.Regex.Match(Text(await clinic.Browser.GetPageAsync(edit)), @"<option selected=""selected"" value=""(\d+)"">Self Pay").Groups[1].Value;
+        var form = PatientForm("Self", "Payer", null);
+        form["Patient.PatientId"] = patient.ToString();
+        form["Patient.CustomerId"] = shown;
+        await Redirected(await clinic.Browser.PostFormAsync(edit, form));
+        Assert.Equal(payer, await app.ScalarAsync<long?>("SELECT CustomerId FROM Patients WHERE PatientId = @patient", new { patient }));
     }
 
     [Fact]

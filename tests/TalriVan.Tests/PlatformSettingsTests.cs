@@ -55,12 +55,13 @@ public class PlatformSettingsTests(AppFactory app)
     }
 
     [Fact]
-    public async Task An_admin_creates_a_user_who_is_listed_inactive_and_mailed_a_verification_link()
+    public async Task An_admin_creates_a_user_who_is_listed_inactive_and_verifies_by_the_mailed_link()
     {
         var (browser, _, email, userId) = await OperatorWithUserAsync();
         Assert.Equal("INACTIVE|SALES", await app.ScalarAsync<string>("SELECT Status + '|' + Role FROM Users WHERE UserId = @userId", new { userId }));
         Assert.Contains(email, await browser.GetPageAsync("/Settings/Users"));
-        Assert.Contains("VerifyEmail?token=", (await app.MailToAsync(email)).HtmlBody);
+        Assert.Contains("Email verified successfully.", await app.NewBrowser().GetPageAsync(await Accounts.VerifyLinkAsync(app, email)));
+        Assert.True(await app.ScalarAsync<bool>("SELECT IsEmailVerified FROM Users WHERE UserId = @userId", new { userId }));
     }
 
     [Fact]

@@ -13,16 +13,20 @@ public class RestaurantTests(AppFactory app)
         public string Billing => $"/Restaurant/POSBilling?tableId={TableId}";
     }
 
-    /// <summary>An operator of a restaurant company with table T1 (4 seats, made on its page), one
-    /// food item at 10.00 with 10% tax, and the 'Walk-in Customer' that ticket invoices are made out to.</summary>
+    /// <summary>An operator of a restaurant company on the free trial (the item page checks it) with
+    /// table T1 (4 seats) and one item at 10.00 with 10% tax, each made on its page, and the
+    /// 'Walk-in Customer' that ticket invoices are made out to.</summary>
     private async Task<Diner> DinerAsync()
     {
         var (browser, account) = await Accounts.OperatorAsync(app, "RESTAURANT");
+        await Accounts.SubscribeTrialAsync(app, browser, "RESTAURANT");
         await browser.PostFormAsync("/RestaurantTables/Create", Form(("Input.TableNumber", "T1"), ("Input.Capacity", "4"),
             ("Input.Status", "Available"), ("Input.IsActive", "true")));
         var tableId = await app.ScalarAsync<long>("SELECT TableId FROM RestaurantTables WHERE CompanyId = @CompanyId AND TableNumber = 'T1'", account);
-        var itemId = await app.ScalarAsync<long>(@"INSERT INTO Items (CompanyId, SKU, ItemName, DefaultPrice, TaxPercent, IsFoodItem)
-VALUES (@CompanyId, 'F-1', 'Chicken Rice', 10, 10, 1); SELECT CAST(SCOPE_IDENTITY() AS BIGINT)", new { account.CompanyId });
+        var created = await browser.PostFormAsync("/Items/Create", Form(("ItemName", "Chicken Rice"), ("DefaultPrice", "10"), ("TaxPercent", "10"),
+            ("DiscountPercent", "0"), ("ItemType", "PRODUCT"), ("UnitOfMeasure", "EA"), ("Barcode", ""), ("CategoryId", ""), ("Description", "")));
+        Assert.Equal("/Items", created.Headers.Location!.OriginalString);
+        var itemId = await app.ScalarAsync<long>("SELECT ItemId FROM Items WHERE CompanyId = @CompanyId AND ItemName = 'Chicken Rice'", account);
         await app.ExecuteAsync(@"INSERT INTO Customers (CompanyId, CustomerCode, CustomerName, Country, Currency)
 VALUES (@CompanyId, 'CUS-W', 'Walk-in Customer', 'SG', 'SGD')", new { account.CompanyId });
         return new Diner(browser, account, tableId, itemId);

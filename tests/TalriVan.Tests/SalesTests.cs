@@ -380,13 +380,22 @@ SELECT CAST(SCOPE_IDENTITY() AS BIGINT)", shop.Account);
     public async Task An_order_line_is_edited()
     {
         var shop = await ShopAsync();
-        var orderId = await OrderAsync(shop, "NEW");
-        var lineId = await app.ScalarAsync<long>("SELECT OrderLineId FROM OrderLines WHERE OrderId = @orderId", new { orderId });
+        await shop.Browser.PostFormAsync("/Orders/Create", Form(("CustomerId", shop.CustomerId.ToString()), ("Currency", "SGD"),
+            ("DeliveryDate", DateTime.UtcNow.AddDays(5).ToString("yyyy-MM-dd")), ("DeliveryAmount", "10"), ("CustomerPO", "PO-12"),
+            ("DeliveryTerms", "EXW"), ("PaymentTerms", "30 Days"), ("ShippingAddress", "1 Dock Road"), ("SalesPerson", "Sam"), ("Notes", "")));
+        var orderId = await app.ScalarAsync<long>("SELECT OrderId FROM OrderHeaders WHERE CompanyId = @CompanyId AND CustomerPO = 'PO-12'", shop.Account);
+        // No tax rate is set up for the company's country; the order gets 12% as one would give it.
+        await app.ExecuteAsync("UPDATE OrderHeaders SET TaxPercent = 12 WHERE OrderId = @orderId", new { orderId });
+        foreach (var (quantity, price, discount) in new[] { ("4", "12.50", "0"), ("10", "4.00", "5") })
+            await shop.Browser.PostFormAsync($"/Orders/Details?id={orderId}", Form(("ItemId", shop.ItemId.ToString()), ("Quantity", quantity),
+                ("UnitPrice", price), ("DiscountPercent", discount)), $"/Orders/Details?handler=AddItem&id={orderId}");
+        var lineId = await app.ScalarAsync<long>("SELECT MAX(OrderLineId) FROM OrderLines WHERE OrderId = @orderId", new { orderId });
 
         var response = await shop.Browser.PostFormAsync($"/Orders/EditItem?id={lineId}", Form(("Item.Id", lineId.ToString()), ("Item.OrderId", orderId.ToString()),
-            ("Item.Quantity", "6"), ("Item.UnitPrice", "12.50"), ("Item.DiscountPercent", "0")));
+            ("Item.Quantity", "12"), ("Item.UnitPrice", "4.00"), ("Item.DiscountPercent", "5")));
         Assert.Equal($"/Orders/Details?id={orderId}", response.Headers.Location!.OriginalString);
-        Assert.Equal(75m, await app.ScalarAsync<decimal>("SELECT Subtotal FROM OrderHeaders WHERE OrderId = @orderId", new { orderId }));
+        Assert.Equal("95.60|11.47|117.07", await app.ScalarAsync<string>(
+            "SELECT CAST(Subtotal AS NVARCHAR(20)) + '|' + CAST(TaxAmount AS NVARCHAR(20)) + '|' + CAST(GrandTotal AS NVARCHAR(20)) FROM OrderHeaders WHERE OrderId = @orderId", new { orderId }));
     }
 
     [Fact]

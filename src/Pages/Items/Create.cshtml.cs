@@ -562,6 +562,7 @@ Barcode,
     DefaultPrice,
     TaxPercent,
     DiscountPercent,
+    IsFoodItem,
     CreatedBy,
     CreatedAt
 )
@@ -578,6 +579,7 @@ Barcode,
     @DefaultPrice,
     @TaxPercent,
     @DiscountPercent,
+    @IsFoodItem,
     @CreatedBy,
     SYSUTCDATETIME()
 );
@@ -602,6 +604,7 @@ Barcode,
                     DefaultPrice,
                     TaxPercent,
                     DiscountPercent,
+                    IsFoodItem = BusinessType == "RESTAURANT",
                     CreatedBy = userId.Value
                 });
 

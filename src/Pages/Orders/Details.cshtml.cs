@@ -332,7 +332,8 @@ OrderId,
 ItemId,
 Quantity,
 UnitPrice,
-DiscountPercent
+DiscountPercent,
+LineTotal
 )
 VALUES
 (
@@ -340,7 +341,8 @@ VALUES
 @ItemId,
 @Quantity,
 @UnitPrice,
-@DiscountPercent
+@DiscountPercent,
+@LineTotal
 )",
 new
 {
@@ -348,7 +350,8 @@ new
     ItemId,
     Quantity,
     UnitPrice,
-    DiscountPercent
+    DiscountPercent,
+    LineTotal = Quantity * UnitPrice * (1 - DiscountPercent / 100)
 });
 
             decimal subtotal = await con.ExecuteScalarAsync<decimal>(

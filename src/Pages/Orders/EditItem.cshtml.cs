@@ -207,16 +207,16 @@ AND oh.CompanyId = @CompanyId
                 });
 
             // This must run after the line update so the new LineTotal is included in the sum.
-            // Subtotal is the sum of stored LineTotal values, and a null tax rate counts as 0.
-            // Example: 200.00 at 15% gives tax 30.00 and a grand total of 230.00. An order with no
-            // lines yields no joined row and keeps its old totals.
+            // Subtotal is the sum of stored LineTotal values, and a null tax rate or delivery counts
+            // as 0. Example: 200.00 at 15% with delivery 10.00 gives tax 30.00 and a grand total of
+            // 240.00. An order with no lines yields no joined row and keeps its old totals.
             await con.ExecuteAsync(
                 @"
 UPDATE oh
 SET
     Subtotal = x.Total,
     TaxAmount = (x.Total * ISNULL(oh.TaxPercent,0) / 100),
-    GrandTotal = x.Total + (x.Total * ISNULL(oh.TaxPercent,0) / 100)
+    GrandTotal = x.Total + (x.Total * ISNULL(oh.TaxPercent,0) / 100) + ISNULL(oh.DeliveryAmount,0)
 FROM OrderHeaders oh
 JOIN
 (

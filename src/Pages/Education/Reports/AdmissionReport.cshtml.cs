@@ -267,7 +267,8 @@ ORDER BY
             // Status matches ignore case here, but the status breakdown groups by the exact text,
             // so "approved" and "Approved" count together on this card and stay apart there. Other
             // statuses count only toward the total. For example, 10 rows with 4 Approved, 3
-            // Pending, 1 Rejected and 2 "On Hold" give cards of 4, 3 and 1 and a total of 10.
+            // Submitted (the Pending card), 1 Rejected and 2 Draft give cards of 4, 3 and 1 and a
+            // total of 10.
             ApprovedCount =
                 Admissions.Count(x =>
                     string.Equals(
@@ -279,7 +280,7 @@ ORDER BY
                 Admissions.Count(x =>
                     string.Equals(
                         x.Status,
-                        "Pending",
+                        "Submitted",
                         StringComparison.OrdinalIgnoreCase));
 
             RejectedCount =

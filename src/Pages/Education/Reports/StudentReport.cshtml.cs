@@ -390,14 +390,15 @@ ORDER BY
 
             TotalStudents = Students.Count;
 
-            // Status is compared case-insensitively, so "Active" and "active" both count here.
-            // Every other value, including blank, counts as inactive, so Active plus Inactive
+            // The rows carry the admission's status; approval is what makes the 'Active' student,
+            // so an Approved admission counts as active. Status is compared case-insensitively,
+            // and every other value, including blank, counts as inactive, so Active plus Inactive
             // always equals Total.
             ActiveStudents =
                 Students.Count(x =>
                     string.Equals(
                         x.Status,
-                        "ACTIVE",
+                        "Approved",
                         StringComparison.OrdinalIgnoreCase));
 
             InactiveStudents =

@@ -102,7 +102,7 @@ namespace TalriVan.Pages.Healthcare.Patients
 
 
 
-            await LoadCustomers(companyId.Value);
+            await LoadCustomers(companyId.Value, id);
 
             await LoadCountries();
 
@@ -271,7 +271,7 @@ AND CompanyId=@CompanyId",
 
             // Both lists are loaded before any validation because every early return Page() below
             // redraws the form, and the form needs them.
-            await LoadCustomers(companyId.Value);
+            await LoadCustomers(companyId.Value, Patient.PatientId);
             await LoadCountries();
 
             // ModelState already holds the attribute rules on PatientInputModel. The checks after
@@ -615,10 +615,10 @@ AND CompanyId=@CompanyId",
 
         /// <summary>
         /// Fills the insurer list with the company's active customers, leaving out Individual
-        /// (self-pay) customers. CustomerId is cast to text because SelectListItem.Value is a
-        /// string.
+        /// (self-pay) customers other than the patient's own, which is shown as "Self Pay" as on
+        /// the create page. CustomerId is cast to text because SelectListItem.Value is a string.
         /// </summary>
-        private async Task LoadCustomers(long companyId)
+        private async Task LoadCustomers(long companyId, long patientId)
 
         {
 
@@ -633,18 +633,19 @@ AND CompanyId=@CompanyId",
                 await con.QueryAsync<SelectListItem>(@"
         SELECT
             CAST(CustomerId AS NVARCHAR(20)) AS Value,
-            CustomerName AS Text
+            CASE WHEN ISNULL(CustomerType, '') = 'Individual' THEN N'Self Pay — Patient' ELSE CustomerName END AS Text
         FROM Customers
         WHERE CompanyId = @CompanyId
           AND Status = 'ACTIVE'
 
           -- Self-Pay patients are stored as Individual customers.
-          -- Do NOT show them as Insurance Companies.
-          AND ISNULL(CustomerType, '') <> 'Individual'
+          -- Do NOT show them as Insurance Companies; only this patient's own, as Self Pay.
+          AND (ISNULL(CustomerType, '') <> 'Individual'
+               OR CustomerId = (SELECT CustomerId FROM Patients WHERE PatientId = @PatientId AND CompanyId = @CompanyId))
 
         ORDER BY CustomerName",
 
-                    new { CompanyId = companyId });
+                    new { CompanyId = companyId, PatientId = patientId });
 
             Customers = data.ToList();
 

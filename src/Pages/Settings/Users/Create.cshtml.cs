@@ -319,6 +319,7 @@ INSERT INTO Users
     Status,
     IsEmailVerified,
     EmailVerificationToken,
+    EmailVerificationExpiry,
 CreatedAt,
 UpdatedAt
 )
@@ -335,6 +336,7 @@ VALUES
 'INACTIVE',
 0,
 @EmailVerificationToken,
+DATEADD(HOUR, 24, GETUTCDATE()),
 GETUTCDATE(),
 GETUTCDATE()
 )",
