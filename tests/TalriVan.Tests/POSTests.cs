@@ -135,6 +135,18 @@ VALUES (@CompanyId, @category, 'SKU-1', '12345678', 'Green Tea', 10, 6, 10, 1); 
     }
 
     [Fact]
+    public async Task Api_sale_takes_its_stock_from_two_warehouses()
+    {
+        var shop = await ShopAsync("RETAIL");
+        var second = await app.ScalarAsync<long>("INSERT INTO Warehouses (CompanyId, WarehouseCode, WarehouseName) VALUES (@CompanyId, 'WH-2', 'Back Store'); SELECT CAST(SCOPE_IDENTITY() AS BIGINT)", shop.Account);
+        await app.ExecuteAsync("INSERT INTO InventoryStocks (CompanyId, WarehouseId, ItemId, AvailableQty) VALUES (@CompanyId, @second, @ItemId, 5)",
+            new { shop.Account.CompanyId, second, shop.ItemId });
+        await SaleAsync(shop, 22);
+        Assert.Equal(3m, await app.ScalarAsync<decimal>("SELECT SUM(AvailableQty) FROM InventoryStocks WHERE ItemId = @ItemId", shop));
+        Assert.Equal(0m, await app.ScalarAsync<decimal>("SELECT MIN(AvailableQty) FROM InventoryStocks WHERE ItemId = @ItemId", shop));
+    }
+
+    [Fact]
     public async Task Api_completes_a_return()
     {
         var shop = await ShopAsync("RETAIL");
@@ -400,6 +412,25 @@ VALUES (@CompanyId, @category, 'SKU-1', '12345678', 'Green Tea', 10, 6, 10, 1); 
         await app.ExecuteAsync("UPDATE Customers SET Status = 'INACTIVE' WHERE CustomerId = @WalkInId", shop);
         var noWalkIn = await shop.Browser.Client.PostAsJsonAsync("/api/pos/create", Cart(shop, 1));
         Assert.Equal("Walk-In Customer not configured.", await noWalkIn.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
+    public async Task A_refused_sale_leaves_no_order_invoice_or_stock_change()
+    {
+        var shop = await ShopAsync("RETAIL");
+        var second = await app.ScalarAsync<long>("INSERT INTO Items (CompanyId, SKU, ItemName, DefaultPrice) VALUES (@CompanyId, 'SKU-2', 'Black Tea', 5); SELECT CAST(SCOPE_IDENTITY() AS BIGINT)", shop.Account);
+        var line = new { ItemId = shop.ItemId, Qty = 2m, UnitPrice = 10m, TaxPercent = 10m, DiscountPercent = 0m };
+        var noStock = await shop.Browser.Client.PostAsJsonAsync("/api/pos/create", new
+        {
+            PaymentMethodId = 1,
+            Items = new[] { line, new { ItemId = second, Qty = 1m, UnitPrice = 5m, TaxPercent = 0m, DiscountPercent = 0m } },
+        });
+        Assert.Equal(HttpStatusCode.BadRequest, noStock.StatusCode);
+        var noMethod = await shop.Browser.Client.PostAsJsonAsync("/api/pos/create", new { PaymentMethodId = 0, Items = new[] { line } });
+        Assert.Equal("Invalid payment method.", await noMethod.Content.ReadAsStringAsync());
+        Assert.Equal(20m, await app.ScalarAsync<decimal>("SELECT AvailableQty FROM InventoryStocks WHERE ItemId = @ItemId", shop));
+        Assert.Equal(0, await app.ScalarAsync<int>("SELECT COUNT(*) FROM OrderHeaders WHERE CompanyId = @CompanyId", shop.Account));
+        Assert.Equal(0, await app.ScalarAsync<int>("SELECT COUNT(*) FROM InvoiceHeaders WHERE CompanyId = @CompanyId", shop.Account));
     }
 
     [Fact]

@@ -386,6 +386,29 @@ AND Status = 'ACTIVE'",
             decimal grandTotal =
                 subtotal - discountTotal + taxTotal;
 
+            // Get PaymentMethod Name
+
+            string? paymentMethod = null;
+
+            if (isWalkIn)
+            {
+                paymentMethod =
+                await con.ExecuteScalarAsync<string>(
+                @"
+SELECT MethodName
+FROM PaymentMethods
+WHERE PaymentMethodId = @PaymentMethodId
+AND IsActive = 1",
+                new
+                {
+                    PaymentMethodId =
+                    model.PaymentMethodId
+                });
+
+                if (string.IsNullOrEmpty(paymentMethod))
+                    return BadRequest("Invalid payment method.");
+            }
+
             // ------------------- ORDER CREATION -------------------
 
             long nextOrder = await con.ExecuteScalarAsync<long>(
@@ -428,6 +451,10 @@ AND CompanyId = @CompanyId",
                     CompanyId = companyId
                 });
             }
+
+            await con.OpenAsync();
+
+            using var tran = con.BeginTransaction();
 
             const string orderHeaderSql = @"
 INSERT INTO OrderHeaders
@@ -472,7 +499,8 @@ VALUES
                 Subtotal = subtotal,
                 TaxAmount = taxTotal,
                 GrandTotal = grandTotal
-            });
+            },
+            transaction: tran);
 
             // ------------------- ORDER LINES + STOCK -------------------
 
@@ -522,7 +550,8 @@ VALUES
                         item.TaxPercent,
                         TaxAmount = tax,
                         LineTotal = lineTotal
-                    });
+                    },
+                    transaction: tran);
 
                 // CHECK TOTAL STOCK
 
@@ -540,7 +569,8 @@ AND IsActive = 1";
                     {
                         CompanyId = companyId,
                         item.ItemId
-                    });
+                    },
+                    transaction: tran);
 
                 if (availableStock == null)
                     return BadRequest(
@@ -550,22 +580,38 @@ AND IsActive = 1";
                     return BadRequest(
                     $"Insufficient stock. Available: {availableStock}");
 
-                // SINGLE ROW STOCK UPDATE
+                // STOCK UPDATE ACROSS ROWS
 
                 const string fifoStockSql = @"
-UPDATE InventoryStocks
-SET AvailableQty =
-    AvailableQty - @Qty,
-    UpdatedAt = SYSUTCDATETIME()
-WHERE InventoryStockId =
+WITH StockRows AS
 (
-    SELECT TOP 1 InventoryStockId
+    SELECT
+        InventoryStockId,
+        AvailableQty,
+        SUM(AvailableQty) OVER
+        (
+            ORDER BY AvailableQty DESC, InventoryStockId
+            ROWS UNBOUNDED PRECEDING
+        ) - AvailableQty AS PriorQty
     FROM InventoryStocks
     WHERE CompanyId = @CompanyId
     AND ItemId = @ItemId
-    AND AvailableQty >= @Qty
-    ORDER BY AvailableQty DESC
-)";
+    AND IsActive = 1
+    AND AvailableQty > 0
+)
+UPDATE s
+SET AvailableQty =
+    s.AvailableQty -
+    CASE
+        WHEN r.PriorQty + r.AvailableQty <= @Qty
+            THEN r.AvailableQty
+        ELSE @Qty - r.PriorQty
+    END,
+    UpdatedAt = SYSUTCDATETIME()
+FROM InventoryStocks s
+JOIN StockRows r
+    ON r.InventoryStockId = s.InventoryStockId
+WHERE r.PriorQty < @Qty";
 
                 await con.ExecuteAsync(
                     fifoStockSql,
@@ -574,11 +620,14 @@ WHERE InventoryStockId =
                         CompanyId = companyId,
                         item.ItemId,
                         Qty = item.Qty
-                    });
+                    },
+                    transaction: tran);
 
             }
 
             // doing instant billing 
+
+            tran.Commit();
 
             // ------------------- INVOICE CREATION -------------------
 
@@ -620,24 +669,6 @@ WHERE OrderId=@OrderId",
                 {
                     OrderId = orderId
                 });
-
-                // Get PaymentMethod Name
-
-                string paymentMethod =
-                await con.ExecuteScalarAsync<string>(
-                @"
-SELECT MethodName
-FROM PaymentMethods
-WHERE PaymentMethodId = @PaymentMethodId
-AND IsActive = 1",
-                new
-                {
-                    PaymentMethodId =
-                    model.PaymentMethodId
-                });
-
-                if (string.IsNullOrEmpty(paymentMethod))
-                    return BadRequest("Invalid payment method.");
 
                 // Create Payment
 
