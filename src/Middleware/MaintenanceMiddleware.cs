@@ -31,7 +31,7 @@ namespace TalriVan.Middleware
             string path =
                 context.Request.Path.Value ?? "";
 
-            // The path is not lower-cased here, so these prefix checks are case-sensitive.
+            // The path is not lower-cased here, so prefix checks without a comparison argument are case-sensitive.
             if (path.StartsWith("/Maintenance"))
             {
                 await _next(context);
@@ -43,10 +43,12 @@ namespace TalriVan.Middleware
             // =========================
 
             if (path.StartsWith(
-                "/SuperAdmin/MaintenanceAlerts"))
+                "/SuperAdmin/MaintenanceAlerts") &&
+                context.User.Identity?.IsAuthenticated == true &&
+                context.Session.GetString("IsSystemAdmin") == "1")
             {
-                // Passes before the admin check below, so this endpoint is reachable without an
-                // admin session.
+                // Passes before the maintenance checks below, so an admin session can end
+                // maintenance; anyone else falls through to the admin check below.
                 await _next(context);
                 return;
             }
@@ -120,7 +122,7 @@ WHERE SettingKey IN
             // SuperAdmin protection
             // =========================
 
-            if (path.StartsWith("/SuperAdmin"))
+            if (path.StartsWith("/SuperAdmin", StringComparison.OrdinalIgnoreCase))
             {
                 // Runs in every mode, before the mode "0" early exit.
                 if (context.User.Identity?.IsAuthenticated

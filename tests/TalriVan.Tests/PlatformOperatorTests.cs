@@ -79,6 +79,14 @@ public class PlatformOperatorTests(AppFactory app)
     }
 
     [Fact]
+    public async Task Operator_pages_send_an_anonymous_visitor_to_the_login()
+    {
+        var browser = app.NewBrowser();
+        Assert.Equal("/Login", (await browser.Client.GetAsync("/SuperAdmin/MaintenanceAlerts")).Headers.Location?.OriginalString);
+        Assert.Equal("/Login", (await browser.Client.GetAsync("/superadmin/logs")).Headers.Location?.OriginalString);
+    }
+
+    [Fact]
     public async Task The_system_log_finds_a_request_by_its_path()
     {
         var (browser, _) = await Accounts.OperatorAsync(app);
