@@ -459,6 +459,15 @@ public class MasterDataTests(AppFactory app)
     }
 
     [Fact]
+    public async Task A_category_without_a_name_is_shown_again_with_its_message()
+    {
+        var (browser, _) = await OperatorAsync();
+        var response = await browser.PostFormAsync("/Categories/Create", Form(("CategoryCode", ""), ("CategoryName", " "), ("Description", ""), ("IsActive", "true")));
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        Assert.Contains("Category name is required.", await BodyAsync(response));
+    }
+
+    [Fact]
     public async Task Category_rules_unique_names_and_no_changes_while_inactive()
     {
         var (browser, account) = await OperatorAsync();

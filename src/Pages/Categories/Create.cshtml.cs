@@ -89,8 +89,7 @@ namespace TalriVan.Pages.Categories
             // discarded.
             ModelState.Remove("CategoryCode");
 
-            // Invalid input throws an exception with every message joined by newlines. The page is
-            // not redisplayed.
+            // Invalid input redisplays the page with its validation messages.
             if (!ModelState.IsValid)
             {
                 string errors = string.Join("\n",
@@ -98,7 +97,7 @@ namespace TalriVan.Pages.Categories
                 .SelectMany(v => v.Errors)
                 .Select(e => e.ErrorMessage));
 
-                throw new Exception(errors);
+                return Page();
             }
 
 
