@@ -361,6 +361,17 @@ public sealed class ConstructionTests(AppFactory app)
     }
 
     [Fact]
+    public async Task Progress_on_one_of_two_equal_BOQ_lines_is_half_the_project()
+    {
+        var (co, project, site, boq, line) = await ProgressSetupAsync();
+        await app.ExecuteAsync("INSERT INTO BOQLines (BOQId, LineNumber, Description, Quantity, UnitRate) VALUES (@boq, 2, 'Rebar', 10, 100)", new { boq });
+
+        var progress = await ProgressAsync(co, project, site, line, "10");
+
+        Assert.Equal(50m, await app.ScalarAsync<decimal>("SELECT OverallProgressPercent FROM ProjectProgress WHERE ProjectProgressId = @progress", new { progress }));
+    }
+
+    [Fact]
     public async Task A_second_progress_entry_for_the_same_site_and_day_is_refused()
     {
         var (co, project, site, _, line) = await ProgressSetupAsync();

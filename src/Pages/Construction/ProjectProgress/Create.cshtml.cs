@@ -604,10 +604,69 @@ WHERE pp.CompanyId = @CompanyId
                 // -------------------------------------------------
                 decimal calculatedOverall = 0;
 
+                // Lines of the project's BOQ that were not posted keep their recorded progress
+                // and still carry their share of the total amount.
+                const string projectLinesSql = @"SELECT
+    l.BOQLineId,
+    l.Quantity,
+    l.Amount,
+    ISNULL(
+        (
+            SELECT SUM(ISNULL(ppi.CompletedQuantity, 0))
+            FROM dbo.ProjectProgressItems ppi
+            INNER JOIN dbo.ProjectProgress pp
+                ON pp.ProjectProgressId = ppi.ProjectProgressId
+            WHERE pp.CompanyId = @CompanyId
+              AND pp.ProjectId = @ProjectId
+              AND ppi.BOQLineId = l.BOQLineId
+              AND ISNULL(pp.IsDeleted, 0) = 0
+              AND ISNULL(ppi.IsDeleted, 0) = 0
+        ),
+        0
+    ) AS PreviousCumulativeQuantity
+FROM dbo.BOQLines l
+INNER JOIN dbo.BOQHeaders h
+    ON h.BOQId = l.BOQId
+WHERE h.CompanyId = @CompanyId
+  AND h.ProjectId = @ProjectId
+  AND ISNULL(h.IsDeleted, 0) = 0
+  AND ISNULL(h.IsActive, 1) = 1
+  AND ISNULL(l.Description, '') <> '';";
+
+                var weightedRows = new List<ProgressItemModel>(Items);
+
+                await using (var projectLinesCommand = new SqlCommand(projectLinesSql, connection, transaction))
+                {
+                    projectLinesCommand.Parameters.Add("@CompanyId", SqlDbType.BigInt).Value = companyId;
+                    projectLinesCommand.Parameters.Add("@ProjectId", SqlDbType.BigInt).Value = ProjectId!.Value;
+
+                    await using var projectLinesReader = await projectLinesCommand.ExecuteReaderAsync();
+
+                    while (await projectLinesReader.ReadAsync())
+                    {
+                        var lineId = Convert.ToInt64(projectLinesReader["BOQLineId"]);
+
+                        if (selectedBoqLineIds.Contains(lineId))
+                        {
+                            continue;
+                        }
+
+                        weightedRows.Add(new ProgressItemModel
+                        {
+                            BOQLineId = lineId,
+                            PlannedQuantity = Convert.ToDecimal(projectLinesReader["Quantity"]),
+                            CumulativeQuantity = Convert.ToDecimal(projectLinesReader["PreviousCumulativeQuantity"]),
+                            BOQAmount = Convert.ToDecimal(projectLinesReader["Amount"])
+                        });
+                    }
+                }
+
+                totalBoqAmount = weightedRows.Sum(x => Math.Max(0, x.BOQAmount));
+
                 // With a zero total the overall stays 0 and the division below is never reached.
                 if (totalBoqAmount > 0)
                 {
-                    foreach (var row in Items)
+                    foreach (var row in weightedRows)
                     {
                         // Lines with no positive planned quantity are skipped here, but their
                         // amount is still in totalBoqAmount, so they count as 0% done.

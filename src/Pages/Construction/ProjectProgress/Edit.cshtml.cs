@@ -557,6 +557,65 @@ WHERE pp.CompanyId = @CompanyId
                         item.BOQAmount;
                 }
 
+                // Lines of the project's BOQ that were not posted keep the progress of the other
+                // reports and still carry their share of the total amount.
+                await using (var projectLinesCommand = new SqlCommand(
+                    @"SELECT
+    l.BOQLineId,
+    l.Quantity,
+    l.Amount,
+    ISNULL(
+        (
+            SELECT SUM(ISNULL(ppi.CompletedQuantity, 0))
+            FROM dbo.ProjectProgressItems ppi
+            INNER JOIN dbo.ProjectProgress pp
+                ON pp.ProjectProgressId = ppi.ProjectProgressId
+            WHERE pp.CompanyId = @CompanyId
+              AND pp.ProjectId = @ProjectId
+              AND ppi.BOQLineId = l.BOQLineId
+              AND ppi.ProjectProgressId <> @CurrentProgressId
+              AND ISNULL(pp.IsDeleted, 0) = 0
+              AND ISNULL(ppi.IsDeleted, 0) = 0
+        ),
+        0
+    ) AS PreviousCumulativeQuantity
+FROM dbo.BOQLines l
+INNER JOIN dbo.BOQHeaders h
+    ON h.BOQId = l.BOQId
+WHERE h.CompanyId = @CompanyId
+  AND h.ProjectId = @ProjectId
+  AND ISNULL(h.IsDeleted, 0) = 0
+  AND ISNULL(h.IsActive, 1) = 1
+  AND ISNULL(l.Description, '') <> '';",
+                    connection,
+                    (SqlTransaction)transaction))
+                {
+                    projectLinesCommand.Parameters.Add("@CompanyId", System.Data.SqlDbType.BigInt).Value = companyId;
+                    projectLinesCommand.Parameters.Add("@ProjectId", System.Data.SqlDbType.BigInt).Value = ProjectId!.Value;
+                    projectLinesCommand.Parameters.Add("@CurrentProgressId", System.Data.SqlDbType.BigInt).Value = ProjectProgressId;
+
+                    await using var reader = await projectLinesCommand.ExecuteReaderAsync();
+
+                    while (await reader.ReadAsync())
+                    {
+                        if (usedBoqLines.Contains(Convert.ToInt64(reader["BOQLineId"])))
+                        {
+                            continue;
+                        }
+
+                        var lineAmount = Math.Max(0m, Convert.ToDecimal(reader["Amount"]));
+                        var linePlanned = Convert.ToDecimal(reader["Quantity"]);
+
+                        overallBoqAmount += lineAmount;
+
+                        if (linePlanned > 0m)
+                        {
+                            overallWeightedProgress += Math.Min(100m,
+                                Math.Max(0m, Convert.ToDecimal(reader["PreviousCumulativeQuantity"])) / linePlanned * 100m) * lineAmount;
+                        }
+                    }
+                }
+
                 if (!ModelState.IsValid)
                 {
                     await transaction.RollbackAsync();
