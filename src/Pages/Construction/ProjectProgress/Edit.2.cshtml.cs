@@ -59,8 +59,8 @@ public partial class EditModel : PageModel
     {
         ProjectProgressId = id;
 
-        await LoadLookupsAsync();
         await LoadProgressAsync();
+        await LoadLookupsAsync();
 
         return Page();
     }
@@ -75,6 +75,15 @@ public partial class EditModel : PageModel
             FROM Sites
             WHERE ProjectId = @ProjectId
               AND IsActive = 1
+              AND EXISTS
+              (
+                  SELECT 1
+                  FROM Projects P
+                  INNER JOIN Customers C
+                      ON C.CustomerId = P.CustomerId
+                  WHERE P.ProjectId = @ProjectId
+                    AND C.CompanyId = @CompanyId
+              )
             ORDER BY SiteName
             """;
 
@@ -87,6 +96,10 @@ public partial class EditModel : PageModel
         command.Parameters.AddWithValue(
             "@ProjectId",
             projectId);
+
+        command.Parameters.AddWithValue(
+            "@CompanyId",
+            GetCompanyId());
 
         await using SqlDataReader reader =
             await command.ExecuteReaderAsync();
@@ -266,7 +279,7 @@ public partial class EditModel : PageModel
 
             itemCommand.Parameters.AddWithValue(
                 "@Description",
-                item.Description);
+                (object?)item.Description ?? DBNull.Value);
 
             itemCommand.Parameters.AddWithValue(
                 "@UnitOfMeasure",
@@ -294,7 +307,7 @@ public partial class EditModel : PageModel
 
             itemCommand.Parameters.AddWithValue(
                 "@Remarks",
-                item.Remarks);
+                (object?)item.Remarks ?? DBNull.Value);
 
             await itemCommand.ExecuteNonQueryAsync();
         }
