@@ -862,6 +862,12 @@ WHERE
         {
             try
             {
+                var canApprove = await _permissionService.HasPermission(HttpContext, "PROJECT_PROGRESS_APPROVE");
+                if (!canApprove)
+                {
+                    return RedirectToPage("/AccessDenied");
+                }
+
                 long companyId = GetCompanyId();
 
                 if (companyId <= 0)
