@@ -223,7 +223,7 @@ namespace TalriVan.Pages.Construction.ProjectSites
 
                 await con.OpenAsync();
                 // The posted country is discarded, and the company's country is what the update
-                // stores.
+                // stores; without one the stored code is kept.
                 ProjectSite.CountryCode =
                     await GetCompanyCountryAsync(con, companyId);
                 // ---------------------------------------------------
@@ -304,6 +304,8 @@ namespace TalriVan.Pages.Construction.ProjectSites
                     // hidden fields have no effect. The UPDATE does not set these columns either.
                     ProjectSite.SiteCode = existing.SiteCode;
                     ProjectSite.ProjectId = existing.ProjectId;
+                    if (string.IsNullOrEmpty(ProjectSite.CountryCode))
+                        ProjectSite.CountryCode = existing.CountryCode;
 
                     // ---------------------------------------------------
                     // Start Date cannot be later than Expected End Date
