@@ -41,8 +41,9 @@ public class CreateModel : PageModel
 
     public async Task<IActionResult> OnPostAsync()
     {
-        // [BindProperty] has already bound every Project field from the post, so ownership is set
-        // here from the company context, overwriting anything posted.
+        // [BindProperty] has already bound every Project field from the post, so Input is reset and
+        // ownership is set here from the company context, discarding anything posted.
+        Input = new Project();
         Input.ClientId = _companyContext.ClientId;
         // Throws when the context has no user id.
         Input.CreatedUserId = _companyContext.UserId!.Value;
