@@ -205,6 +205,19 @@ public class EducationTests(AppFactory app)
     }
 
     [Fact]
+    public async Task An_admission_with_a_document_of_another_type_is_shown_again_with_the_error()
+    {
+        var s = await SchoolAsync();
+        var classId = await ClassAsync(s);
+        var email = $"parent{Guid.NewGuid():N}@test.example";
+        var response = await PostAdmissionAsync(s.Browser, "/Education/Admissions/Create",
+            AdmissionForm(s.PeriodId, classId, await SectionAsync(s, classId), email), "BirthCertificateFile", "birth.txt");
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        Assert.Contains("Invalid file type for BirthCertificate.", await response.Content.ReadAsStringAsync());
+        Assert.Equal(0, await app.ScalarAsync<int>("SELECT COUNT(*) FROM Admissions WHERE StudentEmail = @email", new { email }));
+    }
+
+    [Fact]
     public async Task A_draft_admission_is_deleted()
     {
         var s = await SchoolAsync();

@@ -156,6 +156,17 @@ public class CreateModel : PageModel
 
     public async Task<IActionResult> OnPostAsync()
     {
+        bool hasPermission =
+            await _permissionService.HasPermission(
+                HttpContext,
+                "ADMISSIONS_CREATE"
+            );
+
+        if (!hasPermission)
+        {
+            return RedirectToPage("/AccessDenied");
+        }
+
         int? companyId = HttpContext.Session.GetInt32("CompanyId");
 
         if (companyId == null)
@@ -392,6 +403,13 @@ public class CreateModel : PageModel
             "Admission.Remarks",
             "Remarks cannot exceed 500 characters."
         );
+    }
+    foreach (var (doc, f) in new[] { ("BirthCertificate", BirthCertificateFile), ("TransferCertificate", TransferCertificateFile), ("Photo", PhotoFile), ("Aadhaar", AadhaarFile), ("Passport", PassportFile) })
+    {
+        if (f == null || f.Length == 0) continue;
+        string ext = Path.GetExtension(f.FileName).ToLowerInvariant();
+        if (!new[] { ".pdf", ".jpg", ".jpeg", ".png" }.Contains(ext)) ModelState.AddModelError(string.Empty, $"Invalid file type for {doc}.");
+        else if (f.Length > 5 * 1024 * 1024) ModelState.AddModelError(string.Empty, $"{doc} cannot exceed 5 MB.");
     }
     if (!ModelState.IsValid)
         {

@@ -430,6 +430,16 @@ public class EditModel : PageModel
                 "Bank Name cannot exceed 50 characters.");
         }
 
+        // The checks SaveFileAsync throws on, made here so that no row or file is written first.
+        foreach (var (doc, f) in new[] { ("Photo", PhotoFile), ("Aadhaar", AadhaarFile), ("Passport", PassportFile),
+            ("QualificationCertificate", QualificationCertificateFile), ("ExperienceCertificate", ExperienceCertificateFile), ("BankDocument", BankDocumentFile) })
+        {
+            if (f == null || f.Length == 0) continue;
+            if (f.Length > 5 * 1024 * 1024) ModelState.AddModelError(doc + "File", $"{doc} file cannot exceed 5 MB.");
+            else if (!new[] { ".pdf", ".jpg", ".jpeg", ".png" }.Contains(Path.GetExtension(f.FileName).ToLowerInvariant()))
+                ModelState.AddModelError(doc + "File", $"{doc} supports only PDF, JPG, JPEG and PNG files.");
+        }
+
         using var con =
             new SqlConnection(
                 _config.GetConnectionString(
