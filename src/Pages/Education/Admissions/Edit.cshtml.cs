@@ -624,6 +624,12 @@ namespace TalriVan.Pages.Education.Admissions
                     "Emergency Contact Phone must contain 6 to 15 digits");
             }
 
+            ValidateUpload(BirthCertificateFile, "BirthCertificateFile", "BirthCertificate");
+            ValidateUpload(TransferCertificateFile, "TransferCertificateFile", "TransferCertificate");
+            ValidateUpload(PhotoFile, "PhotoFile", "Photo");
+            ValidateUpload(AadhaarFile, "AadhaarFile", "Aadhaar");
+            ValidateUpload(PassportFile, "PassportFile", "Passport");
+
             // The select lists aren't posted back, so they must be reloaded before the form is
             // shown again.
             if (!ModelState.IsValid)
@@ -1064,6 +1070,28 @@ WHERE AdmissionId = @AdmissionId
             return RedirectToPage(
                 "Edit",
                 new { id = admissionId });
+        }
+
+        /// <summary>
+        /// Adds an error for an upload that SaveFileAsync would reject. No file gives no error.
+        /// </summary>
+        private void ValidateUpload(IFormFile? file, string field, string documentType)
+        {
+            if (file == null || file.Length == 0)
+            {
+                return;
+            }
+
+            var extension = Path.GetExtension(file.FileName).ToLowerInvariant();
+
+            if (!new[] { ".pdf", ".jpg", ".jpeg", ".png" }.Contains(extension))
+            {
+                ModelState.AddModelError(field, "Invalid file type for " + documentType + ". Only PDF, JPG, JPEG or PNG files are allowed.");
+            }
+            else if (file.Length > 5 * 1024 * 1024)
+            {
+                ModelState.AddModelError(field, documentType + " cannot exceed 5 MB.");
+            }
         }
 
         /// <summary>
