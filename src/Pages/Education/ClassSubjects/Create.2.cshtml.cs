@@ -107,13 +107,13 @@ VALUES
             await using var cmd = new SqlCommand(sql, conn);
 
             cmd.Parameters.AddWithValue(
-                "@BusinessPeriodId", BusinessPeriodId);
+                "@BusinessPeriodId", (object?)BusinessPeriodId ?? DBNull.Value);
 
             cmd.Parameters.AddWithValue(
-                "@ClassId", ClassId);
+                "@ClassId", (object?)ClassId ?? DBNull.Value);
 
             cmd.Parameters.AddWithValue(
-                "@SubjectId", SubjectId);
+                "@SubjectId", (object?)SubjectId ?? DBNull.Value);
 
             cmd.Parameters.AddWithValue(
                 "@IsMandatory", IsMandatory);
