@@ -105,6 +105,17 @@ public class EducationTests(AppFactory app)
     }
 
     [Fact]
+    public async Task A_class_is_not_created_under_another_companys_period()
+    {
+        var s = await SchoolAsync();
+        var other = await SchoolAsync();
+        var response = await s.Browser.PostFormAsync("/Education/Classes/Create", Form(("BusinessPeriodId", other.PeriodId.ToString()),
+            ("ClassName", "Grade 9"), ("ShortName", "G9"), ("DisplayOrder", "1"), ("Status", "Active"), ("Remarks", "")));
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        Assert.Equal(0, await app.ScalarAsync<int>("SELECT COUNT(*) FROM Classes WHERE CompanyId = @CompanyId", new { s.Account.CompanyId }));
+    }
+
+    [Fact]
     public async Task Classes_are_created_listed_and_edited()
     {
         var s = await SchoolAsync();

@@ -404,6 +404,12 @@ public class CreateModel : PageModel
             "Remarks cannot exceed 500 characters."
         );
     }
+    using (SqlConnection periodCon = new SqlConnection(_config.GetConnectionString("B2BDB")))
+    {
+        if (await periodCon.ExecuteScalarAsync<int>("SELECT COUNT(*) FROM BusinessPeriods WHERE BusinessPeriodId = @BusinessPeriodId AND CompanyId = @CompanyId",
+            new { Admission.BusinessPeriodId, CompanyId = companyId.Value }) == 0)
+            ModelState.AddModelError("Admission.BusinessPeriodId", "Please select Business Period.");
+    }
     foreach (var (doc, f) in new[] { ("BirthCertificate", BirthCertificateFile), ("TransferCertificate", TransferCertificateFile), ("Photo", PhotoFile), ("Aadhaar", AadhaarFile), ("Passport", PassportFile) })
     {
         if (f == null || f.Length == 0) continue;

@@ -624,6 +624,15 @@ namespace TalriVan.Pages.Education.Admissions
                     "Emergency Contact Phone must contain 6 to 15 digits");
             }
 
+            if (await con.ExecuteScalarAsync<int>(
+                    "SELECT COUNT(*) FROM BusinessPeriods WHERE BusinessPeriodId = @BusinessPeriodId AND CompanyId = @CompanyId",
+                    new { Admission.BusinessPeriodId, CompanyId = companyId.Value }) == 0)
+            {
+                ModelState.AddModelError(
+                    "Admission.BusinessPeriodId",
+                    "Please select Business Period.");
+            }
+
             ValidateUpload(BirthCertificateFile, "BirthCertificateFile", "BirthCertificate");
             ValidateUpload(TransferCertificateFile, "TransferCertificateFile", "TransferCertificate");
             ValidateUpload(PhotoFile, "PhotoFile", "Photo");

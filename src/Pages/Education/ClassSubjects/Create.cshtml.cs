@@ -80,6 +80,8 @@ public class CreateModel : PageModel
 
         if (BusinessPeriodId == null)
             ModelState.AddModelError("BusinessPeriodId", "Please select Business Period.");
+        else if (!BusinessPeriods.Any(p => p.Value == BusinessPeriodId.ToString()))
+            ModelState.AddModelError("BusinessPeriodId", "Please select Business Period.");
 
         if (ClassId == null)
             ModelState.AddModelError("ClassId", "Please select Class.");

@@ -132,6 +132,10 @@ public class EditModel : PageModel
             ModelState.AddModelError(
                 "BusinessPeriodId",
                 "Business Period is required.");
+        else if (!BusinessPeriods.Any(p => p.Value == BusinessPeriodId.ToString()))
+            ModelState.AddModelError(
+                "BusinessPeriodId",
+                "Business Period is required.");
 
         if (ClassId == null)
             ModelState.AddModelError(

@@ -90,6 +90,12 @@ namespace TalriVan.Pages.Education.Classes
                     "BusinessPeriodId",
                     "Please select Business Period.");
             }
+            else if (!BusinessPeriods.Any(p => p.Value == BusinessPeriodId.ToString()))
+            {
+                ModelState.AddModelError(
+                    "BusinessPeriodId",
+                    "Please select Business Period.");
+            }
 
             if (string.IsNullOrWhiteSpace(ClassName))
             {

@@ -146,7 +146,7 @@ namespace TalriVan.Pages.Education.Examinations
 
             // BusinessPeriodId has no [Required]. A posted 0 or a negative id counts as no
             // selection.
-            if (BusinessPeriodId <= 0)
+            if (BusinessPeriodId <= 0 || !BusinessPeriods.Any(p => p.Value == BusinessPeriodId.ToString()))
             {
                 ModelState.AddModelError(
                     nameof(BusinessPeriodId),

@@ -172,7 +172,7 @@ namespace TalriVan.Pages.Education.Examinations
             {
                 return Page();
             }
-            if (BusinessPeriodId <= 0)
+            if (BusinessPeriodId <= 0 || !BusinessPeriods.Any(p => p.Value == BusinessPeriodId.ToString()))
             {
                 ModelState.AddModelError(
                     nameof(BusinessPeriodId),

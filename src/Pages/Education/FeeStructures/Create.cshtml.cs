@@ -103,6 +103,9 @@ public class CreateModel : PageModel
         // CurrencyCode is not loaded on POST and stays empty on redisplay.
         await LoadDropdowns(companyId.Value);
 
+        if (!BusinessPeriods.Any(p => p.Value == FeeStructure.BusinessPeriodId.ToString()))
+            ModelState.AddModelError("FeeStructure.BusinessPeriodId", "Please select Academic Period.");
+
         if (!ModelState.IsValid)
         {
             return Page();

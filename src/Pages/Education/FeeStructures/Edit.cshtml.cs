@@ -116,6 +116,9 @@ new
             // the input was invalid or a duplicate.
             await LoadDropdowns(companyId.Value);
 
+            if (!BusinessPeriods.Any(p => p.Value == FeeStructure.BusinessPeriodId.ToString()))
+                ModelState.AddModelError("FeeStructure.BusinessPeriodId", "Please select Academic Period.");
+
             if (!ModelState.IsValid)
                 return Page();
 

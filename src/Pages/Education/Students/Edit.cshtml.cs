@@ -124,6 +124,18 @@ AND st.CompanyId=@CompanyId;";
                     "Roll No cannot exceed 5 characters.");
             }
 
+            using (var periodCon = new SqlConnection(_config.GetConnectionString("B2BDB")))
+            {
+                if (await periodCon.ExecuteScalarAsync<int>(
+                        "SELECT COUNT(*) FROM BusinessPeriods WHERE BusinessPeriodId=@BusinessPeriodId AND CompanyId=@CompanyId",
+                        new { Student.BusinessPeriodId, CompanyId = companyId.Value }) == 0)
+                {
+                    ModelState.AddModelError(
+                        "Student.BusinessPeriodId",
+                        "Please select Business Period.");
+                }
+            }
+
             // The dropdown lists are not posted back, so they must be reloaded before the form is
             // shown again.
             if (!ModelState.IsValid)
