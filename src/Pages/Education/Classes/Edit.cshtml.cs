@@ -143,6 +143,32 @@ namespace TalriVan.Pages.Education.Classes
                     "BusinessPeriodId",
                     "Please select Business Period.");
             }
+            else
+            {
+                using var periodCon =
+                    new SqlConnection(
+                        _configuration
+                        .GetConnectionString("B2BDB"));
+
+                var periodOwned =
+                    await periodCon.ExecuteScalarAsync<int>(
+                    @"SELECT COUNT(*)
+                      FROM BusinessPeriods
+                      WHERE BusinessPeriodId=@BusinessPeriodId
+                      AND CompanyId=@CompanyId",
+                    new
+                    {
+                        BusinessPeriodId,
+                        CompanyId = companyId
+                    });
+
+                if (periodOwned == 0)
+                {
+                    ModelState.AddModelError(
+                        "BusinessPeriodId",
+                        "Please select Business Period.");
+                }
+            }
 
             if (string.IsNullOrWhiteSpace(ClassName))
             {
