@@ -139,6 +139,16 @@ ORDER BY i.ItemName
             if (companyId == null)
                 return RedirectToPage("/Login");
 
+            var hasAccess =
+                await _permissionService
+                    .HasPermission(
+                        HttpContext,
+                        "LIBRARY_CREATE"
+                    );
+
+            if (!hasAccess)
+                return RedirectToPage("/AccessDenied");
+
             await LoadDropdowns(
                 companyId.Value
             );
