@@ -339,6 +339,7 @@ UPDATE LibraryBookCopies
 
 SET
     ItemId = @ItemId,
+    CopyNumber = COALESCE(@CopyNumber, CopyNumber),
     Barcode = @Barcode,
     PurchaseDate = @PurchaseDate,
     Shelf = @Shelf,
@@ -357,6 +358,7 @@ AND CompanyId = @CompanyId
                 {
                     Book.BookCopyId,
                     Book.ItemId,
+                    Book.CopyNumber,
                     Book.Barcode,
                     Book.PurchaseDate,
                     Book.Shelf,
