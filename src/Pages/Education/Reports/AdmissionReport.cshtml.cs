@@ -93,10 +93,12 @@ namespace TalriVan.Pages.Education.Reports
 
         public async Task OnGetAsync()
         {
-            // When the session holds no CompanyId, every query runs for company 1.
+            // When the session holds no CompanyId, nothing is loaded and the report stays empty.
             var companyId =
-                HttpContext.Session.GetInt32("CompanyId")
-                ?? 1;
+                HttpContext.Session.GetInt32("CompanyId");
+
+            if (companyId == null)
+                return;
 
             // All three queries share this one connection. Dapper opens and closes it around each
             // call when it is closed.

@@ -104,7 +104,10 @@ namespace TalriVan.Pages.Education.Reports
             Search = Search?.Trim();
 
             var companyId =
-                HttpContext.Session.GetInt32("CompanyId") ?? 1;
+                HttpContext.Session.GetInt32("CompanyId");
+
+            if (companyId == null)
+                return;
 
             // Dapper opens the closed connection for each query as needed. The using disposes it
             // when the handler returns.
@@ -504,7 +507,10 @@ ORDER BY
     long businessPeriodId,
     long? classId)
         {
-            var companyId = HttpContext.Session.GetInt32("CompanyId") ?? 1;
+            var companyId = HttpContext.Session.GetInt32("CompanyId");
+
+            if (companyId == null)
+                return Unauthorized();
 
             using var con =
                 new SqlConnection(
