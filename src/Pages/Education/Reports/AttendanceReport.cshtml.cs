@@ -138,9 +138,15 @@ namespace TalriVan.Pages.Education.Reports
         // =========================
         public async Task OnGetAsync()
         {
-            int companyId =
+            int? sessionCompanyId =
                 HttpContext.Session
-                .GetInt32("CompanyId") ?? 1;
+                .GetInt32("CompanyId");
+
+            if (sessionCompanyId == null)
+                return;
+
+            int companyId =
+                sessionCompanyId.Value;
 
             using var con =
                 new SqlConnection(
