@@ -233,6 +233,21 @@ public class Education2Tests(AppFactory app)
         Assert.Equal("S2", await app.ScalarAsync<string>("SELECT Shelf FROM LibraryBookCopies WHERE BookCopyId = @id", new { id }));
     }
 
+    [Fact]
+    public async Task Fee_lines_without_an_invoice_each_show_their_own_payment()
+    {
+        var s = await SchoolAsync();
+        var c = new { s.Account.CompanyId };
+        await app.ExecuteAsync("INSERT INTO Categories (CompanyId, CategoryCode, CategoryName) VALUES (@CompanyId, 'FEE', 'Tuition Fee')", c);
+        var categoryId = await app.ScalarAsync<long>("SELECT MAX(CategoryId) FROM Categories WHERE CompanyId = @CompanyId", c);
+        await app.ExecuteAsync(@"INSERT INTO StudentFeeInvoices (CompanyId, StudentId, BusinessPeriodId, FeeCategoryId, Amount, PaidAmount, BalanceAmount, PaymentStatus)
+            VALUES (@CompanyId, @StudentId, @PeriodId, @categoryId, 1000, 0, 1000, 'Unpaid'), (@CompanyId, @StudentId, @PeriodId, @categoryId, 500, 500, 0, 'Paid')",
+            new { s.Account.CompanyId, s.StudentId, s.PeriodId, categoryId });
+        var page = await s.Browser.GetPageAsync($"/Education/StudentFeeInvoices/Index?BusinessPeriodId={s.PeriodId}");
+        Assert.Contains("<td>Unpaid</td>", page);
+        Assert.Contains("<td>Paid</td>", page);
+    }
+
     /// <summary>Posts a multipart form with one file, as the browser sends it.</summary>
     private static async Task<HttpResponseMessage> PostWithFileAsync(Browser browser, string url, Dictionary<string, string> fields, string fileField, string fileName)
     {

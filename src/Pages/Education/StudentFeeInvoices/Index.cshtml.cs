@@ -221,13 +221,6 @@ LEFT JOIN FeeStructures fs
 
     AND
     (
-        @Status IS NULL
-        OR @Status = ''
-        OR sfi.PaymentStatus = @Status
-    )
-
-    AND
-    (
         @Search IS NULL
         OR @Search = ''
 
@@ -257,7 +250,8 @@ Allocated AS
     PARTITION BY
         f.StudentId,
         f.BusinessPeriodId,
-        f.InvoiceId
+        f.InvoiceId,
+        CASE WHEN f.InvoiceId IS NULL THEN f.StudentFeeInvoiceId END
     ORDER BY
         f.Amount DESC,
         f.StudentFeeInvoiceId
@@ -351,6 +345,13 @@ Currency,
 
 FROM Allocated
 
+WHERE
+(
+    @Status IS NULL
+    OR @Status = ''
+    OR FeePaymentStatus = @Status
+)
+
 ORDER BY
 
    StudentName,
@@ -402,6 +403,31 @@ FETCH NEXT @PageSize ROWS ONLY;
             // Any row will do, because every row holds the same total from COUNT(*) OVER().
             TotalRecords =
                 Invoices.First().TotalRecords;
+        }
+        else if (PageNumber > 1)
+        {
+            var firstPage =
+                await con.QueryAsync<InvoiceVM>(
+                    sql,
+                    new
+                    {
+                        CompanyId =
+                            companyId.Value,
+
+                        BusinessPeriodId,
+                        ClassId,
+
+                        Status,
+
+                        Search,
+
+                        Offset = 0,
+
+                        PageSize
+                    });
+
+            TotalRecords =
+                firstPage.Select(x => x.TotalRecords).FirstOrDefault();
         }
         else
         {
