@@ -36,7 +36,14 @@ namespace TalriVan.Pages.Education.Subjects
 
         public IActionResult OnPost()
         {
-            
+            if (string.IsNullOrWhiteSpace(SubjectName))
+            {
+                TempData["ErrorMessage"] =
+                    "Subject name is required!";
+
+                return Page();
+            }
+
             // The existence check and the insert are one batch, so a duplicate name skips the
             // insert and leaves the table unchanged.
             string sql = @"
