@@ -194,6 +194,36 @@ ORDER BY DriverName
 
             Assignment.StopName = driver.StopName;
 
+            // ================= VALIDATE STUDENT =================
+
+            var studentExists =
+                await con.ExecuteScalarAsync<int>(
+                    @"
+SELECT COUNT(*)
+
+FROM Students
+
+WHERE StudentId = @StudentId
+
+AND CompanyId = @CompanyId
+",
+                    new
+                    {
+                        Assignment.StudentId,
+                        CompanyId = companyId
+                    });
+
+            if (studentExists == 0)
+            {
+                ModelState.AddModelError(
+                    "Assignment.StudentId",
+                    "Selected student is invalid.");
+
+                await LoadDropdowns();
+
+                return Page();
+            }
+
             // ================= CHECK ACTIVE STUDENT =================
 
             var studentCount =
