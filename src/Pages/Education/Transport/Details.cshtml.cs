@@ -213,6 +213,36 @@ AND i.IsActive = 1
                 return Page();
             }
 
+            // ================= VALIDATE STUDENT =================
+
+            var studentCount =
+                await con.ExecuteScalarAsync<int>(
+                @"
+SELECT COUNT(*)
+
+FROM Students s
+
+WHERE s.StudentId = @StudentId
+
+AND s.CompanyId = @CompanyId
+",
+                new
+                {
+                    Assignment.StudentId,
+                    CompanyId = companyId.Value
+                });
+
+            if (studentCount == 0)
+            {
+                ModelState.AddModelError(
+                    "Assignment.StudentId",
+                    "Selected student is invalid.");
+
+                await LoadDropdowns();
+
+                return Page();
+            }
+
             // ================= GET DRIVER USING DRIVER MASTER LOGIC =================
 
             var driver =
@@ -289,7 +319,8 @@ AND StudentTransportId <> @StudentTransportId
             // StudentTransportId <>. The conflict only blocks when this row is being saved as
             // ACTIVE, so a row can be set to another status regardless.
             if (conflictCount > 0 &&
-                Assignment.Status == "ACTIVE")
+                (string.IsNullOrWhiteSpace(Assignment.Status) ||
+                 Assignment.Status.Trim().Equals("ACTIVE", StringComparison.OrdinalIgnoreCase)))
             {
                 ModelState.AddModelError(
                     "Assignment.StudentId",
