@@ -822,7 +822,7 @@ C.CustomerType,
             // the page showed. Another admission may have taken the patient or bed since then.
             var activeAdmission = await con.ExecuteScalarAsync<int>(@"
                     SELECT COUNT(1)
-                    FROM PatientAdmissions
+                    FROM PatientAdmissions WITH (UPDLOCK, HOLDLOCK)
                     WHERE CompanyId = @CompanyId
                       AND PatientId = @PatientId
                       AND Status IN
@@ -851,7 +851,7 @@ C.CustomerType,
 
             var bedOccupied = await con.ExecuteScalarAsync<int>(@"
                     SELECT COUNT(1)
-                    FROM PatientAdmissions
+                    FROM PatientAdmissions WITH (UPDLOCK, HOLDLOCK)
                     WHERE CompanyId = @CompanyId
                       AND BedId = @BedId
                       AND Status IN
@@ -883,7 +883,7 @@ C.CustomerType,
             // new number is "ADM000042".
             var last = await con.ExecuteScalarAsync<string>(@"
                     SELECT MAX(PatientAdmissionNo)
-                    FROM PatientAdmissions
+                    FROM PatientAdmissions WITH (UPDLOCK, HOLDLOCK)
                     WHERE CompanyId = @CompanyId
                       AND PatientAdmissionNo LIKE 'ADM%'",
                 new { CompanyId = companyId.Value }, tran);
