@@ -51,6 +51,12 @@ namespace TalriVan.Pages.Healthcare.Admissions
             Admission = utility.GetAdmissionById(id)
                 ?? throw new Exception("Admission not found.");
 
+            loadLists(connectionString);
+        }
+
+        private void loadLists(string connectionString)
+        {
+
             Patients = getItemsById(Admission.PatientId);
 
             // A null customer id is looked up as 0.
@@ -110,6 +116,7 @@ namespace TalriVan.Pages.Healthcare.Admissions
         {
             if (!ModelState.IsValid)
             {
+                loadLists(DbContext.GetConnectionString());
                 return Page();
             }
 
