@@ -92,7 +92,7 @@ namespace TalriVan.Pages.Healthcare.Admissions
 
 
             $(""#AdmissionDate"")
-                .attr(""min"", today);
+                .attr(""min"", ($(""#AdmissionDate"").val() || today) < today ? $(""#AdmissionDate"").val() : today);
 
 
             const admissionDate =
@@ -649,7 +649,8 @@ namespace TalriVan.Pages.Healthcare.Admissions
                     getTodayDate();
 
 
-                if (admissionDate < today) {
+                if (admissionDate < today &&
+                    admissionDate !== $(""#AdmissionDate"").prop(""defaultValue"")) {
 
                     e.preventDefault();
 
