@@ -167,7 +167,7 @@ public class EditModel : PageModel
                 {
                     // The bed is taken only if it is still Available and in scope. Otherwise the
                     // bed steps are skipped and the admission is saved without a bed.
-                    var bed = await conn.QueryFirstOrDefaultAsync(@"SELECT wb.WardId, w.GstPercent FROM dbo.WardBeds wb
+                    var bed = await conn.QueryFirstOrDefaultAsync(@"SELECT wb.WardId, wb.RoomNumber, w.DailyRate, w.GstPercent FROM dbo.WardBeds wb
                         JOIN dbo.Wards w ON wb.WardId=w.Id WHERE wb.Id=@bid AND wb.BedStatus='Available' AND (@scope IS NULL OR w.HospitalId=@scope)",
                         new { bid = Input.SelectedBedId.Value, scope = HospitalId }, tx);
                     if (bed != null)
