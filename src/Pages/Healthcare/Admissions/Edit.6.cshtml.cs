@@ -76,9 +76,9 @@ public class EditModel : PageModel
             ChiefComplaint = a.ChiefComplaint;
             ClinicalNotes = a.ClinicalNotes;
             AdmissionNotes = a.AdmissionNotes;
-            IsAutoRevival = a.IsAutoRevival == 1 || a.IsAutoRevival == true;
-            IsAdmitted = a.IsAdmitted == 1 || a.IsAdmitted == true;
-            AdmissionDate = Convert.ToDateTime(a.AdmissionDate);
+            IsAutoRevival = Convert.ToBoolean((object)a.IsAutoRevival);
+            IsAdmitted = Convert.ToBoolean((object)a.IsAdmitted);
+            AdmissionDate = (object)a.AdmissionDate is null ? (DateTime?)null : Convert.ToDateTime((object)a.AdmissionDate);
         }
 
         var repo = new AdmissionRepository(_db);
