@@ -342,6 +342,26 @@ WHERE I.CompanyId = @CompanyId AND I.SKU = 'CONSULTATION'", clinic.Account));
     }
 
     [Fact]
+    public async Task An_admission_from_yesterday_is_edited_and_its_diagnosis_kept()
+    {
+        var clinic = await ClinicAsync();
+        var (admission, patient) = await AdmissionAsync(clinic);
+        var yesterday = DateTime.Today.AddDays(-1);
+        await app.ExecuteAsync("UPDATE PatientAdmissions SET AdmissionDate = @yesterday WHERE PatientAdmissionId = @admission", new { yesterday, admission });
+        var bed = await app.ScalarAsync<long>("SELECT BedId FROM PatientAdmissions WHERE PatientAdmissionId = @admission", new { admission });
+
+        var response = await clinic.Browser.PostFormAsync($"/Healthcare/Admissions/Edit?id={admission}", Form(("Admission.AdmissionId", admission.ToString()),
+            ("Admission.PatientId", patient.ToString()), ("Admission.CustomerId", clinic.InsurerId.ToString()), ("Admission.PolicyNo", "POL-1"),
+            ("Admission.AdmissionDate", yesterday.ToString("yyyy-MM-dd")), ("Admission.AdmissionTime", "09:00"), ("Admission.AdmissionType", "Elective"),
+            ("Admission.Priority", "Normal"), ("Admission.DepartmentId", clinic.DepartmentId.ToString()), ("Admission.DoctorId", clinic.DoctorId.ToString()),
+            ("Admission.RoomId", clinic.RoomId.ToString()), ("Admission.BedId", bed.ToString()), ("Admission.Status", "Admitted"),
+            ("Admission.AdmissionReason", "Chest pain"), ("Admission.InitialDiagnosis", "Angina"), ("Admission.Diagnosis", "Stable angina")));
+
+        await Redirected(response);
+        Assert.Equal("Stable angina", await app.ScalarAsync<string>("SELECT Diagnosis FROM PatientAdmissions WHERE PatientAdmissionId = @admission", new { admission }));
+    }
+
+    [Fact]
     public async Task Admissions_awaiting_discharge_are_listed()
     {
         var clinic = await ClinicAsync();

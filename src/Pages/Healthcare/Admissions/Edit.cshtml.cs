@@ -545,15 +545,6 @@ new
         var today =
             DateTime.Today;
 
-        // Only the date parts are compared, against the web server's local date. An admission
-        // dated today passes; one dated the previous day fails.
-        if (Admission.AdmissionDate.Date < today)
-        {
-            ModelState.AddModelError(
-                "Admission.AdmissionDate",
-                "Admission date cannot be in the past.");
-        }
-
         var validAdmissionTypes = new[]
         {
             "Emergency",
@@ -755,6 +746,7 @@ new
                     DoctorId,
                     RoomId,
                     BedId,
+                    AdmissionDate,
                     Status
 
                 FROM PatientAdmissions
@@ -771,6 +763,16 @@ new
         if (current == null)
         {
             return RedirectToPage("Index");
+        }
+
+        // Only the date parts are compared, against the web server's local date. An admission
+        // dated today passes; one dated the previous day fails, unless it keeps its stored date.
+        if (Admission.AdmissionDate.Date < today
+            && Admission.AdmissionDate.Date != ((DateTime)current.AdmissionDate).Date)
+        {
+            ModelState.AddModelError(
+                "Admission.AdmissionDate",
+                "Admission date cannot be in the past.");
         }
 
         // PATIENT VALIDATION
@@ -1078,6 +1080,9 @@ new
                 Priority = @Priority,
                 Status = @Status,
 
+                Reason = @Reason,
+                Diagnosis = @Diagnosis,
+                Symptoms = @Symptoms,
               Notes = @Notes,
 
                 DepositAmount = @DepositAmount,
@@ -1119,6 +1124,9 @@ new
                 Priority = Admission.Priority,
                 Status = Admission.Status,
 
+                Reason = Admission.Reason,
+                Diagnosis = Admission.Diagnosis,
+                Symptoms = Admission.Symptoms,
                 Notes = Admission.Notes,
 
                 DepositAmount = Admission.DepositAmount,
