@@ -37,8 +37,8 @@ namespace TalriVan.Pages.Healthcare.Consultation
         {
             var api = _configuration["AppSettings:ApiBaseUrl"];
 
-            // Must be set in session; if missing, the .Value reads below throw
-            // InvalidOperationException before any dropdown loads.
+            // Must be set in session; if missing, no dropdown loads and
+            // a model error is shown instead.
             Consultation.CompanyId =
                 HttpContext.Session.GetInt32("SessionCompanyId");
 
@@ -54,6 +54,12 @@ namespace TalriVan.Pages.Healthcare.Consultation
 
             // The view's read-only Status input also sets value="Scheduled" itself.
             Consultation.Status = "Scheduled";
+
+            if (!Consultation.CompanyId.HasValue)
+            {
+                ModelState.AddModelError(string.Empty, "Company is not set for this session. Please sign in again.");
+                return;
+            }
 
             // Load Dropdowns
             await LoadPatients(api!, Consultation.CompanyId.Value);
