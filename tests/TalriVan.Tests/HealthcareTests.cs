@@ -151,6 +151,20 @@ VALUES (@CompanyId, 'CUS-INS', 'Shield Insurance', 'COMPANY', 'PAYER', 'claims@s
     }
 
     [Fact]
+    public async Task A_patient_without_a_mobile_is_not_registered_twice()
+    {
+        var clinic = await ClinicAsync();
+        var form = PatientForm("Ana", "Tan", clinic.InsurerId);
+        form["Patient.MobileNo"] = "";
+        await Redirected(await clinic.Browser.PostFormAsync("/Healthcare/Patients/Create", form), "/Healthcare/Patients");
+
+        var again = await clinic.Browser.PostFormAsync("/Healthcare/Patients/Create", form);
+
+        Assert.Contains("Patient already exists.", await again.Content.ReadAsStringAsync());
+        Assert.Equal(1, await app.ScalarAsync<int>("SELECT COUNT(*) FROM Patients WHERE CompanyId = @CompanyId AND LastName = 'Tan'", new { clinic.Account.CompanyId }));
+    }
+
+    [Fact]
     public async Task A_patient_is_edited()
     {
         var clinic = await ClinicAsync();

@@ -194,7 +194,8 @@ namespace TalriVan.Pages.Healthcare.Patients
                   AND LOWER(LTRIM(RTRIM(LastName))) =
                       LOWER(LTRIM(RTRIM(@LastName)))
                   AND DateOfBirth = @DateOfBirth
-                  AND MobileNo = @MobileNo
+                  AND (MobileNo = @MobileNo
+                       OR (MobileNo IS NULL AND @MobileNo IS NULL))
                 ",
                 new
                 {

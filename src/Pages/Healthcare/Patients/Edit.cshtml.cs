@@ -454,8 +454,8 @@ AND Status='Active'",
 
 
             // A duplicate has the same first name, last name, date of birth and mobile within the
-            // company, not counting this patient. A null MobileNo or DateOfBirth never compares
-            // equal in SQL, so such patients are never counted as duplicates.
+            // company, not counting this patient. Two patients without a mobile count as the same
+            // mobile; a null DateOfBirth never compares equal in SQL.
             var duplicate =
 
                 await con.ExecuteScalarAsync<int>(@"
@@ -474,7 +474,7 @@ AND LastName=@LastName
 
 AND DateOfBirth=@DateOfBirth
 
-AND MobileNo=@MobileNo
+AND (MobileNo=@MobileNo OR (MobileNo IS NULL AND @MobileNo IS NULL))
 
 AND PatientId<>@PatientId",
 
