@@ -271,6 +271,9 @@ GO
 CREATE TABLE BinInventories
 (
     BinInId      BIGINT IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    CompanyId    BIGINT NOT NULL,
+    WarehouseId  BIGINT NOT NULL,
+    ItemId       BIGINT NOT NULL,
     CreatedDate  DATETIME2 NOT NULL DEFAULT SYSUTCDATETIME(),
     CurrentQty   DECIMAL(18,2) NOT NULL DEFAULT 0
 );
@@ -314,10 +317,11 @@ GO
 ALTER TABLE Students ADD Status NVARCHAR(20) NOT NULL DEFAULT 'Active';
 GO
 
--- The movements of a warehouse and item (both optional) between @FromDate and before @ToDate
+-- The company's movements of a warehouse and item (both optional) between @FromDate and before @ToDate
 -- (Inventory/History passes the day after the chosen end date): receipts, adjustments, transfers
 -- and stock transactions. Qty is signed (in > 0, out < 0) for the page's running balance.
 CREATE PROCEDURE SP_GetInventoryHistory
+    @CompanyId   BIGINT,
     @WarehouseId BIGINT = NULL,
     @ItemId      BIGINT = NULL,
     @FromDate    DATETIME2 = NULL,
@@ -377,7 +381,8 @@ BEGIN
     INNER JOIN Warehouses W ON W.WarehouseId = M.WarehouseId
     INNER JOIN Items I ON I.ItemId = M.ItemId
     LEFT JOIN Users U ON U.UserId = M.UserId
-    WHERE (@WarehouseId IS NULL OR M.WarehouseId = @WarehouseId)
+    WHERE W.CompanyId = @CompanyId
+      AND (@WarehouseId IS NULL OR M.WarehouseId = @WarehouseId)
       AND (@ItemId IS NULL OR M.ItemId = @ItemId)
       AND (@FromDate IS NULL OR M.Date >= @FromDate)
       AND (@ToDate IS NULL OR M.Date < @ToDate)

@@ -8,6 +8,9 @@ namespace TalriVan.Models;
 public class BinInventory
 {
     [Key] public long BinInId { get; set; }
+    public long CompanyId { get; set; }
+    public long WarehouseId { get; set; }
+    public long ItemId { get; set; }
     public DateTime CreatedDate { get; set; }
     public decimal CurrentQty { get; set; }
 }

@@ -398,6 +398,21 @@ public sealed class PurchasingTests(AppFactory app)
     }
 
     [Fact]
+    public async Task Inventory_history_shows_only_the_own_company_movements()
+    {
+        var (other, _, otherItem, otherWarehouse) = await StockedAsync();
+        await AdjustAsync(other, "INCREASE", otherWarehouse, otherItem, "5");
+        var otherName = await app.ScalarAsync<string>("SELECT ItemName FROM Items WHERE ItemId = @otherItem", new { otherItem });
+        var (browser, _, item, warehouse) = await StockedAsync();
+        await AdjustAsync(browser, "INCREASE", warehouse, item, "2");
+
+        var page = await browser.GetPageAsync("/Inventory/History");
+
+        Assert.Contains("ADJUSTMENT INCREASE", page);
+        Assert.DoesNotContain($"<td>{otherName}</td>", page);
+    }
+
+    [Fact]
     public async Task Stock_ledger_lists_the_movements_with_totals()
     {
         var (browser, _, item, warehouse) = await StockedAsync();

@@ -54,6 +54,11 @@ namespace TalriVan.Pages.Inventory.History
 
             IQueryable<InventoryHistoryViewModel> query =
                 _db.BinInventories
+                .Where(x => x.CompanyId == CompanyId)
+                .Where(x => !WarehouseId.HasValue || x.WarehouseId == WarehouseId.Value)
+                .Where(x => !ItemId.HasValue || x.ItemId == ItemId.Value)
+                .Where(x => !FromDate.HasValue || x.CreatedDate >= FromDate.Value)
+                .Where(x => !ToDate.HasValue || x.CreatedDate < ToDate.Value.Date.AddDays(1))
                 .Select(x => new InventoryHistoryViewModel
                 {
                     Id = x.BinInId,
@@ -78,6 +83,7 @@ namespace TalriVan.Pages.Inventory.History
 
             var parameters = new
             {
+                CompanyId,
                 WarehouseId,
                 ItemId,
                 FromDate,
