@@ -228,9 +228,9 @@ new
             // The running Balance restarts for each warehouse and item pair and begins from that
             // pair's balance before FromDate. Within a day, rows are ordered by SortOrder and then
             // MovementId, so a transfer's OUT row (2) always comes before its IN row (3) and ties
-            // resolve the same way on every load. The window only sums rows that pass every
-            // filter, so with Search set, hidden rows in the period are left out of the balances
-            // shown. Quantities are cast to DECIMAL(18,2), so they are rounded to two places.
+            // resolve the same way on every load. The window sums every period row of the pair
+            // before the warehouse, item and search filters apply, so hidden rows still count in
+            // the balances shown. Quantities are cast to DECIMAL(18,2), so they are rounded to two places.
             var rows =
                 await con.QueryAsync<StockLedgerRow>(@"
 
@@ -671,13 +671,39 @@ Filtered AS
 (
     SELECT *
 
-    FROM CompanyMovements
+    FROM
+    (
+        SELECT
 
-    WHERE MovementDate >= @FromDate
+            CM.*,
 
-      AND MovementDate < @ToDateExclusive
+            SUM(
+                CM.QuantityIn -
+                CM.QuantityOut
+            ) OVER
+            (
+                PARTITION BY
+                    CM.WarehouseId,
+                    CM.ItemId
 
-      AND
+                ORDER BY
+                    CM.MovementDate,
+                    CM.SortOrder,
+                    CM.MovementId
+
+                ROWS BETWEEN
+                    UNBOUNDED PRECEDING
+                    AND CURRENT ROW
+            ) AS PeriodBalance
+
+        FROM CompanyMovements CM
+
+        WHERE CM.MovementDate >= @FromDate
+
+          AND CM.MovementDate < @ToDateExclusive
+    ) P
+
+    WHERE
       (
           @WarehouseId IS NULL
 
@@ -728,6 +754,10 @@ SELECT
 
     F.MovementDate AS Date,
 
+    F.WarehouseId,
+
+    F.ItemId,
+
     F.WarehouseName,
 
     ISNULL(F.ItemCode, '') AS ItemCode,
@@ -755,24 +785,7 @@ SELECT
 
         +
 
-        SUM(
-            F.QuantityIn -
-            F.QuantityOut
-        ) OVER
-        (
-            PARTITION BY
-                F.WarehouseId,
-                F.ItemId
-
-            ORDER BY
-                F.MovementDate,
-                F.SortOrder,
-                F.MovementId
-
-            ROWS BETWEEN
-                UNBOUNDED PRECEDING
-                AND CURRENT ROW
-        )
+        F.PeriodBalance
     ) AS Balance,
 
 
@@ -1033,11 +1046,19 @@ new
     FromDate = fromDate
 });
 
-            // This totals every warehouse and item pair the company has with movements before
-            // FromDate. The query receives only CompanyId and FromDate, so the chosen warehouse,
-            // item and search do not narrow it.
+            // This totals the warehouse and item pairs with movements before FromDate that match
+            // the chosen warehouse and item. With Search set, only pairs shown in Ledger count.
+            var ledgerPairs =
+                Ledger.Select(x => (x.WarehouseId, x.ItemId)).ToHashSet();
+
             OpeningBalance =
-                openingRows.Sum(x => x.OpeningBalance);
+                openingRows
+                    .Where(x =>
+                        (WarehouseId == null || x.WarehouseId == WarehouseId) &&
+                        (ItemId == null || x.ItemId == ItemId) &&
+                        (string.IsNullOrWhiteSpace(Search) ||
+                         ledgerPairs.Contains((x.WarehouseId, x.ItemId))))
+                    .Sum(x => x.OpeningBalance);
 
             // The in and out totals come only from the filtered period rows, so they follow every
             // filter, including Search.
@@ -1062,6 +1083,10 @@ new
         public sealed class StockLedgerRow
         {
             public DateTime Date { get; set; }
+
+            public long WarehouseId { get; set; }
+
+            public long ItemId { get; set; }
 
             /// <summary>
             /// String properties default to empty so the page can render them without null checks
