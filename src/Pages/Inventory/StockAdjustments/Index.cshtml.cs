@@ -152,6 +152,11 @@ namespace TalriVan.Pages.Inventory.StockAdjustments
                 return Page();
             }
 
+            // The stock is read, checked and saved inside one serializable transaction, so a
+            // concurrent adjustment of the same stock cannot change it in between.
+            await using var transaction =
+                await _db.Database.BeginTransactionAsync(System.Data.IsolationLevel.Serializable);
+
             // Inactive stock rows are ignored, so a new active row is created when only an
             // inactive one exists.
             var stock = await _db.InventoryStocks
@@ -219,6 +224,7 @@ namespace TalriVan.Pages.Inventory.StockAdjustments
             // The stock change and its adjustment record go in one SaveChangesAsync, so both are
             // stored or neither is.
             await _db.SaveChangesAsync();
+            await transaction.CommitAsync();
 
             // Redirecting after a successful post keeps a browser refresh from submitting the
             // adjustment again.

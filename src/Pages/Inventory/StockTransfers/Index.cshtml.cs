@@ -1,5 +1,7 @@
 using System;
 
+using System.Data;
+
 using TalriVan.Models;
 
 using Dapper;
@@ -437,6 +439,13 @@ public class IndexModel : PageModel
         }
 
 
+        // The stock is read and checked inside a serializable transaction, so a concurrent
+        // transfer of the same item cannot change it between the check and the save.
+        await using var transaction =
+            await _db.Database
+                .BeginTransactionAsync(
+                    IsolationLevel.Serializable);
+
         // The source row is filtered by company, so a warehouse id from another company finds no
         // row and stops here.
         var sourceStock =
@@ -487,10 +496,6 @@ public class IndexModel : PageModel
         // The stock rows read above are tracked by the context, so the changes below apply to
         // those same rows and are only written by the single SaveChangesAsync call inside this
         // transaction.
-        await using var transaction =
-            await _db.Database
-                .BeginTransactionAsync();
-
         try
         {
 
