@@ -495,6 +495,19 @@ SELECT CAST(SCOPE_IDENTITY() AS BIGINT)", shop.Account);
     }
 
     [Fact]
+    public async Task A_paid_invoice_is_emailed_and_stays_paid()
+    {
+        var shop = await ShopAsync();
+        await PaymentAsync(shop);
+        var invoiceId = await app.ScalarAsync<long>("SELECT MAX(InvoiceId) FROM InvoiceHeaders WHERE CompanyId = @CompanyId", shop.Account);
+        var number = await app.ScalarAsync<string>("SELECT InvoiceNumber FROM InvoiceHeaders WHERE InvoiceId = @invoiceId", new { invoiceId });
+
+        await shop.Browser.Client.GetAsync($"/Invoices/Details?handler=Send&id={invoiceId}");
+        await app.MailToAsync(shop.CustomerEmail, number!);
+        Assert.Equal("PAID", await app.ScalarAsync<string>("SELECT Status FROM InvoiceHeaders WHERE InvoiceId = @invoiceId", new { invoiceId }));
+    }
+
+    [Fact]
     public async Task An_invoice_is_marked_fully_paid()
     {
         var shop = await ShopAsync();

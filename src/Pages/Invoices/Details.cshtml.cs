@@ -212,11 +212,11 @@ AND i.CompanyId = @CompanyId
         }
 
         // This conditional update acts as a claim: only one request can move the invoice to SENT,
-        // and zero rows means it was already SENT. It runs before the PDF is built, so a second
-        // concurrent send is turned away without doing that work.
+        // and zero rows means it was already SENT. A PAID invoice can still be sent and keeps PAID.
+        // It runs before the PDF is built, so a second concurrent send is turned away without doing that work.
         var updated = await con.ExecuteAsync(@"
 UPDATE InvoiceHeaders
-SET Status = 'SENT'
+SET Status = CASE WHEN Status = 'PAID' THEN Status ELSE 'SENT' END
 WHERE InvoiceId = @Id
 AND CompanyId = @CompanyId
 AND Status != 'SENT'
@@ -265,6 +265,7 @@ UPDATE InvoiceHeaders
 SET Status = 'DRAFT'
 WHERE InvoiceId = @Id
 AND CompanyId = @CompanyId
+AND Status = 'SENT'
 ", new { Id = id, CompanyId });
 
             TempData["Error"] = "Email sending failed.";
@@ -291,6 +292,8 @@ AND CompanyId = @CompanyId
             : null;
 
         using var con = new SqlConnection(Connection);
+        await con.OpenAsync();
+        using var tx = con.BeginTransaction();
 
         // -----------------------------------------
         // 1️⃣ LOAD INVOICE
@@ -298,10 +301,10 @@ AND CompanyId = @CompanyId
 
         var invoice = await con.QueryFirstOrDefaultAsync(@"
 SELECT InvoiceId, CustomerId, OrderId, GrandTotal
-FROM InvoiceHeaders
+FROM InvoiceHeaders WITH (UPDLOCK, ROWLOCK)
 WHERE InvoiceId = @InvoiceId
 AND CompanyId = @CompanyId",
-        new { InvoiceId = id, CompanyId });
+        new { InvoiceId = id, CompanyId }, transaction: tx);
 
         if (invoice == null)
             return RedirectToPage("/Invoices/Index");
@@ -314,7 +317,7 @@ AND CompanyId = @CompanyId",
 SELECT ISNULL(SUM(AllocatedAmount),0)
 FROM CustomerPaymentAllocations
 WHERE InvoiceId = @InvoiceId",
-        new { InvoiceId = id });
+        new { InvoiceId = id }, transaction: tx);
 
         // GrandTotal minus what is already allocated, e.g. 1000 - 400 = 600. That 600 becomes the
         // new payment and its allocation, so allocations then add up to GrandTotal.
@@ -341,13 +344,13 @@ AND CompanyId = @CompanyId",
         {
             InvoiceId = id,
             CompanyId
-        });
+        }, transaction: tx);
 
         // -----------------------------------------
         // 4️⃣ CREATE PAYMENT
         // -----------------------------------------
 
-        var rawNumber = await con.ExecuteScalarAsync<int>(@"SELECT NEXT VALUE FOR Seq_PAYMENT");
+        var rawNumber = await con.ExecuteScalarAsync<int>(@"SELECT NEXT VALUE FOR Seq_PAYMENT", transaction: tx);
         // The sequence value is zero-padded to eight digits, e.g. 42 gives "PAY-00000042". Values
         // over eight digits print in full.
         var paymentNo = "PAY-" + rawNumber.ToString("00000000");
@@ -385,7 +388,7 @@ SELECT CAST(SCOPE_IDENTITY() AS BIGINT);",
             PaymentNumber = paymentNo,
             Amount = balance,
             CreatedBy = createdBy
-        });
+        }, transaction: tx);
 
         // -----------------------------------------
         // 5️⃣ ALLOCATE PAYMENT
@@ -401,7 +404,7 @@ VALUES
             PaymentId = paymentId,
             InvoiceId = id,
             Amount = balance
-        });
+        }, transaction: tx);
 
         // -----------------------------------------
         // 6️⃣ UPDATE ORDER PAYMENT STATUS
@@ -416,7 +419,7 @@ AND CompanyId = @CompanyId",
         {
             invoice.OrderId,
             CompanyId
-        });
+        }, transaction: tx);
 
         // -----------------------------------------
         // 7️⃣ COMPLETE ORDER IF SHIPPED
@@ -432,7 +435,9 @@ AND Status = 'SHIPPED'",
         {
             invoice.OrderId,
             CompanyId
-        });
+        }, transaction: tx);
+
+        tx.Commit();
 
         return RedirectToPage(new { id });
     }
