@@ -244,6 +244,7 @@ ORDER BY c.CustomerName", new
                 result = result.Where(x =>
                     (!string.IsNullOrEmpty(x.InvoiceNumber) && x.InvoiceNumber.Contains(search, StringComparison.OrdinalIgnoreCase)) ||
                     (!string.IsNullOrEmpty(x.CustomerName) && x.CustomerName.Contains(search, StringComparison.OrdinalIgnoreCase)) ||
+                    (!string.IsNullOrEmpty(x.Status) && x.Status.Contains(search, StringComparison.OrdinalIgnoreCase)) ||
                     (!string.IsNullOrEmpty(x.OrderNumber) && x.OrderNumber.Contains(search, StringComparison.OrdinalIgnoreCase))
                 ).ToList();
             }
