@@ -241,6 +241,14 @@ WHERE wo.WorkOrderId = @WorkOrderId
                         "Production Line does not match the Work Order.");
                 }
 
+                if (FinishedGood.ProducedQuantity + FinishedGood.RejectedQuantity >
+                    workOrder.PlannedQuantity)
+                {
+                    ModelState.AddModelError(
+                        "FinishedGood.ProducedQuantity",
+                        "Produced Quantity + Rejected Quantity cannot exceed the Work Order's Planned Quantity.");
+                }
+
                 // Mismatch errors stop the save here, before the duplicate check and code
                 // generation run.
                 if (!ModelState.IsValid)
