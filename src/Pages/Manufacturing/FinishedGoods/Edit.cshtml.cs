@@ -229,7 +229,7 @@ SELECT
     ProductItemId,
     ProductionOrderId
 
-FROM dbo.FinishedGoods
+FROM dbo.FinishedGoods WITH (UPDLOCK, HOLDLOCK)
 
 WHERE FinishedGoodId = @FinishedGoodId
   AND CompanyId = @CompanyId;
@@ -300,6 +300,12 @@ WHERE wo.WorkOrderId = @WorkOrderId
 
                 FinishedGood.UOM =
                     workOrder.UOM;
+
+                if (FinishedGood.ProducedQuantity + FinishedGood.RejectedQuantity > FinishedGood.PlannedQuantity)
+                {
+                    throw new InvalidOperationException(
+                        "Produced Quantity + Rejected Quantity cannot exceed Planned Quantity.");
+                }
 
                 if (existing.Status.Equals(
                         "Completed",
