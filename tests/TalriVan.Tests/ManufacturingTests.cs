@@ -82,6 +82,24 @@ public sealed class ManufacturingTests(AppFactory app)
             "SELECT TOP 1 DetailsJson FROM AuditLogs WHERE CompanyId = @Id AND Action = 'UPDATE' ORDER BY CreatedAt DESC", new { co.Id }));
     }
 
+    [Fact]
+    public async Task A_machine_is_renamed_unless_another_machine_has_the_name()
+    {
+        var co = await CompanyAsync();
+        foreach (var name in new[] { "Press", "Lathe" })
+            await AssertRedirectAsync(await co.Browser.PostFormAsync("/Manufacturing/Machines/Create", Browser.Form(
+                ("MachineName", name), ("MachineType", "Shop"), ("IsActive", "true"))));
+        var id = await app.ScalarAsync<long>("SELECT MachineId FROM Machines WHERE CompanyId = @Id AND MachineName = 'Press'", new { co.Id });
+        var edit = $"/Manufacturing/Machines/Edit/{id}";
+        Assert.DoesNotMatch(@"<input(?=[^>]*\bname=""MachineName"")[^>]*\breadonly", await co.Browser.GetPageAsync(edit));
+
+        await AssertRedirectAsync(await co.Browser.PostFormAsync(edit, Browser.Form(("MachineId", id.ToString()), ("MachineName", "Drill"), ("IsActive", "true"))));
+        Assert.Equal("Drill", await app.ScalarAsync<string>("SELECT MachineName FROM Machines WHERE MachineId = @id", new { id }));
+        var taken = await co.Browser.PostFormAsync(edit, Browser.Form(("MachineId", id.ToString()), ("MachineName", "Lathe"), ("IsActive", "true")));
+        Assert.Contains("Machine with same name already exists.", await taken.Content.ReadAsStringAsync());
+        Assert.Equal("Drill", await app.ScalarAsync<string>("SELECT MachineName FROM Machines WHERE MachineId = @id", new { id }));
+    }
+
     // ---------- BOMs ----------
 
     [Fact]

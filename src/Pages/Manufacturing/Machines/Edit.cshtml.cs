@@ -208,6 +208,7 @@ namespace TalriVan.Pages.Manufacturing.Machines
             string sql = @"
                 UPDATE Machines
                 SET
+                    MachineName = @MachineName,
                     MachineType = @MachineType,
                     ProductionLine = @ProductionLine,
                     Capacity = @Capacity,
