@@ -78,6 +78,9 @@ SELECT @Duplicate AS Duplicate;";
                 return;
             }
 
+            ModelState.Clear();
+            Input = new();
+            LoadDropdown();
             return ;
             }
             catch (Exception ex)
