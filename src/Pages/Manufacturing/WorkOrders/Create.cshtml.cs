@@ -316,7 +316,7 @@ namespace TalriVan.Pages.Manufacturing.WorkOrders
 
                 const string duplicateOperationSql = """
                 SELECT COUNT(1)
-                FROM dbo.WorkOrders
+                FROM dbo.WorkOrders WITH (UPDLOCK, HOLDLOCK)
                 WHERE CompanyId = @CompanyId
                   AND ProductionOrderId = @ProductionOrderId
                   AND OperationSequence = @OperationSequence
