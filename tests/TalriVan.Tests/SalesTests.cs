@@ -344,6 +344,19 @@ SELECT CAST(SCOPE_IDENTITY() AS BIGINT)", shop.Account);
     }
 
     [Fact]
+    public async Task A_quote_not_yet_accepted_does_not_become_an_order()
+    {
+        var shop = await ShopAsync();
+        var quoteId = await QuoteAsync(shop);
+        await PriceAsync(shop, quoteId);
+        var response = await shop.Browser.PostFormAsync($"/Orders/ReviewFromQuote?quoteId={quoteId}", Form(("OrderDate", DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm")),
+            ("DeliveryDate", DateTime.UtcNow.AddDays(7).ToString("yyyy-MM-dd")), ("PaymentTerms", "30 Days"), ("DeliveryCharge", "0"), ("CustomerPO", ""), ("Notes", "")),
+            $"/Orders/ReviewFromQuote?handler=CreateOrder&quoteId={quoteId}");
+        Assert.Equal($"/Quotes/Details?id={quoteId}", response.Headers.Location!.OriginalString);
+        Assert.Equal(0, await app.ScalarAsync<int>("SELECT COUNT(*) FROM OrderHeaders WHERE QuoteId = @quoteId", new { quoteId }));
+    }
+
+    [Fact]
     public async Task Lines_are_added_to_and_removed_from_an_order()
     {
         var shop = await ShopAsync();

@@ -303,6 +303,17 @@ AND q.CompanyId = @CompanyId",
     },
     tran);
 
+                if (!string.Equals((string)quote.Status, "ACCEPTED", StringComparison.OrdinalIgnoreCase))
+                {
+                    tran.Rollback();
+                    TempData["Error"] =
+                        "Only an accepted quote can be converted to an order.";
+
+                    return RedirectToPage(
+                        "/Quotes/Details",
+                        new { id = quoteId });
+                }
+
                 // The subtotal is recomputed from the current quote lines, and a missing discount
                 // counts as zero. For example, 3 × 10.00 × (1 − 15/100) gives 25.50.
                 var serverSubtotal =
