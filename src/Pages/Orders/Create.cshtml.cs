@@ -155,6 +155,7 @@ AND Status = 'ACTIVE'",
 SELECT CustomerId, CustomerName
 FROM Customers
 WHERE CompanyId = @CompanyId
+AND Status = 'ACTIVE'
 ORDER BY CustomerName",
                     new { CompanyId });
 
