@@ -758,6 +758,23 @@ VALUES (@CompanyId, 'JS-1', @workOrderId, @customerId, @itemId, 'COMPLETED'); SE
     }
 
     [Fact]
+    public async Task An_order_is_shipped_only_once_confirmed_and_is_not_confirmed_again()
+    {
+        var shop = await ShopAsync();
+        var orderId = await OrderAsync(shop, "NEW");
+        const string status = "SELECT Status FROM OrderHeaders WHERE OrderId = @orderId";
+        await shop.Browser.Client.GetAsync($"/Orders/Details?handler=MarkShipped&id={orderId}");
+        Assert.Equal("NEW", await app.ScalarAsync<string>(status, new { orderId }));
+
+        await shop.Browser.Client.GetAsync($"/Orders/Details?handler=ConfirmOrder&id={orderId}");
+        await shop.Browser.Client.GetAsync($"/Invoices/Create/{orderId}");
+        Assert.Equal("INVOICED", await app.ScalarAsync<string>(status, new { orderId }));
+        await shop.Browser.Client.GetAsync($"/Orders/Details?handler=MarkShipped&id={orderId}");
+        await shop.Browser.Client.GetAsync($"/Orders/Details?handler=ConfirmOrder&id={orderId}");
+        Assert.Equal("SHIPPED", await app.ScalarAsync<string>(status, new { orderId }));
+    }
+
+    [Fact]
     public async Task A_bank_transfer_without_a_reference_is_not_received()
     {
         var shop = await ShopAsync();

@@ -488,6 +488,7 @@ SET Status='CONFIRMED',
     UpdatedAt = SYSUTCDATETIME()
 WHERE OrderId=@id
 AND CompanyId = @CompanyId
+AND Status = 'NEW'
 ",
 new { id, CompanyId });
             await con.ExecuteAsync(
@@ -520,6 +521,7 @@ SET Status='SHIPPED',
     UpdatedAt = SYSUTCDATETIME()
 WHERE OrderId=@id
 AND CompanyId = @CompanyId
+AND Status IN ('CONFIRMED', 'INVOICED')
 ",
 new { id, CompanyId });
             return RedirectToPage(new { id });
