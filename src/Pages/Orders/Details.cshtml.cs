@@ -131,7 +131,7 @@ new
             TimeZoneInfo.FindSystemTimeZoneById(
             HttpContext.Session.GetString("TimeZoneId") ?? "UTC");
             QuoteDate = order.QuoteDate != null ? TimeZoneInfo.ConvertTimeFromUtc(DateTime.SpecifyKind(order.QuoteDate, DateTimeKind.Utc), indiaZone) : null;
-            DeliveryDate = order.ExpectedDeliveryDate != null ? TimeZoneInfo.ConvertTimeFromUtc(DateTime.SpecifyKind(order.ExpectedDeliveryDate, DateTimeKind.Utc), indiaZone) : null;
+            DeliveryDate = order.ExpectedDeliveryDate;
 
             SubTotal = order.Subtotal ?? 0;
             TaxPercent = order.TaxPercent ?? 0;

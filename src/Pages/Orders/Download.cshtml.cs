@@ -193,14 +193,10 @@ AND EXISTS
 
             if (header.DeliveryDate != null)
             {
-                // Only the date part of this value is printed. A value at midnight UTC therefore
-                // shows the previous day in zones behind UTC.
+                // Only the date part of this value is printed. It is a calendar date, so it is
+                // shown as stored, without a time zone shift.
                 deliveryLocal =
-                    TimeZoneInfo.ConvertTimeFromUtc(
-                        DateTime.SpecifyKind(
-                            header.DeliveryDate.Value,
-                            DateTimeKind.Utc),
-                        tz);
+                    header.DeliveryDate.Value;
             }
 
             var document =
