@@ -894,13 +894,13 @@ WriteLiteral(@",
 
         $(""#txtSearch"").val(decodedText);
 
-        $(""#txtSearch"").trigger(""keyup"");
+        $(""#txtSearch"").trigger(""keyup"", [true]);
 
         scanner.clear();
 
         $(""#reader"").hide();
  ");
-// A barcode scan reaches here through the triggered keyup. When the search returns exactly one
+// A barcode scan reaches here through the triggered keyup. When a scan's search returns exactly one
 // item, it is added at once and the box and list are cleared, so a scan that matches one item
 // needs no click. This path reads only PascalCase field names. Each keystroke sends its own
 // request.
@@ -910,7 +910,7 @@ WriteLiteral(@"       });
 
       
 
-        $(""#txtSearch"").keyup(function(){
+        $(""#txtSearch"").keyup(function(e, fromScan){
 
             let term=$(this).val();
 
@@ -924,7 +924,12 @@ WriteLiteral(@"       });
                 ""/api/pos/items/search?term="" + term,
                 function(data){
 
-        if(data.length === 1)
+        if($(""#txtSearch"").val() !== term)
+        {
+        return;
+        }
+
+        if(fromScan && data.length === 1)
         {
         addItem(
         data[0].ItemId,
