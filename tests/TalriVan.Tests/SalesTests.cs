@@ -788,4 +788,17 @@ VALUES (@CompanyId, 'JS-1', @workOrderId, @customerId, @itemId, 'COMPLETED'); SE
         Assert.Contains("Reference number is required", await response.Content.ReadAsStringAsync());
         Assert.Equal(0, await app.ScalarAsync<int>("SELECT COUNT(*) FROM CustomerPaymentAllocations WHERE InvoiceId = @invoiceId", new { invoiceId }));
     }
+
+    [Fact]
+    public async Task A_reference_number_over_50_characters_is_not_received()
+    {
+        var shop = await ShopAsync();
+        var invoiceId = await InvoiceAsync(shop);
+        await shop.Browser.Client.GetAsync($"/Invoices/Details?handler=Send&id={invoiceId}");
+        var response = await shop.Browser.PostFormAsync($"/Payments/Receive?customerId={shop.CustomerId}", Form(("CustomerId", shop.CustomerId.ToString()),
+            ("PaymentDate", DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm")), ("PaymentMethod", "Cheque"), ("ReferenceNumber", new string('7', 51)), ("Amount", "20"),
+            ("Invoices[0].InvoiceId", invoiceId.ToString()), ("Invoices[0].IsSelected", "true"), ("Invoices[0].PayAmount", "20"), ("Invoices[0].Balance", "50")));
+        Assert.Contains("Reference number cannot exceed 50 characters.", await response.Content.ReadAsStringAsync());
+        Assert.Equal(0, await app.ScalarAsync<int>("SELECT COUNT(*) FROM CustomerPaymentAllocations WHERE InvoiceId = @invoiceId", new { invoiceId }));
+    }
 }

@@ -93,6 +93,12 @@ if (!hasAccess)
     // Customers are loaded first so the dropdown is filled on every path that returns Page().
     await LoadCustomers();
 
+    if (!ModelState.IsValid)
+    {
+        await LoadInvoices(CustomerId);
+        return Page();
+    }
+
     // -------------------------
     // VALIDATION
     // -------------------------
