@@ -77,6 +77,21 @@ long.Parse(User.FindFirst("CompanyId")!.Value);
 long.Parse(User.FindFirst(ClaimTypes.NameIdentifier)!.Value);
 
         /// <summary>
+        /// Refills the read-only fields and keeps the posted dates; passes on any redirect.
+        /// </summary>
+        private async Task<IActionResult> RedisplayAsync()
+        {
+            var quoteDate = QuoteDate;
+            var expiryDate = ExpiryDate;
+            var result = await OnGet(RFQId);
+            if (result is not PageResult)
+                return result;
+            QuoteDate = quoteDate;
+            ExpiryDate = expiryDate;
+            return Page();
+        }
+
+        /// <summary>
         /// Also called from OnPost after a validation error, so the read-only fields that are not
         /// posted back get filled again before the page is re-rendered.
         /// </summary>
@@ -317,18 +332,14 @@ new { RFQId, CompanyId = companyId }))
                 ModelState.AddModelError("",
 "Quote Valid Until cannot be in the past.");
 
-                await OnGet(RFQId);
-
-                return Page();
+                return await RedisplayAsync();
             }
             if (ExpiryDate <= QuoteDate)
             {
                 ModelState.AddModelError("",
 "Expiry Date must be after Quote Date.");
 
-                await OnGet(RFQId);
-
-                return Page();
+                return await RedisplayAsync();
             }
             // Prevent duplicate quote
             var existing =
@@ -352,9 +363,7 @@ AND Status NOT IN ('CANCELLED')
                 ModelState.AddModelError("Notes",
     "Notes cannot exceed 500 characters.");
 
-                await OnGet(RFQId);
-
-                return Page();
+                return await RedisplayAsync();
             }
             // ---------- Validate RFQ ----------
             var rfq = await con.QueryFirstOrDefaultAsync(@"
@@ -464,6 +473,20 @@ TimeZoneInfo.ConvertTimeToUtc(
 ExpiryDate.Date;
 
             // ---------- Insert Header ----------
+            await con.OpenAsync();
+            using var tx = con.BeginTransaction(IsolationLevel.Serializable);
+
+            var duplicate = await con.QueryFirstOrDefaultAsync<long?>(@"
+SELECT QuoteId
+FROM QuoteHeaders WITH (UPDLOCK, HOLDLOCK)
+WHERE RFQId = @RFQId
+AND CompanyId = @CompanyId
+AND Status NOT IN ('CANCELLED')
+", new { RFQId, CompanyId = companyId }, tx);
+
+            if (duplicate != null)
+                return RedirectToPage("/Quotes/Details", new { id = duplicate });
+
             var quoteId = await con.ExecuteScalarAsync<long>(
                 @"
 
@@ -514,14 +537,15 @@ VALUES
  CustomerId = rfq.CustomerId,
  QuoteDate = quoteDateUtc,
  ExpiryDate = expiryUtc,
- Currency = currency,
+ Currency = currency ?? "SGD",
  TaxId = taxId,
  TaxPercent = taxPercent,
  CreatedBy = userId,
  PaymentTerms,
  DeliveryTerms,
  Remarks = Notes
- }
+ },
+ tx
 );
 
 
@@ -558,7 +582,8 @@ new
 {
 QuoteId = quoteId,
 RFQId
-}
+},
+tx
 );
             // ---------- Update RFQ Status ----------
             await con.ExecuteAsync(@"
@@ -566,7 +591,9 @@ UPDATE RFQ
 SET Status = 'QUOTED'
 WHERE RFQId = @RFQId
 AND CompanyId = @CompanyId
-", new { RFQId, CompanyId = companyId });
+", new { RFQId, CompanyId = companyId }, tx);
+
+            tx.Commit();
 
             // ---------- Log ----------
             await _logger.LogAudit(
