@@ -223,6 +223,19 @@ SELECT CAST(SCOPE_IDENTITY() AS BIGINT)", shop.Account);
     }
 
     [Fact]
+    public async Task Quote_totals_are_taken_from_the_saved_lines_not_the_posted_quantity()
+    {
+        var shop = await ShopAsync();
+        var quoteId = await QuoteAsync(shop);
+        var lineId = await app.ScalarAsync<long>("SELECT QuoteLineId FROM QuoteLines WHERE QuoteId = @quoteId", new { quoteId });
+        await shop.Browser.PostFormAsync($"/Quotes/Details?id={quoteId}", Form(("Lines[0].QuoteLineId", lineId.ToString()),
+            ("Lines[0].ItemName", "Steel Bolt"), ("Lines[0].Quantity", "5"), ("Lines[0].UnitPrice", "20"), ("Lines[0].DiscountPercent", "10")),
+            $"/Quotes/Details?handler=Save&id={quoteId}");
+
+        Assert.Equal(72m, await app.ScalarAsync<decimal>("SELECT Subtotal FROM QuoteHeaders WHERE QuoteId = @quoteId", new { quoteId }));
+    }
+
+    [Fact]
     public async Task The_quote_PDF_is_downloaded()
     {
         var shop = await ShopAsync();

@@ -249,6 +249,22 @@ AND q.CompanyId = @CompanyId",
                             CompanyId
                         }, tran);
                 }
+
+                var savedLines = await con.QueryAsync<QuoteLineVM>(@"
+SELECT
+l.Quantity,
+ISNULL(l.UnitPrice,0) UnitPrice,
+ISNULL(l.DiscountPercent,0) DiscountPercent
+FROM QuoteLines l
+JOIN QuoteHeaders q ON l.QuoteId = q.QuoteId
+WHERE l.QuoteId = @QuoteId
+AND q.CompanyId = @CompanyId", new { QuoteId = id, CompanyId }, tran);
+
+                subtotal = 0;
+                foreach (var saved in savedLines)
+                {
+                    subtotal += Math.Round(saved.Quantity * saved.UnitPrice * (1 - saved.DiscountPercent / 100), 2, MidpointRounding.AwayFromZero);
+                }
                 var taxPercent = await con.ExecuteScalarAsync<decimal>(@"
 SELECT TaxPercent
 FROM QuoteHeaders
