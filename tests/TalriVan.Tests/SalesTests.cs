@@ -107,6 +107,18 @@ VALUES (@number, @CompanyId, @CustomerId, @status, @quoteId, 50, 0, 0, 0, 50, 'S
     }
 
     [Fact]
+    public async Task An_RFQ_with_a_file_of_a_refused_type_is_not_saved()
+    {
+        var shop = await ShopAsync();
+        var response = await PostMultipartAsync(shop.Browser, "/RFQ/Create", Form(("CustomerId", shop.CustomerId.ToString()),
+            ("RFQDate", DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm")), ("Lines[0].ItemId", shop.ItemId.ToString()), ("Lines[0].Quantity", "4")),
+            [("Files", "spec.txt", "drawing"), ("Files", "prices.csv", "a,b")]);
+
+        Assert.Contains("is not allowed", await response.Content.ReadAsStringAsync());
+        Assert.Equal(0, await app.ScalarAsync<int>("SELECT COUNT(*) FROM RFQ WHERE CompanyId = @CompanyId", shop.Account));
+    }
+
+    [Fact]
     public async Task The_RFQ_form_gets_remarks_suggested_for_its_lines()
     {
         var shop = await ShopAsync();

@@ -181,6 +181,29 @@ namespace TalriVan.Pages.RFQ
                 ? ExpectedDeliveryDate.Value.Date
                 : null;
 
+            if (Files != null && Files.Count > 0)
+            {
+                var checkedNames = new HashSet<string>();
+                var allowedTypes = new[] { ".pdf", ".jpg", ".jpeg", ".png", ".xlsx", ".xls", ".doc", ".docx", ".txt" };
+
+                foreach (var file in Files)
+                {
+                    if (file.Length == 0 || !checkedNames.Add(file.FileName)) continue;
+
+                    var ext = Path.GetExtension(file.FileName).ToLower();
+                    if (!allowedTypes.Contains(ext))
+                    {
+                        ModelState.AddModelError("", $"File type '{ext}' is not allowed.");
+                        return Page();
+                    }
+                    if (file.Length > 5 * 1024 * 1024)
+                    {
+                        ModelState.AddModelError("", $"File '{file.FileName}' exceeds 5MB limit.");
+                        return Page();
+                    }
+                }
+            }
+
             long rfqId = await _rfqService.CreateRFQHeader(
                 companyId,
                 CustomerId,
