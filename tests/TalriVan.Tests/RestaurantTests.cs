@@ -423,6 +423,21 @@ SELECT CAST(SCOPE_IDENTITY() AS BIGINT)", new { d.Account.CompanyId, name, email
         Assert.Equal(16m, await app.ScalarAsync<decimal>("SELECT GrandTotal FROM POSHeaders WHERE POSId = @posId", new { posId }));
     }
 
+    [Fact]
+    public async Task After_a_delivery_order_is_paid_the_next_one_is_a_new_order_that_goes_to_payment()
+    {
+        var d = await DinerAsync();
+        await d.Browser.PostFormAsync("/Restaurant/Delivery", Form([("itemId", d.ItemId.ToString()), .. Customer]), "/Restaurant/Delivery?handler=AddItem");
+        var paid = await app.ScalarAsync<long>("SELECT POSId FROM POSHeaders WHERE CompanyId = @CompanyId AND OrderType = 'DELIVERY'", d.Account);
+        await PayAsync(d, paid);
+        await d.Browser.PostFormAsync("/Restaurant/Delivery", Form([("itemId", d.ItemId.ToString()), .. Customer]), "/Restaurant/Delivery?handler=AddItem");
+        var next = await app.ScalarAsync<long>("SELECT MAX(POSId) FROM POSHeaders WHERE CompanyId = @CompanyId AND OrderType = 'DELIVERY'", d.Account);
+        Assert.NotEqual(paid, next);
+        var response = await d.Browser.PostFormAsync("/Restaurant/Delivery", Form(("CustomerName", "Ann Lee"), ("Phone", "91234567"), ("Address", "1 Bay Road"),
+            ("DeliveryFee", "5"), ("DiscountAmount", "2")), "/Restaurant/Delivery?handler=Checkout");
+        Assert.Equal($"/Restaurant/Payment?posId={next}", response.Headers.Location?.OriginalString);
+    }
+
     // ---- Payment (job 20) ----
 
     [Fact]

@@ -102,7 +102,7 @@ SELECT TOP 1 POSId
 FROM POSDiningOrders
 WHERE CompanyId=@CompanyId
 AND OrderType='DELIVERY'
-AND OrderStatus IN ('OPEN','HOLD','KITCHEN','COOKING')
+AND OrderStatus='OPEN'
 ORDER BY DiningOrderId DESC",
                     new { CompanyId = companyId });
 
@@ -198,7 +198,7 @@ SELECT TOP 1 POSId
 FROM POSDiningOrders
 WHERE CompanyId=@CompanyId
 AND OrderType='DELIVERY'
-AND OrderStatus IN ('OPEN','HOLD','KITCHEN','COOKING')
+AND OrderStatus='OPEN'
 ORDER BY DiningOrderId DESC",
                         new { CompanyId = companyId },
                         tran);
@@ -465,8 +465,8 @@ WHERE POSLineId=@POSLineId",
 
             try
             {
-            // Only OPEN orders match here. The get and add handlers also match HOLD, KITCHEN and
-            // COOKING.
+            // Only OPEN orders match here, as in the other handlers: a paid order has moved on to
+            // the kitchen.
             var posId =
                 await con.ExecuteScalarAsync<long>(@"
 SELECT TOP 1 POSId
@@ -665,8 +665,7 @@ ORDER BY DiningOrderId DESC",
                 DeliveryFee = enteredDeliveryFee;
                 DiscountAmount = enteredDiscountAmount;
                 await OnGetAsync();
-                // OnGetAsync can still find a HOLD, KITCHEN or COOKING order and load its details,
-                // so the posted values are restored again.
+                // OnGetAsync reloads the page fields, so the posted values are restored again.
                 CustomerName = enteredCustomerName;
                 Phone = enteredPhone;
                 Address = enteredAddress;
