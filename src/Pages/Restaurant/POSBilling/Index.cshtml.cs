@@ -407,11 +407,13 @@ AND OrderStatus NOT IN ('CANCELLED','CLOSED')
                     await con.ExecuteAsync(@"
 UPDATE POSDiningOrders
 SET OrderStatus='OPEN'
-WHERE DiningOrderId=@DiningOrderId;
+WHERE DiningOrderId=@DiningOrderId
+AND OrderStatus='HOLD';
 
 UPDATE POSHeaders
 SET Status='OPEN'
-WHERE DiningOrderId=@DiningOrderId;
+WHERE DiningOrderId=@DiningOrderId
+AND Status='HOLD';
 
 UPDATE RestaurantTables
 SET Status='Occupied'
