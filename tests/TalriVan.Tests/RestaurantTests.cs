@@ -468,6 +468,20 @@ SELECT CAST(SCOPE_IDENTITY() AS BIGINT)", new { d.Account.CompanyId, name, email
     }
 
     [Fact]
+    public async Task A_paid_order_is_not_paid_a_second_time()
+    {
+        var d = await DinerAsync();
+        var posId = await PaidDineInAsync(d);
+        var number = await app.ScalarAsync<string>("SELECT POSNumber FROM POSHeaders WHERE POSId = @posId", new { posId });
+        var again = await d.Browser.PostFormAsync($"/Restaurant/Payment?posId={posId}", Form(("POSId", posId.ToString()), ("POSNumber", number!),
+            ("PaymentMethodId", "1"), ("AmountReceived", "11")));
+        Assert.NotEqual(HttpStatusCode.Redirect, again.StatusCode);
+        Assert.Equal(1, await app.ScalarAsync<int>(
+            "SELECT COUNT(*) FROM CustomerPaymentAllocations A JOIN InvoiceHeaders I ON I.InvoiceId = A.InvoiceId WHERE I.POSId = @posId", new { posId }));
+        Assert.Equal("PAID/CLOSED", await StatusAsync(posId));
+    }
+
+    [Fact]
     public async Task A_paid_take_away_order_goes_to_the_kitchen()
     {
         var d = await DinerAsync();

@@ -147,7 +147,7 @@ AND PH.POSId=@POSId
             TableNumber = rec.OrderType == "DINEIN" ? rec.TableNumber ?? "" : rec.OrderType == "TAKEAWAY" ? "Take Away" : rec.OrderType == "DELIVERY" ? "Delivery" : "";
             GuestCount = rec.GuestCount ?? 1;
             WaiterName = rec.WaiterName ?? "";
-            OpenedAt = rec.OpenedAt;
+            OpenedAt = rec.OpenedAt ?? default(DateTime);
 
             SubTotal = rec.SubTotal;
             DeliveryFee = rec.DeliveryFee;
@@ -268,6 +268,7 @@ SET
     END
 WHERE POSId=@POSId
 AND CompanyId=@CompanyId
+AND ISNULL(AmountPaid, 0) = 0
 
 ",
         new
@@ -280,7 +281,7 @@ AND CompanyId=@CompanyId
         },
         tran);
 
-                // Zero rows means no header for this company. The throw sends control to the
+                // Zero rows means no unpaid header for this company. The throw sends control to the
                 // catch, which rolls everything back.
                 if (updatedHeader == 0)
                     throw new Exception(
