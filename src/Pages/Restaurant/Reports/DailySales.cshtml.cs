@@ -85,8 +85,8 @@ WHERE CO.CompanyId = @CompanyId
 
             TimeZoneInfo companyTimeZone;
 
-            // FindSystemTimeZoneById throws for an id the host does not know; the window is then
-            // computed in UTC.
+            // FindSystemTimeZoneById throws for an id the host does not know; the window and the
+            // query are then computed in UTC.
             try
             {
                 companyTimeZone =
@@ -96,6 +96,8 @@ WHERE CO.CompanyId = @CompanyId
             {
                 companyTimeZone =
                     TimeZoneInfo.Utc;
+
+                timeZoneId = "UTC";
             }
 
             //

@@ -91,9 +91,11 @@ WHERE CO.CompanyId = @CompanyId
             }
             catch
             {
-                // An unknown zone id falls back to UTC here.
+                // An unknown zone id falls back to UTC here, for both the window and the query.
                 localZone =
                     TimeZoneInfo.Utc;
+
+                timeZoneId = "UTC";
             }
 
             // If either bound is missing, both become today's local date.
