@@ -84,6 +84,10 @@ namespace TalriVan.Pages.RestaurantTables
             // becomes "" and fails the required check.
             Input.TableNumber = Input.TableNumber?.Trim() ?? "";
 
+            // Binding checked the untrimmed value; the checks below repeat those rules on the
+            // trimmed one.
+            ModelState.Remove("Input.TableNumber");
+
             // Only the first failing check adds an error, so the user sees one message at a time.
             // The regex alone would also reject the length, but the length test comes first to
             // give the clearer message.

@@ -115,6 +115,13 @@ AND CompanyId = @CompanyId",
             // Trimmed so the duplicate check compares "T1" rather than " T1 ".
             Input.TableNumber = Input.TableNumber?.Trim() ?? "";
 
+            // Binding checked the untrimmed value; the same attributes are checked again on the
+            // trimmed one.
+            ModelState.Remove("Input.TableNumber");
+            var numberErrors = new List<ValidationResult>();
+            if (!Validator.TryValidateProperty(Input.TableNumber, new ValidationContext(Input) { MemberName = nameof(Input.TableNumber) }, numberErrors))
+                numberErrors.ForEach(e => ModelState.AddModelError("Input.TableNumber", e.ErrorMessage!));
+
 
             // Capacity is checked here as well as by the Range attribute. Both errors go to the
             // same field key.
