@@ -332,6 +332,21 @@ public class ServicesTests(AppFactory app)
     }
 
     [Fact]
+    public async Task A_job_is_not_scheduled_for_a_cancelled_work_order()
+    {
+        var s = await ShopAsync();
+        var workOrderId = await WorkOrderAsync(s, await RequestAsync(s));
+        await app.ExecuteAsync("UPDATE WorkOrders SET Status = 'CANCELLED' WHERE WorkOrderId = @workOrderId", new { workOrderId });
+        var response = await s.Browser.PostFormAsync("/Services/JobSchedule/Create", Form(
+            ("JobSchedule.WorkOrderId", workOrderId.ToString()), ("JobSchedule.TechnicianId", ""),
+            ("JobSchedule.ScheduledStart", DateTime.Today.ToString("yyyy-MM-dd") + "T09:00"),
+            ("JobSchedule.ScheduledEnd", DateTime.Today.ToString("yyyy-MM-dd") + "T11:00"),
+            ("JobSchedule.Priority", "HIGH"), ("JobSchedule.Description", "")));
+        Assert.Contains("Selected Work Order was not found.", await response.Content.ReadAsStringAsync());
+        Assert.Equal(0, await app.ScalarAsync<int>("SELECT COUNT(*) FROM JobSchedules WHERE WorkOrderId = @workOrderId", new { workOrderId }));
+    }
+
+    [Fact]
     public async Task A_work_order_has_one_active_job_schedule_at_a_time()
     {
         var s = await ShopAsync();

@@ -277,6 +277,7 @@ t.FullName AS TechnicianName,
                           AND wo.CompanyId =
                               @CompanyId
                           AND wo.IsDeleted = 0
+                          AND wo.Status IN ('OPEN', 'IN_PROGRESS')
                         ";
 
                 var workOrder =
@@ -314,7 +315,7 @@ t.FullName AS TechnicianName,
                 string duplicateSql =
                     @"
                         SELECT COUNT(1)
-                        FROM dbo.JobSchedules
+                        FROM dbo.JobSchedules WITH (UPDLOCK, HOLDLOCK)
                         WHERE WorkOrderId =
                               @WorkOrderId
                           AND CompanyId =
