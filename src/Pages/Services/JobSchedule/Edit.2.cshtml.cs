@@ -96,6 +96,7 @@ namespace TalriVan.Pages.Services.JobSchedule
             var cs = _cfg.GetConnectionString("DefaultConnection");
 
             await using var conn = new SqlConnection(cs);
+            await conn.OpenAsync();
             CanAssign = await HasAccessAsync(RbacSubModules.JobSchedule, "CanAssign");
 
             Technicians = (await conn.QueryAsync<TechnicianOption>(
@@ -409,7 +410,8 @@ SELECT TOP 1
     u.UserId AS EndUserId,
     u.FullName AS EndUserName,
     al.ConsumeOnApproval,
-    al.CompletionNotes
+    al.CompletionNotes,
+    al.SuspendStatusCategoryId
 FROM AllocationLedger al
 LEFT JOIN Users u
     ON u.UserId = al.CreatedByUserId
@@ -429,7 +431,7 @@ ORDER BY al.AllocationLedgerId DESC;
 
                     endCreatedByUserId = r.IsDBNull(2) ? null : r.GetInt64(2);
                     endCreatedByName = r.IsDBNull(3) ? null : r.GetString(3);
-                    endStatusCategoryId = r.IsDBNull(4) ? null : r.GetInt32(4);
+                    endStatusCategoryId = r.IsDBNull(6) ? null : r.GetInt32(6);
                     completionNotes = r.IsDBNull(5) ? null : r.GetString(5);
                 }
             }
