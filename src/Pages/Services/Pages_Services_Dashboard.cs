@@ -1837,7 +1837,7 @@ WriteAttributeValue(" ", 19780, statusClass, 19781, 12, false);
                         }
 
              ");
-            WriteLiteral("   }\r\n\r\n            }\r\n        );\r\n\r\n    }\r\n\r\n</script>");
+            WriteLiteral("   }\r\n\r\n                }\r\n            }\r\n        );\r\n\r\n    }\r\n\r\n</script>");
         }
         #pragma warning restore 1998
         /// <summary>
