@@ -274,7 +274,7 @@ t.FullName AS TechnicianName,
                         SELECT TOP 1
                             WorkOrderId
 
-                        FROM WorkOrders
+                        FROM WorkOrders WITH (UPDLOCK, HOLDLOCK)
 
                         WHERE CompanyId = @CompanyId
                           AND ServiceRequestId = @ServiceRequestId
