@@ -41,6 +41,14 @@ public class PlatformSettingsTests(AppFactory app)
     }
 
     [Fact]
+    public async Task Company_settings_show_the_whole_stored_phone_number()
+    {
+        var (browser, account) = await Accounts.OperatorAsync(app);
+        await app.ExecuteAsync("UPDATE Companies SET Phone = '+65 6123 4567' WHERE CompanyId = @CompanyId", account);
+        Assert.Contains("value=\"6123 4567\"", await browser.GetPageAsync("/Settings"));
+    }
+
+    [Fact]
     public async Task Changing_the_own_password_needs_the_current_one()
     {
         var (browser, account) = await Accounts.OperatorAsync(app);

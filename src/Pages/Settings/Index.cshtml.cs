@@ -324,7 +324,7 @@ namespace TalriVan.Pages.Settings
                 {
                     if (company.Phone.Contains(" "))
                     {
-                        var parts = company.Phone.Split(' ');
+                        var parts = company.Phone.Split(' ', 2);
                         Phone = parts.Length > 1 ? parts[1] : parts[0];
                     }
                     else
