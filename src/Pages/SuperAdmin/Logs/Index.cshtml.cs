@@ -137,7 +137,7 @@ FROM SystemLogs l
 LEFT JOIN Companies c ON l.CompanyId = c.CompanyId
 LEFT JOIN Users u ON l.UserId = u.UserId
 {where}
-ORDER BY l.CreatedAt DESC
+ORDER BY l.CreatedAt DESC, l.SystemLogId DESC
 OFFSET @Offset ROWS
 FETCH NEXT @PageSize ROWS ONLY
 

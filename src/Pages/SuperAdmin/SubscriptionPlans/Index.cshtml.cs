@@ -139,7 +139,7 @@ JOIN PlanPrices pp ON p.PlanId = pp.PlanId
 JOIN Countries c ON pp.CountryCode = c.CountryCode
 AND c.IsActive = 1
                 {where}
-                ORDER BY p.PlanName
+                ORDER BY p.PlanName, p.PlanId, pp.CountryCode
                 OFFSET @Offset ROWS
                 FETCH NEXT @PageSize ROWS ONLY";
 
