@@ -68,6 +68,7 @@ WHERE CompanyId NOT IN
     SELECT CompanyId
     FROM Users
     WHERE IsSystemAdmin = 1
+    AND CompanyId IS NOT NULL
 )");
             // Any company with at least one system-admin user is left out of this count.
             TotalCompanies = companies;
