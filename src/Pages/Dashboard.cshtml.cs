@@ -150,16 +150,16 @@ new { CompanyId = companyId });
         // ---------- PERIOD LOGIC ----------
 
         string period =
-            "DATENAME(MONTH, IH.InvoiceDate)";
+            "DATENAME(MONTH, IH.InvoiceDate) + ' ' + CAST(YEAR(IH.InvoiceDate) AS VARCHAR)";
 
         string periodOrder =
-            "DATEPART(MONTH, IH.InvoiceDate)";
+            "YEAR(IH.InvoiceDate) * 100 + DATEPART(MONTH, IH.InvoiceDate)";
 
         string orderPeriodName =
-            "DATENAME(MONTH, OH.OrderDate)";
+            "DATENAME(MONTH, OH.OrderDate) + ' ' + CAST(YEAR(OH.OrderDate) AS VARCHAR)";
 
         string orderPeriodOrder =
-            "DATEPART(MONTH, OH.OrderDate)";
+            "YEAR(OH.OrderDate) * 100 + DATEPART(MONTH, OH.OrderDate)";
 
         string dateFilter = "";
         string orderFilter = "";

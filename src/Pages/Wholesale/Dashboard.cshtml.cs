@@ -278,18 +278,18 @@ AND IsActive=1
         // GRAPH PERIOD LOGIC
 
         string period =
-            "DATENAME(MONTH, IH.InvoiceDate)";
+            "DATENAME(MONTH, IH.InvoiceDate) + ' ' + CAST(YEAR(IH.InvoiceDate) AS VARCHAR)";
 
         // period is the chart label and group is the sort key. Sorting on group keeps months in
         // calendar order instead of alphabetical order by name.
         string group =
-            "DATEPART(MONTH, IH.InvoiceDate)";
+            "YEAR(IH.InvoiceDate) * 100 + DATEPART(MONTH, IH.InvoiceDate)";
 
         string orderPeriodName =
-            "DATENAME(MONTH, OH.OrderDate)";
+            "DATENAME(MONTH, OH.OrderDate) + ' ' + CAST(YEAR(OH.OrderDate) AS VARCHAR)";
 
         string orderPeriodOrder =
-            "DATEPART(MONTH, OH.OrderDate)";
+            "YEAR(OH.OrderDate) * 100 + DATEPART(MONTH, OH.OrderDate)";
 
         string filter = "";
         string orderFilter = "";
