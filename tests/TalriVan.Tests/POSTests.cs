@@ -480,6 +480,25 @@ VALUES (@CompanyId, @category, 'SKU-1', '12345678', 'Green Tea', 10, 6, 10, 1); 
     }
 
     [Fact]
+    public async Task Wholesale_delivery_refused_on_a_later_line_or_left_empty_changes_nothing()
+    {
+        var shop = await ShopAsync("WHOLESALER");
+        var orderId = await WholesaleOrderAsync(shop);
+        var lineId = await app.ScalarAsync<long>("SELECT OrderLineId FROM OrderLines WHERE OrderId = @orderId", new { orderId });
+        var second = await app.ScalarAsync<long>(@"INSERT INTO OrderLines (OrderId, ItemId, WarehouseId, Quantity, UnitPrice, LineTotal)
+VALUES (@orderId, @ItemId, @WarehouseId, 3, 9.50, 28.50); SELECT CAST(SCOPE_IDENTITY() AS BIGINT)", new { orderId, shop.ItemId, shop.WarehouseId });
+        var deliver = $"/Wholesale/Orders/Deliver?id={orderId}";
+        var refused = await shop.Browser.PostFormAsync(deliver, Form(("Order.OrderId", orderId.ToString()),
+            ("Lines[0].OrderLineId", lineId.ToString()), ("Lines[0].DeliverQty", "2"), ("Lines[1].OrderLineId", second.ToString()), ("Lines[1].DeliverQty", "4")));
+        Assert.Equal(HttpStatusCode.OK, refused.StatusCode);
+        Assert.Equal(0m, await app.ScalarAsync<decimal>("SELECT DeliveredQty FROM OrderLines WHERE OrderLineId = @lineId", new { lineId }));
+        Assert.Equal(20m, await app.ScalarAsync<decimal>("SELECT AvailableQty FROM InventoryStocks WHERE ItemId = @ItemId", shop));
+
+        await shop.Browser.PostFormAsync(deliver, Form(("Order.OrderId", orderId.ToString()), ("Lines[0].OrderLineId", lineId.ToString()), ("Lines[0].DeliverQty", "0")));
+        Assert.Equal("CONFIRMED", await app.ScalarAsync<string>("SELECT Status FROM OrderHeaders WHERE OrderId = @orderId", new { orderId }));
+    }
+
+    [Fact]
     public async Task Wholesale_order_of_another_company_is_not_found()
     {
         var shop = await ShopAsync("WHOLESALER");

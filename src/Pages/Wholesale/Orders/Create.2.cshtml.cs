@@ -210,6 +210,12 @@ AND CompanyId=@CompanyId",
             return NotFound();
         }
 
+        await con.OpenAsync();
+
+        using var tx = con.BeginTransaction();
+
+        var delivered = false;
+
         foreach (var line in Lines)
         {
             // Zero or negative quantities are skipped, not rejected, so an untouched line is
@@ -226,17 +232,17 @@ SELECT
     WarehouseId,
     Quantity,
     DeliveredQty
-FROM OrderLines
+FROM OrderLines WITH (UPDLOCK)
 WHERE OrderLineId=@OrderLineId
 AND OrderId=@OrderId",
                 new
                 {
                     OrderLineId = line.OrderLineId,
                     OrderId = Order.OrderId
-                });
+                }, tx);
 
             // The line is not part of this order. Changes already written for earlier lines in
-            // this post are kept.
+            // this post are rolled back.
             if (dbLine == null)
             {
                 return NotFound();
@@ -256,8 +262,10 @@ AND OrderId=@OrderId",
                     $"Delivery quantity cannot exceed pending quantity ({pending}).");
 
                 // Reloads the header and pending lines for redisplay. The quantities typed for
-                // each line are restored. Earlier lines in this post are already written, so their
-                // pending values shrink.
+                // each line are restored. Changes for earlier lines in this post are rolled back
+                // first.
+                tx.Rollback();
+
                 await LoadOrderAsync(Order.OrderId);
 
                 return Page();
@@ -276,7 +284,9 @@ AND OrderId=@OrderId",
                     Qty = line.DeliverQty,
                     OrderLineId = line.OrderLineId,
                     OrderId = Order.OrderId
-                });
+                }, tx);
+
+            delivered = true;
 
             // ================= UPDATE STOCK =================
 
@@ -294,7 +304,7 @@ AND CompanyId=@CompanyId",
                     ItemId      = dbLine.ItemId,
                     WarehouseId = dbLine.WarehouseId,
                     CompanyId   = CompanyId
-                });
+                }, tx);
 
             // ================= TRANSACTION =================
 
@@ -325,7 +335,7 @@ VALUES
                     WarehouseId = dbLine.WarehouseId,
                     Qty         = line.DeliverQty,
                     OrderId     = Order.OrderId
-                });
+                }, tx);
         }
 
         // ================= CHECK REMAINING =================
@@ -338,7 +348,17 @@ WHERE OrderId=@OrderId",
                 new
                 {
                     OrderId = Order.OrderId
+                }, tx);
+
+        if (!delivered)
+        {
+            return RedirectToPage(
+                "Details",
+                new
+                {
+                    id = Order.OrderId
                 });
+        }
 
         // ================= STATUS =================
 
@@ -359,7 +379,9 @@ AND CompanyId=@CompanyId",
                 Status = status,
                 OrderId = Order.OrderId,
                 CompanyId
-            });
+            }, tx);
+
+        tx.Commit();
 
         // ================= INVOICE =================
 
