@@ -467,6 +467,21 @@ VALUES (@CompanyId, @category, 'SKU-1', '12345678', 'Green Tea', 10, 6, 10, 1); 
     }
 
     [Fact]
+    public async Task Orders_for_another_companys_customer_are_refused()
+    {
+        var shop = await ShopAsync("WHOLESALER");
+        var other = await ShopAsync("WHOLESALER");
+        var response = await other.Browser.PostFormAsync("/Wholesale/Orders/Create", Form(("CustomerId", shop.CustomerId.ToString()),
+            ("SalesPerson", "Sam"), ("DeliveryDate", DateTime.Today.AddDays(2).ToString("yyyy-MM-dd")),
+            ("Lines[0].ItemId", other.ItemId.ToString()), ("Lines[0].ItemName", "Green Tea"), ("Lines[0].WarehouseId", other.WarehouseId.ToString()),
+            ("Lines[0].Quantity", "5"), ("Lines[0].UnitPrice", "9.50")));
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        var sale = await other.Browser.Client.PostAsJsonAsync("/api/pos/create", Cart(other, 1, shop.CustomerId));
+        Assert.Equal(HttpStatusCode.BadRequest, sale.StatusCode);
+        Assert.Equal(0, await app.ScalarAsync<int>("SELECT COUNT(*) FROM OrderHeaders WHERE CompanyId = @CompanyId", other.Account));
+    }
+
+    [Fact]
     public async Task Wholesale_delivery_cannot_exceed_the_pending_quantity()
     {
         var shop = await ShopAsync("WHOLESALER");

@@ -360,6 +360,18 @@ AND Status = 'ACTIVE'",
             if (walkInCustomerId == null)
                 return BadRequest("Walk-In Customer not configured.");
 
+            if (!isWalkIn && await con.ExecuteScalarAsync<int>(@"
+SELECT COUNT(1)
+FROM Customers
+WHERE CustomerId = @CustomerId
+AND CompanyId = @CompanyId",
+            new
+            {
+                model.CustomerId,
+                CompanyId = companyId
+            }) == 0)
+                return BadRequest("Customer not found.");
+
             // ------------------- CALCULATIONS -------------------
 
             decimal subtotal = 0;

@@ -303,6 +303,20 @@ WHERE CO.CompanyId = @CompanyId",
                 return Page();
             }
 
+            var customerExists = await con.ExecuteScalarAsync<int>(@"
+SELECT COUNT(1)
+FROM Customers
+WHERE CustomerId = @CustomerId
+AND CompanyId = @CompanyId",
+                new { CustomerId, CompanyId });
+
+            if (customerExists == 0)
+            {
+                ModelState.AddModelError("",
+                    "Customer is required.");
+                return Page();
+            }
+
             if (string.IsNullOrWhiteSpace(SalesPerson))
             {
                 ModelState.AddModelError("",
