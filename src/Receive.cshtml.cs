@@ -258,11 +258,15 @@ public class ReceiveModel : PageModel
 
                 TransactionState = null
             };
+            var paidInvoice = openInvoices[inv.InvoiceId];
+            paidInvoice.PaidAmount += inv.PayAmount;
+            paidInvoice.Balance -= inv.PayAmount;
+
             _db.Ledger.Add(receiptLedger);
             _db.Receipts.Add(receipt);
         }
 
-        // Every receipt and ledger row is saved in a single SaveChangesAsync call.
+        // Every receipt, ledger row and invoice update is saved in a single SaveChangesAsync call.
         await _db.SaveChangesAsync();
 
         return RedirectToPage("Index");
