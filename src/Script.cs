@@ -25,6 +25,9 @@ DROP TABLE IF EXISTS [dbo].[Lupcs];
 DROP TABLE IF EXISTS [dbo].[Machines];
 CREATE TABLE [dbo].[Machines] ([Id] INT IDENTITY(1,1) NOT NULL PRIMARY KEY, [MachineCode] NVARCHAR(50) NOT NULL, [MachineName] NVARCHAR(200) NOT NULL, [Location] NVARCHAR(200) NULL, [MachineType] NVARCHAR(50) NULL, [ProductionLine] NVARCHAR(50) NULL, [Capacity] DECIMAL(18,2) NOT NULL, [CapacityUOM] NVARCHAR(20) NULL, [IsActive] BIT NOT NULL DEFAULT ((1)), [CustomerId] NVARCHAR(10) NOT NULL);
 DROP TABLE IF EXISTS [dbo].[Customers];
+DROP TABLE IF EXISTS [dbo].[UserTenantAssignments];
+DROP TABLE IF EXISTS [dbo].[UserProfiles];
+DROP TABLE IF EXISTS [dbo].[Tenants];
 
 -- OLD MASTER TABLES BEFORE REBUILD
 IF OBJECT_ID('dbo.Process_Categories','U') IS NOT NULL 
@@ -497,6 +500,9 @@ users.AddRange(
         IsActive = true
     })
 );
+
+context.Users.RemoveRange(context.Users);
+await context.SaveChangesAsync();
 
 context.Users.AddRange(users);
 
