@@ -424,7 +424,9 @@ ORDER BY p.PaymentDate
                 Array.Empty<byte>();
             // The QR image is looked for only under the web root, with a fixed file name.
             var qrPath =
-                Path.Combine( _environment.WebRootPath, "images", "payment-qr.jpeg" );
+                string.IsNullOrWhiteSpace(_environment.WebRootPath)
+                    ? null
+                    : Path.Combine( _environment.WebRootPath, "images", "payment-qr.jpeg" );
 
             byte[] qrBytes =
                 Array.Empty<byte>();
