@@ -13,15 +13,17 @@ namespace TalriVan.Services
     long companyId,
     long orderId)
         {
-            // Dapper opens this closed connection for each call and closes it again afterwards.
+            // The connection stays open for the whole call so every step runs in one transaction.
             using var con = new SqlConnection(_cs);
+            await con.OpenAsync();
+            using var tx = con.BeginTransaction();
 
             // ---------------------------------------
             // EXISTING INVOICE CHECK (IDEMPOTENCY)
             // ---------------------------------------
             const string checkSql =
             @"SELECT InvoiceId
-          FROM InvoiceHeaders
+          FROM InvoiceHeaders WITH (UPDLOCK, HOLDLOCK)
           WHERE OrderId = @OrderId
           AND CompanyId = @CompanyId";
 
@@ -30,7 +32,8 @@ namespace TalriVan.Services
             var existingInvoiceId =
                 await con.ExecuteScalarAsync<long?>(
                     checkSql,
-                    new { OrderId = orderId, CompanyId = companyId });
+                    new { OrderId = orderId, CompanyId = companyId },
+                    transaction: tx);
 
             if (existingInvoiceId.HasValue)
             {
@@ -70,7 +73,8 @@ namespace TalriVan.Services
           FROM OrderHeaders
           WHERE OrderId = @OrderId
           AND CompanyId = @CompanyId",
-                new { OrderId = orderId, CompanyId = companyId });
+                new { OrderId = orderId, CompanyId = companyId },
+                transaction: tx);
 
             // 0 signals an order that is missing or belongs to another company. No invoice is
             // written.
@@ -87,7 +91,7 @@ namespace TalriVan.Services
                     {
                         CustomerId = order.CustomerId,
                         CompanyId = companyId
-                    });
+                    }, transaction: tx);
 
             // A null or unrecognised terms text falls to the discard arm, so the due date is 7
             // days after the invoice date.
@@ -110,14 +114,14 @@ namespace TalriVan.Services
             // ---------------------------------------
             int invoiceSeqId =
                 await con.ExecuteScalarAsync<int>(
-                    "SELECT NEXT VALUE FOR Seq_INVOICE");
+                    "SELECT NEXT VALUE FOR Seq_INVOICE", transaction: tx);
 
             // The sequence value is padded to nine digits, so 42 becomes "INV-000000042".
             string invoiceNumber =
                 "INV-" + invoiceSeqId.ToString("000000000");
 
             var currency =
-                await GetCompanyCurrencyAsync(con, companyId, null);
+                await GetCompanyCurrencyAsync(con, companyId, tx);
 
             // The zero totals are placeholders. The update after the lines are copied overwrites
             // them.
@@ -185,7 +189,7 @@ VALUES
                         CustomerId = order.CustomerId,
                         TaxPercent = order.TaxPercent,
                         DeliveryAmount = order.DeliveryAmount ?? 0m
-                    });
+                    }, transaction: tx);
 
             const string insertLinesSql =
             @"INSERT INTO InvoiceLines
@@ -217,7 +221,7 @@ VALUES
                 {
                     InvoiceId = invoiceId,
                     OrderId = orderId
-                });
+                }, transaction: tx);
 
             // LineTotal already has the discount applied, so DiscountAmount is the gap back to the
             // gross amount (3.00 in the line example). With no lines, ISNULL makes both sums 0.
@@ -231,7 +235,8 @@ VALUES
             var totals =
                 await con.QueryFirstAsync(
                     totalsSql,
-                    new { InvoiceId = invoiceId });
+                    new { InvoiceId = invoiceId },
+                    transaction: tx);
 
             decimal subtotal = (decimal)totals.Subtotal;
             decimal discountAmount = (decimal)totals.DiscountAmount;
@@ -272,7 +277,7 @@ VALUES
                     TaxAmount = taxAmount,
                     DeliveryAmount = deliveryAmount,
                     GrandTotal = grandTotal
-                });
+                }, transaction: tx);
 
             // Only a CONFIRMED order moves to INVOICED. An order in any other status keeps its
             // status, but the invoice is still returned.
@@ -290,7 +295,8 @@ VALUES
                 {
                     OrderId = orderId,
                     CompanyId = companyId
-                });
+                }, transaction: tx);
+            tx.Commit();
             return invoiceId;
         }
     }
