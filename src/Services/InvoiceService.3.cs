@@ -15,12 +15,14 @@ public partial class InvoiceService
         long businessPeriodId)
     {
         using var con = new SqlConnection(_cs);
+        await con.OpenAsync();
+        using var tx = con.BeginTransaction();
 
         // If any charge for this period already has an invoice, that id is returned, so repeat
         // calls do not create a second invoice.
         var existingInvoiceId = await con.ExecuteScalarAsync<long?>(
             @"SELECT TOP 1 InvoiceId
-          FROM StudentFeeInvoices
+          FROM StudentFeeInvoices WITH (UPDLOCK, HOLDLOCK)
           WHERE CompanyId = @CompanyId
             AND StudentId = @StudentId
             AND BusinessPeriodId = @BusinessPeriodId
@@ -30,7 +32,7 @@ public partial class InvoiceService
                 CompanyId = companyId,
                 StudentId = studentId,
                 BusinessPeriodId = businessPeriodId
-            });
+            }, tx);
 
         if (existingInvoiceId.HasValue)
             return existingInvoiceId.Value;
@@ -51,7 +53,7 @@ public partial class InvoiceService
             {
                 StudentId = studentId,
                 CompanyId = companyId
-            });
+            }, tx);
 
         // A student not found in this company yields 0 rather than an error.
         if (student == null)
@@ -72,7 +74,7 @@ public partial class InvoiceService
             {
                 CustomerId = student.CustomerId,
                 CompanyId = companyId
-            });
+            }, tx);
 
         // Only customers whose category is PAYER, in any letter case, can be billed.
         if (!string.Equals(
@@ -87,7 +89,7 @@ public partial class InvoiceService
         string paymentTerms = customer.PaymentTerms;
 
         string currency =
-            await GetCompanyCurrencyAsync(con, companyId, null);
+            await GetCompanyCurrencyAsync(con, companyId, tx);
 
         // Unrecognised terms fall back to 0 days, so the due date equals the invoice date.
         int paymentDays =
@@ -111,14 +113,17 @@ public partial class InvoiceService
         c.CategoryName,
         i.ItemId,
         i.SKU
-    FROM StudentFeeInvoices sfi
+    FROM StudentFeeInvoices sfi WITH (UPDLOCK, HOLDLOCK)
     INNER JOIN Categories c
         ON c.CategoryId = sfi.FeeCategoryId
-    INNER JOIN Items i
-        ON i.CategoryId = c.CategoryId
-        AND i.CompanyId = sfi.CompanyId
-        AND i.IsActive = 1
-        AND i.IsDeleted = 0
+    CROSS APPLY (
+        SELECT TOP 1 it.ItemId, it.SKU
+        FROM Items it
+        WHERE it.CategoryId = c.CategoryId
+          AND it.CompanyId = sfi.CompanyId
+          AND it.IsActive = 1
+          AND it.IsDeleted = 0
+        ORDER BY it.ItemId) i
     WHERE sfi.CompanyId=@CompanyId
       AND sfi.StudentId=@StudentId
       AND sfi.BusinessPeriodId=@BusinessPeriodId
@@ -128,7 +133,7 @@ public partial class InvoiceService
                 CompanyId = companyId,
                 StudentId = studentId,
                 BusinessPeriodId = businessPeriodId
-            })).ToList();
+            }, tx)).ToList();
 
         // Returning here, before the sequence is read, leaves the invoice sequence untouched.
         if (!fees.Any())
@@ -148,7 +153,7 @@ public partial class InvoiceService
 
         // The sequence value is zero-padded to nine digits, so 42 becomes "INV-000000042".
         var nextId = await con.ExecuteScalarAsync<int>(
-            "SELECT NEXT VALUE FOR Seq_INVOICE");
+            "SELECT NEXT VALUE FOR Seq_INVOICE", transaction: tx);
 
         var invoiceNumber =
             "INV-" + nextId.ToString("000000000");
@@ -209,7 +214,7 @@ public partial class InvoiceService
                 TaxAmount = taxAmount,
                 TaxPercent = taxPercent,
                 GrandTotal = grandTotal
-            });
+            }, tx);
 
         int lineNumber = 1;
 
@@ -250,7 +255,7 @@ public partial class InvoiceService
                                 Description = fee.CategoryName,
                                 UnitPrice = fee.Amount,
                                 LineTotal = fee.Amount
-                            });
+                            }, tx);
         }
         // Linking the charges to the invoice lets the check at the top find them on the next call.
         await con.ExecuteAsync(
@@ -259,15 +264,18 @@ public partial class InvoiceService
           WHERE CompanyId=@CompanyId
             AND StudentId=@StudentId
             AND BusinessPeriodId=@BusinessPeriodId
-            AND InvoiceId IS NULL",
+            AND InvoiceId IS NULL
+            AND StudentFeeInvoiceId IN @FeeIds",
 
     new
     {
         InvoiceId = invoiceId,
         CompanyId = companyId,
         StudentId = studentId,
-        BusinessPeriodId = businessPeriodId
-    });
+        BusinessPeriodId = businessPeriodId,
+        FeeIds = fees.Select(x => Convert.ToInt64((object)x.StudentFeeInvoiceId)).ToList()
+    }, tx);
+        tx.Commit();
         return invoiceId;
     }
 

@@ -709,6 +709,24 @@ VALUES (@CompanyId, @studentId, 1, @categoryId, 300, SYSUTCDATETIME(), 300)", ne
     }
 
     [Fact]
+    public async Task A_student_fee_is_billed_once_when_its_category_has_two_items()
+    {
+        var (account, customerId, itemId) = await CompanyAsync("EDUCATION");
+        var categoryId = await app.ScalarAsync<long>(@"INSERT INTO Categories (CompanyId, CategoryCode, CategoryName) VALUES (@CompanyId, 'CAT-F', 'Tuition');
+SELECT CAST(SCOPE_IDENTITY() AS BIGINT)", account);
+        await app.ExecuteAsync(@"UPDATE Items SET CategoryId = @categoryId WHERE ItemId = @itemId; UPDATE Customers SET CustomerCategory = 'PAYER' WHERE CustomerId = @customerId;
+INSERT INTO Items (CompanyId, SKU, ItemName, DefaultPrice, CategoryId) VALUES (@CompanyId, 'SKU-T2', 'Tuition Term 2', 40, @categoryId)", new { account.CompanyId, categoryId, itemId, customerId });
+        var studentId = await app.ScalarAsync<long>(@"INSERT INTO Admissions (CompanyId, AdmissionNo, FirstName, LastName) VALUES (@CompanyId, 'ADM-2', 'Lin', 'Ho');
+INSERT INTO Students (CompanyId, CustomerId, StudentNo, AdmissionId) VALUES (@CompanyId, @customerId, 'STU-2', SCOPE_IDENTITY());
+SELECT CAST(SCOPE_IDENTITY() AS BIGINT)", new { account.CompanyId, customerId });
+        await app.ExecuteAsync(@"INSERT INTO StudentFeeInvoices (CompanyId, StudentId, BusinessPeriodId, FeeCategoryId, Amount, DueDate, BalanceAmount)
+VALUES (@CompanyId, @studentId, 1, @categoryId, 300, SYSUTCDATETIME(), 300)", new { account.CompanyId, studentId, categoryId });
+
+        var invoiceId = await WithInvoiceServiceAsync(s => s.GenerateInvoiceFromStudentFees(account.CompanyId, studentId, 1));
+        Assert.EndsWith("|300.00|1", await InvoiceSummaryAsync(invoiceId));
+    }
+
+    [Fact]
     public async Task A_completed_job_schedule_becomes_an_invoice()
     {
         var (account, customerId, itemId) = await CompanyAsync("SERVICES");
