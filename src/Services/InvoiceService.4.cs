@@ -356,17 +356,32 @@ public async Task<long> GenerateHealthcareInvoiceAsync(
 
         decimal subtotal = (decimal)totals.Subtotal;
 
-        // The tax rate of the item just added is applied to the whole subtotal, including earlier
-        // lines, and overwrites the header TaxPercent. Example: subtotal 89.98 at 5% gives 4.499,
-        // stored as 4.50.
+        // The tax rate of the item just added is applied to the new line only and added to the tax
+        // already on the invoice, and overwrites the header TaxPercent. Example: a line of 89.98 at
+        // 5% gives 4.499, stored as 4.50.
         decimal taxPercent =
             item.TaxPercent == null
             ? 0
             : (decimal)item.TaxPercent;
 
+        decimal existingTax =
+            await con.ExecuteScalarAsync<decimal>(
+                @"
+                SELECT ISNULL(TaxAmount, 0)
+                FROM InvoiceHeaders
+                WHERE InvoiceId = @InvoiceId
+                  AND CompanyId = @CompanyId
+                ",
+                new
+                {
+                    InvoiceId = invoiceId.Value,
+                    CompanyId = companyId
+                },
+                transaction);
+
         decimal taxAmount =
             Math.Round(
-                subtotal * taxPercent / 100m,
+                existingTax + lineTotal * taxPercent / 100m,
                 2);
 
         decimal grandTotal =

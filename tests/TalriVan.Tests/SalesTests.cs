@@ -689,6 +689,20 @@ VALUES (@CompanyId, @customerId, 'PAT-1', 'Ann', 'Lee'); SELECT CAST(SCOPE_IDENT
     }
 
     [Fact]
+    public async Task Each_healthcare_charge_keeps_the_tax_of_its_own_item()
+    {
+        var (account, customerId, itemId) = await CompanyAsync("HEALTHCARE");
+        var patientId = await app.ScalarAsync<long>(@"INSERT INTO Patients (CompanyId, CustomerId, PatientCode, FirstName, LastName)
+VALUES (@CompanyId, @customerId, 'PAT-2', 'Bo', 'Ng'); SELECT CAST(SCOPE_IDENTITY() AS BIGINT)", new { account.CompanyId, customerId });
+        var taxedId = await app.ScalarAsync<long>(@"INSERT INTO Items (CompanyId, SKU, ItemName, DefaultPrice, TaxPercent) VALUES (@CompanyId, 'SKU-X', 'X-Ray', 40, 10);
+SELECT CAST(SCOPE_IDENTITY() AS BIGINT)", account);
+
+        await WithInvoiceServiceAsync(s => s.GenerateHealthcareInvoiceAsync(account.CompanyId, patientId, null, taxedId, 1, 40m, account.UserId));
+        var invoiceId = await WithInvoiceServiceAsync(s => s.GenerateHealthcareInvoiceAsync(account.CompanyId, patientId, null, itemId, 1, 40m, account.UserId));
+        Assert.EndsWith("|84.00|2", await InvoiceSummaryAsync(invoiceId));
+    }
+
+    [Fact]
     public async Task Student_fees_of_a_period_become_one_invoice()
     {
         var (account, customerId, itemId) = await CompanyAsync("EDUCATION");
