@@ -43,7 +43,7 @@ namespace TalriVan.Services
                 i.TaxPercent,
                 i.DiscountPercent
 
-            FROM dbo.JobSchedules js
+            FROM dbo.JobSchedules js WITH (UPDLOCK, HOLDLOCK)
 
             INNER JOIN dbo.WorkOrders wo
                 ON js.WorkOrderId = wo.WorkOrderId
