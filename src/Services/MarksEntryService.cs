@@ -27,8 +27,8 @@ namespace TalriVan.Services
             long companyId,
             long examScheduleId)
         {
-            // Returns null when no schedule matches the company and schedule id. All joins are
-            // inner, so matching exam, period, class, section and subject rows must also exist.
+            // Returns null when no schedule matches the company and schedule id. The section join
+            // is left, so a schedule without a section still returns; the other joins are inner.
             using var con =
                 new SqlConnection(Connection);
 
@@ -77,7 +77,7 @@ ON bp.BusinessPeriodId = e.BusinessPeriodId
 INNER JOIN Classes c
 ON c.ClassId = es.ClassId
 
-INNER JOIN Sections sec
+LEFT JOIN Sections sec
 ON sec.SectionId = es.SectionId
 
 INNER JOIN Subjects sub
