@@ -65,6 +65,11 @@ AND ih.CompanyId=@CompanyId",
                     CompanyId = companyId
                 });
 
+            if (header == null)
+                throw new ArgumentException(
+                    $"Invoice {invoiceId} was not found for company {companyId}.",
+                    nameof(invoiceId));
+
             // Lines
             var lines =
                 await con.QueryAsync<ReceiptLine>(

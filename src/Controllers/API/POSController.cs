@@ -1088,12 +1088,21 @@ new { CompanyId = companyId });
 
             timeZoneId ??= "Singapore Standard Time";
 
-            var pdf =
-            await _receiptService
-            .GeneratePdf(invoiceId,
-            companyId,
-            currency,
-            timeZoneId);
+            byte[] pdf;
+
+            try
+            {
+                pdf =
+                await _receiptService
+                .GeneratePdf(invoiceId,
+                companyId,
+                currency,
+                timeZoneId);
+            }
+            catch (ArgumentException ex) when (ex.ParamName == "invoiceId")
+            {
+                return NotFound("Invoice not found.");
+            }
 
             Response.Headers["Content-Disposition"] =
             $"inline; filename=Receipt-{invoiceId}.pdf";
