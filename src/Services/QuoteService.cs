@@ -209,6 +209,8 @@ AND q.CompanyId = @CompanyId";
         public async Task<long> ConvertToOrder(long companyId, long quoteId)
         {
             using var con = GetConnection();
+            await con.OpenAsync();
+            using var tx = con.BeginTransaction();
 
             // ==============================
             // 1️⃣ GET QUOTE TOTAL
@@ -221,9 +223,10 @@ SELECT ISNULL(SUM(
     (1 - ISNULL(ql.DiscountPercent,0) / 100.0)
 ),0)
 FROM QuoteLines ql
-JOIN QuoteHeaders q ON ql.QuoteId = q.QuoteId
+JOIN QuoteHeaders q WITH (UPDLOCK) ON ql.QuoteId = q.QuoteId
 WHERE ql.QuoteId = @QuoteId
-AND q.CompanyId = @CompanyId";
+AND q.CompanyId = @CompanyId
+AND NOT EXISTS (SELECT 1 FROM OrderHeaders o WHERE o.QuoteId = q.QuoteId AND o.Status NOT IN ('CANCELLED'))";
 
             decimal amount = await con.ExecuteScalarAsync<decimal>(
                 totalSql,
@@ -231,7 +234,7 @@ AND q.CompanyId = @CompanyId";
                 {
                     QuoteId = quoteId,
                     CompanyId = companyId
-                });
+                }, tx);
 
             // A positive total also proves the quote exists for this company, because the sum
             // joins on the header's CompanyId. Nothing has been written yet when this throws, and
@@ -245,7 +248,7 @@ AND q.CompanyId = @CompanyId";
 
             string seqSql = @"SELECT NEXT VALUE FOR Seq_ORDER";
 
-            long seq = await con.ExecuteScalarAsync<long>(seqSql);
+            long seq = await con.ExecuteScalarAsync<long>(seqSql, transaction: tx);
 
             // D6 zero-pads to six digits, so 42 becomes ORD-000042. Values above 999999 simply
             // print wider.
@@ -287,7 +290,7 @@ SELECT CAST(SCOPE_IDENTITY() as bigint);";
                     OrderNumber = orderNumber,
                     QuoteId = quoteId,
                     CompanyId = companyId
-                });
+                }, tx);
 
             // ==============================
             // 4️⃣ INSERT ORDER LINES
@@ -317,7 +320,7 @@ WHERE QuoteId = @QuoteId";
                 {
                     OrderId = orderId,
                     QuoteId = quoteId
-                });
+                }, tx);
 
             // ==============================
             // 5️⃣ SNAPSHOT TOTALS
@@ -333,7 +336,7 @@ WHERE OrderId = @OrderId";
 
             decimal total = await con.ExecuteScalarAsync<decimal>(
                 totalCalc,
-                new { OrderId = orderId });
+                new { OrderId = orderId }, tx);
 
             // TaxPercent is read from the order row itself, and a null value means no tax. For
             // example, a subtotal of 200 with TaxPercent 5 gives a tax of 10 and a grand total of
@@ -353,7 +356,7 @@ WHERE OrderId = @OrderId";
                 {
                     OrderId = orderId,
                     Subtotal = total
-                });
+                }, tx);
 
             // ==============================
             // 6️⃣ UPDATE QUOTE STATUS
@@ -371,7 +374,9 @@ AND CompanyId = @CompanyId";
                 {
                     QuoteId = quoteId,
                     CompanyId = companyId
-                });
+                }, tx);
+
+            tx.Commit();
 
             return orderId;
         }
