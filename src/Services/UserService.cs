@@ -425,13 +425,14 @@ VALUES
             await con.ExecuteAsync(
                 @"
         UPDATE Users
-        SET FailedLoginAttempts = @Attempts,
-            LockedUntil = @LockedUntil
+        SET FailedLoginAttempts = ISNULL(FailedLoginAttempts, 0) + 1,
+            LockedUntil = CASE WHEN ISNULL(FailedLoginAttempts, 0) + 1 >= 5
+                               THEN @LockedUntil ELSE NULL END
         WHERE UserId = @UserId",
                 new
                 {
                     Attempts = attempts,
-                    LockedUntil = lockUntil,
+                    LockedUntil = lockUntil ?? DateTime.UtcNow.AddMinutes(15),
                     UserId = user.UserId
                 });
         }
