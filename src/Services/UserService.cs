@@ -412,16 +412,7 @@ VALUES
             if (user == null)
                 return;
 
-            var attempts = user.FailedLoginAttempts + 1;
-
-            DateTime? lockUntil = null;
-
             // lock after 5 failed attempts
-            if (attempts >= 5)
-            {
-                lockUntil = DateTime.UtcNow.AddMinutes(15);
-            }
-
             await con.ExecuteAsync(
                 @"
         UPDATE Users
@@ -431,8 +422,7 @@ VALUES
         WHERE UserId = @UserId",
                 new
                 {
-                    Attempts = attempts,
-                    LockedUntil = lockUntil ?? DateTime.UtcNow.AddMinutes(15),
+                    LockedUntil = DateTime.UtcNow.AddMinutes(15),
                     UserId = user.UserId
                 });
         }
