@@ -311,7 +311,7 @@ namespace TalriVan.Pages.Construction.ProgressBilling
                 return RedirectToPage("/AccessDenied");
             }
 
-            var tenidodo =
+            var userIdClaim =
                 User.FindFirst(System.Security.Claims.ClaimTypes.NameIdentifier)?.Value;
 
             // The user id is optional. If it is missing or cannot be parsed, CreatedBy is stored
@@ -319,7 +319,7 @@ namespace TalriVan.Pages.Construction.ProgressBilling
             long? userId = null;
 
             if (long.TryParse(
-                tenidodo,
+                userIdClaim,
                 out var parsedUserId))
             {
                 userId = parsedUserId;
