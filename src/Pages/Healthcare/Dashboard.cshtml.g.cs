@@ -49,7 +49,7 @@ namespace TalriVan.Pages.Healthcare
         /// culture's group separator. For example, 1234.5 with code "EUR" under en-US renders "EUR
         /// 1,234.50". A null code leaves only a leading space before the number.
         /// </summary>
-        private string soi(decimal value)
+        private string FormatAmount(decimal value)
         {
             return $"{Model.CurrencyCode} {value:N2}";
         }
@@ -389,9 +389,10 @@ namespace TalriVan.Pages.Healthcare
                             <div class="fs-3 fw-bold">
 
 """);
-            // The four amounts for today and the four for the month all pass through soi, so they
-            // share one format and one culture. Changing soi changes all eight cards.
-            Write(soi(Model.TodayRevenue));
+            // The four amounts for today and the four for the month all pass through FormatAmount,
+            // so they share one format and one culture. Changing FormatAmount changes all eight
+            // cards.
+            Write(FormatAmount(Model.TodayRevenue));
             WriteLiteral("""
 
 
@@ -445,7 +446,7 @@ namespace TalriVan.Pages.Healthcare
                             <div class="fs-3 fw-bold">
 
 """);
-            Write(soi(Model.TodayCollected));
+            Write(FormatAmount(Model.TodayCollected));
             WriteLiteral("""
 
 
@@ -499,7 +500,7 @@ namespace TalriVan.Pages.Healthcare
                             <div class="fs-3 fw-bold">
 
 """);
-            Write(soi(Model.TodayOutstanding));
+            Write(FormatAmount(Model.TodayOutstanding));
             WriteLiteral("""
 
 
@@ -553,7 +554,7 @@ namespace TalriVan.Pages.Healthcare
                             <div class="fs-3 fw-bold">
 
 """);
-            Write(soi(Model.TodayGrossProfit));
+            Write(FormatAmount(Model.TodayGrossProfit));
             WriteLiteral("""
 
 
@@ -637,7 +638,7 @@ namespace TalriVan.Pages.Healthcare
                         <div class="fs-4 fw-bold">
 
 """);
-            Write(soi(Model.MonthRevenue));
+            Write(FormatAmount(Model.MonthRevenue));
             WriteLiteral("""
 
 
@@ -664,7 +665,7 @@ namespace TalriVan.Pages.Healthcare
                         <div class="fs-4 fw-bold">
 
 """);
-            Write(soi(Model.MonthCollected));
+            Write(FormatAmount(Model.MonthCollected));
             WriteLiteral("""
 
 
@@ -691,7 +692,7 @@ namespace TalriVan.Pages.Healthcare
                         <div class="fs-4 fw-bold">
 
 """);
-            Write(soi(Model.MonthOutstanding));
+            Write(FormatAmount(Model.MonthOutstanding));
             WriteLiteral("""
 
 
@@ -718,7 +719,7 @@ namespace TalriVan.Pages.Healthcare
                         <div class="fs-4 fw-bold">
 
 """);
-            Write(soi(Model.MonthGrossProfit));
+            Write(FormatAmount(Model.MonthGrossProfit));
             // The canvas ids revenueChart and appointmentChart are looked up by these exact
             // strings in the script further down. Renaming one side only makes the lookup return
             // null, and that chart is skipped without an error.
@@ -1242,9 +1243,9 @@ namespace TalriVan.Pages.Healthcare
                     )
                 )
             );
-            // The tooltip formats with the browser's locale, while soi uses the server's current
-            // culture, so the same amount can show different separators on the cards and in the
-            // chart. The y-axis ticks call toLocaleString without fixed fractions, so 1500 shows
+            // The tooltip formats with the browser's locale, while FormatAmount uses the server's
+            // current culture, so the same amount can show different separators on the cards and in
+            // the chart. The y-axis ticks call toLocaleString without fixed fractions, so 1500 shows
             // as the code followed by 1,500 in en-US, not 1,500.00. The canvas check lets the
             // script carry on without this chart, so the appointment chart and the refresh timer
             // still run.
