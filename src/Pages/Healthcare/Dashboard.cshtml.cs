@@ -896,19 +896,19 @@ namespace TalriVan.Pages.Healthcare
         private IDbConnection CreateConnection()
         {
             // The connection is created closed. The caller opens it and disposes it.
-            var bc =
+            var connectionString =
                 _configuration
                 .GetConnectionString("B2BDB");
 
             // A missing or blank connection string fails here with a clear message, before any
             // SqlConnection is built.
-            if (string.IsNullOrWhiteSpace(bc))
+            if (string.IsNullOrWhiteSpace(connectionString))
             {
                 throw new InvalidOperationException(
                     "Connection string 'B2BDB' was not found.");
             }
 
-            return new SqlConnection(bc);
+            return new SqlConnection(connectionString);
         }
 
         // ==================================================
