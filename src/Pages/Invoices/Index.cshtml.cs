@@ -344,16 +344,16 @@ ORDER BY c.CustomerName", new
 
             int row = 2;
             // Falls back to UTC when the session has no zone. An unknown zone id throws.
-            var ist = TimeZoneInfo.FindSystemTimeZoneById(HttpContext.Session.GetString("TimeZoneId") ?? "UTC");
+            var timeZone = TimeZoneInfo.FindSystemTimeZoneById(HttpContext.Session.GetString("TimeZoneId") ?? "UTC");
 
             foreach (var inv in result)
             {
                 // SpecifyKind treats the stored date as UTC whatever its Kind. ConvertTimeFromUtc
                 // throws on a Local-kind value.
-                var invoiceDateIst = TimeZoneInfo.ConvertTimeFromUtc(DateTime.SpecifyKind(inv.InvoiceDate, DateTimeKind.Utc), ist);
+                var invoiceDateLocal = TimeZoneInfo.ConvertTimeFromUtc(DateTime.SpecifyKind(inv.InvoiceDate, DateTimeKind.Utc), timeZone);
 
                 sheet.Cell(row, 1).Value = inv.InvoiceNumber;
-                sheet.Cell(row, 2).Value = invoiceDateIst;
+                sheet.Cell(row, 2).Value = invoiceDateLocal;
                 sheet.Cell(row, 3).Value = inv.DueDate;
                 sheet.Cell(row, 4).Value = inv.CustomerName;
                 sheet.Cell(row, 5).Value = inv.OrderNumber;
@@ -441,9 +441,9 @@ ORDER BY c.CustomerName", new
             // ToArray copies the whole buffer, whatever the stream position after SaveAs.
             var bytes = stream.ToArray();
 
-            var indianTime = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, ist);
+            var localNow = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, timeZone);
             // The timestamp in the file name uses the same session time zone as the invoice dates.
-            var fileName = $"Invoices_{indianTime:yyyyMMddHHmmss}.xlsx";
+            var fileName = $"Invoices_{localNow:yyyyMMddHHmmss}.xlsx";
 
             return File(bytes,"application/vnd.openxmlformats-officedocument.spreadsheetml.sheet",fileName);
         }
