@@ -127,10 +127,10 @@ new
             QuoteId = order.QuoteId;
             QuoteNumber = order.QuoteNumber;
 
-            var indiaZone =
+            var timeZone =
             TimeZoneInfo.FindSystemTimeZoneById(
             HttpContext.Session.GetString("TimeZoneId") ?? "UTC");
-            QuoteDate = order.QuoteDate != null ? TimeZoneInfo.ConvertTimeFromUtc(DateTime.SpecifyKind(order.QuoteDate, DateTimeKind.Utc), indiaZone) : null;
+            QuoteDate = order.QuoteDate != null ? TimeZoneInfo.ConvertTimeFromUtc(DateTime.SpecifyKind(order.QuoteDate, DateTimeKind.Utc), timeZone) : null;
             DeliveryDate = order.ExpectedDeliveryDate;
 
             SubTotal = order.Subtotal ?? 0;
