@@ -316,7 +316,7 @@ AND ih.PaymentStatus IN ('UNPAID','PARTIAL')",
         // -------------------------
         // PAYMENT NUMBER
         // -------------------------
-        int id2 =
+        int paymentSequence =
             await con.ExecuteScalarAsync<int>(
                 "SELECT NEXT VALUE FOR Seq_PAYMENT",
                 transaction: tx
@@ -324,8 +324,8 @@ AND ih.PaymentStatus IN ('UNPAID','PARTIAL')",
 
         // Example: sequence value 42 becomes "PAY-00000042". A sequence value is not returned on
         // rollback, so payment numbers can have gaps.
-        string pnum =
-            "PAY-" + id2.ToString("00000000");
+        string paymentNumber =
+            "PAY-" + paymentSequence.ToString("00000000");
 
         // -------------------------
         // INSERT PAYMENT HEADER
@@ -365,7 +365,7 @@ SELECT CAST(SCOPE_IDENTITY() as bigint);",
                 {
                     CompanyId = companyId,
                     CustomerId,
-                    PaymentNumber = pnum,
+                    PaymentNumber = paymentNumber,
                     PaymentDate,
                     Amount,
                     PaymentMethod,
