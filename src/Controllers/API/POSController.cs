@@ -684,12 +684,12 @@ WHERE OrderId=@OrderId",
 
                 // Create Payment
 
-                long nextpayment =
+                long paymentSequence =
                 await con.ExecuteScalarAsync<long>(
                 "SELECT NEXT VALUE FOR Seq_PAYMENT");
 
-                string paymentnumber =
-                $"PAY-{nextpayment:00000000}";
+                string paymentNumber =
+                $"PAY-{paymentSequence:00000000}";
 
                 long paymentId =
                 await con.ExecuteScalarAsync<long>(
@@ -744,7 +744,7 @@ VALUES
                     InvoiceId =
                     generatedInvoiceId,
 
-                    PaymentNumber = paymentnumber,
+                    PaymentNumber = paymentNumber,
 
                     CreatedBy = model.SalesPersonId,
 
