@@ -235,7 +235,7 @@ AND IsActive=1
         // LOW STOCK ALERTS
         // ========================
 
-        const string low = @"
+        const string lowStockCountSql = @"
             SELECT COUNT(*)
             FROM InventoryStocks S
             INNER JOIN Warehouses W
@@ -263,7 +263,7 @@ AND IsActive=1
         int lowCount =
             EnableLowStockAlerts
                 ? await con.ExecuteScalarAsync<int>(
-                    low,
+                    lowStockCountSql,
                     new
                     {
                         CompanyId = companyId,
@@ -428,7 +428,7 @@ GROUP BY {orderPeriodName}, {orderPeriodOrder}
 ORDER BY {orderPeriodOrder}
 ";
 
-        var orders2 =
+        var monthlyOrders =
             await con.QueryAsync(
                 orderSql,
                 new
@@ -441,17 +441,17 @@ ORDER BY {orderPeriodOrder}
             new
             {
                 labels =
-                    orders2.Select(x =>
+                    monthlyOrders.Select(x =>
                         x.Period),
 
                 values =
-                    orders2.Select(x =>
+                    monthlyOrders.Select(x =>
                         (int)x.TotalOrders)
             };
 
         // TOP CUSTOMERS
 
-        const string tc = @"
+        const string topCustomersSql = @"
 SELECT TOP 5
     C.CustomerName,
     SUM(IH.GrandTotal) TotalRevenue
@@ -465,21 +465,21 @@ ORDER BY SUM(IH.GrandTotal) DESC
 
         // Ranks revenue over all time and all payment statuses. Rows group by CustomerName, so
         // customers with the same name merge.
-        var tcs =
+        var topCustomers =
             await con.QueryAsync<TopCustomerVM>(
-                tc,
+                topCustomersSql,
                 new
                 {
                     CompanyId = companyId
                 });
 
         TopCustomers =
-            tcs.ToList();
+            topCustomers.ToList();
 
 
         // TOP ITEMS
 
-        const string ti = @"
+        const string topItemsSql = @"
 SELECT TOP 5
     I.ItemName,
     SUM(IL.Qty) TotalQty
@@ -494,16 +494,16 @@ ORDER BY SUM(IL.Qty) DESC
 ";
 
         // Ranks by total quantity over all time, grouped by ItemName.
-        var tis =
+        var topItems =
             await con.QueryAsync<TopItemVM>(
-                ti,
+                topItemsSql,
                 new
                 {
                     CompanyId = companyId
                 });
 
         TopItems =
-            tis.ToList();
+            topItems.ToList();
 
         const string topSalesPersonSql = @"
 SELECT
@@ -534,7 +534,7 @@ ORDER BY SUM(GrandTotal) DESC
 
         // RECENT ORDERS
 
-        const string ro = @"
+        const string recentOrdersSql = @"
 SELECT TOP 5
     OrderNumber,
     OrderDate,
@@ -546,16 +546,16 @@ ORDER BY OrderDate DESC
 ";
 
         // Returns the five newest orders by OrderDate, across all statuses.
-        var ros =
+        var recentOrders =
             await con.QueryAsync<RecentOrderVM>(
-                ro,
+                recentOrdersSql,
                 new
                 {
                     CompanyId = companyId
                 });
 
         RecentOrders =
-            ros.ToList();
+            recentOrders.ToList();
 
         return Page();
     }
