@@ -507,7 +507,7 @@ LEFT JOIN Users t
         // COMPLETED WITHOUT INVOICE
         // ============================================================
 
-        var completedJobs2 =
+        var pendingInvoiceJobs =
             await con.QueryAsync<PendingInvoiceJobRow>(@"
                     SELECT TOP 10
 
@@ -559,7 +559,7 @@ LEFT JOIN Users t
         // Lists completed, not-deleted jobs with no InvoiceId, at most ten, most recent
         // CompletedAt first. Jobs with a null CompletedAt come last.
         PendingInvoiceJobs =
-            completedJobs2.ToList();
+            pendingInvoiceJobs.ToList();
     }
 
     // ============================================================
