@@ -92,7 +92,7 @@ WHERE CO.CompanyId=@CompanyId
                 })
                 ?? "";
 
-            var rec =
+            var ticket =
                 await con.QueryFirstOrDefaultAsync(@"
 
 SELECT
@@ -134,26 +134,26 @@ AND PH.POSId=@POSId
         POSId = POSId
     });
 
-            if (rec == null)
+            if (ticket == null)
                 return RedirectToPage("/Restaurant/Orders/Index");
 
-            POSNumber = rec.POSNumber;
+            POSNumber = ticket.POSNumber;
             // The LEFT JOINs leave the dining columns null when an order has no dining row, so
             // these fall back to 0, 1 and "".
-            TableId = rec.TableId ?? 0;
-            OrderType = rec.OrderType ?? "";
+            TableId = ticket.TableId ?? 0;
+            OrderType = ticket.OrderType ?? "";
             // For non-dine-in orders this field holds a display label instead of a table number.
             // An unrecognised OrderType shows as "".
-            TableNumber = rec.OrderType == "DINEIN" ? rec.TableNumber ?? "" : rec.OrderType == "TAKEAWAY" ? "Take Away" : rec.OrderType == "DELIVERY" ? "Delivery" : "";
-            GuestCount = rec.GuestCount ?? 1;
-            WaiterName = rec.WaiterName ?? "";
-            OpenedAt = rec.OpenedAt ?? default(DateTime);
+            TableNumber = ticket.OrderType == "DINEIN" ? ticket.TableNumber ?? "" : ticket.OrderType == "TAKEAWAY" ? "Take Away" : ticket.OrderType == "DELIVERY" ? "Delivery" : "";
+            GuestCount = ticket.GuestCount ?? 1;
+            WaiterName = ticket.WaiterName ?? "";
+            OpenedAt = ticket.OpenedAt ?? default(DateTime);
 
-            SubTotal = rec.SubTotal;
-            DeliveryFee = rec.DeliveryFee;
-            TaxAmount = rec.TaxAmount;
-            DiscountAmount = rec.DiscountAmount;
-            GrandTotal = rec.GrandTotal;
+            SubTotal = ticket.SubTotal;
+            DeliveryFee = ticket.DeliveryFee;
+            TaxAmount = ticket.TaxAmount;
+            DiscountAmount = ticket.DiscountAmount;
+            GrandTotal = ticket.GrandTotal;
             // Prefills the form with the exact bill, so the change defaults to 0.
             AmountReceived = GrandTotal;
 
@@ -323,9 +323,9 @@ WHERE PaymentMethodId=@PaymentMethodId",
                 // number.
                 long? createdBy = null;
 
-                var cuid = User.FindFirst(System.Security.Claims.ClaimTypes.NameIdentifier)?.Value;
-                if (long.TryParse(cuid, out var uid))
-                    createdBy = uid;
+                var userIdClaim = User.FindFirst(System.Security.Claims.ClaimTypes.NameIdentifier)?.Value;
+                if (long.TryParse(userIdClaim, out var parsedUserId))
+                    createdBy = parsedUserId;
 
                 // Create payment and allocate to invoice
                 await _customerPaymentService.CreatePaymentForInvoice(
