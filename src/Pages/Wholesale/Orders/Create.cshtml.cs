@@ -231,7 +231,7 @@ ORDER BY
             if (defaultCustomer && walkIn != null)
                 CustomerId = long.Parse(walkIn.Value);
 
-            var whs = await con.QueryAsync<SelectListItem>(@"
+            var warehouses = await con.QueryAsync<SelectListItem>(@"
     SELECT
         CAST(WarehouseId AS varchar) AS Value,
         WarehouseName AS Text
@@ -240,9 +240,9 @@ ORDER BY
     ORDER BY WarehouseName",
                 new { CompanyId });
 
-            Warehouses = whs.ToList();
+            Warehouses = warehouses.ToList();
 
-            var sp = await con.QueryAsync<SelectListItem>(@"
+            var salesPersons = await con.QueryAsync<SelectListItem>(@"
 SELECT
     CAST(UserId AS varchar) AS Value,
     FullName AS Text
@@ -253,7 +253,7 @@ AND Status = 'ACTIVE'
 ORDER BY FullName",
             new { CompanyId });
 
-            SalesPersons = sp.ToList();
+            SalesPersons = salesPersons.ToList();
 
             var currency = await con.ExecuteScalarAsync<string>(
     @"
