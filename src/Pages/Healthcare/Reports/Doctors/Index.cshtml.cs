@@ -473,16 +473,16 @@ ORDER BY
                 return companyId;
             }
 
-            string? companyClaim2 =
+            string? snakeCaseCompanyClaim =
                 User.FindFirst(
                         "company_id")?.Value;
 
             if (long.TryParse(
-                    companyClaim2,
-                    out long companyId2)
-                && companyId2 > 0)
+                    snakeCaseCompanyClaim,
+                    out long claimCompanyId)
+                && claimCompanyId > 0)
             {
-                return companyId2;
+                return claimCompanyId;
             }
 
             string? sessionCompanyId =
@@ -492,10 +492,10 @@ ORDER BY
 
             if (long.TryParse(
                     sessionCompanyId,
-                    out long companyId3)
-                && companyId3 > 0)
+                    out long sessionCompanyIdValue)
+                && sessionCompanyIdValue > 0)
             {
-                return companyId3;
+                return sessionCompanyIdValue;
             }
 
             return null;
