@@ -304,14 +304,14 @@ namespace TalriVan.Pages.Healthcare.Reports.Patients
                 return companyIdFromClaim;
             }
 
-            var companyIdClaim2 =
+            var snakeCaseCompanyClaim =
                 User.FindFirst("company_id")?.Value;
 
             if (long.TryParse(
-                companyIdClaim2,
-                out var companyIdFromClaim2))
+                snakeCaseCompanyClaim,
+                out var snakeCaseCompanyId))
             {
-                return companyIdFromClaim2;
+                return snakeCaseCompanyId;
             }
 
             var companyIdSession =
