@@ -468,10 +468,10 @@ FETCH NEXT @PageSize ROWS ONLY;
 
             if (long.TryParse(
                 sessionCompanyId,
-                out var id1)
-                && id1 > 0)
+                out var sessionCompanyIdValue)
+                && sessionCompanyIdValue > 0)
             {
-                return id1;
+                return sessionCompanyIdValue;
             }
 
 
@@ -482,10 +482,10 @@ FETCH NEXT @PageSize ROWS ONLY;
 
             if (long.TryParse(
                 claimCompanyId,
-                out var id2)
-                && id2 > 0)
+                out var claimCompanyIdValue)
+                && claimCompanyIdValue > 0)
             {
-                return id2;
+                return claimCompanyIdValue;
             }
 
 
