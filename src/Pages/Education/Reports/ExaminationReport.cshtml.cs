@@ -129,16 +129,16 @@ namespace TalriVan.Pages.Education.Reports
         public async Task OnGetAsync()
         {
             // A missing session value becomes 0 below, and that is treated as "no company".
-            int? companyId =
+            int? sessionCompanyId =
                 HttpContext.Session
                     .GetInt32("CompanyId");
 
-            long companyId1 =
-    companyId ?? 0;
+            long companyId =
+    sessionCompanyId ?? 0;
 
             // Without a company in session, the page renders with empty dropdowns, no rows and
             // zero counts, and no query runs.
-            if (companyId1 == 0)
+            if (companyId == 0)
             {
                 return;
             }
@@ -176,7 +176,7 @@ ORDER BY
 
                 new
                 {
-                    CompanyId = companyId1
+                    CompanyId = companyId
                 }))
 
                 .ToList();
@@ -206,7 +206,7 @@ ORDER BY
 
                 new
                 {
-                    CompanyId = companyId1
+                    CompanyId = companyId
                 }))
 
                 .ToList();
@@ -236,7 +236,7 @@ ORDER BY
 
                 new
                 {
-                    CompanyId = companyId1
+                    CompanyId = companyId
                 }))
 
                 .ToList();
@@ -264,7 +264,7 @@ ORDER BY SubjectName
 
                 new
                 {
-                    CompanyId = companyId1
+                    CompanyId = companyId
                 }))
 
                 .ToList();
@@ -501,7 +501,7 @@ ORDER BY
 
                 new
                 {
-                    CompanyId = companyId1,
+                    CompanyId = companyId,
                     ExamId,
                     ClassId,
                     SectionId,
