@@ -686,7 +686,7 @@ public class EditModel : PageModel
         // UPDATE
         // ========================================
 
-        var exists2 =
+        var staffIdInCompany =
             await con.ExecuteScalarAsync<long?>(
             """
 
@@ -701,7 +701,7 @@ public class EditModel : PageModel
                 CompanyId = companyId.Value
             });
 
-        if (exists2 is null)
+        if (staffIdInCompany is null)
             return NotFound();
 
         // CompanyId, UserId, StaffNo and the Created fields are deliberately absent from the SET
