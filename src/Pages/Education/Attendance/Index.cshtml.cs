@@ -399,7 +399,7 @@ VALUES
                     // written before a failing write stay saved.
                     try
                     {
-                        var student1 =
+                        var parentContact =
                             await con.QueryFirstOrDefaultAsync<dynamic>(
                                 @"
 SELECT TOP 1
@@ -424,17 +424,17 @@ WHERE S.StudentId = @StudentId
                         // mother, then guardian.
                         string recipientEmail = null;
 
-                        if (student1 != null && !string.IsNullOrWhiteSpace(student1.FatherEmail))
+                        if (parentContact != null && !string.IsNullOrWhiteSpace(parentContact.FatherEmail))
                         {
-                            recipientEmail = student1.FatherEmail.Trim();
+                            recipientEmail = parentContact.FatherEmail.Trim();
                         }
-                        else if (student1 != null && !string.IsNullOrWhiteSpace(student1.MotherEmail))
+                        else if (parentContact != null && !string.IsNullOrWhiteSpace(parentContact.MotherEmail))
                         {
-                            recipientEmail = student1.MotherEmail.Trim();
+                            recipientEmail = parentContact.MotherEmail.Trim();
                         }
-                        else if (student1 != null && !string.IsNullOrWhiteSpace(student1.GuardianEmail))
+                        else if (parentContact != null && !string.IsNullOrWhiteSpace(parentContact.GuardianEmail))
                         {
-                            recipientEmail = student1.GuardianEmail.Trim();
+                            recipientEmail = parentContact.GuardianEmail.Trim();
                         }
 
                         if (!string.IsNullOrWhiteSpace(recipientEmail))
@@ -446,9 +446,9 @@ WHERE S.StudentId = @StudentId
                                     " ",
                                     new[]
                                     {
-                        (string)student1.FirstName,
-                        (string)student1.MiddleName,
-                        (string)student1.LastName
+                        (string)parentContact.FirstName,
+                        (string)parentContact.MiddleName,
+                        (string)parentContact.LastName
                                     }.Where(x => !string.IsNullOrWhiteSpace(x))
                                 ).Trim();
 
