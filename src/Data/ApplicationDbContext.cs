@@ -16,7 +16,7 @@ public class ApplicationDbContext : DbContext
     public DbSet<CompanySubscription> CompanySubscriptions => Set<CompanySubscription>();
     public DbSet<SubscriptionPlan> SubscriptionPlans => Set<SubscriptionPlan>();
     public DbSet<ReminderLog> ReminderLogs => Set<ReminderLog>();
-    // Issue 8: purchasing, inventory, warehouses (and the construction requests and sites they read).
+    // Purchasing, inventory, warehouses (and the construction requests and sites they read).
     public DbSet<Supplier> Suppliers => Set<Supplier>();
     public DbSet<Item> Items => Set<Item>();
     public DbSet<Warehouse> Warehouses => Set<Warehouse>();

@@ -1,4 +1,4 @@
--- Master data (issue 6): customers, items, categories, suppliers, customer-specific and
+-- Master data: customers, items, categories, suppliers, customer-specific and
 -- quantity-tier prices, and the sequences their codes are drawn from.
 -- These tables are shared with the later modules, so they carry every column that any file in
 -- src reads or writes on them. Countries, Currencies, Companies, Users, CompanyERPSettings and the

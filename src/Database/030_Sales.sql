@@ -1,4 +1,4 @@
--- Sales documents (issue 7): RFQs and their attachments, quotes, orders, invoices, customer
+-- Sales documents: RFQs and their attachments, quotes, orders, invoices, customer
 -- payments, sales returns, taxes, and the sequences their numbers are drawn from.
 -- InvoiceService and the invoice list join rows of other modules (patients, student fees,
 -- admissions, service requests, work orders, job schedules, progress billings, POS returns): those

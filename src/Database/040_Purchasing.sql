@@ -1,4 +1,4 @@
--- Issue 8: purchasing, inventory, warehouses (and the construction projects, sites and material
+-- Purchasing, inventory, warehouses (and the construction projects, sites and material
 -- requests that purchasing and stock issues read; the construction pages write the same tables).
 
 CREATE SEQUENCE Seq_WarehouseCode AS BIGINT START WITH 1 INCREMENT BY 1;
@@ -310,8 +310,8 @@ CREATE TABLE StockIssueLines
 );
 GO
 
--- Stock issues to a student read the student's roll number and status (the Students table of issue 7
--- lacks them).
+-- Stock issues to a student read the student's roll number and status (the Students table of
+-- 030_Sales.sql lacks them).
 ALTER TABLE Students ADD RollNo NVARCHAR(50) NULL;
 GO
 ALTER TABLE Students ADD Status NVARCHAR(20) NOT NULL DEFAULT 'Active';

@@ -1,4 +1,4 @@
--- POS, wholesale, retail and trading (issue 9): held POS bills, the return number sequence, and the
+-- POS, wholesale, retail and trading: held POS bills, the return number sequence, and the
 -- columns that the POS API and the wholesale orders read and write on the sales tables of 030_Sales.sql.
 -- Shared with the restaurant module: PaymentMethods (010_Platform.sql) and the POS returns.
 

@@ -1,4 +1,4 @@
--- Construction: bills of quantities, project progress, progress billing (issue 12).
+-- Construction: bills of quantities, project progress, progress billing.
 -- Projects, ProjectSites, MaterialRequests and MaterialRequestItems are in 040_Purchasing.sql;
 -- ProgressBillingHeaders was begun in 030_Sales.sql (the invoice side): its other columns are added here.
 

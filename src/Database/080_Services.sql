@@ -1,4 +1,4 @@
--- Field services (issue 13): service requests, work orders and job schedules. 030_Sales.sql made the
+-- Field services: service requests, work orders and job schedules. 030_Sales.sql made the
 -- three tables with the columns the invoices read; the columns the field-services pages read and
 -- write are added here. Technicians are the company's users (Users.Role = 'TECHNICIAN').
 

@@ -1,4 +1,4 @@
--- Healthcare (issue 14): patients, doctors, appointments, admissions, consultations, discharges,
+-- Healthcare: patients, doctors, appointments, admissions, consultations, discharges,
 -- prescriptions, lab results, surgeries and the medical-record timeline. Patients is made by
 -- 030_Sales.sql with the columns invoicing reads; the rest of its columns are added here.
 -- Departments, beds and billable services are Items; rooms, departments and lab tests are

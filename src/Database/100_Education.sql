@@ -1,9 +1,9 @@
--- Education (issue 15, part 1): business periods, classes, sections, subjects, class subjects,
+-- Education: business periods, classes, sections, subjects, class subjects,
 -- admissions, students, attendance, staff, fee structures and student fee lines, and the
 -- sequences their codes are drawn from. Admissions, Students and StudentFeeInvoices are made in
 -- 030_Sales.sql with the columns invoicing reads; the rest of their columns are added here.
 -- Exams is read by the education dashboard; it is made here with the columns the exam pages
--- (part 2) read and write.
+-- read and write.
 
 CREATE SEQUENCE Seq_ClassCode AS BIGINT START WITH 1 INCREMENT BY 1;
 CREATE SEQUENCE Seq_SectionCode AS BIGINT START WITH 1 INCREMENT BY 1;

@@ -1,4 +1,4 @@
--- Education part 2 (issue 16): exam sittings, marks, hostel, library, transport.
+-- Education: exam sittings, marks, hostel, library, transport.
 -- Exams is in 100_Education.sql. Buildings are Categories named 'BUILDING%' and their floors are
 -- Items; library books are Items of a 'LIBRARY%' category; vehicles are Items of category 'VEHICLE'.
 

@@ -1,4 +1,4 @@
--- Issue 11: manufacturing (BOMs, machines, production plans and orders, work orders, finished goods,
+-- Manufacturing (BOMs, machines, production plans and orders, work orders, finished goods,
 -- raw materials). Items, Categories, Warehouses, InventoryStocks and InventoryTransactions come from
 -- 020/040; WorkOrders from 030/080 (the manufacturing columns are added here); Seq_WorkOrderCode from 080.
 
