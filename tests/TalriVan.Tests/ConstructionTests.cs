@@ -3,7 +3,7 @@ using System.Text.Json;
 
 namespace TalriVan.Tests;
 
-/// <summary>Issue 12: construction projects, sites, BOQs, material requests, project progress, progress
+/// <summary>Construction projects, sites, BOQs, material requests, project progress, progress
 /// billing and reports, each job tried as an operator of a construction company.</summary>
 [Collection("app")]
 public sealed class ConstructionTests(AppFactory app)

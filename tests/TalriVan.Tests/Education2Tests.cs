@@ -4,9 +4,9 @@ using static TalriVan.Tests.Browser;
 
 namespace TalriVan.Tests;
 
-/// <summary>Education part 2: exams, marks, report cards, student documents, transport and reports,
-/// as an operator of an education company. Rows no page of this part makes (period, class, admitted
-/// student) are inserted as part 1's pages would leave them.</summary>
+/// <summary>Education: exams, marks, report cards, student documents, transport and reports,
+/// as an operator of an education company. Rows no page tested here makes (period, class, admitted
+/// student) are inserted as the pages tested in EducationTests would leave them.</summary>
 [Collection("app")]
 public class Education2Tests(AppFactory app)
 {

@@ -4,7 +4,7 @@ using static TalriVan.Tests.Browser;
 
 namespace TalriVan.Tests;
 
-/// <summary>Education part 1: periods, classes, sections, subjects, admissions, students, attendance, staff, fees,
+/// <summary>Education: periods, classes, sections, subjects, admissions, students, attendance, staff, fees,
 /// as an operator of an education company.</summary>
 [Collection("app")]
 public class EducationTests(AppFactory app)
@@ -172,7 +172,7 @@ public class EducationTests(AppFactory app)
             ("ClassId", classId.ToString()), ("SubjectId", subjectId.ToString()), ("IsMandatory", "false"), ("DisplayOrder", "3"), ("Status", "Active")));
         Assert.Equal(HttpStatusCode.Redirect, edited.StatusCode);
         Assert.False(await app.ScalarAsync<bool>("SELECT IsMandatory FROM ClassSubjects WHERE ClassSubjectId = @id", new { id }));
-        // Slip 10: page 0 is clamped to page 1 as on the other lists.
+        // Page 0 is clamped to page 1 as on the other lists.
         Assert.Contains("Science", await s.Browser.GetPageAsync("/Education/ClassSubjects/Index?PageNumber=0"));
     }
 

@@ -3,7 +3,7 @@ using static TalriVan.Tests.Browser;
 
 namespace TalriVan.Tests;
 
-/// <summary>Healthcare (issue 14): patients, appointments, consultations, doctors, admissions and
+/// <summary>Healthcare: patients, appointments, consultations, doctors, admissions and
 /// discharge, prescriptions, lab results, medical records, surgeries and reports, tried as an
 /// operator of a HEALTHCARE company.</summary>
 [Collection("app")]

@@ -3,7 +3,7 @@ using System.Text.Json;
 
 namespace TalriVan.Tests;
 
-/// <summary>Issue 11: manufacturing (BOMs, machines, plans, production and work orders, material consumption,
+/// <summary>Manufacturing (BOMs, machines, plans, production and work orders, material consumption,
 /// finished goods, raw materials, reports) and the machine template download, each job tried as an operator
 /// of a manufacturing company.</summary>
 [Collection("app")]

@@ -6,7 +6,7 @@ using static TalriVan.Tests.Browser;
 
 namespace TalriVan.Tests;
 
-/// <summary>Master data (issue 6): customers, items, categories, suppliers, customer and bulk prices;
+/// <summary>Master data: customers, items, categories, suppliers, customer and bulk prices;
 /// as an operator of a B2B company on the free trial (the create pages check the subscription).</summary>
 [Collection("app")]
 public class MasterDataTests(AppFactory app)

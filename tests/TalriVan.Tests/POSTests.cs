@@ -5,7 +5,7 @@ using static TalriVan.Tests.Browser;
 
 namespace TalriVan.Tests;
 
-/// <summary>POS screen and its API, wholesale, retail and trading (issue 9), tried as an operator of a
+/// <summary>POS screen and its API, wholesale, retail and trading, tried as an operator of a
 /// RETAIL, WHOLESALER or TRADING company.</summary>
 [Collection("app")]
 public class POSTests(AppFactory app)

@@ -2,14 +2,14 @@ using System.Net;
 
 namespace TalriVan.Tests;
 
-/// <summary>Issue 8: purchase orders, goods receipts, inventory, warehouses and business reports, each
+/// <summary>Purchase orders, goods receipts, inventory, warehouses and business reports, each
 /// job tried as an operator of a company of the type the page is for.</summary>
 [Collection("app")]
 public sealed class PurchasingTests(AppFactory app)
 {
     private static readonly string Today = DateTime.Today.ToString("yyyy-MM-dd");
 
-    // ---------- master data the jobs start from (issue 6's tables) ----------
+    // ---------- master data the jobs start from ----------
 
     private Task<long> ItemAsync(long companyId, string name, decimal cost = 2m) => app.ScalarAsync<long>(
         "INSERT INTO Items (CompanyId, SKU, ItemName, CostPrice) OUTPUT INSERTED.ItemId VALUES (@companyId, @name, @name, @cost)",
@@ -488,7 +488,7 @@ public sealed class PurchasingTests(AppFactory app)
         Assert.False(await app.ScalarAsync<bool>("SELECT IsActive FROM Warehouses WHERE WarehouseId = @id", new { id }));
     }
 
-    // ---------- reports (sales documents are issue 7's tables) ----------
+    // ---------- reports (on the sales documents' tables) ----------
 
     private async Task<(Browser Browser, long CompanyId, string Customer)> InvoicedAsync()
     {

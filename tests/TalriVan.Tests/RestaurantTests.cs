@@ -3,7 +3,7 @@ using static TalriVan.Tests.Browser;
 
 namespace TalriVan.Tests;
 
-/// <summary>Restaurant (issue 10): tables and floor plan, dine-in billing, kitchen, take-away, delivery,
+/// <summary>Restaurant: tables and floor plan, dine-in billing, kitchen, take-away, delivery,
 /// payment, orders and reports, tried as an operator of a RESTAURANT company.</summary>
 [Collection("app")]
 public class RestaurantTests(AppFactory app)
@@ -85,7 +85,7 @@ SELECT CAST(SCOPE_IDENTITY() AS BIGINT)", new { d.Account.CompanyId, name, email
         return posId;
     }
 
-    // ---- RestaurantTables (jobs 31-33) ----
+    // ---- RestaurantTables ----
 
     [Fact]
     public async Task Restaurant_tables_are_listed_and_searched()
@@ -129,7 +129,7 @@ SELECT CAST(SCOPE_IDENTITY() AS BIGINT)", new { d.Account.CompanyId, name, email
             "SELECT TableNumber + '|' + CAST(Capacity AS NVARCHAR(10)) + '|' + Status FROM RestaurantTables WHERE TableId = @TableId", d));
     }
 
-    // ---- Floor, billing (jobs 1-11) ----
+    // ---- Floor, billing ----
 
     [Fact]
     public async Task The_dashboard_shows_today_sales()
@@ -295,7 +295,7 @@ SELECT CAST(SCOPE_IDENTITY() AS BIGINT)", new { d.Account.CompanyId, name, email
         Assert.Equal("CANCELLED/CANCELLED", await StatusAsync(posId));
     }
 
-    // ---- Kitchen (jobs 12-15) ----
+    // ---- Kitchen ----
 
     [Fact]
     public async Task The_kitchen_display_lists_orders_with_their_items()
@@ -353,7 +353,7 @@ SELECT CAST(SCOPE_IDENTITY() AS BIGINT)", new { d.Account.CompanyId, name, email
         Assert.Equal("COMPLETED/COMPLETED", await StatusAsync(posId));
     }
 
-    // ---- Take-away and delivery (jobs 16-19) ----
+    // ---- Take-away and delivery ----
 
     private async Task<long> TakeAwayAsync(Diner d)
     {
@@ -438,7 +438,7 @@ SELECT CAST(SCOPE_IDENTITY() AS BIGINT)", new { d.Account.CompanyId, name, email
         Assert.Equal($"/Restaurant/Payment?posId={next}", response.Headers.Location?.OriginalString);
     }
 
-    // ---- Payment (job 20) ----
+    // ---- Payment ----
 
     [Fact]
     public async Task Payment_invoices_the_ticket_allocates_the_payment_and_closes_the_table()
@@ -491,7 +491,7 @@ SELECT CAST(SCOPE_IDENTITY() AS BIGINT)", new { d.Account.CompanyId, name, email
         Assert.Equal(chef, await app.ScalarAsync<long>("SELECT ChefUserId FROM POSDiningOrders WHERE POSId = @posId", new { posId }));
     }
 
-    // ---- Orders (jobs 21-24) ----
+    // ---- Orders ----
 
     [Fact]
     public async Task Orders_are_listed_and_searched()
@@ -550,7 +550,7 @@ SELECT CAST(SCOPE_IDENTITY() AS BIGINT)", new { d.Account.CompanyId, email = $"{
         Assert.Equal(1, await app.ScalarAsync<int>("SELECT COUNT(*) FROM InvoiceHeaders WHERE POSId = @posId", new { posId }));
     }
 
-    // ---- Reports (jobs 25-30) ----
+    // ---- Reports ----
 
     /// <summary>A report over its default period: today in the company's time zone.</summary>
     private static Task<string> ReportAsync(Diner d, string report, string query = "") =>

@@ -6,7 +6,7 @@ using static TalriVan.Tests.Browser;
 
 namespace TalriVan.Tests;
 
-/// <summary>Sales documents (issue 7): RFQs, quotes and the public quote, orders, invoices,
+/// <summary>Sales documents: RFQs, quotes and the public quote, orders, invoices,
 /// customer payments and sales returns, tried as an operator of a B2B company.</summary>
 [Collection("app")]
 public class SalesTests(AppFactory app)
