@@ -8,7 +8,7 @@ namespace TalriVan.Tests;
 /// as an operator of an education company. Rows no page tested here makes (period, class, admitted
 /// student) are inserted as the pages tested in EducationTests would leave them.</summary>
 [Collection("app")]
-public class Education2Tests(AppFactory app)
+public class EducationExamsTests(AppFactory app)
 {
     private sealed record School(Browser Browser, Accounts.Account Account, long PeriodId, long ClassId, long SectionId, long SubjectId, long StudentId);
 
