@@ -247,6 +247,7 @@ WHERE oh.CompanyId = @CompanyId
     }
 
     /// <summary>
+    /// Holds one order item's quantity, unit price and discount percent for editing.
     /// Id holds the OrderLineId, from the alias in the OnGet query.
     /// </summary>
     public class EditOrderItemVM
