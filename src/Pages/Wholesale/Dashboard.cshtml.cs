@@ -100,15 +100,13 @@ SELECT COUNT(*)
 FROM OrderHeaders
 WHERE CompanyId=@CompanyId";
 
-        int orders =
+        TotalOrders =
             await con.ExecuteScalarAsync<int>(
                 ordersSql,
                 new
                 {
                     CompanyId = companyId
                 });
-
-        TotalOrders = orders;
 
 
         const string salesSql = @"
@@ -119,15 +117,13 @@ AND PaymentStatus IN ('PAID','PARTIAL')";
 
         // Counts only PAID and PARTIAL invoices, each at its full GrandTotal, so a partly paid
         // invoice adds its whole total.
-        decimal sales =
+        TotalSales =
             await con.ExecuteScalarAsync<decimal>(
                 salesSql,
                 new
                 {
                     CompanyId = companyId
                 });
-
-        TotalSales = sales;
 
 
         // Allocations are summed per invoice before the join, so each open invoice joins once. For
