@@ -90,7 +90,7 @@ SELECT CAST(SCOPE_IDENTITY() AS BIGINT);
 
 // Times are dropped from the dates, so 14:30 on a day is stored as midnight of that day. A null
 // resultDate stays null.
-var id = await con.ExecuteScalarAsync<long>(
+return await con.ExecuteScalarAsync<long>(
 
 sql,
 
@@ -133,8 +133,6 @@ CreatedBy = userId
 }
 
 );
-
-return id;
 
 }
 

@@ -747,7 +747,7 @@ PublishResults(
 
                 );
 
-            var affected =
+            return
 
                 await con.ExecuteAsync(
 
@@ -778,8 +778,6 @@ AND ExamId = @ExamId
                     }
 
                 );
-
-            return affected;
 
         }
         /// <summary>

@@ -382,12 +382,10 @@ WHERE CompanyId = @CompanyId
   AND ISNULL(IsDeleted, 0) = 0;
 ";
 
-            var value = await connection.ExecuteScalarAsync<int>(
+            return await connection.ExecuteScalarAsync<int>(
                 sql,
                 new { CompanyId = companyId }
             );
-
-            return value;
         }
 
         /// <summary>

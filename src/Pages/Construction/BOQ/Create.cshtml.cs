@@ -641,7 +641,7 @@ public class CreateModel : PageModel
         if (string.IsNullOrWhiteSpace(country))
             return "SGD";
 
-        var cur = await con.ExecuteScalarAsync<string?>(@"
+        return await con.ExecuteScalarAsync<string?>(@"
 
                     SELECT TOP 1 CurrencyCode
 
@@ -656,8 +656,6 @@ public class CreateModel : PageModel
             {
                 CountryCode = country
             });
-
-        return cur;
     }
 
     /// <summary>
@@ -705,7 +703,7 @@ public class CreateModel : PageModel
         if (string.IsNullOrWhiteSpace(country))
             return null;
 
-        var tax = await con.QueryFirstOrDefaultAsync<TaxVM>(@"
+        return await con.QueryFirstOrDefaultAsync<TaxVM>(@"
 
                     SELECT TOP 1
 
@@ -750,8 +748,6 @@ public class CreateModel : PageModel
             {
                 CountryCode = country
             });
-
-        return tax;
     }
 }
 

@@ -757,7 +757,7 @@ CustomerCategory,
                 new SqlConnection(
                     _config.GetConnectionString("B2BDB"));
 
-            string? country =
+            return
                 await con.ExecuteScalarAsync<string>(
                     @"
             SELECT LTRIM(RTRIM(Country))
@@ -768,8 +768,6 @@ CustomerCategory,
                     {
                         CompanyId = companyId
                     });
-
-            return country;
         }
 
         public class PatientInputModel

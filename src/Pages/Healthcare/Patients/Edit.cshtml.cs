@@ -692,7 +692,7 @@ ORDER BY CountryName");
         {
             using var con = new SqlConnection(_config.GetConnectionString("B2BDB"));
 
-            var companyCountryCode =
+            return
                 await con.ExecuteScalarAsync<string?>(@"
 
 
@@ -704,8 +704,6 @@ FROM Companies
 WHERE CompanyId=@CompanyId",
 
                 new { CompanyId = companyId });
-
-            return companyCountryCode;
         }
 
 

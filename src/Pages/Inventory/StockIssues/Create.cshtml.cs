@@ -1350,12 +1350,10 @@ ORDER BY
                 return true;
             }
 
-            var canConstructionStockOut =
+            return
                 await _permissionService.HasPermission(
                     HttpContext,
                     "CONSTRUCTION_STOCK_OUT");
-
-            return canConstructionStockOut;
         }
         /// <summary>
         /// Receives the joined project and site row used to fill the recipient fields for
