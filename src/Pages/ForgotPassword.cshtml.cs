@@ -1,6 +1,7 @@
 #nullable disable
 
 using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.DataProtection;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.RazorPages;
 using System.Net;
@@ -12,10 +13,12 @@ namespace TalriVan.Pages;
 public class ForgotPasswordModel : PageModel
 {
     private readonly IConfiguration _config;
+    private readonly IDataProtectionProvider _dataProtectionProvider;
 
-    public ForgotPasswordModel(IConfiguration config)
+    public ForgotPasswordModel(IConfiguration config, IDataProtectionProvider dataProtectionProvider)
     {
         _config = config;
+        _dataProtectionProvider = dataProtectionProvider;
     }
 
     [BindProperty]
@@ -37,7 +40,10 @@ public class ForgotPasswordModel : PageModel
         {
             var baseUrl = _config["AppSettings:BaseUrl"];
 
-            var resetLink = baseUrl + "/ResetPassword?email=" + Uri.EscapeDataString(Email);
+            var token = _dataProtectionProvider.CreateProtector("ResetPassword").ToTimeLimitedDataProtector()
+                .Protect(Email.Trim().ToLower(), TimeSpan.FromHours(1));
+
+            var resetLink = baseUrl + "/ResetPassword?token=" + Uri.EscapeDataString(token);
 
             var smtpServer = _config["EmailSettings:SmtpServer"];
             var port = Convert.ToInt32(_config["EmailSettings:Port"]);

@@ -1,5 +1,6 @@
 using Dapper;
 using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.DataProtection;
 using Microsoft.Data.SqlClient;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Mvc;
@@ -14,9 +15,13 @@ public class ResetPasswordModel : PageModel
 {
     private readonly IConfiguration _config;
     private readonly PasswordHasher<object> _passwordHasher;
+    private readonly ITimeLimitedDataProtector _protector;
 
     [BindProperty]
     public string Email { get; set; } = "";
+
+    [BindProperty]
+    public string Token { get; set; } = "";
 
     [BindProperty]
     public string NewPassword { get; set; } = "";
@@ -24,20 +29,35 @@ public class ResetPasswordModel : PageModel
     [BindProperty]
     public string ConfirmPassword { get; set; } = "";
 
-    public ResetPasswordModel(IConfiguration config)
+    public ResetPasswordModel(IConfiguration config, IDataProtectionProvider dataProtectionProvider)
     {
         _config = config;
         _passwordHasher = new PasswordHasher<object>();
+        _protector = dataProtectionProvider.CreateProtector("ResetPassword").ToTimeLimitedDataProtector();
     }
 
-    public void OnGet(string email)
+    public void OnGet(string token)
     {
-        Email = email;
+        Token = token;
+        Email = EmailOfToken();
+    }
+
+    private string? EmailOfToken()
+    {
+        try { return _protector.Unprotect(Token ?? ""); }
+        catch (System.Security.Cryptography.CryptographicException) { return null; }
     }
 
     public async Task<IActionResult> OnPostAsync()
     {
-        Email = Email?.Trim().ToLower();
+        Email = EmailOfToken();
+
+        if (Email == null)
+        {
+            TempData["Error"] = "The reset link is invalid or expired.";
+            return Page();
+        }
+
         NewPassword = NewPassword?.Trim();
         ConfirmPassword = ConfirmPassword?.Trim();
 

@@ -103,15 +103,18 @@ public class PlatformAccountTests(AppFactory app)
     }
 
     [Fact]
-    public async Task Forgot_password_mails_a_reset_link_that_sets_a_new_password()
+    public async Task Forgot_password_mails_a_reset_link_that_sets_a_new_password_and_only_the_link_does()
     {
         var account = await Accounts.ActiveAsync(app);
         var browser = app.NewBrowser();
         var sent = await browser.PostFormAsync("/ForgotPassword", Form(("Email", account.Email)));
         Assert.Contains("Password reset link sent successfully.", await sent.Content.ReadAsStringAsync());
 
+        var withoutLink = await browser.PostFormAsync($"/ResetPassword?email={account.Email}", Form(("Email", account.Email), ("NewPassword", "N3w-Passw0rd"), ("ConfirmPassword", "N3w-Passw0rd")));
+        Assert.Contains("The reset link is invalid or expired.", await withoutLink.Content.ReadAsStringAsync());
+
         var mail = await app.MailToAsync(account.Email, "Reset Your Password");
-        var link = new Uri(System.Text.RegularExpressions.Regex.Match(mail.TextBody, @"https?://\S*/ResetPassword\?email=\S+").Value).PathAndQuery;
+        var link = new Uri(System.Text.RegularExpressions.Regex.Match(mail.TextBody, @"https?://\S*/ResetPassword\?token=\S+").Value).PathAndQuery;
         var reset = await browser.PostFormAsync(link, Form(("Email", account.Email), ("NewPassword", "N3w-Passw0rd"), ("ConfirmPassword", "N3w-Passw0rd")));
         Assert.Contains("Password updated successfully.", await browser.FollowAsync(reset));
 
