@@ -550,6 +550,18 @@ WHERE I.CompanyId = @CompanyId AND I.SKU = 'CONSULTATION'", clinic.Account));
     }
 
     [Fact]
+    public async Task A_surgery_for_a_patient_without_a_customer_is_not_saved()
+    {
+        var clinic = await ClinicAsync();
+        var patient = await PatientAsync(clinic);
+        await app.ExecuteAsync("UPDATE Patients SET CustomerId = NULL WHERE PatientId = @patient", new { patient });
+        var response = await clinic.Browser.PostFormAsync("/Healthcare/SurgeryOperations/Create", Form(("Input.PatientId", patient.ToString()),
+            ("Input.ItemId", clinic.SurgeryItemId.ToString()), ("Input.SurgeryDate", Tomorrow), ("Input.Status", "Scheduled")));
+        Assert.Contains("This patient is not linked to a customer.", Text(await response.Content.ReadAsStringAsync()));
+        Assert.Equal(0, await app.ScalarAsync<int>("SELECT COUNT(*) FROM Surgeries WHERE PatientId = @patient", new { patient }));
+    }
+
+    [Fact]
     public async Task A_surgery_is_edited()
     {
         var clinic = await ClinicAsync();

@@ -427,6 +427,9 @@ WHERE
             string surgeryNo =
                 "SUR" + DateTime.Now.ToString("yyyyMMddHHmmssfff");
 
+            await using var transaction =
+                await con.BeginTransactionAsync();
+
             // --------------------------------------------------------
             // Insert Surgery
             // --------------------------------------------------------
@@ -522,7 +525,7 @@ SELECT CAST(SCOPE_IDENTITY() AS BIGINT);
                         : Input.Status.Trim(),
 
                     CreatedBy = userId ?? 1
-                });
+                }, transaction);
 
             var patientCustomerId =
                  await con.ExecuteScalarAsync<long?>(
@@ -536,10 +539,12 @@ SELECT CAST(SCOPE_IDENTITY() AS BIGINT);
                      {
                          PatientId = Input.PatientId,
                          CompanyId = companyId
-                     });
+                     }, transaction);
 
             if (!patientCustomerId.HasValue)
             {
+                await transaction.RollbackAsync();
+
                 ModelState.AddModelError(
                     "",
                     "This patient is not linked to a customer. Billing cannot be created.");
@@ -547,6 +552,8 @@ SELECT CAST(SCOPE_IDENTITY() AS BIGINT);
                 await LoadDropdownsAsync(companyId);
                 return Page();
             }
+
+            await transaction.CommitAsync();
 
             // A null price counts as 0. No invoice is generated for a zero or negative price.
             // Otherwise exactly one unit is billed at the item's default price.
