@@ -348,6 +348,21 @@ public sealed class PurchasingTests(AppFactory app)
     }
 
     [Fact]
+    public async Task Site_inventory_history_needs_the_inventory_view_permission()
+    {
+        var (_, account) = await Accounts.OperatorAsync(app, "CONSTRUCTION");
+        var (_, site) = await ProjectSiteAsync(account.CompanyId);
+        var item = await ItemAsync(account.CompanyId, "Sand");
+        await app.ExecuteAsync("UPDATE Users SET Role = 'USER' WHERE UserId = @UserId", new { account.UserId });
+        var browser = app.NewBrowser();
+        await Accounts.LogInAsync(browser, account.Email);
+
+        var response = await browser.Client.GetAsync($"/Inventory/SiteInventory/History?ProjectSiteId={site}&ItemId={item}");
+
+        Assert.Equal("/AccessDenied", response.Headers.Location?.OriginalString);
+    }
+
+    [Fact]
     public async Task Stock_is_transferred_from_warehouse_to_warehouse()
     {
         var (browser, company, item, from) = await StockedAsync();

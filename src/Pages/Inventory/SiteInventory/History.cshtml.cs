@@ -1,4 +1,5 @@
 using TalriVan.Data;
+using TalriVan.Services;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.RazorPages;
 using Microsoft.Data.SqlClient;
@@ -12,13 +13,16 @@ namespace TalriVan.Pages.Inventory.SiteInventory
     {
         private readonly ApplicationDbContext _db;
         private readonly IConfiguration _config;
+        private readonly PermissionService _permissionService;
 
         public HistoryModel(
             ApplicationDbContext db,
-            IConfiguration config)
+            IConfiguration config,
+            PermissionService permissionService)
         {
             _db = db;
             _config = config;
+            _permissionService = permissionService;
         }
 
         // ==========================================
@@ -67,6 +71,16 @@ namespace TalriVan.Pages.Inventory.SiteInventory
         {
             if (CompanyId <= 0)
                 return RedirectToPage("/Login");
+
+            bool allowed = await _permissionService.HasPermission(
+            HttpContext,
+            "INVENTORY_VIEW"
+            );
+
+            if (!allowed)
+            {
+                return RedirectToPage("/AccessDenied");
+            }
 
             if (ProjectSiteId <= 0 || ItemId <= 0)
                 return BadRequest(
