@@ -217,6 +217,7 @@ CREATE TABLE InventoryTransactions
     ReferenceType    NVARCHAR(30) NULL,
     ReferenceId      BIGINT NULL,
     Amount           DECIMAL(18,2) NULL,
+    Remarks          NVARCHAR(500) NULL,
     CreatedAt        DATETIME2 NOT NULL DEFAULT SYSUTCDATETIME()
 );
 GO

@@ -305,6 +305,8 @@ public sealed class ManufacturingTests(AppFactory app)
 
         Assert.Equal(85m, await app.ScalarAsync<decimal>(
             "SELECT AvailableQty FROM InventoryStocks WHERE ItemId = @Component AND WarehouseId = @Warehouse", new { co.Component, co.Warehouse }));
+        Assert.Equal("First batch", await app.ScalarAsync<string>(
+            "SELECT Remarks FROM InventoryTransactions WHERE ItemId = @Component AND TransactionType = 'CONSUMPTION'", new { co.Component }));
         var report = await co.Browser.GetPageAsync("/Manufacturing/MaterialConsumption/Index");
         Assert.Contains("Oak Plank", report);
         var csv = await co.Browser.Client.GetAsync("/Manufacturing/MaterialConsumption/Index?handler=ExportExcel");

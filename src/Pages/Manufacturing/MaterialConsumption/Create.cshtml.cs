@@ -967,6 +967,7 @@ INSERT INTO dbo.InventoryTransactions
     Quantity,
     ReferenceType,
     ReferenceId,
+    Remarks,
     CreatedAt
 )
 VALUES
@@ -977,6 +978,7 @@ VALUES
     @Quantity,
     'WorkOrder',
     @WorkOrderId,
+    @Remarks,
     SYSUTCDATETIME()
 );
 ";
@@ -995,7 +997,9 @@ VALUES
                                 line.ConsumeQuantity,
 
                             WorkOrderId =
-                                workOrder.WorkOrderId
+                                workOrder.WorkOrderId,
+
+                            Remarks
                         },
                         tx
                     );
