@@ -417,10 +417,13 @@ public sealed class ManufacturingTests(AppFactory app)
         await app.ExecuteAsync(
             "INSERT INTO BOQLines (BOQId, ItemId, Description, UnitOfMeasure, Quantity, UnitRate, LineNumber) VALUES (@boq, @Component, 'Oak beams', 'EA', 10, 50, 1)",
             new { boq, co.Component });
+        await app.ExecuteAsync("INSERT INTO ProjectSites (CompanyId, ProjectId, SiteCode, SiteName) VALUES (@Id, @project, 'S1', 'Bay 1'), (@Id, @project, 'S2', 'Bay 2')",
+            new { co.Id, project });
 
         var page = await co.Browser.GetPageAsync($"/Manufacturing/Reports/Costing/Index?ProjectId={project}");
         Assert.Contains("BOQ" + co.Id, page);
         Assert.Contains("500.00", page);
+        Assert.DoesNotContain("1,000.00", page); // the line once, not once per site
         var csv = await co.Browser.Client.GetAsync($"/Manufacturing/Reports/Costing/Index?handler=ExportExcel&ProjectId={project}");
         Assert.Equal("text/csv", csv.Content.Headers.ContentType!.MediaType);
         Assert.Contains("BOQ" + co.Id, await csv.Content.ReadAsStringAsync());

@@ -227,6 +227,7 @@ LEFT JOIN dbo.ProjectSites ps
     ON ps.ProjectId = h.ProjectId
     AND ps.IsDeleted = 0
     AND ps.IsActive = 1
+    AND ps.ProjectSiteId = @SiteId
 
 
 WHERE 1 = 1
@@ -236,6 +237,10 @@ WHERE 1 = 1
             // Each parameter is added only together with the clause that uses it, and values are
             // bound rather than spliced into the SQL.
             var parameters = new DynamicParameters();
+
+            parameters.Add(
+                "SiteId",
+                SiteId);
 
             if (ProjectId.HasValue)
             {
@@ -257,10 +262,6 @@ AND h.ProjectId = @ProjectId
 AND ps.ProjectSiteId = @SiteId
 
 ";
-
-                parameters.Add(
-                    "SiteId",
-                    SiteId.Value);
             }
 
             // ORDER BY must be appended after every filter clause, or the AND clauses would follow
