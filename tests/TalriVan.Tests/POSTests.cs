@@ -165,6 +165,22 @@ VALUES (@CompanyId, @category, 'SKU-1', '12345678', 'Green Tea', 10, 6, 10, 1); 
     }
 
     [Fact]
+    public async Task Api_return_refunds_the_price_the_item_was_sold_at()
+    {
+        var shop = await ShopAsync("RETAIL");
+        var (invoiceId, _) = await SaleAsync(shop, 3);
+        var lineId = await app.ScalarAsync<long>("SELECT InvoiceLineId FROM InvoiceLines WHERE InvoiceId = @invoiceId", new { invoiceId });
+        var response = await shop.Browser.Client.PostAsJsonAsync("/api/pos/return", new
+        {
+            InvoiceId = invoiceId, CustomerId = shop.WalkInId,
+            Items = new[] { new { InvoiceLineId = lineId, ItemId = shop.ItemId, Qty = 1m, UnitPrice = 50m, TaxPercent = 20m, DiscountPercent = 0m } },
+        });
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        Assert.Equal(11m, await app.ScalarAsync<decimal>("SELECT GrandTotal FROM POSReturnHeaders WHERE InvoiceId = @invoiceId", new { invoiceId }));
+        Assert.Equal(11m, await app.ScalarAsync<decimal>("SELECT LineTotal FROM POSReturnLines WHERE InvoiceLineId = @lineId", new { lineId }));
+    }
+
+    [Fact]
     public async Task Api_prints_a_receipt_as_pdf()
     {
         var shop = await ShopAsync("RETAIL");

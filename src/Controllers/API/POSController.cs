@@ -846,6 +846,30 @@ WHERE InvoiceId=@InvoiceId",
                 string returnNumber =
                     $"RET-{nextRet:000000000}";
 
+                // ================= PRICES AS SOLD =================
+                // Price and discount come from the invoice line and tax from the item, as the
+                // return search shows them, not from the request.
+                foreach (var item in model.Items)
+                {
+                    (item.UnitPrice, item.DiscountPercent, item.TaxPercent) =
+                        await con.QuerySingleOrDefaultAsync<(decimal, decimal, decimal)>(
+                            @"
+SELECT il.UnitPrice, ISNULL(il.DiscountPercent,0), ISNULL(i.TaxPercent,0)
+FROM InvoiceLines il
+INNER JOIN InvoiceHeaders ih
+    ON ih.InvoiceId = il.InvoiceId
+INNER JOIN Items i
+    ON i.ItemId = TRY_CAST(il.ItemCode AS BIGINT)
+WHERE il.InvoiceLineId=@InvoiceLineId
+AND ih.CompanyId=@CompanyId",
+                            new
+                            {
+                                InvoiceLineId = item.InvoiceLineId,
+                                CompanyId = companyId
+                            },
+                            transaction: tran);
+                }
+
                 // ================= CALCULATE RETURN TOTAL =================
                 decimal returnTotal = model.Items.Sum(x =>
                 {
