@@ -483,6 +483,20 @@ VALUES (@CompanyId, @category, 'SKU-1', '12345678', 'Green Tea', 10, 6, 10, 1); 
     }
 
     [Fact]
+    public async Task Wholesale_order_refused_when_two_lines_of_one_item_exceed_the_stock()
+    {
+        var shop = await ShopAsync("WHOLESALER");
+        var response = await shop.Browser.PostFormAsync("/Wholesale/Orders/Create", Form(("CustomerId", shop.CustomerId.ToString()),
+            ("SalesPerson", "Sam"), ("DeliveryDate", DateTime.Today.AddDays(2).ToString("yyyy-MM-dd")),
+            ("Lines[0].ItemId", shop.ItemId.ToString()), ("Lines[0].ItemName", "Green Tea"), ("Lines[0].WarehouseId", shop.WarehouseId.ToString()),
+            ("Lines[0].Quantity", "15"), ("Lines[0].UnitPrice", "9.50"),
+            ("Lines[1].ItemId", shop.ItemId.ToString()), ("Lines[1].ItemName", "Green Tea"), ("Lines[1].WarehouseId", shop.WarehouseId.ToString()),
+            ("Lines[1].Quantity", "15"), ("Lines[1].UnitPrice", "9.50")));
+        Assert.Contains("Green Tea: insufficient stock in selected warehouse.", await response.Content.ReadAsStringAsync());
+        Assert.Equal(0m, await app.ScalarAsync<decimal>("SELECT ISNULL(ReservedQty, 0) FROM InventoryStocks WHERE ItemId = @ItemId", shop));
+    }
+
+    [Fact]
     public async Task Orders_for_another_companys_customer_are_refused()
     {
         var shop = await ShopAsync("WHOLESALER");

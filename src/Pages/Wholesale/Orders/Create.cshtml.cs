@@ -386,7 +386,9 @@ AND CompanyId = @CompanyId",
                         CompanyId = CompanyId
                     });
 
-                if (line.Quantity > availableQty)
+                // Lines of the same item and warehouse draw on the same stock, so their sum is checked.
+                if (Lines.Where(x => x.Quantity > 0 && x.ItemId == line.ItemId && x.WarehouseId == line.WarehouseId)
+                        .Sum(x => x.Quantity) > availableQty)
                 {
                     ModelState.AddModelError("",
                         $"{line.ItemName}: insufficient stock in selected warehouse.");
