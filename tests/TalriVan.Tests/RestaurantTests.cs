@@ -393,6 +393,15 @@ SELECT CAST(SCOPE_IDENTITY() AS BIGINT)", new { d.Account.CompanyId, name, email
         Assert.Contains("Phone Number must contain 6 to 15 digits", await bad.Content.ReadAsStringAsync());
     }
 
+    [Fact]
+    public async Task A_take_away_phone_stays_with_its_order_after_checkout()
+    {
+        var d = await DinerAsync();
+        await TakeAwayAsync(d);
+        await d.Browser.PostFormAsync("/Restaurant/TakeAway", Form(("Phone", "91234567")), "/Restaurant/TakeAway?handler=Checkout");
+        Assert.Contains("value=\"91234567\"", await d.Browser.GetPageAsync("/Restaurant/TakeAway"));
+    }
+
     private static readonly (string, string)[] Customer = [("customerName", "Ann Lee"), ("phone", "91234567"), ("address", "1 Bay Road"), ("deliveryFee", "5"), ("discountAmount", "2")];
 
     [Fact]

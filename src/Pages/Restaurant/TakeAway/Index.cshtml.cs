@@ -80,6 +80,10 @@ ORDER BY DiningOrderId DESC",
             if (posId == null)
                 return;
 
+            // The phone given at checkout is kept in session by POS id, as the delivery page keeps
+            // its customer details; a phone just posted is left as entered.
+            Phone ??= HttpContext.Session.GetString($"TakeAway_Phone_{posId.Value}");
+
             // QueryFirstAsync throws if the dining order points at a header that does not exist.
             var total = await con.QueryFirstAsync(@"
 SELECT
@@ -468,6 +472,8 @@ new { POSId = posId.Value });
                 await OnGetAsync();
                 return Page();
             }
+
+            HttpContext.Session.SetString($"TakeAway_Phone_{posId.Value}", Phone ?? "");
 
             return RedirectToPage(
                 "/Restaurant/Payment/Index",
