@@ -1,4 +1,5 @@
 using Dapper;
+using TalriVan.Services;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.RazorPages;
 using Microsoft.AspNetCore.Mvc.Rendering;
@@ -11,10 +12,15 @@ namespace TalriVan.Pages.Education.Library.BookCopies
     public class EditModel : PageModel
     {
         private readonly IConfiguration _configuration;
+        private readonly PermissionService _permissionService;
 
-        public EditModel(IConfiguration configuration)
+        public EditModel(
+            IConfiguration configuration,
+            PermissionService permissionService
+        )
         {
             _configuration = configuration;
+            _permissionService = permissionService;
         }
 
         public List<SelectListItem> Categories { get; set; }
@@ -198,6 +204,16 @@ ORDER BY i.ItemName
 
             if (companyId == null)
                 return RedirectToPage("/Login");
+
+            var hasAccess =
+                await _permissionService
+                    .HasPermission(
+                        HttpContext,
+                        "LIBRARY_CREATE"
+                    );
+
+            if (!hasAccess)
+                return RedirectToPage("/AccessDenied");
 
             using var con =
                 new SqlConnection(
