@@ -1,6 +1,7 @@
 using TalriVan.Data;
 using TalriVan.Helpers;
 using TalriVan.Models;
+using TalriVan.Services;
 using Dapper;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.RazorPages;
@@ -10,6 +11,7 @@ namespace TalriVan.Pages.Education.Subjects
     public class CreateModel : PageModel
     {
         private readonly DB _db;
+        private readonly PermissionService _permissionService;
 
         [BindProperty]
         public string SubjectName { get; set; } = "";
@@ -29,13 +31,22 @@ namespace TalriVan.Pages.Education.Subjects
         [BindProperty]
         public string? Remarks { get; set; }
 
-        public CreateModel(DB db)
+        public CreateModel(DB db, PermissionService permissionService)
         {
             _db = db;
+            _permissionService = permissionService;
         }
 
-        public IActionResult OnPost()
+        public async Task<IActionResult> OnPostAsync()
         {
+            var allowed =
+                await _permissionService.HasPermission(
+                    HttpContext,
+                    "SUBJECTS_MANAGE");
+
+            if (!allowed)
+                return RedirectToPage("/AccessDenied");
+
             if (string.IsNullOrWhiteSpace(SubjectName))
             {
                 TempData["ErrorMessage"] =
