@@ -450,6 +450,27 @@ public class EducationTests(AppFactory app)
     }
 
     [Fact]
+    public async Task An_inactive_and_an_active_assignment_of_the_same_subject_are_each_edited()
+    {
+        var s = await SchoolAsync();
+        var classId = await ClassAsync(s);
+        await s.Browser.PostFormAsync("/Education/Subjects/Create", Form(("SubjectName", "Art"), ("DisplayOrder", "1"), ("Status", "Active")));
+        var subjectId = await IdAsync("SELECT SubjectId FROM Subjects WHERE CompanyId = @CompanyId", s);
+        var form = (string status, string order) => Form(("BusinessPeriodId", s.PeriodId.ToString()), ("ClassId", classId.ToString()),
+            ("SubjectId", subjectId.ToString()), ("IsMandatory", "true"), ("DisplayOrder", order), ("Status", status));
+        await s.Browser.PostFormAsync("/Education/ClassSubjects/Create", form("Inactive", "1"));
+        await s.Browser.PostFormAsync("/Education/ClassSubjects/Create", form("Active", "1"));
+        foreach (var status in new[] { "Inactive", "Active" })
+        {
+            var id = await app.ScalarAsync<long>("SELECT ClassSubjectId FROM ClassSubjects WHERE CompanyId = @CompanyId AND Status = @status", new { s.Account.CompanyId, status });
+            var fields = form(status, "3");
+            fields["ClassSubjectId"] = id.ToString();
+            Assert.Equal(HttpStatusCode.Redirect, (await s.Browser.PostFormAsync($"/Education/ClassSubjects/Edit?id={id}", fields)).StatusCode);
+            Assert.Equal(3, await app.ScalarAsync<int>("SELECT DisplayOrder FROM ClassSubjects WHERE ClassSubjectId = @id", new { id }));
+        }
+    }
+
+    [Fact]
     public async Task An_admission_needs_a_valid_mobile_and_email()
     {
         var s = await SchoolAsync();

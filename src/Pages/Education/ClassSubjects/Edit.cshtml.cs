@@ -154,13 +154,15 @@ public class EditModel : PageModel
             _configuration.GetConnectionString("B2BDB"));
 
         // The row being edited is excluded (ClassSubjectId<>@ClassSubjectId), so saving it
-        // unchanged does not count as its own duplicate. Status is not filtered here, so any other
-        // row with the same period, class and subject blocks the change, whatever its status.
+        // unchanged does not count as its own duplicate. As on create, only Active rows count, and
+        // only when this row is saved Active, so an Inactive row can always be saved.
         int count =
             await con.ExecuteScalarAsync<int>(
                 @"SELECT COUNT(*)
               FROM ClassSubjects
               WHERE CompanyId=@CompanyId
+                AND @Status='Active'
+                AND Status='Active'
                 AND BusinessPeriodId=@BusinessPeriodId
                 AND ClassId=@ClassId
                 AND SubjectId=@SubjectId
@@ -171,7 +173,8 @@ public class EditModel : PageModel
                     BusinessPeriodId,
                     ClassId,
                     SubjectId,
-                    ClassSubjectId
+                    ClassSubjectId,
+                    Status
                 });
 
         if (count > 0)
