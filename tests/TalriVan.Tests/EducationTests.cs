@@ -187,10 +187,25 @@ public class EducationTests(AppFactory app)
 
         var url = await app.ScalarAsync<string>("SELECT BirthCertificateUrl FROM Admissions WHERE AdmissionId = @id AND Status = 'Draft' AND BirthCertificateSubmitted = 1", new { id });
         Assert.Matches(@"^/uploads/admissions/\d+/ADM_\d{9}/BirthCertificate_[0-9a-f]{32}\.pdf$", url);
-        Assert.True(File.Exists(Path.Combine(Directory.GetCurrentDirectory(), "wwwroot", url!.TrimStart('/'))));
+        Assert.True(File.Exists(Path.Combine(Directory.GetCurrentDirectory(), "App_Data", url!.TrimStart('/'))));
         var list = await s.Browser.GetPageAsync("/Education/Admissions/Index?Search=Meera");
         Assert.Contains("Meera", list);
         Assert.Contains("Draft", list);
+    }
+
+    [Fact]
+    public async Task An_admission_document_is_kept_out_of_the_web_root_and_sent_to_a_signed_in_editor_only()
+    {
+        var s = await SchoolAsync();
+        var classId = await ClassAsync(s);
+        var (id, _) = await DraftAdmissionAsync(s, classId, await SectionAsync(s, classId));
+        var url = await app.ScalarAsync<string>("SELECT BirthCertificateUrl FROM Admissions WHERE AdmissionId = @id", new { id });
+        Assert.False(File.Exists(Path.Combine(Directory.GetCurrentDirectory(), "wwwroot", url!.TrimStart('/'))));
+
+        var document = $"/Education/Admissions/Edit?id={id}&column=BirthCertificateUrl&handler=Document";
+        Assert.Contains($"href=\"{document.Replace("&", "&amp;")}\"", await s.Browser.GetPageAsync($"/Education/Admissions/Edit?id={id}"));
+        Assert.Equal("%PDF-1.4 test", await s.Browser.Client.GetStringAsync(document));
+        Assert.Equal("/AccessDenied", (await app.NewBrowser().Client.GetAsync(document)).Headers.Location!.OriginalString);
     }
 
     [Fact]

@@ -844,7 +844,7 @@ ORDER BY DisplayOrder",
         string folder =
             Path.Combine(
                 Directory.GetCurrentDirectory(),
-                "wwwroot",
+                "App_Data",
                 "uploads",
                 "admissions",
                 companyId.ToString(),

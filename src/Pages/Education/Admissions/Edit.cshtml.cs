@@ -5,6 +5,7 @@ using TalriVan.Services;
 using Dapper;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.StaticFiles;
 using Microsoft.AspNetCore.Mvc.Rendering;
 using Microsoft.AspNetCore.Mvc.RazorPages;
 using Microsoft.Data.SqlClient;
@@ -871,6 +872,84 @@ WHERE AdmissionId = @AdmissionId
         }
 
         /// <summary>
+        /// Sends one document of an admission of the session company. The documents are kept
+        /// under App_Data, outside wwwroot, so this handler is the only way to them.
+        /// </summary>
+        public async Task<IActionResult> OnGetDocumentAsync(long id, string column)
+        {
+            if (!await _permissionService.HasPermission(
+                HttpContext,
+                "ADMISSIONS_EDIT"))
+            {
+                return RedirectToPage("/AccessDenied");
+            }
+
+            var companyId =
+                HttpContext.Session.GetInt32("CompanyId");
+
+            if (!companyId.HasValue)
+            {
+                return RedirectToPage("/Login");
+            }
+
+            // Only these five names may reach the SQL text below.
+            if (column is not ("BirthCertificateUrl" or "TransferCertificateUrl"
+                or "PhotoUrl" or "AadhaarUrl" or "PassportUrl"))
+            {
+                return NotFound();
+            }
+
+            using var con = new SqlConnection(Connection);
+
+            var fileUrl = await con.ExecuteScalarAsync<string?>(
+                $@"
+SELECT {column}
+FROM Admissions
+WHERE AdmissionId = @AdmissionId
+  AND CompanyId = @CompanyId;",
+                new
+                {
+                    AdmissionId = id,
+                    CompanyId = companyId.Value
+                });
+
+            if (string.IsNullOrWhiteSpace(fileUrl))
+            {
+                return NotFound();
+            }
+
+            var documentsRoot =
+                Path.GetFullPath(
+                    Path.Combine(
+                        Directory.GetCurrentDirectory(),
+                        "App_Data"))
+                    .TrimEnd(Path.DirectorySeparatorChar)
+                + Path.DirectorySeparatorChar;
+
+            var physicalPath =
+                Path.GetFullPath(
+                    Path.Combine(
+                        documentsRoot,
+                        fileUrl.TrimStart('/')
+                            .Replace('/', Path.DirectorySeparatorChar)));
+
+            if (!physicalPath.StartsWith(
+                    documentsRoot,
+                    StringComparison.OrdinalIgnoreCase)
+                || !System.IO.File.Exists(physicalPath))
+            {
+                return NotFound();
+            }
+
+            new FileExtensionContentTypeProvider()
+                .TryGetContentType(physicalPath, out var contentType);
+
+            return PhysicalFile(
+                physicalPath,
+                contentType ?? "application/octet-stream");
+        }
+
+        /// <summary>
         /// Razor Pages sends a POST with handler=DeleteBirthCertificate here, and the same naming
         /// applies to the four handlers below.
         /// </summary>
@@ -1006,29 +1085,29 @@ WHERE AdmissionId = @AdmissionId
             {
                 try
                 {
-                    // The leading slash must go because Path.Combine drops wwwrootPath when its
+                    // The leading slash must go because Path.Combine drops documentsRoot when its
                     // second argument is rooted. "/uploads/admissions/3/A1/Photo_x.pdf" becomes
                     // "uploads\admissions\3\A1\Photo_x.pdf" on Windows.
                     var relativePath =
                         fileUrl.TrimStart('/')
                             .Replace('/', Path.DirectorySeparatorChar);
 
-                    var wwwrootPath =
+                    var documentsRoot =
                         Path.Combine(
                             Directory.GetCurrentDirectory(),
-                            "wwwroot");
+                            "App_Data");
 
                     var physicalPath =
                         Path.GetFullPath(
                             Path.Combine(
-                                wwwrootPath,
+                                documentsRoot,
                                 relativePath));
 
-                    // The trailing separator stops a sibling folder such as "wwwroot2" from
+                    // The trailing separator stops a sibling folder such as "App_Data2" from
                     // passing the prefix test. GetFullPath above has already collapsed any ".."
-                    // segments, so only a file under wwwroot can be deleted.
+                    // segments, so only a file under App_Data can be deleted.
                     var safeRoot =
-                        Path.GetFullPath(wwwrootPath)
+                        Path.GetFullPath(documentsRoot)
                             .TrimEnd(
                                 Path.DirectorySeparatorChar)
                         + Path.DirectorySeparatorChar;
@@ -1247,8 +1326,8 @@ WHERE AdmissionId = @AdmissionId
         }
 
         /// <summary>
-        /// Writes one upload under wwwroot/uploads/admissions/{companyId}/{admission number} and
-        /// returns its URL path. A null or empty file gives null.
+        /// Writes one upload under App_Data/uploads/admissions/{companyId}/{admission number},
+        /// outside wwwroot, and returns its path. A null or empty file gives null.
         /// </summary>
         private async Task<string?> SaveFileAsync(
             IFormFile file,
@@ -1304,7 +1383,7 @@ WHERE AdmissionId = @AdmissionId
 
             var folderPath = Path.Combine(
                 Directory.GetCurrentDirectory(),
-                "wwwroot",
+                "App_Data",
                 "uploads",
                 "admissions",
                 companyId.ToString(),
@@ -1328,8 +1407,8 @@ WHERE AdmissionId = @AdmissionId
 
             await file.CopyToAsync(stream);
 
-            // This is a forward-slash path relative to wwwroot. DeleteDocumentAsync maps it back
-            // onto wwwroot, so both must keep the same root.
+            // This is a forward-slash path relative to App_Data. OnGetDocumentAsync and
+            // DeleteDocumentAsync map it back onto App_Data, so all three must keep the same root.
             return
                 $"/uploads/admissions/{companyId}/{safeAdmissionNo}/{fileName}";
         }
