@@ -577,7 +577,13 @@ public sealed class ConstructionTests(AppFactory app)
         await app.ExecuteAsync("INSERT INTO StockIssueLines (StockIssueId, ItemId, Quantity) VALUES (@issue, @Item, 3)", new { issue, co.Item });
 
         Assert.Contains("392.40", await co.Browser.GetPageAsync($"/Construction/Reports/Projects/Index?ReportType=Project&ProjectId={project}"));
-        Assert.Contains("1,000.00", await co.Browser.GetPageAsync($"/Construction/Reports/Projects/Index?ReportType=Cost&ProjectId={project}"));
+        var costPage = $"/Construction/Reports/Projects/Index?ReportType=Cost&ProjectId={project}";
+        var cost = await co.Browser.GetPageAsync(costPage);
+        Assert.Contains("1,000.00", cost);
+        await app.ExecuteAsync("INSERT INTO ProjectSites (CompanyId, ProjectId, SiteCode, SiteName) VALUES (@Id, @project, 'S2', 'Second site')", new { co.Id, project });
+        Assert.Equal( // each BOQ line once, not once per site
+            System.Text.RegularExpressions.Regex.Count(cost, "1,000.00"),
+            System.Text.RegularExpressions.Regex.Count(await co.Browser.GetPageAsync(costPage), "1,000.00"));
         var consumption = await co.Browser.GetPageAsync($"/Construction/Reports/Projects/Index?ReportType=MaterialConsumption&ProjectId={project}&SiteId={site}");
         Assert.Contains("Concrete", consumption);
         Assert.Contains("3.00", consumption);

@@ -427,6 +427,8 @@ public sealed class ManufacturingTests(AppFactory app)
         var csv = await co.Browser.Client.GetAsync($"/Manufacturing/Reports/Costing/Index?handler=ExportExcel&ProjectId={project}");
         Assert.Equal("text/csv", csv.Content.Headers.ContentType!.MediaType);
         Assert.Contains("BOQ" + co.Id, await csv.Content.ReadAsStringAsync());
+        var other = await CompanyAsync();
+        Assert.DoesNotContain("BOQ" + co.Id, await other.Browser.GetPageAsync("/Manufacturing/Reports/Costing/Index"));
     }
 
     [Fact]

@@ -442,9 +442,8 @@ ORDER BY
             SqlConnection con,
             long companyId)
         {
-            // Sites are joined on the project only, so each BOQ line repeats once per active,
-            // undeleted site of its project. A project with three sites shows each line three
-            // times, and a project with none shows it once with a null SiteName. Customer and date
+            // BOQ lines have no site of their own, so a site is joined only when one is chosen:
+            // each line shows once, with that site's name or a null SiteName. Customer and date
             // filters are not applied here.
             var sql = @"
 SELECT
@@ -518,6 +517,7 @@ LEFT JOIN dbo.ProjectSites ps
     AND ps.CompanyId = h.CompanyId
     AND ISNULL(ps.IsDeleted, 0) = 0
     AND ISNULL(ps.IsActive, 1) = 1
+    AND ps.ProjectSiteId = @SiteId
 
 WHERE
     h.CompanyId = @CompanyId
@@ -529,6 +529,8 @@ WHERE
 
             p.Add("CompanyId", companyId);
 
+            p.Add("SiteId", SiteId);
+
             if (ProjectId.HasValue)
             {
                 sql += @"
@@ -539,12 +541,11 @@ AND h.ProjectId = @ProjectId
 
             if (SiteId.HasValue)
             {
-                // Keeps only the chosen site's copy of each line. A line whose project has no
-                // matching site drops out because ps.ProjectSiteId is null.
+                // A line whose project has no matching site drops out because ps.ProjectSiteId
+                // is null.
                 sql += @"
 AND ps.ProjectSiteId = @SiteId
 ";
-                p.Add("SiteId", SiteId.Value);
             }
 
             sql += @"

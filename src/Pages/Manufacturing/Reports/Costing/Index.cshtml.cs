@@ -93,10 +93,12 @@ SELECT
 
 FROM dbo.Projects
 
+WHERE CompanyId = @CompanyId
+
 ORDER BY
     ProjectName;
 
-");
+", new { CompanyId = HttpContext.Session.GetInt32("CompanyId") });
 
             ViewData["Projects"] = projects;
         }
@@ -114,6 +116,7 @@ FROM dbo.ProjectSites
 WHERE
     IsDeleted = 0
     AND IsActive = 1
+    AND CompanyId = @CompanyId
 
 ";
 
@@ -137,7 +140,8 @@ ORDER BY
                 sql,
                 new
                 {
-                    ProjectId
+                    ProjectId,
+                    CompanyId = HttpContext.Session.GetInt32("CompanyId")
                 });
 
             ViewData["Sites"] = sites;
@@ -145,7 +149,7 @@ ORDER BY
 
         private async Task LoadCostReport(SqlConnection con)
         {
-            // WHERE 1 = 1 lets each optional filter below be appended as a plain AND clause.
+            // The company clause lets each optional filter below be appended as a plain AND clause.
             string sql = @"
 
 SELECT
@@ -230,17 +234,21 @@ LEFT JOIN dbo.ProjectSites ps
     AND ps.ProjectSiteId = @SiteId
 
 
-WHERE 1 = 1
+WHERE h.CompanyId = @CompanyId
 
 ";
 
-            // Each parameter is added only together with the clause that uses it, and values are
-            // bound rather than spliced into the SQL.
+            // SiteId is always added, as the site join uses it; each other parameter only together
+            // with the clause that uses it. Values are bound rather than spliced into the SQL.
             var parameters = new DynamicParameters();
 
             parameters.Add(
                 "SiteId",
                 SiteId);
+
+            parameters.Add(
+                "CompanyId",
+                HttpContext.Session.GetInt32("CompanyId"));
 
             if (ProjectId.HasValue)
             {
