@@ -518,4 +518,19 @@ public class MasterDataTests(AppFactory app)
         Assert.Equal("/AccessDenied", (await browser.Client.GetAsync("/CustomerPrices/BulkPricing")).Headers.Location!.OriginalString);
         Assert.DoesNotContain("/CustomerPrices/BulkPricing", await browser.GetPageAsync("/CustomerPrices/Index"));
     }
+
+    [Fact]
+    public async Task A_new_customer_price_for_another_companys_customer_is_not_saved()
+    {
+        var (browser, account) = await OperatorAsync();
+        var other = await Accounts.ActiveAsync(app);
+        var customer = await app.ScalarAsync<long>(@"INSERT INTO Customers (CompanyId, CustomerCode, CustomerName) VALUES (@CompanyId, 'CUS-O', 'Oscar Foods');
+SELECT CAST(SCOPE_IDENTITY() AS BIGINT)", other);
+        var item = await CreateItemAsync(browser, account, "Olive Oil", await CreateCategoryAsync(browser, account, "Pantry"));
+
+        var page = await BodyAsync(await browser.PostFormAsync("/CustomerPrices/Index",
+            Form(("CustomerId", customer.ToString()), ("ItemId", item.ToString()), ("UnitPrice", "8.00")), "/CustomerPrices/Index?handler=Save"));
+        Assert.Contains("Invalid customer", page);
+        Assert.Equal(0, await app.ScalarAsync<int>("SELECT COUNT(*) FROM CustomerItemPrices WHERE CompanyId = @CompanyId", new { account.CompanyId }));
+    }
 }

@@ -273,17 +273,7 @@ AND ItemId=@ItemId",
         },
         tran);
 
-                // UPDATE EXISTING PRICE
-                if (existing != null)
-                {
-                    // An unchanged price rolls back and redirects, so no audit row and no update
-                    // are written.
-                    if (existing.UnitPrice == UnitPrice)
-                    {
-                        tran.Rollback();
-                        return RedirectToPage();
-                    }
-                    var itemExists = await con.ExecuteScalarAsync<int>(@"
+                var itemExists = await con.ExecuteScalarAsync<int>(@"
 SELECT COUNT(*)
 FROM Items
 WHERE ItemId=@ItemId
@@ -292,14 +282,14 @@ AND IsActive=1",
             new { ItemId, CompanyId },
             tran);
 
-                    if (itemExists == 0)
-                    {
-                        tran.Rollback();
-                        ModelState.AddModelError("", "Invalid item");
-                        await OnGet();
-                        return Page();
-                    }
-                    var customerExists = await con.ExecuteScalarAsync<int>(@"
+                if (itemExists == 0)
+                {
+                    tran.Rollback();
+                    ModelState.AddModelError("", "Invalid item");
+                    await OnGet();
+                    return Page();
+                }
+                var customerExists = await con.ExecuteScalarAsync<int>(@"
 SELECT COUNT(*)
 FROM Customers
 WHERE CustomerId=@CustomerId
@@ -309,12 +299,23 @@ AND IsDeleted=0",
             new { CustomerId, CompanyId },
             tran);
 
-                    if (customerExists == 0)
+                if (customerExists == 0)
+                {
+                    tran.Rollback();
+                    ModelState.AddModelError("", "Invalid customer");
+                    await OnGet();
+                    return Page();
+                }
+
+                // UPDATE EXISTING PRICE
+                if (existing != null)
+                {
+                    // An unchanged price rolls back and redirects, so no audit row and no update
+                    // are written.
+                    if (existing.UnitPrice == UnitPrice)
                     {
                         tran.Rollback();
-                        ModelState.AddModelError("", "Invalid customer");
-                        await OnGet();
-                        return Page();
+                        return RedirectToPage();
                     }
                     // INSERT OLD RECORD INTO AUDIT TABLE
 
