@@ -164,7 +164,7 @@ SELECT CAST(SCOPE_IDENTITY() AS BIGINT)", shop.Account);
         await shop.Browser.PostFormAsync(details, Form(("ItemId", nut.ToString()), ("Quantity", "10")), $"/RFQ/Details?handler=AddItem&id={rfqId}");
         Assert.Contains("Hex Nut", await shop.Browser.GetPageAsync(details));
 
-        var removed = await shop.Browser.Client.GetAsync($"/RFQ/Details?handler=DeleteItem&id={rfqId}&itemId={nut}");
+        var removed = await shop.Browser.PostFormAsync(details, Form(), $"/RFQ/Details?handler=DeleteItem&id={rfqId}&itemId={nut}");
         Assert.Equal(HttpStatusCode.Redirect, removed.StatusCode);
         Assert.Equal(1, await app.ScalarAsync<int>("SELECT COUNT(*) FROM RFQItems WHERE RFQId = @rfqId", new { rfqId }));
     }
@@ -176,9 +176,22 @@ SELECT CAST(SCOPE_IDENTITY() AS BIGINT)", shop.Account);
         var rfqId = await RfqAsync(shop);
         var attachmentId = await app.ScalarAsync<long>("SELECT AttachmentId FROM Attachments WHERE EntityId = @rfqId", new { rfqId });
 
-        var response = await shop.Browser.Client.GetAsync($"/RFQ/Details?handler=DeleteAttachment&id={rfqId}&attachmentId={attachmentId}");
+        var response = await shop.Browser.PostFormAsync($"/RFQ/Details?id={rfqId}", Form(), $"/RFQ/Details?handler=DeleteAttachment&id={rfqId}&attachmentId={attachmentId}");
         Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
         Assert.Equal(0, await app.ScalarAsync<int>("SELECT COUNT(*) FROM Attachments WHERE EntityId = @rfqId", new { rfqId }));
+    }
+
+    [Fact]
+    public async Task A_plain_link_to_an_RFQ_delete_removes_nothing()
+    {
+        var shop = await ShopAsync();
+        var rfqId = await RfqAsync(shop);
+        var attachmentId = await app.ScalarAsync<long>("SELECT AttachmentId FROM Attachments WHERE EntityId = @rfqId", new { rfqId });
+
+        await shop.Browser.Client.GetAsync($"/RFQ/Details?handler=DeleteItem&id={rfqId}&itemId={shop.ItemId}");
+        await shop.Browser.Client.GetAsync($"/RFQ/Details?handler=DeleteAttachment&id={rfqId}&attachmentId={attachmentId}");
+        Assert.Equal("1|1", await app.ScalarAsync<string>(@"SELECT CAST((SELECT COUNT(*) FROM RFQItems WHERE RFQId = @rfqId) AS NVARCHAR(5)) + '|'
++ CAST((SELECT COUNT(*) FROM Attachments WHERE EntityType = 'RFQ' AND EntityId = @rfqId) AS NVARCHAR(5))", new { rfqId }));
     }
 
     [Fact]

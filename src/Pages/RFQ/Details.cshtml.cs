@@ -594,7 +594,7 @@ END
                 new { id });
         }
         
-        public async Task<IActionResult> OnGetDeleteItem(long id, long itemId)
+        public async Task<IActionResult> OnPostDeleteItem(long id, long itemId)
         {
             var hasEdit = await _permissionService.HasPermission(HttpContext, "RFQ_EDIT");
             if (!hasEdit)
@@ -641,7 +641,7 @@ AND r.CompanyId = @CompanyId
                 new { id });
         }
         
-        public async Task<IActionResult> OnGetDeleteAttachment(long id, long attachmentId)
+        public async Task<IActionResult> OnPostDeleteAttachment(long id, long attachmentId)
         {
             var hasEdit = await _permissionService.HasPermission(HttpContext, "RFQ_EDIT");
             if (!hasEdit)
