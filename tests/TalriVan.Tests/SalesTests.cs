@@ -321,6 +321,10 @@ SELECT CAST(SCOPE_IDENTITY() AS BIGINT)", shop.Account);
 
     // ---------- Orders ----------
 
+    /// <summary>Posts an order's status button (ConfirmOrder, MarkShipped, MarkCompleted) from its details page.</summary>
+    private static Task<HttpResponseMessage> OrderActionAsync(Shop shop, long orderId, string handler) =>
+        shop.Browser.PostFormAsync($"/Orders/Details?id={orderId}", Form(), $"/Orders/Details?handler={handler}&id={orderId}");
+
     [Fact]
     public async Task Orders_are_listed_and_searched()
     {
@@ -407,7 +411,7 @@ SELECT CAST(SCOPE_IDENTITY() AS BIGINT)", shop.Account);
         Assert.Contains("Steel Bolt", await shop.Browser.GetPageAsync(details));
 
         var lineId = await app.ScalarAsync<long>("SELECT MAX(OrderLineId) FROM OrderLines WHERE OrderId = @orderId", new { orderId });
-        await shop.Browser.Client.GetAsync($"/Orders/Details?handler=DeleteItem&id={lineId}&orderId={orderId}");
+        await shop.Browser.PostFormAsync(details, Form(), $"/Orders/Details?handler=DeleteItem&id={lineId}&orderId={orderId}");
         Assert.Equal(1, await app.ScalarAsync<int>("SELECT COUNT(*) FROM OrderLines WHERE OrderId = @orderId", new { orderId }));
     }
 
@@ -422,9 +426,9 @@ SELECT CAST(SCOPE_IDENTITY() AS BIGINT)", shop.Account);
         await shop.Browser.PostFormAsync($"/Orders/Details?id={orderId}", Form(("ItemId", shop.ItemId.ToString()), ("Quantity", "12"), ("UnitPrice", "4"),
             ("DiscountPercent", "5")), $"/Orders/Details?handler=AddItem&id={orderId}");
 
-        await shop.Browser.Client.GetAsync($"/Orders/Details?handler=ConfirmOrder&id={orderId}");
+        await OrderActionAsync(shop, orderId, "ConfirmOrder");
         Assert.Equal("CONFIRMED", await app.ScalarAsync<string>(status, new { orderId }));
-        await shop.Browser.Client.GetAsync($"/Orders/Details?handler=MarkShipped&id={orderId}");
+        await OrderActionAsync(shop, orderId, "MarkShipped");
         Assert.Equal("SHIPPED", await app.ScalarAsync<string>(status, new { orderId }));
         await shop.Browser.Client.GetAsync($"/Invoices/Create/{orderId}");
         var invoiceId = await app.ScalarAsync<long>("SELECT InvoiceId FROM InvoiceHeaders WHERE OrderId = @orderId", new { orderId });
@@ -432,8 +436,21 @@ SELECT CAST(SCOPE_IDENTITY() AS BIGINT)", shop.Account);
         await shop.Browser.PostFormAsync($"/Payments/Receive?customerId={shop.CustomerId}", Form(("CustomerId", shop.CustomerId.ToString()),
             ("PaymentDate", DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm")), ("PaymentMethod", "Cash"), ("ReferenceNumber", ""), ("Amount", "117.07"),
             ("Invoices[0].InvoiceId", invoiceId.ToString()), ("Invoices[0].IsSelected", "true"), ("Invoices[0].PayAmount", "117.07"), ("Invoices[0].Balance", "117.07")));
-        await shop.Browser.Client.GetAsync($"/Orders/Details?handler=MarkCompleted&id={orderId}");
+        await OrderActionAsync(shop, orderId, "MarkCompleted");
         Assert.Equal("COMPLETED", await app.ScalarAsync<string>(status, new { orderId }));
+    }
+
+    [Fact]
+    public async Task A_plain_link_to_an_order_action_changes_nothing()
+    {
+        var shop = await ShopAsync();
+        var orderId = await OrderAsync(shop, "NEW");
+        var lineId = await app.ScalarAsync<long>("SELECT OrderLineId FROM OrderLines WHERE OrderId = @orderId", new { orderId });
+
+        await shop.Browser.Client.GetAsync($"/Orders/Details?handler=DeleteItem&id={lineId}&orderId={orderId}");
+        await shop.Browser.Client.GetAsync($"/Orders/Details?handler=ConfirmOrder&id={orderId}");
+        Assert.Equal("NEW|1", await app.ScalarAsync<string>(
+            "SELECT Status + '|' + CAST((SELECT COUNT(*) FROM OrderLines WHERE OrderId = @orderId) AS NVARCHAR(5)) FROM OrderHeaders WHERE OrderId = @orderId", new { orderId }));
     }
 
     [Fact]
@@ -822,7 +839,7 @@ VALUES (@CompanyId, 'JS-1', @workOrderId, @customerId, @itemId, 'COMPLETED'); SE
         var orderId = await OrderAsync(shop, "NEW");
         await app.ExecuteAsync("UPDATE OrderLines SET UnitPrice = 0 WHERE OrderId = @orderId", new { orderId });
 
-        var response = await shop.Browser.Client.GetAsync($"/Orders/Details?handler=ConfirmOrder&id={orderId}");
+        var response = await OrderActionAsync(shop, orderId, "ConfirmOrder");
         Assert.Contains("alert-danger", await shop.Browser.FollowAsync(response));
         Assert.Equal("NEW", await app.ScalarAsync<string>("SELECT Status FROM OrderHeaders WHERE OrderId = @orderId", new { orderId }));
     }
@@ -833,14 +850,14 @@ VALUES (@CompanyId, 'JS-1', @workOrderId, @customerId, @itemId, 'COMPLETED'); SE
         var shop = await ShopAsync();
         var orderId = await OrderAsync(shop, "NEW");
         const string status = "SELECT Status FROM OrderHeaders WHERE OrderId = @orderId";
-        await shop.Browser.Client.GetAsync($"/Orders/Details?handler=MarkShipped&id={orderId}");
+        await OrderActionAsync(shop, orderId, "MarkShipped");
         Assert.Equal("NEW", await app.ScalarAsync<string>(status, new { orderId }));
 
-        await shop.Browser.Client.GetAsync($"/Orders/Details?handler=ConfirmOrder&id={orderId}");
+        await OrderActionAsync(shop, orderId, "ConfirmOrder");
         await shop.Browser.Client.GetAsync($"/Invoices/Create/{orderId}");
         Assert.Equal("INVOICED", await app.ScalarAsync<string>(status, new { orderId }));
-        await shop.Browser.Client.GetAsync($"/Orders/Details?handler=MarkShipped&id={orderId}");
-        await shop.Browser.Client.GetAsync($"/Orders/Details?handler=ConfirmOrder&id={orderId}");
+        await OrderActionAsync(shop, orderId, "MarkShipped");
+        await OrderActionAsync(shop, orderId, "ConfirmOrder");
         Assert.Equal("SHIPPED", await app.ScalarAsync<string>(status, new { orderId }));
     }
 

@@ -386,7 +386,7 @@ new
             return RedirectToPage(new { id });
         }
 
-        public async Task<IActionResult> OnGetDeleteItem(
+        public async Task<IActionResult> OnPostDeleteItem(
         long id,
         long orderId)
         {
@@ -442,7 +442,7 @@ new
             return RedirectToPage(new { id = orderId });
         }
 
-        public async Task<IActionResult> OnGetConfirmOrder(long id)
+        public async Task<IActionResult> OnPostConfirmOrder(long id)
         {
             if (!await _permissionService.HasPermission(HttpContext, "ORDERS_EDIT"))
             {
@@ -506,7 +506,7 @@ new { id, CompanyId });
             return RedirectToPage(new { id });
         }
 
-        public async Task<IActionResult> OnGetMarkShipped(long id)
+        public async Task<IActionResult> OnPostMarkShipped(long id)
         {
             if (!await _permissionService.HasPermission(HttpContext, "ORDERS_EDIT"))
             {
@@ -527,7 +527,7 @@ new { id, CompanyId });
             return RedirectToPage(new { id });
         }
 
-        public async Task<IActionResult> OnGetMarkCompleted(long id)
+        public async Task<IActionResult> OnPostMarkCompleted(long id)
         {
             if (!await _permissionService.HasPermission(HttpContext, "ORDERS_EDIT"))
             {
