@@ -488,6 +488,10 @@ ORDER BY p.PaymentDate
                                 // TOP ROW
                                 headerCol.Item().Row(row =>
                                 {
+                                    // LOGO
+                                    if (logoBytes.Length > 0)
+                                        row.ConstantItem(80).Image(logoBytes).FitArea();
+
                                     // COMPANY DETAILS
                                     row.RelativeItem(6).Column(
                                         company =>

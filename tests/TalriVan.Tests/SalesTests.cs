@@ -550,6 +550,19 @@ SELECT CAST(SCOPE_IDENTITY() AS BIGINT)", shop.Account);
     }
 
     [Fact]
+    public async Task The_invoice_PDF_shows_the_company_logo()
+    {
+        var shop = await ShopAsync();
+        await app.ExecuteAsync("UPDATE Companies SET LogoPath = 'images/sylevo-logo.png' WHERE CompanyId = @CompanyId", shop.Account);
+        var invoiceId = await InvoiceAsync(shop);
+        var pdf = Path.GetTempFileName();
+        await File.WriteAllBytesAsync(pdf, await shop.Browser.Client.GetByteArrayAsync($"/Invoices/Details?handler=Download&id={invoiceId}"));
+
+        using var images = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("pdfimages", ["-list", pdf]) { RedirectStandardOutput = true })!;
+        Assert.Matches(@"image\s+240\s+80\s", await images.StandardOutput.ReadToEndAsync());
+    }
+
+    [Fact]
     public async Task The_invoice_is_emailed()
     {
         var shop = await ShopAsync();
