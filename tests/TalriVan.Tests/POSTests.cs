@@ -483,7 +483,7 @@ VALUES (@CompanyId, @category, 'SKU-1', '12345678', 'Green Tea', 10, 6, 10, 1); 
     }
 
     [Fact]
-    public async Task Wholesale_order_refused_when_two_lines_of_one_item_exceed_the_stock()
+    public async Task Wholesale_order_refused_when_two_lines_of_one_item_or_another_orders_reservation_exceed_the_stock()
     {
         var shop = await ShopAsync("WHOLESALER");
         var response = await shop.Browser.PostFormAsync("/Wholesale/Orders/Create", Form(("CustomerId", shop.CustomerId.ToString()),
@@ -494,6 +494,14 @@ VALUES (@CompanyId, @category, 'SKU-1', '12345678', 'Green Tea', 10, 6, 10, 1); 
             ("Lines[1].Quantity", "15"), ("Lines[1].UnitPrice", "9.50")));
         Assert.Contains("Green Tea: insufficient stock in selected warehouse.", await response.Content.ReadAsStringAsync());
         Assert.Equal(0m, await app.ScalarAsync<decimal>("SELECT ISNULL(ReservedQty, 0) FROM InventoryStocks WHERE ItemId = @ItemId", shop));
+
+        await WholesaleOrderAsync(shop, 15);
+        var second = await shop.Browser.PostFormAsync("/Wholesale/Orders/Create", Form(("CustomerId", shop.CustomerId.ToString()),
+            ("SalesPerson", "Sam"), ("DeliveryDate", DateTime.Today.AddDays(2).ToString("yyyy-MM-dd")),
+            ("Lines[0].ItemId", shop.ItemId.ToString()), ("Lines[0].ItemName", "Green Tea"), ("Lines[0].WarehouseId", shop.WarehouseId.ToString()),
+            ("Lines[0].Quantity", "15"), ("Lines[0].UnitPrice", "9.50")));
+        Assert.Contains("Green Tea: insufficient stock in selected warehouse.", await second.Content.ReadAsStringAsync());
+        Assert.Equal(15m, await app.ScalarAsync<decimal>("SELECT ReservedQty FROM InventoryStocks WHERE ItemId = @ItemId", shop));
     }
 
     [Fact]

@@ -56,7 +56,7 @@ namespace TalriVan.Pages.Wholesale.Orders
             using var con = new SqlConnection(Connection);
 
             var qty = await con.ExecuteScalarAsync<decimal?>(@"
-    SELECT ISNULL(AvailableQty,0)
+    SELECT ISNULL(AvailableQty,0) - ISNULL(ReservedQty,0)
     FROM InventoryStocks
     WHERE ItemId = @ItemId
     AND WarehouseId = @WarehouseId
@@ -374,7 +374,7 @@ AND CompanyId = @CompanyId",
                 var availableQty =
                     await con.ExecuteScalarAsync<decimal>(
                     @"
-    SELECT ISNULL(AvailableQty,0)
+    SELECT ISNULL(AvailableQty,0) - ISNULL(ReservedQty,0)
     FROM InventoryStocks
     WHERE ItemId = @ItemId
     AND WarehouseId = @WarehouseId
@@ -386,7 +386,8 @@ AND CompanyId = @CompanyId",
                         CompanyId = CompanyId
                     });
 
-                // Lines of the same item and warehouse draw on the same stock, so their sum is checked.
+                // Lines of the same item and warehouse draw on the same stock, so their sum is checked
+                // against what other orders have not reserved yet.
                 if (Lines.Where(x => x.Quantity > 0 && x.ItemId == line.ItemId && x.WarehouseId == line.WarehouseId)
                         .Sum(x => x.Quantity) > availableQty)
                 {
