@@ -609,7 +609,7 @@ WHERE I.CompanyId = @CompanyId AND I.SKU = 'CONSULTATION'", clinic.Account));
         await PrescriptionAsync(clinic, await PatientAsync(clinic));
         // The report leaves drafts out: the healthcare invoice is sent to the insurer first.
         var invoice = await app.ScalarAsync<long>("SELECT InvoiceId FROM InvoiceHeaders WHERE CompanyId = @CompanyId", clinic.Account);
-        await Redirected(await clinic.Browser.Client.GetAsync($"/Invoices/Details?handler=Send&id={invoice}"));
+        await Redirected(await clinic.Browser.PostFormAsync($"/Invoices/Details?id={invoice}", Form(), $"/Invoices/Details?handler=Send&id={invoice}"));
         var page = await clinic.Browser.GetPageAsync("/Healthcare/Reports/Revenue");
         Assert.Contains("Shield Insurance", page);
         Assert.Contains("25.00", page);

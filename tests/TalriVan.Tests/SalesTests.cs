@@ -68,10 +68,18 @@ VALUES (@number, @CompanyId, @CustomerId, @status, @quoteId, 50, 0, 0, 0, 50, 'S
         return orderId;
     }
 
+    /// <summary>Posts the Invoice button of an order's details page.</summary>
+    private static Task<HttpResponseMessage> CreateInvoiceAsync(Shop shop, long orderId) =>
+        shop.Browser.PostFormAsync($"/Orders/Details?id={orderId}", Form(), $"/Invoices/Create/{orderId}");
+
+    /// <summary>Posts an invoice's button (Send, MarkPaid) from its details page.</summary>
+    private static Task<HttpResponseMessage> InvoiceActionAsync(Shop shop, long invoiceId, string handler) =>
+        shop.Browser.PostFormAsync($"/Invoices/Details?id={invoiceId}", Form(), $"/Invoices/Details?handler={handler}&id={invoiceId}");
+
     private async Task<long> InvoiceAsync(Shop shop)
     {
         var orderId = await OrderAsync(shop);
-        var response = await shop.Browser.Client.GetAsync($"/Invoices/Create/{orderId}");
+        var response = await CreateInvoiceAsync(shop, orderId);
         Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
         return await app.ScalarAsync<long>("SELECT InvoiceId FROM InvoiceHeaders WHERE OrderId = @orderId", new { orderId });
     }
@@ -79,7 +87,7 @@ VALUES (@number, @CompanyId, @CustomerId, @status, @quoteId, 50, 0, 0, 0, 50, 'S
     private async Task<long> PaymentAsync(Shop shop)
     {
         var invoiceId = await InvoiceAsync(shop);
-        Assert.Equal(HttpStatusCode.Redirect, (await shop.Browser.Client.GetAsync($"/Invoices/Details?handler=MarkPaid&id={invoiceId}")).StatusCode);
+        Assert.Equal(HttpStatusCode.Redirect, (await InvoiceActionAsync(shop, invoiceId, "MarkPaid")).StatusCode);
         return await app.ScalarAsync<long>("SELECT CustomerPaymentId FROM CustomerPaymentAllocations WHERE InvoiceId = @invoiceId", new { invoiceId });
     }
 
@@ -209,7 +217,7 @@ SELECT CAST(SCOPE_IDENTITY() AS BIGINT)", shop.Account);
         var rfqId = await RfqAsync(shop);
         var number = await app.ScalarAsync<string>("SELECT RFQNumber FROM RFQ WHERE RFQId = @rfqId", new { rfqId });
 
-        Assert.Equal(HttpStatusCode.Redirect, (await shop.Browser.Client.GetAsync($"/RFQ/Details?handler=Email&id={rfqId}")).StatusCode);
+        Assert.Equal(HttpStatusCode.Redirect, (await shop.Browser.PostFormAsync($"/RFQ/Details?id={rfqId}", Form(), $"/RFQ/Details?handler=Email&id={rfqId}")).StatusCode);
         var mail = await app.MailToAsync(shop.CustomerEmail, number!);
         Assert.Contains(mail.Attachments, a => a.ContentType.MimeType == "application/pdf");
     }
@@ -430,9 +438,9 @@ SELECT CAST(SCOPE_IDENTITY() AS BIGINT)", shop.Account);
         Assert.Equal("CONFIRMED", await app.ScalarAsync<string>(status, new { orderId }));
         await OrderActionAsync(shop, orderId, "MarkShipped");
         Assert.Equal("SHIPPED", await app.ScalarAsync<string>(status, new { orderId }));
-        await shop.Browser.Client.GetAsync($"/Invoices/Create/{orderId}");
+        await CreateInvoiceAsync(shop, orderId);
         var invoiceId = await app.ScalarAsync<long>("SELECT InvoiceId FROM InvoiceHeaders WHERE OrderId = @orderId", new { orderId });
-        await shop.Browser.Client.GetAsync($"/Invoices/Details?handler=Send&id={invoiceId}");
+        await InvoiceActionAsync(shop, invoiceId, "Send");
         await shop.Browser.PostFormAsync($"/Payments/Receive?customerId={shop.CustomerId}", Form(("CustomerId", shop.CustomerId.ToString()),
             ("PaymentDate", DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm")), ("PaymentMethod", "Cash"), ("ReferenceNumber", ""), ("Amount", "117.07"),
             ("Invoices[0].InvoiceId", invoiceId.ToString()), ("Invoices[0].IsSelected", "true"), ("Invoices[0].PayAmount", "117.07"), ("Invoices[0].Balance", "117.07")));
@@ -501,7 +509,7 @@ SELECT CAST(SCOPE_IDENTITY() AS BIGINT)", shop.Account);
     {
         var shop = await ShopAsync();
         var orderId = await OrderAsync(shop);
-        var response = await shop.Browser.Client.GetAsync($"/Invoices/Create/{orderId}");
+        var response = await CreateInvoiceAsync(shop, orderId);
         var invoiceId = await app.ScalarAsync<long>("SELECT InvoiceId FROM InvoiceHeaders WHERE OrderId = @orderId", new { orderId });
 
         Assert.Equal($"/Invoices/Details?id={invoiceId}", response.Headers.Location!.OriginalString);
@@ -569,7 +577,7 @@ SELECT CAST(SCOPE_IDENTITY() AS BIGINT)", shop.Account);
         var invoiceId = await InvoiceAsync(shop);
         var number = await app.ScalarAsync<string>("SELECT InvoiceNumber FROM InvoiceHeaders WHERE InvoiceId = @invoiceId", new { invoiceId });
 
-        await shop.Browser.Client.GetAsync($"/Invoices/Details?handler=Send&id={invoiceId}");
+        await InvoiceActionAsync(shop, invoiceId, "Send");
         var mail = await app.MailToAsync(shop.CustomerEmail, number!);
         Assert.Contains(mail.Attachments, a => a.ContentType.MimeType == "application/pdf");
         Assert.Equal("SENT", await app.ScalarAsync<string>("SELECT Status FROM InvoiceHeaders WHERE InvoiceId = @invoiceId", new { invoiceId }));
@@ -583,9 +591,23 @@ SELECT CAST(SCOPE_IDENTITY() AS BIGINT)", shop.Account);
         var invoiceId = await app.ScalarAsync<long>("SELECT MAX(InvoiceId) FROM InvoiceHeaders WHERE CompanyId = @CompanyId", shop.Account);
         var number = await app.ScalarAsync<string>("SELECT InvoiceNumber FROM InvoiceHeaders WHERE InvoiceId = @invoiceId", new { invoiceId });
 
-        await shop.Browser.Client.GetAsync($"/Invoices/Details?handler=Send&id={invoiceId}");
+        await InvoiceActionAsync(shop, invoiceId, "Send");
         await app.MailToAsync(shop.CustomerEmail, number!);
         Assert.Equal("PAID", await app.ScalarAsync<string>("SELECT Status FROM InvoiceHeaders WHERE InvoiceId = @invoiceId", new { invoiceId }));
+    }
+
+    [Fact]
+    public async Task A_plain_link_to_an_invoice_action_changes_nothing()
+    {
+        var shop = await ShopAsync();
+        var invoiceId = await InvoiceAsync(shop);
+        var orderId = await OrderAsync(shop);
+
+        await shop.Browser.Client.GetAsync($"/Invoices/Details?handler=Send&id={invoiceId}");
+        await shop.Browser.Client.GetAsync($"/Invoices/Details?handler=MarkPaid&id={invoiceId}");
+        await shop.Browser.Client.GetAsync($"/Invoices/Create/{orderId}");
+        Assert.Equal("DRAFT|UNPAID|0", await app.ScalarAsync<string>(@"SELECT Status + '|' + PaymentStatus + '|'
++ CAST((SELECT COUNT(*) FROM InvoiceHeaders WHERE OrderId = @orderId) AS NVARCHAR(5)) FROM InvoiceHeaders WHERE InvoiceId = @invoiceId", new { invoiceId, orderId }));
     }
 
     [Fact]
@@ -649,7 +671,7 @@ SELECT CAST(SCOPE_IDENTITY() AS BIGINT)", shop.Account);
     {
         var shop = await ShopAsync();
         var invoiceId = await InvoiceAsync(shop);
-        await shop.Browser.Client.GetAsync($"/Invoices/Details?handler=Send&id={invoiceId}");
+        await InvoiceActionAsync(shop, invoiceId, "Send");
         var receive = $"/Payments/Receive?customerId={shop.CustomerId}";
         Assert.Contains(await app.ScalarAsync<string>("SELECT InvoiceNumber FROM InvoiceHeaders WHERE InvoiceId = @invoiceId", new { invoiceId }) ?? "-",
             await shop.Browser.GetPageAsync(receive));
@@ -867,7 +889,7 @@ VALUES (@CompanyId, 'JS-1', @workOrderId, @customerId, @itemId, 'COMPLETED'); SE
         Assert.Equal("NEW", await app.ScalarAsync<string>(status, new { orderId }));
 
         await OrderActionAsync(shop, orderId, "ConfirmOrder");
-        await shop.Browser.Client.GetAsync($"/Invoices/Create/{orderId}");
+        await CreateInvoiceAsync(shop, orderId);
         Assert.Equal("INVOICED", await app.ScalarAsync<string>(status, new { orderId }));
         await OrderActionAsync(shop, orderId, "MarkShipped");
         await OrderActionAsync(shop, orderId, "ConfirmOrder");
@@ -879,7 +901,7 @@ VALUES (@CompanyId, 'JS-1', @workOrderId, @customerId, @itemId, 'COMPLETED'); SE
     {
         var shop = await ShopAsync();
         var invoiceId = await InvoiceAsync(shop);
-        await shop.Browser.Client.GetAsync($"/Invoices/Details?handler=Send&id={invoiceId}");
+        await InvoiceActionAsync(shop, invoiceId, "Send");
         var receive = $"/Payments/Receive?customerId={shop.CustomerId}";
 
         var response = await shop.Browser.PostFormAsync(receive, Form(("CustomerId", shop.CustomerId.ToString()),
@@ -894,7 +916,7 @@ VALUES (@CompanyId, 'JS-1', @workOrderId, @customerId, @itemId, 'COMPLETED'); SE
     {
         var shop = await ShopAsync();
         var invoiceId = await InvoiceAsync(shop);
-        await shop.Browser.Client.GetAsync($"/Invoices/Details?handler=Send&id={invoiceId}");
+        await InvoiceActionAsync(shop, invoiceId, "Send");
         var response = await shop.Browser.PostFormAsync($"/Payments/Receive?customerId={shop.CustomerId}", Form(("CustomerId", shop.CustomerId.ToString()),
             ("PaymentDate", DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm")), ("PaymentMethod", "Cheque"), ("ReferenceNumber", new string('7', 51)), ("Amount", "20"),
             ("Invoices[0].InvoiceId", invoiceId.ToString()), ("Invoices[0].IsSelected", "true"), ("Invoices[0].PayAmount", "20"), ("Invoices[0].Balance", "50")));

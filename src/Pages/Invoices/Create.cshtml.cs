@@ -26,7 +26,9 @@ namespace TalriVan.Pages.Invoices
             _permissionService = permissionService;
         }
 
-        public async Task<IActionResult> OnGet(long orderId)
+        public IActionResult OnGet(long orderId) => RedirectToPage("/Orders/Details", new { id = orderId });
+
+        public async Task<IActionResult> OnPost(long orderId)
         {
             // The permission check runs before any claim parsing or database work, so users
             // without ORDERS_EDIT touch nothing.

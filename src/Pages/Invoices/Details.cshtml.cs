@@ -188,7 +188,7 @@ AND CompanyId = @CompanyId
             $"Invoice-{invoiceNumber}.pdf");
     }
 
-    public async Task<IActionResult> OnGetSend(long id)
+    public async Task<IActionResult> OnPostSend(long id)
     {
         var hasAccess = await _permissionService.HasPermission(HttpContext, "ORDERS_EDIT");
         if (!hasAccess) return RedirectToPage("/AccessDenied");
@@ -276,7 +276,7 @@ AND Status = 'SENT'
         return RedirectToPage(new { id });
     }
 
-    public async Task<IActionResult> OnGetMarkPaid(long id)
+    public async Task<IActionResult> OnPostMarkPaid(long id)
     {
         var hasAccess = await _permissionService.HasPermission(
             HttpContext, "PAYMENTS_MANAGE");

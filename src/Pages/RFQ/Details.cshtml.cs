@@ -732,7 +732,7 @@ AND CompanyId = @CompanyId",
                 rfqNumber + ".pdf");
         }
         
-        public async Task<IActionResult> OnGetEmail(long id)
+        public async Task<IActionResult> OnPostEmail(long id)
         {
             var hasEmail = await _permissionService.HasPermission(HttpContext, "RFQ_EMAIL");
             if (!hasEmail)
