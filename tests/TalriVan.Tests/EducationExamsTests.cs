@@ -231,28 +231,15 @@ public class EducationExamsTests(AppFactory app)
             ("Book.Shelf", "S2"), ("Book.Rack", "R1"), ("Book.PurchaseDate", "2026-01-05"), ("Book.PurchasePrice", "12.50"), ("Book.Status", "Available"), ("Book.Remarks", "")));
         Assert.Equal(HttpStatusCode.Redirect, edit.StatusCode);
         Assert.Equal("S2", await app.ScalarAsync<string>("SELECT Shelf FROM LibraryBookCopies WHERE BookCopyId = @id", new { id }));
-    }
 
-    [Fact]
-    public async Task A_book_copy_is_not_edited_by_a_user_without_the_library_permission()
-    {
-        var s = await SchoolAsync();
-        var c = new { s.Account.CompanyId };
-        await app.ExecuteAsync("INSERT INTO Categories (CompanyId, CategoryCode, CategoryName) VALUES (@CompanyId, 'LIB', 'LIBRARY FICTION')", c);
-        var categoryId = await app.ScalarAsync<long>("SELECT MAX(CategoryId) FROM Categories WHERE CompanyId = @CompanyId", c);
-        await app.ExecuteAsync("INSERT INTO Items (CompanyId, CategoryId, SKU, ItemName) VALUES (@CompanyId, @categoryId, 'BK-1', 'Treasure Island')", new { s.Account.CompanyId, categoryId });
-        var itemId = await app.ScalarAsync<long>("SELECT MAX(ItemId) FROM Items WHERE CompanyId = @CompanyId", c);
-        await app.ExecuteAsync("INSERT INTO LibraryBookCopies (CompanyId, ItemId, CopyNumber, Shelf) VALUES (@CompanyId, @itemId, 'COPY-1', 'S1')", new { s.Account.CompanyId, itemId });
-        var id = await app.ScalarAsync<long>("SELECT MAX(BookCopyId) FROM LibraryBookCopies WHERE CompanyId = @CompanyId", c);
         // The same user, signed in again as a TEACHER: a role without the library permissions.
         await app.ExecuteAsync("UPDATE Users SET Role = 'TEACHER' WHERE UserId = @UserId", new { s.Account.UserId });
         var teacher = app.NewBrowser();
         await Accounts.LogInAsync(teacher, s.Account.Email);
-
-        var edit = await teacher.PostFormAsync($"/Education/Library/BookCopies/Edit?id={id}", Form(("Book.BookCopyId", id.ToString()),
-            ("Book.CategoryId", categoryId.ToString()), ("Book.ItemId", itemId.ToString()), ("Book.CopyNumber", "COPY-1"), ("Book.Shelf", "S2"), ("Book.Status", "Available")));
-        Assert.Equal("/AccessDenied", edit.Headers.Location!.OriginalString);
-        Assert.Equal("S1", await app.ScalarAsync<string>("SELECT Shelf FROM LibraryBookCopies WHERE BookCopyId = @id", new { id }));
+        var refused = await teacher.PostFormAsync($"/Education/Library/BookCopies/Edit?id={id}", Form(("Book.BookCopyId", id.ToString()),
+            ("Book.CategoryId", categoryId.ToString()), ("Book.ItemId", itemId.ToString()), ("Book.CopyNumber", "COPY-X"), ("Book.Shelf", "S3"), ("Book.Status", "Available")));
+        Assert.Equal("/AccessDenied", refused.Headers.Location!.OriginalString);
+        Assert.Equal("S2", await app.ScalarAsync<string>("SELECT Shelf FROM LibraryBookCopies WHERE BookCopyId = @id", new { id }));
     }
 
     [Fact]

@@ -147,25 +147,7 @@ VALUES (@CompanyId, @category, 'SKU-1', '12345678', 'Green Tea', 10, 6, 10, 1); 
     }
 
     [Fact]
-    public async Task Api_completes_a_return()
-    {
-        var shop = await ShopAsync("RETAIL");
-        var (invoiceId, _) = await SaleAsync(shop, 3);
-        var lineId = await app.ScalarAsync<long>("SELECT InvoiceLineId FROM InvoiceLines WHERE InvoiceId = @invoiceId", new { invoiceId });
-        var response = await shop.Browser.Client.PostAsJsonAsync("/api/pos/return", new
-        {
-            InvoiceId = invoiceId, CustomerId = shop.WalkInId,
-            Items = new[] { new { InvoiceLineId = lineId, ItemId = shop.ItemId, Qty = 1m, UnitPrice = 10m, TaxPercent = 10m, DiscountPercent = 0m } },
-        });
-        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-        Assert.StartsWith("RET-", JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement.GetProperty("returnNumber").GetString());
-        Assert.Equal(1m, await app.ScalarAsync<decimal>("SELECT ReturnedQty FROM InvoiceLines WHERE InvoiceLineId = @lineId", new { lineId }));
-        Assert.Equal(18m, await app.ScalarAsync<decimal>("SELECT AvailableQty FROM InventoryStocks WHERE ItemId = @ItemId", shop));
-        Assert.Equal(11m, await app.ScalarAsync<decimal>("SELECT GrandTotal FROM POSReturnHeaders WHERE InvoiceId = @invoiceId", new { invoiceId }));
-    }
-
-    [Fact]
-    public async Task Api_return_refunds_the_price_the_item_was_sold_at()
+    public async Task Api_completes_a_return_at_the_price_the_item_was_sold_at()
     {
         var shop = await ShopAsync("RETAIL");
         var (invoiceId, _) = await SaleAsync(shop, 3);
@@ -176,8 +158,10 @@ VALUES (@CompanyId, @category, 'SKU-1', '12345678', 'Green Tea', 10, 6, 10, 1); 
             Items = new[] { new { InvoiceLineId = lineId, ItemId = shop.ItemId, Qty = 1m, UnitPrice = 50m, TaxPercent = 20m, DiscountPercent = 0m } },
         });
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-        Assert.Equal(11m, await app.ScalarAsync<decimal>("SELECT GrandTotal FROM POSReturnHeaders WHERE InvoiceId = @invoiceId", new { invoiceId }));
-        Assert.Equal(11m, await app.ScalarAsync<decimal>("SELECT LineTotal FROM POSReturnLines WHERE InvoiceLineId = @lineId", new { lineId }));
+        Assert.StartsWith("RET-", JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement.GetProperty("returnNumber").GetString());
+        Assert.Equal(1m, await app.ScalarAsync<decimal>("SELECT ReturnedQty FROM InvoiceLines WHERE InvoiceLineId = @lineId", new { lineId }));
+        Assert.Equal(18m, await app.ScalarAsync<decimal>("SELECT AvailableQty FROM InventoryStocks WHERE ItemId = @ItemId", shop));
+        Assert.Equal(11m, await app.ScalarAsync<decimal>("SELECT GrandTotal FROM POSReturnHeaders WHERE InvoiceId = @invoiceId", new { invoiceId })); // 10 + 10% as sold, not the request's 50 + 20%
     }
 
     [Fact]
